@@ -91,7 +91,7 @@ public static class LicensingClient
             }
 
             var protectedData = ProtectedData.Unprotect(
-                File.ReadAllBytes(CachePath), null, DataProtectionScope.CurrentUser);
+                File.ReadAllBytes(CachePath), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
             return JsonSerializer.Deserialize<LicenceCache>(protectedData, Json)!;
         }
         catch (Exception exception)
@@ -110,7 +110,7 @@ public static class LicensingClient
     {
         Directory.CreateDirectory(Path.GetDirectoryName(CachePath)!);
         var protectedData = ProtectedData.Protect(
-            JsonSerializer.SerializeToUtf8Bytes(cache, Json), null, DataProtectionScope.CurrentUser);
+            JsonSerializer.SerializeToUtf8Bytes(cache, Json), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
         var temp = CachePath + ".tmp";
         File.WriteAllBytes(temp, protectedData);
         File.Move(temp, CachePath, true);

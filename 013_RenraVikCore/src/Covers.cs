@@ -11,45 +11,10 @@ namespace RenraVik.Core;
 
 /// <summary>One physical cover face to produce. Decorative front and back faces only; interior cover,
 /// spine text/art and barcode placement remain deliberately outside this first cover slice.</summary>
-public enum BookCoverKind { CaseWrap, DustJacket }
+public enum BookCoverKind { CaseWrap, DustJacket, Paperback }
 
 /// <summary>People can measure a sample book's spine or enter an approved printer dimension.</summary>
-public enum CoverSpineMode { CaliperEstimate, Supplied }
-
-/// <summary>Single-sheet cover panel specification, dimensions in millimetres.</summary>
-public sealed class BookCoverSettings
-{
-    public required BookCoverKind Kind { get; init; }
-    public required CoverSpineMode SpineMode { get; init; }
-    public required double FaceWidth { get; init; }
-    public required double FaceHeight { get; init; }
-    /// <summary>
-    /// BodyPages, SheetCaliper and BindingAllowance are range-checked only when SpineMode is
-    /// CaliperEstimate; otherwise they are ignored.
-    /// </summary>
-    public int BodyPages { get; init; } = 8;
-    public double SheetCaliper { get; init; } = .10;
-    public double BindingAllowance { get; init; }
-    /// <summary>
-    /// Spine is read only in Supplied mode, but it is range-checked (0–150) in both modes.
-    /// </summary>
-    public double Spine { get; init; }
-    public double Bleed { get; init; } = 3;
-    public double Hinge { get; init; }
-    public double Wrap { get; init; }
-    public double BackFlap { get; init; }
-    public double FrontFlap { get; init; }
-    public double SafeInset { get; init; } = 5;
-    /// <summary>Front face sits left of the spine; dust-jacket flaps become front then back.</summary>
-    public bool RightBinding { get; init; }
-}
-
-/// <summary>Absolute, finite rectangle on one cover sheet, millimetres from the top edge.</summary>
-public sealed record CoverRectangle(string Name, double X, double Y, double Width, double Height);
-
-/// <summary>Flat one-sheet cover guide plan; <see cref="Spine"/> is estimated or supplied.</summary>
-public sealed record BookCoverPlan(BookCoverSettings Settings, double Spine, double Width, double Height,
-    CoverRectangle Cut, CoverRectangle[] Panels, double[] FoldLines, string[] Notes);
+public enum CoverSpineMode { CaliperEstimate, Supplied, Fixed = Supplied }
 
 /// <summary>Creates a dry, inspectable cover dimension plan. It never claims a supplied spine is valid;
 /// it labels measured/supplied geometry and does not design or place cover art or barcodes.</summary>

@@ -18,8 +18,8 @@ public static class Imposer
     /// <summary>
     /// Named paper sizes in millimetres, each stored portrait with width before height.
     /// </summary>
-    public static readonly IReadOnlyDictionary<string, (double W, double H)> Papers =
-        new Dictionary<string, (double W, double H)>
+    public static readonly IReadOnlyDictionary<string, PaperSize> Papers =
+        new Dictionary<string, PaperSize>
     {
         ["A0"] = (841, 1189), ["A1"] = (594, 841), ["A2"] = (420, 594), ["A3"] = (297, 420),
         ["A4"] = (210, 297), ["A5"] = (148, 210), ["A6"] = (105, 148), ["A7"] = (74, 105),

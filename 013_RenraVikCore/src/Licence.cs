@@ -9,8 +9,8 @@
 using System.IO; using System.Linq; using System.Net.Http.Json; using System.Net.Http; using System.Security.Cryptography; using System.Text; using System.Text.Json;
 namespace RenraVik.Core;
 public sealed record LicenceConfiguration(string Endpoint, string PublicKeyPem);
-public sealed record SignedLicence(string Payload, string Signature);
-public sealed record LicenceLease(int Version, string LicenceId, string ActivationId, string Device, int Tier, int Seats, string Kind, long IssuedAt, long LeaseExpiresAt, long? LicenceExpiresAt, string Customer);
+public sealed partial record SignedLicence(string Payload, string Signature);
+public sealed partial record LicenceLease(int Version, string LicenceId, string ActivationId, string Device, int Tier, int Seats, string Kind, long IssuedAt, long LeaseExpiresAt, long? LicenceExpiresAt, string Customer);
 public static partial class Licensing
 {
     public static bool Commercial => true;

@@ -57,5 +57,5 @@ public static class PaperPolicy {
     /// by 700 or NaN fails.
     /// </summary>
     public static bool BeginnerSize(double w, double h) => double.IsFinite(w) && double.IsFinite(h) && w >= 50 && h >= 50 && w <= 450 && h <= 450;
-    public static IEnumerable<KeyValuePair<string, (double Width, double Height)>> Available(bool beginner) => Imposer.Papers.Where(p => !beginner || BeginnerSize(p.Value.Width, p.Value.Height));
+    public static IEnumerable<KeyValuePair<string, PaperSize>> Available(bool beginner) => Imposer.Papers.Where(p => !beginner || BeginnerSize(p.Value.Width, p.Value.Height));
 }

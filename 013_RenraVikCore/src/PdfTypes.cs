@@ -54,7 +54,7 @@ public record SourcePage(
     }
 
     /// <summary>Размер блока с учётом /Rotate, в мм. Первый элемент — ширина.</summary>
-    public (double WidthMm, double HeightMm) Size(BoxKind box, int extraRotation = 0)
+    public PaperSize Size(BoxKind box = BoxKind.MediaBox, int extraRotation = 0)
     {
         var b = Box(box);
         // UserUnit scales the points before conversion, so 595 pt at UserUnit 1 gives about 209.9

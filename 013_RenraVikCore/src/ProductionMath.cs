@@ -250,7 +250,7 @@ public static class ProductionMath
     /// True when forms are counted two per physical sheet; a combined work style never pairs,
     /// because Impressions already counts both passes within one form.
     /// </summary>
-    public static bool Paired(LayoutSettings s) => !Imposer.Combined(s.WorkStyle) && (s.WorkStyle is not WorkStyle.Duplex || s.Mode is LayoutMode.Booklet or LayoutMode.Folded || s.Duplex && s.Mode is LayoutMode.Grid or LayoutMode.CutStack);
+    public static bool Paired(LayoutSettings s) => !Imposer.Combined(s.WorkStyle) && (s.WorkStyle is not PressWorkStyle.Duplex || s.Mode is LayoutMode.Booklet or LayoutMode.Folded || s.Duplex != DuplexMode.None && s.Mode is LayoutMode.NUp or LayoutMode.CutStack);
     /// <summary>
     /// Paired plans round up: 5 forms occupy (5 + 1) / 2 = 3 sheets.
     /// </summary>
