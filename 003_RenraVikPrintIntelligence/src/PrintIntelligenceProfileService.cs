@@ -4,8 +4,8 @@
  */
 using System.Security.Cryptography;
 using System.Text.Json;
-using RenraVik.Core.Documents;
-using RenraVik.Pdf.Services;
+using RenraVik.Core;
+using RenraVik.Pdf;
 
 namespace RenraVik.PrintIntelligence;
 

@@ -32,7 +32,7 @@ public static class AutoFix
         // bytes as the job's pages.
         if (source.Sha256 != report.SourceSha256)
             throw new LayoutException("The PDF changed. Run Auto Fix again before choosing a repair.");
-        return report.Items.Where(f => f.Outcome != PrintCheckOutcome.Pass).Select(f => Explain(source, report, f)).ToArray();
+        return report.Items.Where(f => f.Outcome != CheckOutcome.Pass).Select(f => Explain(source, report, f)).ToArray();
     }
 
     /// <summary>

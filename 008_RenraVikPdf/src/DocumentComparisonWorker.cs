@@ -132,8 +132,8 @@ public static class DocumentComparisonWorker
         // SystemRoot, TMP and TEMP are set explicitly.
         process.StartInfo = new ProcessStartInfo
         {
-            FileName = helperForVerification ?? System.Environment.ProcessPath!,
-            ArgumentList = { "--compare-helper" },
+            FileName = helperForVerification ?? Path.Combine(AppContext.BaseDirectory, "RenraVikIccWorker.exe"),
+            ArgumentList = { "--compare-pdf-stdio" },
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             UseShellExecute = false, CreateNoWindow = true, StandardOutputEncoding = null, StandardErrorEncoding = null,
             Environment =
@@ -166,8 +166,8 @@ public static class DocumentComparisonWorker
         try
         {
             if (!process.Start()) throw new LayoutException("Windows PDF comparison could not start.");
-            Request request = new(1, left.Bytes, left.Sha256, left.Name,
-                right.Bytes, right.Sha256, right.Name, options, pairs);
+            Request request = new(1, left.SourceBytes(), left.Sha256, Path.GetFileName(left.SourcePath),
+                right.SourceBytes(), right.Sha256, Path.GetFileName(right.SourcePath), options, pairs);
             // Both output reads start before the request is written, so a helper filling its
             // output pipe cannot stall while this side is still writing input.
             Task<byte[]> stdout = ReadBounded(process.StandardOutput.BaseStream, OutputLimit);

@@ -253,7 +253,7 @@ public static class DocumentTools
         if (request.Kind == "draw-page") return DrawPage.Replay(job, request);
         if (request.Kind == "navigation") return DocumentNavigation.Apply(job, JsonSerializer.Deserialize<NavigationChanges>(request.Text) ?? throw new LayoutException("Navigation settings are missing."));
         if (request.Kind == "links") return DocumentNavigation.Links(job, request);
-        if (request.Kind == "fontrepair") return FontRecovery.Replace(job, new JsonText<FontReplacement>(new FontReplacement(request.Text, request.File))).Document;
+        if (request.Kind == "fontrepair") return FontRecovery.Replace(job, [new FontReplacement(request.Text, request.File)]).Document;
         if (request.Kind == "ocr") return AddOcr(job, JsonSerializer.Deserialize<OcrRecord>(request.Text) ?? throw new LayoutException("Missing reviewed OCR record."));
         // The remaining kinds read A–D as millimetres or counts, so non-finite values and
         // magnitudes over 10,000 are refused here. Kinds dispatched above this line never reach

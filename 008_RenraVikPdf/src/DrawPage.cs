@@ -3,7 +3,6 @@
  * far each edge falls outside the source, DrawPageReview gathers those pages with an apply flag
  * and fingerprint, and DrawPagePrepared pairs that review with the prepared PdfJob.
  */
-using CyveNo.Interchange.Pdf;
 using RenraVik.Core;
 
 namespace RenraVik.Pdf;

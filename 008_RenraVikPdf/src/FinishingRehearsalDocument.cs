@@ -56,8 +56,8 @@ public static class FinishingRehearsalDocument
             doc.Info.Title=guide.Title;doc.Info.Subject="Bound finishing rehearsal and output-form map";doc.Info.Creator="RenraVik finishing rehearsal";
             // This font file is used only to look up glyph coverage in WrappedText.
             var fontData=new TrueTypeFont(Path.Combine(AppContext.BaseDirectory,"Fonts","NotoSans-Regular.ttf"));
-            var regular=new XFont("RenraVik Sans",9.5),small=new XFont("RenraVik Sans",8),heading=new XFont("RenraVik Sans",13),large=new XFont("RenraVik Sans",23);
-            var ink=new XSolidBrush(XColor.FromArgb(22,48,65)),muted=new XSolidBrush(XColor.FromArgb(87,108,119));
+            XFont regular=new XFont("RenraVik Sans",9.5),small=new XFont("RenraVik Sans",8),heading=new XFont("RenraVik Sans",13),large=new XFont("RenraVik Sans",23);
+            XSolidBrush ink=new XSolidBrush(XColor.FromArgb(22,48,65)),muted=new XSolidBrush(XColor.FromArgb(87,108,119));
             // y is the top of the next row in points, and g draws on the current page. Both are
             // shared and updated by every local helper.
             double y=0;XGraphics? g=null;

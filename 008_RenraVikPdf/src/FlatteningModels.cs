@@ -4,8 +4,8 @@
  */
 namespace RenraVik.Pdf;
 
-public enum FlatteningMode { Raster, FormText }
-public enum FlatteningAppearance { Print, Normal }
+public enum FlatteningMode { FormsAndComments, SelectedLayers, Raster, FormText = FormsAndComments, RequestedOutput = FormsAndComments, RemoveAppearanceAnnotations = SelectedLayers, Flatten = SelectedLayers, RequestAllPageRasterization = Raster }
+public enum FlatteningAppearance { Print, Normal, AsIs = Print, EmulateScreen = Normal }
 /// <summary>
 /// Defaults are print appearance at 300 dpi; VisibleLayers is null when unset.
 /// </summary>

@@ -15,9 +15,9 @@ public static class FoldLayoutProof
 {
     public static readonly FoldSettings[] Examples =
     [
-        new(FoldScheme.ParallelCross, FoldInput.BannerDimensions, 297, 210, 0, true),
+        new(FoldScheme.CrossEight, FoldInput.BannerDimensions, 297, 210, 0, true),
         new(FoldScheme.Gatefold, FoldInput.BannerDimensions, 300, 210, 3, true),
-        new(FoldScheme.ZFold4, FoldInput.BannerDimensions, 296, 210, 0, true)
+        new(FoldScheme.AccordionFour, FoldInput.BannerDimensions, 296, 210, 0, true)
     ];
 
     public static (PdfJob Job, LayoutPlan Plan) Prepare(FoldSettings fold)

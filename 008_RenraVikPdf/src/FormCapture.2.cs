@@ -10,7 +10,7 @@
 using System.Globalization;
 using System.Text.Json;
 using RenraVik.Core;
-using static DesktopInterchange;
+using DesktopInterchange;
 
 namespace RenraVik.Pdf;
 public static class FormCapture {

@@ -300,13 +300,13 @@ public sealed class GangOrderStore
         if (run.Stage is GangStage.Packed or GangStage.PortInAccepted || stage < run.Stage) throw new LayoutException("Closed job bags and completed stages cannot be rewound.");
         // From Cut onward, apart from PortInAccepted, an NCR order without ClampSetup needs a
         // "CLAMP:" note in an earlier event or in this one.
-        if (stage >= GangStage.Cut && stage != GangStage.PortInAccepted && run.Plan.Orders.Any(o => o.Product == GangProduct.Ncrset && string.IsNullOrWhiteSpace(o.Ncr.ClampSetup)) && !run.Events.Any(e => e.Note.Contains("CLAMP:", StringComparison.OrdinalIgnoreCase)) && !note.Contains("CLAMP:", StringComparison.OrdinalIgnoreCase)) throw new LayoutException("Pressure-sensitive NCR: record CLAMP: machine, pressure/mode/units and lift in this stage note before cutting.");
+        if (stage >= GangStage.Cut && stage != GangStage.PortInAccepted && run.Plan.Orders.Any(o => o.Product == GangProduct.Ncr && string.IsNullOrWhiteSpace(o.Ncr.ClampSetup)) && !run.Events.Any(e => e.Note.Contains("CLAMP:", StringComparison.OrdinalIgnoreCase)) && !note.Contains("CLAMP:", StringComparison.OrdinalIgnoreCase)) throw new LayoutException("Pressure-sensitive NCR: record CLAMP: machine, pressure/mode/units and lift in this stage note before cutting.");
         // Dispositions never overlap, so this is the count of allocated units still without any
         // outcome.
         int unknown = run.Plan.Allocations.Sum(a => a.Quantity) - run.Outcomes.Sum(o => o.Count);
         if (stage is GangStage.Assembled or GangStage.Packed or GangStage.PortInAccepted && unknown > 0) throw new LayoutException("Account for every allocated unit as accepted or explicitly voided first. Uncertain units stay reserved.");
         if (stage is GangStage.Assembled or GangStage.Packed)
-            foreach (var o in run.Plan.Orders.Where(o => o.Product == GangProduct.Ncrset && o.Ncr.Format != "Sets"))
+            foreach (var o in run.Plan.Orders.Where(o => o.Product == GangProduct.Ncr && o.Ncr.Format != "Sets"))
             {
                 var allocation = run.Plan.Allocations.Single(a => a.OrderId == o.Id);
                 // Good units for this order across all runs, this one included, so a book may be

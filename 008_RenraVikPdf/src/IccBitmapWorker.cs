@@ -103,7 +103,7 @@ internal static class IccBitmapClient
    LayoutException? pipeFailure=null;
    // Both reads start before any write, so the helper cannot stall on a full output pipe while
    // input is still being sent.
-   var pixelRead=ReadPixels(),errorRead=Drain(process.StandardError.BaseStream);
+   var pixelRead=ReadPixels();var errorRead=Drain(process.StandardError.BaseStream);
    // Cleanup kills the helper, cancels the token to end the readers, awaits them while ignoring
    // expected errors, then waits up to 3 seconds for exit.
    try

@@ -10,7 +10,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using RenraVik.Core;
 namespace RenraVik.Pdf;
-internal static class IccPdfWalker
+internal static partial class IccPdfWalker
 {
  internal sealed record Result(IccPaintConversion[] Paints,int[] HeldPages,IccVectorFinding[] Findings,byte[] Bytes,int Changes){internal IccImageUse[] Images{get;init;}=Array.Empty<IccImageUse>();internal int ChangedImages{get;init;}}
  private sealed record Colour(string Space,string[] Raw){public double[] Numbers=>Raw.Select(s=>double.Parse(s,CultureInfo.InvariantCulture)).ToArray();}

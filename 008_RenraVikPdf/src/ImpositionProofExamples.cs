@@ -14,7 +14,7 @@ public static class ImpositionProofExamples
         // Index 2 gives 37 pages and PageUp mode.
         var pages = new[] { 23, 7, 37 }; var document = DocumentTools.Sample(pages[index], 85, 55, $"DG095-example-{index}.pdf");
         var settings = new RenraVik.Core.LayoutSettings { SheetWidth = 297, SheetHeight = 210, Rows = 3, Columns = 3, Left = 15, Right = 15, Top = 15, Bottom = 15, GutterX = 4, GutterY = 4,
-            Scaling = RenraVik.Core.Scaling.Fit, Box = RenraVik.Core.BoxKind.Trim, Mode = new[] { RenraVik.Core.LayoutMode.Duplex, RenraVik.Core.LayoutMode.RepeatUp, RenraVik.Core.LayoutMode.PageUp }[index], RepeatAll = true, CropMarks = true, RegistrationMarks = true, SheetLabel = true };
+            Scaling = RenraVik.Core.Scaling.Fit, Box = RenraVik.Core.BoxKind.Trim, Mode = new[] { RenraVik.Core.LayoutMode.NUp, RenraVik.Core.LayoutMode.Repeat, RenraVik.Core.LayoutMode.CutStack }[index], RepeatAll = true, CropMarks = true, RegistrationMarks = true, SheetLabel = true };
         return (document, RenraVik.Core.Imposer.Create(document.Pages, settings));
     }
 }

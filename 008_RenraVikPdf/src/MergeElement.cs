@@ -1,5 +1,5 @@
 /*
- * Declares four kinds of placeable object and an immutable record for one of them, defaulting to
+ * Declares the kinds of placeable object and an immutable record for one of them, defaulting to
  * an 80 by 12 box at 10,10 on all pages.
  */
 namespace RenraVik.Pdf
@@ -12,7 +12,11 @@ namespace RenraVik.Pdf
         Text,
         Barcode,
         Rule,
-        Fill
+        Fill,
+        Image,
+        Qr,
+        Picture = Image,
+        QrCode = Qr
     }
 
     /// One positioned object in a template page

@@ -7,6 +7,7 @@
  * text, and Pack refuses pointers, so a job must be hydrated before it is saved again.
  */
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using RenraVik.Core;

@@ -8,7 +8,7 @@ namespace RenraVik.Pdf
 {
 /// <summary>Version 1 contract between the main process and its fixed Windows OCR worker.</summary>
 public sealed record OcrSearchResponse(int Version,OcrSearchProject? Project,string? Error);
-public static class OcrSearchWorker
+public static partial class OcrSearchWorker
 {
 const int ExchangeLimit=94_371_840;
 static async Task<byte[]> Read(Stream stream,int max,CancellationToken token)

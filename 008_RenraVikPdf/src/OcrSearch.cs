@@ -57,7 +57,7 @@ public static class OcrSearch{ public const int MaxPages=40,MaxBytes=64*1024*102
  /// Replaces all pages at once. History keeps only the newest 2000 entries, matching the limit in
  /// Validate.
  /// </summary>
- public static OcrSearchProject WithPages(OcrSearchProject previous,OcrSearchPage[] pages,long expected){Expected(previous,expected);var next=previous with {Revision=previous.Revision+1,Pages=pages};next.History=previous.History.Append(DateTimeOffset.UtcNow.ToString("O")+" | recognized source snapshot").TakeLast(2000).ToArray();Validate(next);return next;}
+ public static OcrSearchProject WithPages(OcrSearchProject previous,OcrSearchPage[] pages,long expected){Expected(previous,expected);var next=previous with {Revision=previous.Revision+1,Pages=pages,History=previous.History.Append(DateTimeOffset.UtcNow.ToString("O")+" | recognized source snapshot").TakeLast(2000).ToArray()};Validate(next);return next;}
  /// <summary>
  /// Optimistic concurrency check: a caller holding an older revision number is rejected instead of
  /// overwriting newer work.
@@ -67,7 +67,7 @@ public static class OcrSearch{ public const int MaxPages=40,MaxBytes=64*1024*102
  /// The transcript is stored as given; only its length is checked later by Validate.
  /// </summary>
  public static OcrSearchProject Review(OcrSearchProject project,string pageId,string transcript,bool reviewed,long expected){Expected(project,expected);if(!project.Pages.Any(p=>p.Id==pageId))throw new LayoutException("Choose a page from the current OCR project.");
-  var next=project with {Revision=project.Revision+1,Pages=project.Pages.Select(p=>p.Id==pageId?p with {Transcript=transcript,Reviewed=reviewed}:p).ToArray()};next.History=project.History.Append(DateTimeOffset.UtcNow.ToString("O")+" | reviewed transcript | "+pageId).TakeLast(2000).ToArray();Validate(next);return next;}
+  var next=project with {Revision=project.Revision+1,Pages=project.Pages.Select(p=>p.Id==pageId?p with {Transcript=transcript,Reviewed=reviewed}:p).ToArray(),History=project.History.Append(DateTimeOffset.UtcNow.ToString("O")+" | reviewed transcript | "+pageId).TakeLast(2000).ToArray()};Validate(next);return next;}
  public static OcrSearchHit[] Find(OcrSearchProject project,string query){Validate(project);query=Normalize(query);if(query.Length is<1 or>256)throw new LayoutException("Enter a search phrase between 1 and 256 characters.");var hits=new List<OcrSearchHit>();
   // Boxes are mapped only when the normalized transcript still equals RawText. Matches are
   // case-insensitive and do not overlap: "aa" in "aaaa" gives offsets 0 and 2. Each word covers
@@ -101,7 +101,7 @@ public static class OcrSearch{ public const int MaxPages=40,MaxBytes=64*1024*102
   // Equal row count, unique IDs and a lookup for every page together guarantee that rows map
   // one-to-one onto pages. Columns 1–4 and 6 must match the project exactly, and column 5 must
   // parse as a bool.
-  var entries=new Dictionary<string,string[]>();foreach(var r in table.Rows){if(r.Length!=headers.Length||!entries.TryAdd(r[0],r))throw new LayoutException("OCR review rows must have unique page IDs and all columns.");}var pages=p.Pages.Select(page=>{if(!entries.TryGetValue(page.Id,out var row)||row[1]!=page.Number.ToString(CultureInfo.InvariantCulture)||row[2]!=page.SourceName||row[3]!=page.SourceSha256||row[4]!=page.Language||row[6]!=page.RawText||!bool.TryParse(row[5],out _))throw new LayoutException("OCR review source metadata changed. Only Transcript and Reviewed may be edited.");return page with {Transcript=row[7],Reviewed=bool.Parse(row[5])};}).ToArray();var next=p with {Pages=pages,Revision=p.Revision+1};next.History=p.History.Append(DateTimeOffset.UtcNow.ToString("O")+" | imported reviewed transcripts").TakeLast(2000).ToArray();Validate(next);return next;}
+  var entries=new Dictionary<string,string[]>();foreach(var r in table.Rows){if(r.Length!=headers.Length||!entries.TryAdd(r[0],r))throw new LayoutException("OCR review rows must have unique page IDs and all columns.");}var pages=p.Pages.Select(page=>{if(!entries.TryGetValue(page.Id,out var row)||row[1]!=page.Number.ToString(CultureInfo.InvariantCulture)||row[2]!=page.SourceName||row[3]!=page.SourceSha256||row[4]!=page.Language||row[6]!=page.RawText||!bool.TryParse(row[5],out _))throw new LayoutException("OCR review source metadata changed. Only Transcript and Reviewed may be edited.");return page with {Transcript=row[7],Reviewed=bool.Parse(row[5])};}).ToArray();var next=p with {Pages=pages,Revision=p.Revision+1,History=p.History.Append(DateTimeOffset.UtcNow.ToString("O")+" | imported reviewed transcripts").TakeLast(2000).ToArray()};Validate(next);return next;}
  /// <summary>
  /// Find runs first, so project and query checks apply before any HTML is built. The query is
  /// echoed as typed, not normalized.

@@ -4,15 +4,10 @@ using RenraVik.Core;
 namespace RenraVik.Pdf;
 
 /// <summary>
-/// A single asset entry inside a <c>.psjob</c> package.
-/// <para>
-/// <paramref name="Role"/> identifies what the asset is for on reopen: the registered
-/// textureId of an image or (shared) texture, the PDF pool name of a shared data/widget
-/// PDF, or one of the fixed roles <c>proof</c> / <c>bleedAuditorState</c>.
-/// <paramref name="Kind"/> says how the host should re-import its bytes.
-/// </para>
+/// A single asset entry inside a <c>.psjob</c> package: the zip entry, the file name it came
+/// from, the SHA-256 and length of its bytes, and what it is for on reopen.
 /// </summary>
-public record PackageAsset(string Path, string Role, string? Kind = null);
+public record PackageAsset(string Entry, string Name, string Sha256, long Bytes, string Purpose);
 
 /// <summary>
 /// <c>manifest.json</c> inside a <c>.psjob</c> package: the full serialised

@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 
 namespace RenraVik.Pdf;
 
-public enum PdfColourVerdict { MonochromeSafe, ColourPresent, RequiresReview, Encrypted, ObjectStreams }
+public enum PdfColourVerdict { MonochromeSafe, ColourPresent, RequiresReview, Encrypted, ObjectStreams, MonoCandidate = MonochromeSafe, MonochromeCandidate = MonochromeSafe, ColourDetected = ColourPresent, NeedsReview = RequiresReview, ManualReviewRequired = RequiresReview }
 
 public sealed record PdfColourEvidence(string Code, string Location, string Detail, int Occurrences);
 

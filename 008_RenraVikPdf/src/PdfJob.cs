@@ -356,7 +356,7 @@ public sealed class PdfJob
                     commands.AppendLine($"q {N(m.Weight)} w {(m.Primary ? "[]" : "[2 1]")} 0 d"); Line(m.X1, m.Y1, m.X2, m.Y2); commands.AppendLine("Q");
                 }
             }
-            if (s.Mode == LayoutMode.EfoldVerification)
+            if (s.Mode == LayoutMode.Folded)
             {
                 commands.AppendLine("q [1.5 1.5] 0 d");
                 FoldOutput.FoldTicks(plan, side, Line);

@@ -49,7 +49,7 @@ public static class DeliveryPdf
     static string RepeatDescription(Core.LayoutSettings s) => s.Mode == Core.LayoutMode.Folded
         ? $"Complete folded leaflets: {s.Columns} across x {s.Rows} down; flat size {s.Fold?.FlatWidth:0.##} x {s.Fold?.FlatHeight:0.##} mm"
         : s.Mode == Core.LayoutMode.Booklet ? $"Booklet spreads: {s.BookletAcross} across x {s.BookletDown} down {(Core.Imposer.Combined(s.WorkStyle) ? "per half-form" : "per side")}"
-        : s.Mode == Core.LayoutMode.FullyCustom ? $"Manual placements: {s.ManualItems.Length}" : $"Grid: {s.Columns} columns x {s.Rows} rows {(Core.Imposer.Combined(s.WorkStyle) ? "per half-form" : "per side")}";
+        : s.Mode == Core.LayoutMode.Manual ? $"Manual placements: {s.ManualItems.Length}" : $"Grid: {s.Columns} columns x {s.Rows} rows {(Core.Imposer.Combined(s.WorkStyle) ? "per half-form" : "per side")}";
     static string FinishingInstructions(Core.LayoutSettings s)
     {
         // Whole-sheet edits override every mode-specific instruction, because the stored layout
@@ -57,7 +57,7 @@ public static class DeliveryPdf
         if (Core.SheetEditing.ChangesWholeSheetGeometry(s)) return "Automatic finishing, cutting and feed directions are held: whole-sheet edits changed the relationship between artwork, marks and the original placement geometry. Review the final renravik PDF and qualify the transformed trim, fold and feed positions with the operator; the original layout coordinates are not final machine settings.";
         return s.Mode switch
         {
-            Core.LayoutMode.Folded => string.Join(" ", Core.Folding.Template(s.Fold ?? new Core.FoldSettings(Core.FoldScheme.Sixteen, Core.FoldInput.Duplex, 297, 210, 0, true)).Instructions) + " Keep panels joined at folds; trim only the complete leaflet. Inspect the numbered physical dummy.",
+            Core.LayoutMode.Folded => string.Join(" ", Core.Folding.Template(s.Fold ?? new Core.FoldSettings(Core.FoldScheme.CrossEight, Core.FoldInput.Panels, 297, 210, 0, true)).Instructions) + " Keep panels joined at folds; trim only the complete leaflet. Inspect the numbered physical dummy.",
             Core.LayoutMode.Booklet => "Print both sides using the specified work style, cut repeated sections apart, fold each leaf, gather by signature, then stitch/trim. Opposite page numbers on a flat form are intentional.",
             Core.LayoutMode.CutStack => "Print in output form order. Cut the stack into the grid positions, then gather the cut piles in the layout's slot order to restore the intended source sequence. Confirm the first and last items of each pile before the run.",
             Core.LayoutMode.StepRepeat => "Print the required quantity, back up paired work using the specified work style, then cut apart the repeated items. Inspect both sides before stacking finished copies.",

@@ -51,7 +51,7 @@ public static class ScanBatch{
  /// entries so Validate's limit still holds. Invalid options throw before a new revision is
  /// returned.
  /// </summary>
- public static ScanBatchProject Change(ScanBatchProject p,ScanBatchOptions options,long expected){Validate(p);if(p.Revision!=expected)throw new LayoutException("Scan project changed. Review the current revision before applying settings.");var changed=p with{Revision=p.Revision+1,Options=options};changed.History=p.History.Append(DateTimeOffset.UtcNow.ToString("O")+" | changed cleanup settings").TakeLast(2000).ToArray();Validate(changed);return changed;}
+ public static ScanBatchProject Change(ScanBatchProject p,ScanBatchOptions options,long expected){Validate(p);if(p.Revision!=expected)throw new LayoutException("Scan project changed. Review the current revision before applying settings.");var changed=p with{Revision=p.Revision+1,Options=options,History=p.History.Append(DateTimeOffset.UtcNow.ToString("O")+" | changed cleanup settings").TakeLast(2000).ToArray()};Validate(changed);return changed;}
  /// <summary>
  /// The size limit applies to the JSON bytes, which are larger than the raw source because
  /// System.Text.Json writes byte arrays as base64.

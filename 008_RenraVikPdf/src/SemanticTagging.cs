@@ -383,7 +383,7 @@ public static class SemanticTagging
         // up here is in map.
         PdfDictionary Leaf(PdfDictionary parent, SemanticAssignment assignment)
         {
-            var doc = parent.Document!; var leaf = StructureElement(parent, assignment.Role.ToString());
+            var doc = parent.Owner!; var leaf = StructureElement(parent, assignment.Role.ToString());
             var mapping = map[assignment.BlockId]; leaf.Elements["/Pg"] = doc.Pages[mapping.Page].Reference; leaf.Elements.SetInteger("/K", mapping.Item);
             if (assignment.Role == SemanticRole.Figure) leaf.Elements.SetString("/Alt", assignment.Alt);
             // Header cells get a Table attribute with column scope, matching the first-row-header
@@ -402,7 +402,7 @@ public static class SemanticTagging
     /// </summary>
     private static PdfDictionary StructureElement(PdfDictionary parent, string role)
     {
-        var element = new PdfDictionary(parent.Document); element.Elements.SetName("/Type", "/StructElem"); element.Elements.SetName("/S", "/" + role);
-        element.Elements["/P"] = parent.Reference; parent.Document!.Internals.AddObject(element); return element;
+        var element = new PdfDictionary(parent.Owner); element.Elements.SetName("/Type", "/StructElem"); element.Elements.SetName("/S", "/" + role);
+        element.Elements["/P"] = parent.Reference; parent.Owner!.Internals.AddObject(element); return element;
     }
 }

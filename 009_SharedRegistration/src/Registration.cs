@@ -75,7 +75,7 @@ public static class Brand
 public static class Persistence
 {
     public static string Root => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRADELIN", Brand.Product);
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Brand.Product);
 }
 
 /// <summary>

@@ -72,7 +72,7 @@ public static class OcrSearchPixels
         }
         else pages.Add(await RecognizeImage(request.Source, request, engine, 1, token));
         token.ThrowIfCancellationRequested();
-        var project = OcrSearch.WithPages(OcrSearch.Empty(), [.. pages]);
+        var project = OcrSearch.WithPages(OcrSearch.Empty(), [.. pages], 0);
         OcrSearch.Serialize(project);
         return project;
     }

@@ -1,0 +1,90 @@
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using RenraVik.Core;
+using RenraVik.Pdf;
+using Xunit;
+
+namespace RenraVik.Tests;
+
+public class EnginesTests
+{
+    static readonly string Stubs = Path.Combine(FindRoot(AppContext.BaseDirectory), "stubs");
+    static string FindRoot(string dir) => Directory.Exists(Path.Combine(dir, "stubs")) ? dir : FindRoot(Path.GetDirectoryName(dir)!);
+    static string Launcher => Path.Combine(Stubs, "Ghostscript", "program", "gswin64c.exe");
+
+    static byte[] CmykPdf()
+    {
+        using var document = new PdfDocument();
+        document.Options.CompressContentStreams = false; // Debian gs 10.0 and qpdf warn on PDFsharp 6.2 deflate checksums, and warnings hold a flattening.
+        var page = document.AddPage();
+        page.Width = XUnit.FromMillimeter(60); page.Height = XUnit.FromMillimeter(40);
+        using (var graphics = XGraphics.FromPdfPage(page))
+            graphics.DrawRectangle(new XSolidBrush(XColor.FromCmyk(1, 0.5, 0, 0)), 10, 10, 80, 40);
+        using var stream = new MemoryStream();
+        document.Save(stream, false);
+        return stream.ToArray();
+    }
+
+    static byte[] CommentedPdf()
+    {
+        using var document = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(CmykPdf()), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+        var look = new PdfDictionary(document);
+        look.CreateStream("0 0 1 rg 0 0 20 20 re f"u8.ToArray());
+        look.Elements["/Type"] = new PdfName("/XObject"); look.Elements["/Subtype"] = new PdfName("/Form");
+        look.Elements["/BBox"] = new PdfArray(document, new PdfInteger(0), new PdfInteger(0), new PdfInteger(20), new PdfInteger(20));
+        document.Internals.AddObject(look);
+        var note = new PdfDictionary(document);
+        note.Elements["/Type"] = new PdfName("/Annot"); note.Elements["/Subtype"] = new PdfName("/Square");
+        note.Elements["/Rect"] = new PdfArray(document, new PdfInteger(10), new PdfInteger(10), new PdfInteger(30), new PdfInteger(30));
+        note.Elements["/AP"] = new PdfDictionary(document) { Elements = { ["/N"] = look.Reference } };
+        document.Internals.AddObject(note);
+        document.Pages[0].Elements["/Annots"] = new PdfArray(document, note.Reference);
+        using var stream = new MemoryStream();
+        document.Save(stream, false);
+        return stream.ToArray();
+    }
+
+    [Fact]
+    public async Task FlatteningRunsThroughGhostscriptAndQpdf()
+    {
+        Environment.SetEnvironmentVariable("RENRAVIK_GHOSTSCRIPT", Launcher);
+        Environment.SetEnvironmentVariable("RENRAVIK_QPDF", "/usr/bin/qpdf");
+        var candidate = await PdfFlattening.PrepareAsync(CmykPdf(), "card.pdf", new FlatteningOptions(FlatteningMode.Raster, Dpi: 150));
+        Assert.Single(candidate.Document.Pages);
+        Assert.Equal("Ghostscript", Assert.Single(candidate.Engines).Name);
+        var forms = await PdfFlattening.PrepareAsync(CommentedPdf(), "card.pdf", new FlatteningOptions(FlatteningMode.FormsAndComments));
+        Assert.Equal(["Ghostscript", "qpdf"], forms.Engines.Select(e => e.Name));
+        Environment.SetEnvironmentVariable("RENRAVIK_GHOSTSCRIPT", null);
+        var missing = await Assert.ThrowsAsync<LayoutException>(() => PdfFlattening.PrepareAsync(CmykPdf(), "card.pdf", new FlatteningOptions(FlatteningMode.Raster, Dpi: 150)));
+        Assert.Contains("Install Ghostscript", missing.Message);
+    }
+
+    [Fact]
+    public async Task InkProofRefusesAnUnqualifiedGhostscript()
+    {
+        var options = new InkProofOptions(Launcher, Path.Combine(Stubs, "Ghostscript", "iccprofiles", "default_cmyk.icc"), Dpi: 72);
+        var refusal = await Assert.ThrowsAsync<LayoutException>(() => GhostscriptInkProof.RenderAsync(PdfJob.FromBytes(CmykPdf(), "card.pdf"), options));
+        Assert.Contains("10.06.0", refusal.Message);
+    }
+
+    [Fact]
+    public void FormCaptureIsSavedToSqliteAndReadBack()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "renravik-forms-" + Guid.NewGuid().ToString("N") + ".db");
+        try
+        {
+            long revision;
+            using (var database = new FormCaptureDatabase(path))
+            {
+                var book = database.Read();
+                revision = database.Commit(FormCapture.SaveTemplate(book, FormCaptureExamples.Template(0), book.Revision), book.Revision).Revision;
+            }
+            using var reopened = new FormCaptureDatabase(path, create: false);
+            var stored = reopened.Read();
+            Assert.Equal(revision, stored.Revision);
+            Assert.Equal(FormCaptureExamples.Names[0], Assert.Single(stored.Templates).Name);
+            reopened.CheckIntegrity();
+        }
+        finally { File.Delete(path); }
+    }
+}
