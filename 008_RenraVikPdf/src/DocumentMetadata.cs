@@ -542,7 +542,7 @@ public static partial class DocumentMetadata
     /// Runs the action exactly once, on the first write through any of the three write overloads.
     /// Later writes append normally.
     /// </summary>
-    private sealed class PreparedStream(Action action) : MemoryStream
+    internal sealed class PreparedStream(Action action) : MemoryStream
     {
         private bool ready;
         private void Prepare() { if (!ready) { ready = true; action(); } }

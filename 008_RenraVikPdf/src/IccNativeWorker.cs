@@ -17,7 +17,7 @@ internal sealed record IccWorkerRequest(int Version, CapturedIccProfile SourceRg
 internal sealed record IccWorkerResponse(int Version, double[][]? Colours, IccEngineInfo? Engine, string? Error);
 public static class IccNativeWorker
 {
- internal const int MaximumColours = 100_000, RequestLimit = 12_582_912, ResponseLimit = 16_777_216;
+ internal const int MaximumColours = 100_000, RequestLimit = 25_165_824, ResponseLimit = 16_777_216;
  [StructLayout(LayoutKind.Sequential)] struct Profile { public uint Type; public nint Data; public uint Size; }
  [DllImport("mscms.dll", SetLastError = true)] static extern nint OpenColorProfileW(ref Profile profile, uint access, uint share, uint creation);
  [DllImport("mscms.dll", SetLastError = true)] static extern bool CloseColorProfile(nint profile);

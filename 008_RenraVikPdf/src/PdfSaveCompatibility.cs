@@ -16,7 +16,7 @@ public static class PdfSaveCompatibility
     public static byte[] Save(PdfDocument document, byte[]? xmpMetadata = null)
     {
         var packet = xmpMetadata ?? (document.Internals.Catalog.Elements.GetDictionary("/Metadata") is { Stream: not null } existing ? existing.Stream.UnfilteredValue : null);
-        using var output = new PreparedStream(() =>
+        using var output = new DocumentMetadata.PreparedStream(() =>
         {
             if (packet is null) { document.Internals.Catalog.Elements.Remove("/Metadata"); return; }
             if (document.Internals.Catalog.Elements.GetDictionary("/Metadata") is not { } metadata) return;
@@ -26,15 +26,5 @@ public static class PdfSaveCompatibility
         });
         document.Save(output, false);
         return output.ToArray();
-    }
-
-    /// <summary>Runs the action once, on the first write, after the writer has prepared the document.</summary>
-    private sealed class PreparedStream(Action action) : MemoryStream
-    {
-        private bool ready;
-        private void Prepare() { if (!ready) { ready = true; action(); } }
-        public override void Write(byte[] b, int o, int c) { Prepare(); base.Write(b, o, c); }
-        public override void Write(ReadOnlySpan<byte> b) { Prepare(); base.Write(b); }
-        public override void WriteByte(byte b) { Prepare(); base.WriteByte(b); }
     }
 }

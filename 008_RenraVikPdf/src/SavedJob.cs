@@ -69,7 +69,7 @@ public static class SavedJob
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
 
-    public static (PdfJob Document, SavedState State) Open(string path, bool validateLayout = true)
+    public static (PdfJob Job, SavedState State) Open(string path, bool validateLayout = true)
     {
         using var zip = ZipFile.OpenRead(path);
         var documentEntry = zip.GetEntry("document.pdf") ?? throw new LayoutException("This is not a RenraVik job.");
