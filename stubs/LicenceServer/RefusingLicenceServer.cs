@@ -1,5 +1,5 @@
 /*
- * STAND-IN for the BRADELIN registration service that SharedRegistration.LicensingClient posts to.
+ * STAND-IN for the licence registration service that SharedRegistration.LicensingClient posts to.
  * It listens on this machine only and refuses every request (email/request, email/verify,
  * trial/start, activate, refresh, updates, anything else) with 403 and {"error": "..."}, the
  * authoritative refusal the client parses, which also withdraws any cached lease. It grants no
