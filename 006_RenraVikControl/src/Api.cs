@@ -11,7 +11,7 @@ using RenraVik.Core;
 using RenraVik.Pdf;
 using RenraVik.BundleQueue;
 using RenraVik.Intake;
-using RenraVik.Interchange;
+using DesktopInterchange;
 using RenraVik.PrintIntelligence;
 using RenraVik.Workflow;
 using Designer = RenraVik.Designer;

@@ -34,7 +34,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             throw new ControlException("NAVIGATION_CHANGES", "Choose at least one complete bookmark or page-label section to replace. Omitted/null sections are preserved; [] explicitly removes bookmarks.", 422);
         var source = OfficeSource(job);
 
-        var before = OfficePdf(() => DocumentNavigation.Inspect(source, cancellation, trustedLocalOperator: true));
+        var before = OfficePdf(() => DocumentNavigation.Inspect(source, cancellation, includeLinks: true));
         // An issue counts as a loss only if its group is a section being replaced. With only
         // PageLabels supplied, Bookmarks issues are ignored because those bookmarks are preserved.
         // Grouping again relies on && binding tighter than ||.
@@ -49,7 +49,7 @@ public sealed partial class ControlService : IControlService, IDisposable
         cancellation.ThrowIfCancellationRequested();
         // The edited PDF is inspected again so that callers see the navigation as it was actually
         // written, not as it was requested.
-        var after = OfficePdf(() => DocumentNavigation.Inspect(result, cancellation, trustedLocalOperator: true));
+        var after = OfficePdf(() => DocumentNavigation.Inspect(result, cancellation, includeLinks: true));
         // The fingerprint covers the job id, revision, source artifact, source hash, requested
         // changes, consent flag and before-inspection. A preview run with replaceUnsupported=false
         // therefore gives a different fingerprint than apply with true, and any new revision or
@@ -189,7 +189,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     private static ControlException PreviewTooLarge() => new("PREVIEW_TOO_LARGE", "The selected before/after preview exceeds 8 MiB of combined PDF data or 12 MiB of JSON evidence. Choose different smaller pages or reduce the batch/check scope. Large embedded resources cannot be made into a small vector preview automatically. pages.preview still offers geometry/check information without PDF data; no job changes or preview files were saved.", 413);
     /// <summary>
     /// Builds a tool descriptor for argument type T. It takes the generated schema, adds field
-    /// descriptions through Annotate, and for the document preview adds page bounds. readOnly
+    /// descriptions through AnnotateSchema, and for the document preview adds page bounds. readOnly
     /// defaults to false, so read-only tools must pass true.
     /// </summary>
     private static ControlTool PageSchema<T>(string name, string description, bool readOnly = false)
@@ -199,7 +199,7 @@ public sealed partial class ControlService : IControlService, IDisposable
         var schema = JsonNode.Parse(ToolSchemas.Schema(typeof(T)).GetRawText())!.AsObject();
         // Descriptions are keyed by JSON property name. A key that never appears in T's schema, or
         // appears in a different case, gets no description.
-        Annotate<T>(schema, null, new Dictionary<string, string>
+        AnnotateSchema<T>(schema, null, new Dictionary<string, string>
         {
             ["jobId"] = "ID returned by jobs.import or designer.create. Only this job's current captured source is used.",
             ["expectedRevision"] = "Revision read from jobs.get. Apply requires an exact match; preview can optionally require it.",

@@ -13,7 +13,7 @@ using RenraVik.PrintIntelligence;
 using System.Text.Json;
 using RenraVik.Pdf;
 using RenraVik.Workflow;
-using DesktopInterchange = global::Interchange;
+using DesktopInterchange;
 
 namespace RenraVik.Control;
 
@@ -194,6 +194,30 @@ public sealed partial class ControlService : IControlService, IDisposable
             default:
                 throw new ArgumentException("This page operation is not implemented.");
         }
+    }
+
+    /// <summary>
+    /// Runs 1–32 mapped operations in order, each on the previous step's result, then checks the
+    /// final document. Nothing is saved here; a failing step throws before any caller commits.
+    /// </summary>
+    private static PagePreparation PreparePages(PdfJob source, PageOperation[] operations, PrintCheckOptions? checks, CancellationToken cancellation)
+    {
+        if (operations is null || operations.Length is < 1 or > 32 || operations.Any(o => o is null))
+                throw new ArgumentException("Supply an ordered list of 1–32 supported page operations.");
+        var document = source; var steps = new List<PageStepSummary>(); var findings = new List<PageToolFinding>();
+        foreach (var op in operations)
+        {
+                cancellation.ThrowIfCancellationRequested();
+                var (request, explanation, warnings) = MapPageOperation(op, document);
+                var result = DocumentTools.Apply(document, request);
+                if (result.Pages.Count > 2000) throw new ArgumentException("A page batch may produce at most 2,000 pages.");
+                steps.Add(new(steps.Count + 1, op.Kind, explanation, Summarize(document), Summarize(result), warnings));
+                findings.AddRange(warnings.Select(w => new PageToolFinding("Warning", op.Kind + " needs review", w, "Page operations")));
+                document = result;
+        }
+        cancellation.ThrowIfCancellationRequested();
+        findings.AddRange(PrintInspection.Check(document, checks ?? new()).Items.Select(i => new PageToolFinding(i.Outcome.ToString(), i.Title, i.Detail, i.Group, i.Page, i.Tool)));
+        return new(document, Summarize(source), [.. steps], [.. findings]);
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ using RenraVik.Intake;
 using System.Reflection;
 using System.Security;
 using System.Text.Json;
-using DesktopInterchange = RenraVik.Interchange;
+using DesktopInterchange;
 using RenraVik.Pdf;
 using System.Security.Cryptography;
 using System.IO.Compression;

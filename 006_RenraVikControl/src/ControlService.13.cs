@@ -19,7 +19,7 @@ public sealed partial class ControlService:IControlService,IDisposable{
  /// returned tuple, in order, holds the current source, settings, production details, delivery,
  /// output bytes, the output artifact and its checks artifact.
  /// </summary>
- private (PdfJob,RenraVik.Core.LayoutSettings,ProductionDetails,PrinterDelivery,byte[],SuiteArtifact,SuiteArtifact) ReleaseContext(SuiteJob job,ReleaseReviewArgs args){
+ private (PdfJob Source,RenraVik.Core.LayoutSettings Settings,ProductionDetails Details,PrinterDelivery Delivery,byte[] PdfBytes,SuiteArtifact Output,SuiteArtifact ExportRecord) ReleaseContext(SuiteJob job,ReleaseReviewArgs args){
   var artifact=job.Artifacts.SingleOrDefault(a=>a.Id==args.ArtifactId)??throw new ControlException("ARTIFACT_NOT_FOUND","Choose an output artifact belonging to this job.",404);
   if(artifact.Role is not "printer" and not "reader" and not "source-reader")throw new ControlException("RELEASE_OUTPUT","Release review needs a printer/reader output created by jobs.export. Source artwork and production bundles are not individual reviewed deliveries.",409);
   // Loads the job as it was in the revision that created the artifact, so the export's history and

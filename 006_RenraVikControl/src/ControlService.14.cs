@@ -21,7 +21,6 @@ using System.Threading;
 using DesktopInterchange;
 using RenraVik.BundleQueue;
 using RenraVik.Core;
-using RenraVik.Designer.Exchange;
 using RenraVik.Intake;
 using RenraVik.Pdf;
 using RenraVik.PrintIntelligence;

@@ -43,12 +43,12 @@ public sealed partial class ControlService : IControlService, IDisposable
             }
             else
             {
-                // dataIsValues is passed as false for the CSV form; the XLSX call takes no such
+                // protectFormulas is passed as false for the CSV form; the XLSX call takes no such
                 // flag.
                 DesktopInterchange.Tabular.WriteCsv(
                     path,
                     table,
-                    dataIsValues: false,
+                    protectFormulas: false,
                     token);
             }
 
@@ -706,9 +706,9 @@ public sealed partial class ControlService : IControlService, IDisposable
 
     /// <summary>
     /// The simulation profile handlers below pass requests straight to the simulator and add no
-    /// validation of their own.
+    /// validation of their own; lists are answered inside an object.
     /// </summary>
-    private object SimProfiles(EmptyArgs _) => simulator.ListProfiles();
+    private object SimProfiles(EmptyArgs _) => new { profiles = simulator.ListProfiles() };
 
     private object SimProfileGet(SimulationProfileGetArgs args) =>
         simulator.GetProfile(args.ProfileId);
@@ -765,7 +765,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     }
 
     private object SimStock(SimulationEquipmentArgs args) =>
-        simulator.GetStock(ResolveSimulationEquipment(args.EquipmentProfileId));
+        new { trays = simulator.GetStock(ResolveSimulationEquipment(args.EquipmentProfileId)) };
 
     private object SimStockCount(SimulationStockCountArgs args) =>
         simulator.RecordStockCount(new RenraVik.PrintIntelligence.SimulatedStockCountRequest(

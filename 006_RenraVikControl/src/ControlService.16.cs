@@ -193,13 +193,13 @@ public sealed partial class ControlService : IControlService, IDisposable
     }
 
     /// <summary>
-    /// Round-trips the generated schema through a mutable JsonObject so RequireIdempotency can edit
+    /// Round-trips the generated schema through a mutable JsonObject so AnnotateStandardiseSchema can edit
     /// it, then turns it back into a JsonElement for the descriptor.
     /// </summary>
     static ControlTool StandardiseSchema<T>(string name, string description, bool readOnly = false)
     {
         var map = JsonNode.Parse(ToolSchemas.Schema(typeof(T)).GetRawText())!.AsObject();
-        RequireIdempotency<T>(map);
+        AnnotateStandardiseSchema<T>(map);
         return new(name, description, JsonSerializer.SerializeToElement(map), readOnly);
     }
 

@@ -1,7 +1,7 @@
 /*
  * Annotates JSON schema trees in place by setting description and limit keywords on property
  * schemas found under each "properties" object, while walking every nested object and array.
- * AnnotateSchema takes descriptions from the lookup in a and passes the enclosing property name
+ * AnnotateSchema takes descriptions from the lookup and passes the enclosing property name
  * down the recursion, so a key can be described by its context. AnnotateStandardiseSchema writes
  * fixed texts and bounds for the standardisation request. RequireFiniteInRange checks numbers
  * against inclusive bounds, and AccessibilityJsonStream is an in-memory stream that refuses writes
@@ -16,10 +16,10 @@ public sealed partial class ControlService : IControlService, IDisposable
 {
     /// <summary>
     /// Recurses depth-first and changes only nested JsonObjects, never replacing them. parent is
-    /// the name of the property whose schema contains the current node, and a is passed by
-    /// reference through every call.
+    /// the name of the property whose schema contains the current node, and descriptions is
+    /// passed unchanged through every call.
     /// </summary>
-    private static void AnnotateSchema<T>(JsonNode node, [Optional, DefaultParameterValue(null)] string? parent, ref ib<T> a)
+    private static void AnnotateSchema<T>(JsonNode node, [Optional, DefaultParameterValue(null)] string? parent, IReadOnlyDictionary<string, string> descriptions)
     {
         if (node is JsonObject o)
         {
@@ -34,7 +34,7 @@ public sealed partial class ControlService : IControlService, IDisposable
                         continue;
                     }
 
-                    if (a.descriptions.TryGetValue(p.Key, out var description))
+                    if (descriptions.TryGetValue(p.Key, out var description))
                     {
                         // A known key keeps its looked-up text, except that rightMm directly under
                         // a property named shift gets its own sign-and-range text. A key with no
@@ -64,7 +64,7 @@ public sealed partial class ControlService : IControlService, IDisposable
 
                     // Recursing here with p.Key as parent lets nested fields learn which property
                     // encloses them, as the shift check needs.
-                    AnnotateSchema<T>(s, p.Key, ref a);
+                    AnnotateSchema<T>(s, p.Key, descriptions);
                 }
             }
 
@@ -73,14 +73,14 @@ public sealed partial class ControlService : IControlService, IDisposable
             // Other keywords such as items keep the current parent.
             foreach (var child in o.Where(static p => p.Key != "properties").ToArray())
             {
-                AnnotateSchema<T>(child.Value, parent, ref a);
+                AnnotateSchema<T>(child.Value, parent, descriptions);
             }
         }
         else if (node is JsonArray array)
         {
             foreach (var item in array)
             {
-                AnnotateSchema<T>(item, parent, ref a);
+                AnnotateSchema<T>(item, parent, descriptions);
             }
         }
     }

@@ -106,6 +106,10 @@ public sealed partial class ControlService : IControlService, IDisposable
         string Fingerprint,
         bool CanApply,
         NavigationIssue []Losses);
+    /// <summary>
+    /// Keeps the source and converted jobs with their before and after inspections, so that Losses
+    /// and CanApply always refer to one conversion and its Fingerprint.
+    /// </summary>
     private sealed partial record OfficeNavigationPreparation(
         PdfJob Source,
         PdfJob Result,

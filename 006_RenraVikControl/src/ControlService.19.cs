@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 using RenraVik.BundleQueue;
 using RenraVik.Workflow;
 using RenraVik.Intake;
-using RenraVik.Interchange;
+using DesktopInterchange;
 using RenraVik.Designer;
 using RenraVik.Core;
 using RenraVik.Pdf;
@@ -19,11 +19,6 @@ namespace RenraVik.Control;
 
 public sealed partial class ControlService : IControlService, IDisposable
 {
-    /// <summary>
-    /// Keeps the source and converted jobs with their before and after inspections, so that Losses
-    /// and CanApply always refer to one conversion and its Fingerprint.
-    /// </summary>
-    private sealed record OfficeNavigationPreparation(PdfJob Source, PdfJob Result, NavigationInspection Before, NavigationInspection After, string Fingerprint, bool CanApply, NavigationIssue[] Losses);
     private sealed record PagePreviewPdf(string MediaType, string DataBase64, string Sha256, long Bytes, int PageCount, string Name);
     private sealed record PagePreviewSide(DocumentSummary Document, int SelectedPage, PageView Page, PagePreviewPdf Pdf);
     private sealed record PageBoxView(string Name, string Colour, bool Explicit, string DefaultFrom, PageRectangle Rectangle);
@@ -32,5 +27,5 @@ public sealed partial class ControlService : IControlService, IDisposable
     /// Pages counts how many pages share this width and height in millimetres.
     /// </summary>
     private sealed record SizeGroup(double WidthMm, double HeightMm, int Pages);
-    private sealed record DocumentSummary(int PageCount, long Bytes, string Sha256, SizeGroup[] Sizes);
+    private sealed partial record DocumentSummary(int PageCount, long Bytes, string Sha256, SizeGroup[] Sizes);
 }

@@ -17,9 +17,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using DesktopDesigner;
 using DesktopInterchange;
-using DesktopWorkflow;
 using RenraVik.BundleQueue;
 using RenraVik.Core;
 using RenraVik.Intake;
@@ -113,8 +111,8 @@ public sealed partial class ControlService : IControlService, IDisposable
     }
 
     /// <summary>
-    /// Attaches the submission's captured output to the job the submission was created under, as
-    /// one idempotent revision at the expected revision. A job id that differs from the
+    /// Collects the submission's completed output as a ZIP into the job the submission was created
+    /// under, as one idempotent revision at the expected revision. A job id that differs from the
     /// submission's is refused before any mutation.
     /// </summary>
     SuiteJob AutomationCollect(AutomationCollectArgs a, System.Threading.CancellationToken token)
@@ -123,6 +121,9 @@ public sealed partial class ControlService : IControlService, IDisposable
         var submission = Submission(queue, a.SubmissionId);
         if (submission.Job.Id != a.JobId)
             throw new ControlException("SUBMISSION_JOB_MISMATCH", "Collect must attach output to the original submission's shared job. Read its jobId with automation.submission.", 409);
+        var scope = new AutomationCollectScope { service = this, queue = queue, submission = submission, args = a, token = token };
+        return store.Mutate(a.JobId, a.ExpectedRevision, a.IdempotencyKey, JobStore.Fingerprint("automation.collect", a), "automation.collect", scope.CollectBundle, token);
+#if false // An earlier customer/ICC-attaching body; AutomationCollectArgs and the tool description name the verified production ZIP (AutomationCollectScope.CollectBundle).
         return store.Mutate(
             a.JobId,
             a.ExpectedRevision,
@@ -144,6 +145,7 @@ public sealed partial class ControlService : IControlService, IDisposable
                 if (a.IccProfileBase64 is not null) TryAttachIccProfile(edit, a.IccProfileBase64, a.ResolutionToken, a.ResolutionFoundAtIso);
             },
             token);
+#endif
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ using RenraVik.Pdf;
 using RenraVik.Core;
 using RenraVik.Designer;
 using RenraVik.Intake;
-using RenraVik.Interchange;
+using DesktopInterchange;
 using RenraVik.PrintIntelligence;
 using RenraVik.Workflow;
 using RenraVik.BundleQueue;

@@ -29,8 +29,17 @@ namespace RenraVik.Control;
 
 public sealed partial class ControlService : IControlService, IDisposable
 {
+    /// <summary>
+    /// Carries one pdf.comparison.prepare call's service, arguments, token and committed job into
+    /// the store's edit callback and the review lookup.
+    /// </summary>
     private sealed partial class fu
     {
+        public ControlService ctp;
+        public ComparisonPrepareArgs a;
+        public CancellationToken token;
+        public SuiteJob job;
+
         /// <summary>
         /// Compares the edited job's source with the right-hand job's source, checking the right
         /// job's expected revision before its source is read. When no explicit pairs are given,

@@ -14,7 +14,7 @@ using System.Text.Json.Nodes;
 using RenraVik.Core;
 using RenraVik.Designer;
 using RenraVik.Intake;
-using RenraVik.Interchange;
+using DesktopInterchange;
 using RenraVik.Pdf;
 using RenraVik.PrintIntelligence;
 using RenraVik.Workflow;

@@ -144,7 +144,7 @@ public sealed partial class ControlService : IControlService, IDisposable
         // The package is written into the edit's directory, stored as the repeat-package artifact,
         // and then the working file is deleted so only the artifact copy stays.
         var repeat = Path.Combine(edit.DirectoryPath, "repeat.renravikpack");
-        ProductionPackage.Save(repeat, source, null, layout, Array.Empty<ToolRequest>(), production, null, included, includeProvenanceFiles: true);
+        ProductionPackage.Save(repeat, source, null, layout, Array.Empty<ToolRequest>(), production, null, included);
         edit.Add("repeat.renravikpack", "repeat-package", "application/zip", File.ReadAllBytes(repeat));
         File.Delete(repeat);
     }, token);
@@ -251,20 +251,20 @@ public sealed partial class ControlService : IControlService, IDisposable
                 // A file that differs in size or hash from the inventory stops the capture with
                 // 409, and no bundle artifact is added.
                 if (fileBytes.Length != file.Bytes || JobStore.Hash(fileBytes) != file.Sha256) throw new ControlException("BUNDLE_CHANGED", "A production bundle file changed before it could be captured.", 409);
-                AddZipEntry(zip, "production/" + file.Path.Replace('\\', '/'), fileBytes);
+                WriteZipEntry(zip, "production/" + file.Path.Replace('\\', '/'), fileBytes);
             }
             // The manifest and READY marker are added after the inventory files and are read
             // without a hash comparison.
-            AddZipEntry(zip, "production/manifest.json", File.ReadAllBytes(Path.Combine(result.OutputDirectory, "manifest.json")));
-            AddZipEntry(zip, "production/READY", File.ReadAllBytes(Path.Combine(result.OutputDirectory, "READY")));
+            WriteZipEntry(zip, "production/manifest.json", File.ReadAllBytes(Path.Combine(result.OutputDirectory, "manifest.json")));
+            WriteZipEntry(zip, "production/READY", File.ReadAllBytes(Path.Combine(result.OutputDirectory, "READY")));
             // Retained inputs go under captured/{id}/{name}, so equal file names from different
             // artifacts cannot collide.
             foreach (var artifact in job.Artifacts.Where(a => a.Role is "original" or "design" or "provenance" or "checkin-journal"))
-                AddZipEntry(zip, $"captured/{artifact.Id}/{artifact.Name}", store.Bytes(job, artifact.Id));
+                WriteZipEntry(zip, $"captured/{artifact.Id}/{artifact.Name}", store.Bytes(job, artifact.Id));
             // This serialises the job as this edit sees it, giving names, roles and hashes for the
             // captured files.
-            AddZipEntry(zip, "suite-job.json", JsonSerializer.SerializeToUtf8Bytes(job, ControlJson.Options));
-            AddZipEntry(zip, "READ-ME.txt", Encoding.UTF8.GetBytes("RenraVik suite production bundle\nproduction/ contains checked output, cost assumptions, operator ticket and repeat package.\ncaptured/ retains supplied originals, editable Designer revisions and intake provenance. suite-job.json maps their names, roles and hashes.\nThis bundle is prepared output, not evidence of actual printing or authenticated customer approval.\n"));
+            WriteZipEntry(zip, "suite-job.json", JsonSerializer.SerializeToUtf8Bytes(job, ControlJson.Options));
+            WriteZipEntry(zip, "READ-ME.txt", Encoding.UTF8.GetBytes("RenraVik suite production bundle\nproduction/ contains checked output, cost assumptions, operator ticket and repeat package.\ncaptured/ retains supplied originals, editable Designer revisions and intake provenance. suite-job.json maps their names, roles and hashes.\nThis bundle is prepared output, not evidence of actual printing or authenticated customer approval.\n"));
         } edit.Add("production-bundle.zip", "production-bundle", "application/zip", capture.ToArray());
     }, token);
 

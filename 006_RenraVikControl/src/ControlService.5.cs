@@ -183,12 +183,15 @@ public sealed partial class ControlService : IControlService, IDisposable
     };
 
     /// <summary>
-    /// Compares the left source at the expected revision with a snapshot of the right PDF. It
+    /// Compares the left source at the expected revision with the right job's source. It
     /// stores every generated file as an artifact plus a review JSON that lists them, then returns
     /// the review as ReadComparisonReview sees it.
     /// </summary>
     object PrepareDocumentComparison(ComparisonPrepareArgs a, CancellationToken token)
     {
+        var scope = new fu { ctp = this, a = a, token = token };
+        var job = scope.job = store.Mutate(a.JobId, a.ExpectedRevision, a.IdempotencyKey, JobStore.Fingerprint("pdf.comparison.prepare", a), "pdf.comparison.prepare", scope.PrepareComparison, token);
+#if false // An earlier body for a path-based right PDF; ComparisonPrepareArgs names a right job instead (fu.PrepareComparison).
         var job = store.Mutate(a.JobId, a.ExpectedRevision, a.IdempotencyKey, JobStore.Fingerprint("pdf.comparison.prepare", a), "pdf.comparison.prepare", edit =>
         {
             var current = store.Revision(a.JobId, a.ExpectedRevision);
@@ -219,9 +222,10 @@ public sealed partial class ControlService : IControlService, IDisposable
             }
             finally { Directory.Delete(worker, true); }
         }, token);
+#endif
         // Finds the comparison review by role among artifacts created in the returned revision, as
         // the crop prepare does.
-        var artifact = job.Artifacts.Single(x => x.CreatedInRevision == job.Revision && x.Role == "comparison-review"); return new { jobId = job.Id, revision = job.Revision, reviewArtifactId = artifact.Id, review = ReadComparisonReview(job, artifact.Id), readOnly = false };
+        var artifact = job.Artifacts.Single(scope.IsComparisonReview); return new { jobId = job.Id, revision = job.Revision, reviewArtifactId = artifact.Id, review = ReadComparisonReview(job, artifact.Id), readOnly = false };
     }
 
     /// <summary>

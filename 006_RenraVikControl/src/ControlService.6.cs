@@ -159,7 +159,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     private object AutomationRetentionReview(AutomationRetentionReviewArgs a, CancellationToken token)
     {
         var s = RetentionSubmission(a.QueueId, a.SubmissionId, true); var backup = RetentionArtifact(s.Submission, a.JobId, a.ExpectedRevision, a.BackupArtifactId);
-        return a.Kind == RetentionOperationKind.Restore ? s.Worker.PreviewRestoreAsync(s.Record.Id, backup, token).GetAwaiter().GetResult() : s.Worker.PreviewRetirementAsync(s.Record.Id, backup, token).GetAwaiter().GetResult();
+        return a.Kind == AutomationRetentionKind.Restore ? s.Worker.PreviewRestoreAsync(s.Record.Id, backup, token).GetAwaiter().GetResult() : s.Worker.PreviewRetirementAsync(s.Record.Id, backup, token).GetAwaiter().GetResult();
     }
     /// <summary>
     /// Has the same prerequisites as review. The fingerprint, idempotency key, operator reference
@@ -169,7 +169,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     private object AutomationRetentionApply(AutomationRetentionApplyArgs a, CancellationToken token)
     {
         var s = RetentionSubmission(a.QueueId, a.SubmissionId, true); var backup = RetentionArtifact(s.Submission, a.JobId, a.ExpectedRevision, a.BackupArtifactId);
-        return a.Kind == RetentionOperationKind.Restore
+        return a.Kind == AutomationRetentionKind.Restore
             ? s.Worker.RestoreAsync(new GroupedRestoreRequest(s.Record.Id, backup, a.ReviewFingerprint, a.IdempotencyKey, a.OperatorReference, a.Acknowledged), token).GetAwaiter().GetResult()
             : s.Worker.RetireAsync(new GroupedRetirementRequest(s.Record.Id, backup, a.ReviewFingerprint, a.IdempotencyKey, a.OperatorReference, a.Acknowledged), token).GetAwaiter().GetResult();
     }
@@ -180,7 +180,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     private object AutomationRetentionResume(AutomationRetentionResumeArgs a, CancellationToken token)
     {
         var s = RetentionSubmission(a.QueueId, a.SubmissionId, true);
-        return a.Kind == RetentionOperationKind.Restore ? s.Worker.ResumeRestoreAsync(s.Record.Id, a.Acknowledged, token).GetAwaiter().GetResult() : s.Worker.ResumeRetirementAsync(s.Record.Id, a.Acknowledged, token).GetAwaiter().GetResult();
+        return a.Kind == AutomationRetentionKind.Restore ? s.Worker.ResumeRestoreAsync(s.Record.Id, a.Acknowledged, token).GetAwaiter().GetResult() : s.Worker.ResumeRetirementAsync(s.Record.Id, a.Acknowledged, token).GetAwaiter().GetResult();
     }
     /// <summary>
     /// Returns the worker's retention status and retained review together with the record's id and
@@ -194,13 +194,13 @@ public sealed partial class ControlService : IControlService, IDisposable
     }
 
     /// <summary>
-    /// The schema is parsed into a mutable JsonObject so FormatSchema can edit it, then serialised
+    /// The schema is parsed into a mutable JsonObject so ApplyIccSchemaLimits can edit it, then serialised
     /// back into an element.
     /// </summary>
     private static ControlTool IccSchema<T>(string name, string description, bool readOnly = false)
     {
         var schema = JsonNode.Parse(ToolSchemas.Schema(typeof(T)).GetRawText())!.AsObject();
-        FormatSchema<T>(schema);
+        ApplyIccSchemaLimits<T>(schema);
         return new ControlTool(name, description, JsonSerializer.SerializeToElement(schema), readOnly);
     }
     /// <summary>

@@ -383,7 +383,7 @@ public sealed partial class ControlService : IControlService, IDisposable
         // Duplicates cause an error instead of being collapsed, and more than 100 pages are
         // refused.
         if(selectedZero.Length is<1 or>100||selectedZero.Distinct().Count()!=selectedZero.Length)throw new ControlException("LINKS_PAGES","Select 1–100 distinct physical pages. A repeated page would add duplicate clickable areas; remove repeated numbers rather than relying on silent deduplication.",422);
-        var before=OfficePdf(()=>DocumentNavigation.Inspect(source,cancellation,detailed:true));
+        var before=OfficePdf(()=>DocumentNavigation.Inspect(source,cancellation,includeLinks:true));
         // Issue page numbers are one-based, hence p-1 when they are matched against the zero-based
         // selection.
         var selectedIssues=before.Issues.Where(i=>i.Group=="Links"&&i.Page is {} p&&selectedZero.Contains(p-1)).ToArray();
@@ -402,7 +402,7 @@ public sealed partial class ControlService : IControlService, IDisposable
         // no second inspection.
         if(result.ByteLength>OfficeSourceLimit)throw new ControlException("OFFICE_SOURCE_LIMIT","The link-edited PDF exceeds the 64 MiB office limit. Reduce the edit; no changes were saved.",413);
         cancellation.ThrowIfCancellationRequested();
-        var after=OfficePdf(()=>DocumentNavigation.Inspect(result,cancellation,detailed:true));
+        var after=OfficePdf(()=>DocumentNavigation.Inspect(result,cancellation,includeLinks:true));
         // The fingerprint covers the job revision, source id and hash, the whole edit and the
         // consent flag, so changing any of these gives a new fingerprint.
         var fingerprint=JobStore.Fingerprint("links-review/1",new{job.Id,job.Revision,job.SourceArtifactId,source.Sha256,edit,removeUnsupported=consent});

@@ -12,7 +12,7 @@
 using System.Threading;
 using RenraVik.Core;
 using RenraVik.Pdf;
-using Interchange;
+using DesktopInterchange;
 using RenraVik.Intake;
 using RenraVik.Designer;
 using System.Collections.Concurrent;
@@ -183,7 +183,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     /// </summary>
     private static ControlTool OfficeSchema<T>(string name, string description, bool readOnly = false)
     {
-        // The schema element is re-parsed into a mutable JsonObject so that ToolSchemas.Describe
+        // The schema element is re-parsed into a mutable JsonObject so that ApplyNavigationSchemaLimits
         // can edit it.
         var schema = System.Text.Json.Nodes.JsonNode.Parse(ToolSchemas.Schema(typeof(T)).GetRawText())!.AsObject();
         // These defaults describe the navigation tools. Keys such as pages, reviewFingerprint and
@@ -220,9 +220,9 @@ public sealed partial class ControlService : IControlService, IDisposable
             descriptions["reviewFingerprint"] = "Exact links.preview fingerprint for this current source/revision, edit and removal consent.";
             descriptions["reviewAcknowledged"] = "True only after reviewing selected-page before/after counts, actual rectangles and any unsupported action losses.";
         }
-        // Descriptions for names missing from this schema are passed to Describe as well, so one
+        // Descriptions for names missing from this schema are passed to ApplyNavigationSchemaLimits as well, so one
         // shared dictionary serves every argument type.
-        ToolSchemas.Describe(schema, descriptions);
+        ApplyNavigationSchemaLimits<T>(schema, descriptions, linkTool, metadataTool);
         return new ControlTool(name, description, JsonSerializer.SerializeToElement(schema), readOnly);
     }
 
@@ -311,7 +311,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     private object InspectOfficeNavigation(NavigationInspectArgs args, CancellationToken cancellation)
     {
         OfficeRequest(args); var job = OfficeJob(args.JobId, args.ExpectedRevision); var pdf = OfficeSource(job);
-        var inspection = OfficePdf(() => DocumentNavigation.Inspect(pdf, cancellation, includeLinkDetails: true)); cancellation.ThrowIfCancellationRequested();
+        var inspection = OfficePdf(() => DocumentNavigation.Inspect(pdf, cancellation, includeLinks: true)); cancellation.ThrowIfCancellationRequested();
         return OfficeResponse(new { jobId = job.Id, revision = job.Revision, sourceArtifactId = job.SourceArtifactId, source = Summarize(pdf), readOnly = true, navigation = inspection, notice = OfficeNavigationNotice, coordinates = "Link rectangles are raw PDF points in the page coordinate system, not upright millimetres. Consult pages.inspect for rotation, UserUnit and page boxes.", limits = new { requestBytes = 1048576, responseBytes = 4194304, sourceBytes = OfficeSourceLimit, bookmarks = 5000, links = 5000 } });
     }
 }

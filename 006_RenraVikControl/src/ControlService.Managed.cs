@@ -17,7 +17,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Interchange;
+using DesktopInterchange;
 using RenraVik.BundleQueue;
 using RenraVik.Core;
 using RenraVik.Designer;

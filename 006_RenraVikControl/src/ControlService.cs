@@ -35,10 +35,10 @@ public sealed partial class ControlService : IControlService, IDisposable
     private const int CaptureFileLimit = 1024;
     private const long AutomationByteLimit = 268_435_456L;
 
-    private readonly Dictionary<string, ManagedQueue> automation;
+    private readonly Dictionary<string, ManagedQueue> automation = new(StringComparer.Ordinal);
     private readonly JobStore store;
     private readonly PrintIntelligenceService simulator;
-    private readonly object gate;
+    private readonly object gate = new();
     private bool disposed;
     private readonly ControlTool[] AllTools;
 
@@ -102,7 +102,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             ["idempotencyKey"] =
                 "Unique intentional edit key. Retry the identical request/key after an uncertain response to recover its committed revision without duplication.",
         };
-        Describe(document, descriptions);
+        ApplyTagSchemaLimits<T>(document, descriptions);
         return new ControlTool(name, description,
             JsonSerializer.SerializeToElement(document), readOnly);
     }
@@ -145,10 +145,10 @@ public sealed partial class ControlService : IControlService, IDisposable
                 "Supply the exact current source SHA-256 returned by accessibility.inspect.", 422);
         var orders = patch.SiblingOrders ?? []; var figures = patch.FigureAltEdits ?? [];
         if (orders.Length > 500 || figures.Length > 500 ||
-            orders.Any(o => o is null || !SafeNodeId(o.ParentId) ||
+            orders.Any(o => o is null || !IsStructureNodeId(o.ParentId) ||
                 o.ChildIds is null || o.ChildIds.Length > 5000 ||
-                o.ChildIds.Any(id => !SafeNodeId(id))) ||
-            figures.Any(a => a is null || !SafeNodeId(a.NodeId)))
+                o.ChildIds.Any(id => !IsStructureNodeId(id))) ||
+            figures.Any(a => a is null || !IsStructureNodeId(a.NodeId)))
             throw new ControlException("ACCESSIBILITY_PATCH",
                 "Use at most 500 distinct supported sibling edits and 500 Figure edits with inspected node IDs and complete child lists.", 422);
         foreach (var figure in figures)

@@ -4,7 +4,6 @@
  */
 using System.Text.Json;
 using RenraVik.Designer;
-using RenraVik.Intake.Workspace;
 using RenraVik.Workflow;
 
 namespace RenraVik.Control;

@@ -2,12 +2,8 @@
  * Holds one immutable record of a job's recognition outputs: the source and project ids each
  * paired with a hash, three output ids, and the page count and query.
  */
-using RenraVik.IntegratedWorkflow;
-using RenraVik.IO;
 using RenraVik.Pdf;
-using RenraVik.Persistence;
 using RenraVik.PrintIntelligence;
-using GuidedDecision = RenraVik.IntegratedWorkflow.GuidedWorkflowDecision;
 using System;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -2,7 +2,7 @@
  * Immutable records that hold data only: stored comparison results plus the argument sets for
  * inspecting, creating and estimating finishing work.
  */
-using RenraVik.Pdf.DocumentComparisonReports;
+using static RenraVik.Pdf.DocumentComparisonReports;
 
 namespace RenraVik.Control;
 

@@ -18,7 +18,7 @@ using RenraVik.Intake;
 using RenraVik.PrintIntelligence;
 using RenraVik.Workflow;
 using RenraVik.Pdf;
-using RenraVik.Pdf.ImageWorkshop;
+using static RenraVik.Pdf.ImageWorkshop;
 
 namespace RenraVik.Control;
 

@@ -4,10 +4,8 @@
  * happens here.
  */
 using RenraVik.Core;
-using RenraVik.IntegratedWorkflow;
 using RenraVik.Intake;
-using RenraVik.Interchange;
-using RenraVik.OfficeLinks;
+using DesktopInterchange;
 using RenraVik.Pdf;
 using RenraVik.PrintIntelligence;
 using RenraVik.Workflow;

@@ -1,4 +1,4 @@
-using RenraVik.Pdf.StampBatch;
+using static RenraVik.Pdf.StampBatch;
 namespace RenraVik.Control;
 
 /// <summary>The reviewed commitment for one stamped batch.</summary>

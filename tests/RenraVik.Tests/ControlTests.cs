@@ -1,0 +1,161 @@
+/*
+ * The control service's jobs through WorkspaceClient.OpenLocal and CallAsync, as the desktop program
+ * joins them, on small PDFs that PDFsharp writes here.
+ */
+using System.Security.Cryptography;
+using System.Text.Json;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using RenraVik.Control;
+using Xunit;
+using Client = RenraVik.WorkspaceClient.WorkspaceClient;
+
+namespace RenraVik.Tests;
+
+public sealed class ControlTests : IAsyncLifetime
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "renravik-control-" + Guid.NewGuid().ToString("N"));
+    Client client = null!;
+
+    public Task InitializeAsync() { client = Client.OpenLocal(folder); return Task.CompletedTask; }
+
+    public async Task DisposeAsync() { await client.DisposeAsync(); Directory.Delete(folder, true); }
+
+    internal static string Pdf(int pages)
+    {
+        using var document = new PdfDocument();
+        for (var i = 0; i < pages; i++)
+        {
+            var page = document.AddPage();
+            page.Width = XUnit.FromMillimeter(210); page.Height = XUnit.FromMillimeter(297);
+            using var graphics = XGraphics.FromPdfPage(page);
+            graphics.DrawRectangle(XBrushes.SteelBlue, 60, 60 + 20 * i, 300, 200);
+        }
+        using var stream = new MemoryStream();
+        document.Save(stream);
+        return Convert.ToBase64String(stream.ToArray());
+    }
+
+    internal static Task<JsonElement> Import(Client client, string key = "import", int pages = 2) =>
+        client.CallAsync("jobs.import", new { idempotencyKey = key, title = "Test job", inputs = new[] { new { name = "art.pdf", dataBase64 = Pdf(pages) } } });
+
+    /// <summary>Plans the job's current pages with the default layout and saves that plan's settings.</summary>
+    internal static async Task<JsonElement> Configure(Client client, JsonElement job, string key = "configure")
+    {
+        var plan = await client.CallAsync("jobs.plan", new { jobId = Id(job) });
+        return await client.CallAsync("jobs.configure", new { jobId = Id(job), expectedRevision = Rev(job), idempotencyKey = key, layout = plan.GetProperty("plan").GetProperty("settings") });
+    }
+
+    internal static async Task<JsonElement> Export(Client client, JsonElement job) =>
+        await client.CallAsync("jobs.export", new { jobId = Id(job), expectedRevision = Rev(job), idempotencyKey = "export", kind = "printer", acceptWarnings = true, acceptNotChecked = true, acceptanceReason = "Test output" });
+
+    internal static string Id(JsonElement job) => job.GetProperty("id").GetString()!;
+    internal static int Rev(JsonElement job) => job.GetProperty("revision").GetInt32();
+    static JsonElement Artifact(JsonElement job, string role) => job.GetProperty("artifacts").EnumerateArray().Single(a => a.GetProperty("role").GetString() == role);
+
+    [Fact]
+    public async Task CapabilitiesAndWorkspaceInfoIdentifyTheWorkspace()
+    {
+        var capabilities = await client.CallAsync("capabilities", new { });
+        Assert.Equal("1", capabilities.GetProperty("apiVersion").GetString());
+        var supported = capabilities.GetProperty("supported").EnumerateArray().Select(s => s.GetString()).ToArray();
+        Assert.Contains("jobs.list", supported);
+        Assert.DoesNotContain("jobs.checkin", supported);
+        Assert.Equal(client.WorkspaceId, (await client.CallAsync("workspace.info", new { })).GetProperty("workspaceId").GetString());
+    }
+
+    [Fact]
+    public async Task ImportedJobIsListedAndRead()
+    {
+        var job = await Import(client);
+        Assert.Equal(1, Rev(job));
+        Assert.Contains((await client.CallAsync("jobs.list", new { })).GetProperty("jobs").EnumerateArray(), j => Id(j) == Id(job));
+        var read = await client.CallAsync("jobs.get", new { jobId = Id(job) });
+        Assert.Equal(Artifact(job, "artwork").GetProperty("sha256").GetString(), Artifact(read, "artwork").GetProperty("sha256").GetString());
+    }
+
+    [Fact]
+    public async Task ExportedPrinterPdfDownloadsWithItsHash()
+    {
+        var configured = await Configure(client, await Import(client));
+        Assert.Equal(2, Rev(configured));
+        var exported = await Export(client, configured);
+        var printer = Artifact(exported, "printer");
+        var download = await client.DownloadAsync(Id(exported), printer.GetProperty("id").GetString()!);
+        Assert.Equal(printer.GetProperty("sha256").GetString(), Convert.ToHexString(SHA256.HashData(download.Bytes)));
+        Assert.Equal("printer.pdf", download.Name);
+        var release = await client.CallAsync("release.review", new { jobId = Id(exported), artifactId = printer.GetProperty("id").GetString() });
+        Assert.Equal(Artifact(exported, "checks").GetProperty("id").GetString(), release.GetProperty("checksArtifactId").GetString());
+    }
+
+    [Fact]
+    public async Task RestoreAddsARevisionWithTheEarlierLayout()
+    {
+        var configured = await Configure(client, await Import(client));
+        var restored = await client.CallAsync("jobs.restore", new { jobId = Id(configured), expectedRevision = 2, idempotencyKey = "undo", targetRevision = 1 });
+        Assert.Equal(3, Rev(restored));
+        Assert.Equal(JsonValueKind.Null, restored.GetProperty("layout").ValueKind);
+        Assert.Equal(2, Rev(await client.CallAsync("jobs.revision", new { jobId = Id(configured), revision = 2 })));
+    }
+
+    [Fact]
+    public async Task DesignerCreatesValidatesAndSaves()
+    {
+        var template = (await client.CallAsync("designer.templates", new { })).GetProperty("templates")[0].GetProperty("id").GetString();
+        var job = await client.CallAsync("designer.create", new { templateId = template, idempotencyKey = "design" });
+        var document = await client.CallAsync("designer.get", new { jobId = Id(job) });
+        Assert.Equal(JsonValueKind.Object, (await client.CallAsync("designer.validate", new { document })).ValueKind);
+        var saved = await client.CallAsync("designer.save", new { jobId = Id(job), expectedRevision = Rev(job), idempotencyKey = "save", document });
+        Assert.Equal(Rev(job) + 1, Rev(saved));
+    }
+
+    [Fact]
+    public async Task PageBatchIsCheckedThenHeldByTheLicence()
+    {
+        var job = await Import(client);
+        var incomplete = new[] { new { kind = "Rotate", pages = "1" } };
+        Assert.Equal("ARGUMENTS", (await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("pages.preview", new { jobId = Id(job), operations = incomplete }))).Code);
+        var operations = new[] { new { kind = "Rotate", pages = "1", clockwiseDegrees = 90 } };
+        var refused = await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("pages.apply", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "rotate", operations }));
+        Assert.Contains("rotate", refused.Message);
+        Assert.Equal(1, Rev(await client.CallAsync("jobs.get", new { jobId = Id(job) })));
+    }
+
+    /// <summary>One operation of each remaining group that runs without Windows helpers; $job and $rev are the imported job.</summary>
+    [Theory]
+    [InlineData("jobs.inspect", """{"jobId":"$job"}""")]
+    [InlineData("colour.inspect", """{"jobId":"$job"}""")]
+    [InlineData("accessibility.inspect", """{"jobId":"$job"}""")]
+    [InlineData("thinlines.preview", """{"jobId":"$job","pages":[1]}""")]
+    [InlineData("whiteoverprint.preview", """{"jobId":"$job","pages":[1]}""")]
+    [InlineData("neutralrgb.preview", """{"jobId":"$job","pages":[1]}""")]
+    [InlineData("office.text", """{"jobId":"$job"}""")]
+    [InlineData("metadata.inspect", """{"jobId":"$job"}""")]
+    [InlineData("navigation.inspect", """{"jobId":"$job"}""")]
+    [InlineData("pages.inspect", """{"jobId":"$job"}""")]
+    [InlineData("forms.state", """{"jobId":"$job"}""")]
+    [InlineData("folding.catalogue", "{}")]
+    [InlineData("simulation.profiles", "{}")]
+    [InlineData("simulation.list", "{}")]
+    [InlineData("simulation.stock", "{}")]
+    [InlineData("pages.tools", "{}")]
+    [InlineData("images.extract.prepare", """{"jobId":"$job","expectedRevision":$rev,"idempotencyKey":"images"}""")]
+    [InlineData("automation.list", "{}")]
+    public async Task GroupOperationAnswersWithAnObject(string operation, string args)
+    {
+        var job = await Import(client);
+        var arguments = JsonDocument.Parse(args.Replace("$job", Id(job)).Replace("$rev", Rev(job).ToString())).RootElement;
+        Assert.Equal(JsonValueKind.Object, (await client.CallAsync(operation, arguments)).ValueKind);
+    }
+
+    [Fact]
+    public async Task RefusalsCarryTheirCodes()
+    {
+        var job = await Import(client);
+        Assert.Equal("OPERATION", (await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("jobs.nothing", new { }))).Code);
+        Assert.Equal("ARGUMENTS", (await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("jobs.get", new { jobId = 5 }))).Code);
+        var stale = await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("jobs.restore", new { jobId = Id(job), expectedRevision = 7, idempotencyKey = "stale", targetRevision = 1 }));
+        Assert.Equal(("REVISION_CONFLICT", 409), (stale.Code, stale.Status));
+        Assert.Equal("IDEMPOTENCY_CONFLICT", (await Assert.ThrowsAsync<ControlException>(() => Import(client, pages: 3))).Code);
+    }
+}
