@@ -49,6 +49,8 @@ internal sealed partial class JobStore : IDisposable
       Directory.CreateDirectory(Path.Combine(root, "staging"));
       SimulationRoot = Path.Combine(root, "simulation");
       WorkflowRoot = Path.Combine(root, "production");
+      // The table, card and report helpers write their temporary files straight into it.
+      Directory.CreateDirectory(WorkflowRoot);
       AutomationRoot = Path.Combine(root, "automation");
     }
     catch

@@ -21,7 +21,7 @@ using RenraVik.Pdf;
 
 namespace RenraVik.App
 {
-    internal sealed class AccessibilityWindow : Window
+    internal sealed partial class AccessibilityWindow : Window
     {
         private readonly MainWindow host;
         private readonly PdfJob source;

@@ -23,7 +23,7 @@ namespace RenraVik.App;
 /// </summary>
 internal record FinishingCapture(PdfJob Source, LayoutPlan Plan, StockProfile Stock, string Title);
 
-internal sealed class FinishingRehearsalWindow : Window
+internal sealed partial class FinishingRehearsalWindow : Window
 {
     private readonly MainWindow host;
     private readonly Func<FinishingCapture> capture;
@@ -301,14 +301,14 @@ internal sealed class FinishingRehearsalWindow : Window
         RequireCurrent();
         // The document is built before the output path is checked.
         var bytes = FinishingRehearsalDocument.Create(Guide!);
-        host.CheckNewOutputPath(path);
+        host.ProtectSource(path);
         reviewed!.Source.SaveNew(path, bytes, false);
         status.Text = "Printable finishing guide saved. Its physical steps still require an operator check; nothing was printed.";
     }
 
     internal void SaveJson(string path)
     {
-        RequireCurrent(); host.CheckNewOutputPath(path);
+        RequireCurrent(); host.ProtectSource(path);
         var bytes = JsonSerializer.SerializeToUtf8Bytes(Guide, new JsonSerializerOptions { WriteIndented = true });
         // CreateNew throws if the file already exists, so an existing file is never overwritten.
         // Flush(true) also flushes to disk.

@@ -92,7 +92,7 @@ internal sealed class AutoSizeWindow : Window
                 string why = "";
                 // Repeats fold inference in wicket mode and the imposition of the current settings
                 // only to capture a LayoutException message; on success why stays empty.
-                try { if (current.Mode == LayoutMode.Wickets) AutoLayout.InferFold(source.Pages, current); Imposer.Create(source.Pages, current); }
+                try { if (current.Mode == LayoutMode.Folded) AutoLayout.InferFold(source.Pages, current); Imposer.Create(source.Pages, current); }
                 catch (LayoutException ex) { why = ex.Message; }
                 detail.Text = $"No valid 100% proposal was found. {why} Review the selected page boxes, complete panel count, fold pattern/tuck, gripper and available sheet sizes. Mixed panels may need matching source artwork or deliberate page standardisation. Standard workspace unlocks larger stock. No page was cropped or scaled.";
             }

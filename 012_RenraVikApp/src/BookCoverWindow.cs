@@ -393,7 +393,7 @@ internal sealed class BookCoverWindow : Window
             var choice = EasyImposition.Prepare(result.Document.Pages, new()
             {
                 Box = BoxKind.Trim, Bleed = options.Geometry.Bleed, SheetEdits = null
-            }, paper.SelectedItem?.ToString() ?? "SRA3", LayoutMode.RepeatAtActualSize, true);
+            }, paper.SelectedItem?.ToString() ?? "SRA3", LayoutMode.Repeat, true);
             layout = choice.Settings;
             status.Text = string.Join("\n", result.Notes) + "\n" + choice.Explanation;
             // The `0.###` format shows up to three decimals; for example, 306.5 prints as "306.5".
@@ -440,7 +440,7 @@ internal sealed class BookCoverWindow : Window
         var file = new SaveFileDialog { Filter = "PDF (*.pdf)|*.pdf", FileName = guide ? "Cover-GUIDE-ONLY.pdf" : "Cover-production.pdf" };
         if (file.ShowDialog(this) == true)
         {
-            host.CheckNewOutputPath(file.FileName);
+            host.ProtectSource(file.FileName);
             // `FileMode.CreateNew` throws if the file already exists, and the `Button` wrapper
             // reports that in status.
             using var output = new FileStream(file.FileName, FileMode.CreateNew);
@@ -453,7 +453,7 @@ internal sealed class BookCoverWindow : Window
         // file name.
         var bytes = BookCoverDocument.SaveOptions(Read());
         var file = new SaveFileDialog { Filter = "Cover preset (*.renravikcover)|*.renravikcover", FileName = "My-cover.renravikcover" };
-        if (file.ShowDialog(this) == true) { host.CheckNewOutputPath(file.FileName); using var o = new FileStream(file.FileName, FileMode.CreateNew); o.Write(bytes); }
+        if (file.ShowDialog(this) == true) { host.ProtectSource(file.FileName); using var o = new FileStream(file.FileName, FileMode.CreateNew); o.Write(bytes); }
     }
     private void LoadPreset()
     {

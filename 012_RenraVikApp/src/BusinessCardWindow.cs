@@ -779,7 +779,7 @@ public sealed class BusinessCardWindow : Window
             // cancelled open leaves the draft untouched.
             token.ThrowIfCancellationRequested(); Remember(); sourceOverride = result.Source; sourceChoice = -1; loading = true; examples.SelectedIndex = -1; loading = false;
             // The opened project path joins `imports`, so later exports cannot overwrite it.
-            LoadSettings(result.Spec.Settings); requests.Clear(); requests.AddRange(result.Spec.Requests); Refresh(); LoadRow(null); imports.Add(Path.GetFullPath(dialog.FileName)); Adopt();
+            LoadSettings(result.Specification.Settings); requests.Clear(); requests.AddRange(result.Specification.Requests); Refresh(); LoadRow(null); imports.Add(Path.GetFullPath(dialog.FileName)); Adopt();
             SetStatus("Editable card project opened. Host artwork is unchanged.");
         });
     }

@@ -86,3 +86,6 @@ internal sealed class CloseChoiceWindow : Window
 
     private void Label(string text, int size = 13) => ((StackPanel)((ScrollViewer)Content!).Content).Children.Add(new TextBlock { Text = text, FontSize = size, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) });
 }
+
+/// <summary>What the close dialog decided; Cancel is the default, so a dialog closed without a button cancels.</summary>
+internal enum CloseChoice { Cancel, Job, Program }

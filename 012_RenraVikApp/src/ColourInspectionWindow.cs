@@ -278,7 +278,7 @@ internal sealed partial class ColourInspectionWindow:Window
         RequireCurrent();
         // CreateNew below also fails when the file exists, so an existing report is never
         // overwritten.
-        host.CheckNewOutputPath(path);
+        host.ProtectSource(path);
         JsonSerializerOptions options=new(){WriteIndented=true,Converters={new JsonStringEnumConverter()}};
         // In page mode forms is null, and in form mode source is null. Enums are written as their
         // names.

@@ -7,3 +7,9 @@ using RenraVik.Core;
 namespace RenraVik.App;
 
 internal sealed record ContextFix(string Label, string Explanation, Func<Task> Run);
+
+/// <summary>A window offering its own one-click fixes to Auto Fix (ContextualAutoFix).</summary>
+internal interface IContextualFix
+{
+    IReadOnlyList<ContextFix> Fixes();
+}

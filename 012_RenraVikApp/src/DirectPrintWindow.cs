@@ -18,6 +18,7 @@ using System.Windows.Media.Imaging;
 using RenraVik.Core;
 using RenraVik.Pdf;
 
+using PageRange = RenraVik.Core.PageRange;
 namespace RenraVik.App;
 
 internal sealed class DirectPrintWindow : Window

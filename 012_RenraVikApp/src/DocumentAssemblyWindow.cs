@@ -24,6 +24,7 @@ using System.Windows.Interop;
 using RenraVik.Pdf;
 using RenraVik.Core;
 namespace RenraVik.App;
+using Control = System.Windows.Controls.Control;
 
 /// <summary>
 /// Also supplies context fixes through Fixes, which drive the same BuildMap and PreviewAsync paths

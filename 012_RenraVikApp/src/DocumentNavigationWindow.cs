@@ -134,7 +134,7 @@ internal sealed class DocumentNavigationWindow : Window
             if (savePdf.ShowDialog(this) == true)
             {
                 // If this check throws, the message is shown and nothing is written.
-                host.CheckNewOutputPath(savePdf.FileName);
+                host.ProtectSource(savePdf.FileName);
                 // The edited job's bytes are saved through the source job, and the working
                 // document stays as it was.
                 source.SaveNew(savePdf.FileName, navigationJob.SourceBytes(), true);

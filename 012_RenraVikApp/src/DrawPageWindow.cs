@@ -30,7 +30,7 @@ namespace RenraVik.App;
 /// The window reads the host's current working PDF through capture whenever freshness matters, and
 /// hands finished results to commit.
 /// </summary>
-internal sealed class DrawPageWindow : Window
+internal sealed partial class DrawPageWindow : Window
 {
     private readonly MainWindow host;
     private readonly Func<PdfJob> capture;
@@ -119,7 +119,7 @@ internal sealed class DrawPageWindow : Window
     internal TextBox RightInput { get; } = Input("0");
     internal TextBox BottomInput { get; } = Input("0");
     internal PageNavigator Navigator { get; } = new();
-    internal PreviewZoom AfterZoom { get; } = new();
+    internal PreviewZoom AfterZoom { get; }
     internal DrawPageReview? Review { get; private set; }
     internal DrawPagePrepared? Prepared { get; private set; }
     /// <summary>
@@ -147,7 +147,7 @@ internal sealed class DrawPageWindow : Window
     internal Canvas DrawingCanvas => canvas;
     internal double DrawingScale => scale;
     internal double DrawingPadding => padding;
-    internal void SetScopeForCheck(int index) => scope.SelectedIndex = index;
+    internal void SetScopeForCheck(DrawPageScope index) => scope.SelectedIndex = (int)index;
     internal void SetGestureForCheck(int index) => gesture.SelectedIndex = index;
     internal void SetPlacementForCheck(int index) => placement.SelectedIndex = index;
     private static TextBlock Text() => new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 5) };
@@ -260,7 +260,7 @@ internal sealed class DrawPageWindow : Window
     {
         var options = Options();
         _ = DrawPage.Inspect(capture(), options);
-        host.CheckNewOutputPath(path);
+        host.ProtectSource(path);
         File.WriteAllText(path, JsonSerializer.Serialize(new SettingsFile("renravik.draw-page-settings", 1, options), new JsonSerializerOptions { WriteIndented = true }));
         status.Text = "Saved reusable geometry and page selection. A new source always needs its own inspection and review.";
     }
@@ -1089,3 +1089,6 @@ internal sealed class DrawPageWindow : Window
     /// </summary>
     private sealed record SettingsFile(string Schema, int Version, DrawPageOptions Options);
 }
+
+/// <summary>The page scopes in the order of the scope list (see SelectedPages).</summary>
+internal enum DrawPageScope { CurrentPage, Odd, Even, Range, All }

@@ -60,12 +60,12 @@ internal sealed class EasyProductionItemWindow : Window
         // starts enabled when no product kind is given or the kind is an NCR set or pad.
         original = edit?.Order ?? new GangOrder
         {
-            Product = kind ?? GangProduct.NcrPad, Reference = "Job " + DateTime.Now.ToString("HHmmss"),
+            Product = kind ?? GangProduct.Ncr, Reference = "Job " + DateTime.Now.ToString("HHmmss"),
             Customer = "Local job", Stock = companion?.Stock ?? "NCR pre-collated", Finish = companion?.Finish ?? "Cut and pack",
             Ncr = companion is null ? new GangNcr() : companion.Ncr with { PartArtwork = new GangAsset?[companion.Ncr.Parts], Cover = null, Backing = null },
             Numbers = new GangNumbering
             {
-                Enabled = kind is null or GangProduct.NcrSet or GangProduct.NcrPad,
+                Enabled = kind is null or GangProduct.Ncr,
                 Digits = 4, X = 8, Y = 18
             }
         };
@@ -180,10 +180,10 @@ internal sealed class EasyProductionItemWindow : Window
             back = item.Back ? store.Capture(sampleJob, 1) : null;
             product.SelectedIndex = (int)item.Product;
             f["name"].Text = item.Name; f["notes"].Text = item.Notes;
-            format.SelectedIndex = item.Product == GangProduct.NcrPad ? 1 : 0;
-            f["stock"].Text = companion?.Stock ?? (item.Product == GangProduct.NcrPad ? "NCR pre-collated" : "350gsm uncoated");
-            rotate.IsChecked = item.Product != GangProduct.BookletSections;
-            numbered.IsChecked = item.Product is GangProduct.NcrSet or GangProduct.NcrPad;
+            format.SelectedIndex = item.Product == GangProduct.Ncr ? 1 : 0;
+            f["stock"].Text = companion?.Stock ?? (item.Product == GangProduct.Ncr ? "NCR pre-collated" : "350gsm uncoated");
+            rotate.IsChecked = true; // Core's GangProduct has no BookletSections member, so no product turns rotation off here.
+            numbered.IsChecked = item.Product is GangProduct.Ncr;
             ShowArt();
         });
         // The current job takes priority: its first page becomes the front and no sample is
@@ -315,7 +315,7 @@ internal sealed class EasyProductionItemWindow : Window
         };
         // Only NcrPad keeps the NCR settings built above; every other product is saved with a
         // default GangNcr.
-        order = order with { Ncr = order.Product == GangProduct.NcrPad ? order.Ncr : new GangNcr() };
+        order = order with { Ncr = order.Product == GangProduct.Ncr ? order.Ncr : new GangNcr() };
         GangPlanning.Validate(order);
         // Positions are checked after order validation, so an order error is reported before a
         // range error.

@@ -217,7 +217,7 @@ sealed class ExportWindow : Window
         side.Children.Add(summary);
         // The discard makes the render fire-and-forget; ShowOutputPageAsync catches its own
         // exceptions into the status text.
-        outputNavigator.Changed += _ => _ = ShowOutputPageAsync();
+        outputNavigator.Changed += page => _ = ShowOutputPageAsync();
         var previewPanel = new DockPanel();
         DockPanel.SetDock(outputNavigator, Dock.Top);
         previewPanel.Children.Add(outputNavigator);

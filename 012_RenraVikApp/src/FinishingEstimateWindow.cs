@@ -101,7 +101,7 @@ using System; using System.Collections.Generic; using System.Globalization; usin
  /// file. Flush(true) pushes the bytes through to disk before the success message. The JSON wraps
  /// the estimate with a schema tag.
  /// </summary>
- internal void SaveReport(string path){RequireCurrent(false);host.CheckNewOutputPath(path);var bytes=JsonSerializer.SerializeToUtf8Bytes(new{Schema="RenraVik.FinishingEstimate/1",Estimate},new JsonSerializerOptions{WriteIndented=true});using var stream=new System.IO.FileStream(path,System.IO.FileMode.CreateNew,System.IO.FileAccess.Write,System.IO.FileShare.None);stream.Write(bytes);stream.Flush(true);status.Text="Finishing assumptions and proposal saved. This report is not a machine instruction or production release.";}
+ internal void SaveReport(string path){RequireCurrent(false);host.ProtectSource(path);var bytes=JsonSerializer.SerializeToUtf8Bytes(new{Schema="RenraVik.FinishingEstimate/1",Estimate},new JsonSerializerOptions{WriteIndented=true});using var stream=new System.IO.FileStream(path,System.IO.FileMode.CreateNew,System.IO.FileAccess.Write,System.IO.FileShare.None);stream.Write(bytes);stream.Flush(true);status.Text="Finishing assumptions and proposal saved. This report is not a machine instruction or production release.";}
  /// <summary>
  /// One invalid stored profile throws before ItemsSource is replaced, so the combo keeps its
  /// previous list. Loaded reports that failure in the status line.

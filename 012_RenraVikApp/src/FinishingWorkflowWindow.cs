@@ -436,7 +436,7 @@ internal sealed class FinishingWorkflowWindow : Window
         };
         // With the cover box unchecked, no cover stock is produced, whatever the cover fields
         // contain. The two trailing constructor arguments are always 0m and null here.
-        settings.OuterCoverStock = cover.IsChecked == true
+        settings = settings with { OuterCoverStock = cover.IsChecked == true
             ? new StockProfile(
                 fields["covername"].Text.Trim(),
                 N("coverw"),
@@ -446,24 +446,24 @@ internal sealed class FinishingWorkflowWindow : Window
                 (GrainDirection)coverGrain.SelectedItem,
                 0m,
                 null)
-            : (StockProfile?)null;
+            : (StockProfile?)null };
         // Rows are converted in display order. Page is limited to 1..20000 and copies to 1..100,
         // while width, height and caliper only have to be finite here. The first bad row aborts
         // the whole read.
-        settings.Inserts = [.. inserts.Select(r => new FinishingLooseInsert(
+        settings = settings with { Inserts = [.. inserts.Select(r => new FinishingLooseInsert(
             r.Name.Trim(),
             Integer(r.Page, 1, 20000, "insert page"),
             Integer(r.Copies, 1, 100, "insert copies"),
             Parse(r.Width, "insert width"),
             Parse(r.Height, "insert height"),
-            Parse(r.Caliper, "insert caliper")))];
+            Parse(r.Caliper, "insert caliper")))] };
         // Cuts keep their listed order, which matters because later cuts name pieces made by
         // earlier ones, such as cut1a. Forms are limited to 1..2000.
-        settings.Cuts = [.. cuts.Select(r => new FinishingCut(
+        settings = settings with { Cuts = [.. cuts.Select(r => new FinishingCut(
             Integer(r.Form, 1, 2000, "cut form"),
             r.Piece.Trim(),
             r.Axis,
-            Parse(r.Offset, "cut offset")))];
+            Parse(r.Offset, "cut offset")))] };
         return settings;
     }
 

@@ -23,7 +23,7 @@ using System.ComponentModel;
 using RenraVik.Core;
 using RenraVik.Pdf;
 namespace RenraVik.App;
-internal sealed class FlatteningWindow:Window
+internal sealed partial class FlatteningWindow:Window
 {
  /// <summary>
  /// One token for the window's lifetime, passed to every inspection, preparation, render and

@@ -19,6 +19,8 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 
+using Path = System.IO.Path;
+using Table = DesktopInterchange.Table;
 namespace RenraVik.App;
 
 internal sealed class FoldLayoutProofWindow : Window

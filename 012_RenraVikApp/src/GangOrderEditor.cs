@@ -65,7 +65,7 @@ internal sealed class GangOrderEditor : Window
                 Ready = false,
                 Numbers = repeat.Numbers with { Start = repeat.Numbers.Value(repeat.Quantity) }
             };
-            else { item.Product = product; }
+            else { item = item with { Product = product }; }
         }
         template = item;
         // Front and back artwork come from the edited or repeated order; a blank order starts with

@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 namespace RenraVik.App;
+using Control = System.Windows.Controls.Control;
 
 /// <summary>
 /// Fields are internal so the owner reads the entered text and choices after ShowDialog returns
@@ -63,7 +64,7 @@ internal sealed class GangEntryDialog : Window
 /// Delivery retirement/restore review. Retiring or restoring requires a
 /// verified ZIP backup, a fresh review and an operator acknowledgement.
 /// </summary>
-internal sealed class GroupedRetentionWindow : Window
+internal sealed partial class GroupedRetentionWindow : Window
 {
     private sealed record DeliveryRow(RenraVik.BundleQueue.BundleQueueRecord Record)
     {

@@ -22,7 +22,7 @@ using RenraVik.Pdf;
 
 namespace RenraVik.App;
 
-internal sealed class HotCompactionWindow:Window
+internal sealed partial class HotCompactionWindow:Window
 {
     private readonly HotFolderQueue queue;
     private readonly ListBox jobs=new(),history=new();

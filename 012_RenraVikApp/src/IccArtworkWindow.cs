@@ -44,13 +44,14 @@ using WpfUserControl = System.Windows.Controls.UserControl;
 using WpfWindow = System.Windows.Window;
 using WpfWindowStartupLocation = System.Windows.WindowStartupLocation;
 
+using PageRange = RenraVik.Core.PageRange;
 namespace RenraVik.App;
 
 /// <summary>
 /// Owns all conversion state for one job; inspection, preparation and apply are kept strictly
 /// sequential by the busy and rendering flags.
 /// </summary>
-internal sealed class IccArtworkWindow : WpfWindow
+internal sealed partial class IccArtworkWindow : WpfWindow
 {
     /// <summary>
     /// Used only to render page bitmaps for both the captured and prepared jobs.

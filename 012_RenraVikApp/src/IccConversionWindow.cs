@@ -7,7 +7,7 @@
  * plus the job hash decide whether the inspection is still current. The busy, rendering and
  * closing flags gate every button, and a close request waits until in-flight work drains.
  */
-using Interchange;
+using DesktopInterchange;
 using Microsoft.Win32;
 using RenraVik.Core;
 using RenraVik.Pdf;
@@ -21,9 +21,10 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Threading.Tasks;
+using PageRange = RenraVik.Core.PageRange;
 namespace RenraVik.App;
 /// <summary>Reviewed profile-based RGB→CMYK conversion of selected vector paints in the current job.</summary>
-internal sealed class IccConversionWindow : Window
+internal sealed partial class IccConversionWindow : Window
 {
     readonly MainWindow host;
     /// <summary>

@@ -22,6 +22,7 @@ using RenraVik.Pdf;
 using static RenraVik.Pdf.ImageWorkshop;
 
 namespace RenraVik.App;
+using Control = System.Windows.Controls.Control;
 
 internal sealed class ImageWorkshopWindow : Window {
   /// <summary>

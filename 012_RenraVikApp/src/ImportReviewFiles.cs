@@ -34,7 +34,7 @@ internal static class ImportReviewFiles
     internal static ImportCandidate InspectPdfFonts(ImportCandidate candidate)
     {
         using var ms = new MemoryStream(candidate.Document.SourceBytes());
-        using var pdf = PdfSharp.Pdf.IO.PdfReader.Open(ms, PdfSharp.Pdf.IO.PdfDocumentOpenMode.ReadWrite);
+        using var pdf = PdfSharp.Pdf.IO.PdfReader.Open(ms, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
         var fonts = pdf.Internals.GetAllObjects().OfType<PdfSharp.Pdf.PdfDictionary>()
             .Where(d => d.Elements["/Type"] is PdfSharp.Pdf.PdfName n && n.Value == "/Font" && !FontRecovery.Embedded(d, 0))
             .Select(d => d.Elements.GetName("/BaseFont").TrimStart('/')).Where(n => n.Length > 0).Distinct().Take(100).ToArray();

@@ -8,7 +8,7 @@
  * finish, and FinishClose completes the close afterwards.
  */
 namespace RenraVik.App; using RenraVik.Core;using RenraVik.Pdf;using System.Globalization;using System.IO;using System.Threading;using System.Windows;using System.Windows.Controls;
-internal sealed class ImportWindow:Window,IContextualFix{
+internal sealed partial class ImportWindow:Window,IContextualFix{
 readonly MainWindow host;readonly String path;readonly CancellationTokenSource cancel=new();readonly TextBlock status=Label("Idle."),size=Label("No source page selected.");
 readonly TextBox report=new(){IsReadOnly=true,TextWrapping=TextWrapping.Wrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,FontFamily=new System.Windows.Media.FontFamily("Consolas"),Height=130};
 readonly StackPanel options=new();readonly System.Windows.Controls.Image image=new(){Stretch=System.Windows.Media.Stretch.Uniform,Margin=new Thickness(8)};

@@ -89,7 +89,7 @@ internal async Task PrepareAsync(int index){if(busy)return;examples.SelectedInde
 // Example creation and PDF export both run on a worker thread. Controls are touched only after the
 // await returns, and the exported bytes come from the same preview and layout that are later
 // saved.
-try{var ready=await Task.Run(()=>{var made=Pdf.ImpositionProofExamples.Prepare(index);return(made.Preview,made.Layout,bytes:made.Preview.Export(made.Layout));});
+try{var ready=await Task.Run(()=>{var made=Pdf.ImpositionProofExamples.Prepare(index);return(Preview:made.Document,Layout:made.Plan,bytes:made.Document.Export(made.Plan));});
 // Setting forms.SelectedIndex also raises the forms handler, which renders sheet 0 as well. Save
 // is enabled only here, at the end of a successful try, so a failed prepare leaves it disabled.
 Source=ready.Preview;Plan=ready.Layout;Bytes=ready.bytes;forms.ItemsSource=Plan.Sheets.Select(s=>s.Label).ToArray();forms.SelectedIndex=0;preview.Source=await((MainWindow)Owner).PreviewLayoutPageAsync(Source,Plan,0);status.Text=$"{Source.Pages.Count} source pages; {Plan.Sheets.Count} forms; {Plan.BlankCount} blank slots. 100%.";save.IsEnabled=true;}

@@ -248,7 +248,7 @@ internal sealed partial class InkInspectionWindow : Window
         // Refuses to export while a render is running or when no result is held, so a report
         // always matches the plates on screen.
         if (Result is null || working) throw new LayoutException("Render a complete retained proof before exporting its report.");
-        host.CheckNewOutputPath(path);
+        host.ProtectSource(path);
         // The report holds the full review plus each plate's name, process flag and hash.
         // FileMode.CreateNew makes the save fail instead of overwriting an existing file.
         var report = new

@@ -18,9 +18,10 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
+using PageRange = RenraVik.Core.PageRange;
 namespace RenraVik.App;
 
-internal sealed class IntakeWorkshop : Window
+internal sealed partial class IntakeWorkshop : Window
 {
     /// <summary>
     /// Used only as the folder dialog's starting point, and only when that folder exists; a null or

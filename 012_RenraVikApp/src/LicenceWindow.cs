@@ -19,6 +19,7 @@ using System.Windows.Controls;
 using RenraVik.Core;
 
 namespace RenraVik.App;
+using Control = System.Windows.Controls.Control;
 
 internal sealed class LicenceWindow:Window
 {

@@ -21,7 +21,7 @@ namespace RenraVik.App;
 /// It prepares a disjoint, read-only candidate and commits one undoable step after
 /// an explicit before/after review and fresh inspection; no hidden press state.
 /// </summary>
-internal sealed class AutoFixWindow : Window
+internal sealed partial class AutoFixWindow : Window
 {
     private readonly MainWindow host;
     /// <summary>

@@ -160,7 +160,7 @@ public partial class MainWindow:Window
         }
     }
 
-    void PreviewCheckRepair()
+    void RepairCheckedCopy()
     {
         try
         {
@@ -219,7 +219,7 @@ public partial class MainWindow:Window
             // There are two passes: fields are prefilled first, then BindCheckField receives the
             // already prefilled spec, so binding sees the prefilled values.
             spec=spec with{
-                Fields=spec.Fields.Select(PrefillCheckField).ToArray()
+                Fields=spec.Fields.Select(WithSelectedCheckRange).ToArray()
             };
 
             spec=spec with{
@@ -608,7 +608,7 @@ public partial class MainWindow:Window
     internal void SaveProductionPackage(string path)
     {
         // The output path is checked before any state changes or history is committed.
-        CheckNewOutputPath(path);
+        ProtectSource(path);
 
         // The saved details snapshot the check options now on the form, not those loaded earlier.
         var details=productionDetails with{Checks=ReadCheckOptions()};

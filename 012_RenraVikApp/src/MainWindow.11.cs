@@ -33,7 +33,7 @@ public partial class MainWindow
         var layout=new LayoutSettings{Mode=LayoutMode.Booklet,SheetWidth=420,SheetHeight=297,SheetLabel=false};await ApplyProductionLayout(layout,"Generated exchange layout");
         // The review text checks below, such as "Good runs 1–101" and "22 unallocated", depend on
         // these stock, equipment and cost figures.
-        productionDetails=new ProductionDetails("Generated internal exchange","","","",new StockProfile("Generated A3",420,297,120,.1,GrainDirection.Long,.2m,Array.Empty<string>()),new EquipmentProfile("Generated equipment",20,20,2000,2000,0,0,0,0,40,400,true,5,80,1000,1000),new RunCosts(101,1,1,10,0,.01m,.05m,0,0,20,10,0,0,0,"GBP"),null,null);CommitProductionDetails("Generated exchange assumptions");
+        productionDetails=new ProductionDetails("Generated internal exchange","","","",new StockProfile("Generated A3",420,297,120,.1,GrainDirection.AlongWidth,.2m,Array.Empty<string>()),new EquipmentProfile("Generated equipment",20,20,2000,2000,0,0,0,0,40,400,true,5,80,1000,1000),new RunCosts(101,1,1,10,0,.01m,.05m,0,0,20,10,0,0,0,"GBP"),null,null);CommitProductionDetails("Generated exchange assumptions");
         // Records the Undo count, the production details and the source hash before any window
         // opens, so later checks can show that neither reviewing nor saving changed the job. Ready
         // is awaited so the first review exists before it is inspected.
@@ -51,9 +51,9 @@ public partial class MainWindow
 
             // Setting a new recipient must discard the earlier reviewed snapshot and disable
             // saving until a fresh preview and acknowledgment.
-            window.SetConnection(new ProductionConnection(ProductionExchangeTarget.InternalManufacturing,ProductionHostKind.MesClient,"Production workstation","Print room account","Booklet intake"));
+            window.SetConnection(new ProductionConnection(ProductionExchangeTarget.SetFlow,ProductionHostKind.Network,"Production workstation","Print room account","Booklet intake"));
             Check(window.Reviewed==null && !window.SaveEnabled,"Changing recipient invalidates the reviewed snapshot");
-            await window.PreviewAsync();window.Acknowledge(true);Check(window.SaveEnabled && window.Reviewed!.Assumptions.Connection.HostKind==ProductionHostKind.MesClient,"Explicit recipient references survive a fresh acknowledged review");
+            await window.PreviewAsync();window.Acknowledge(true);Check(window.SaveEnabled && window.Reviewed!.Assumptions.Connection.HostKind==ProductionHostKind.Network,"Explicit recipient references survive a fresh acknowledged review");
             string json=Path.Combine(evidence,"internal-production-exchange.json");window.SaveReviewed(json);
             // Reads the record back with the exchange's own serializer options so field names
             // match what SaveReviewed wrote.
@@ -131,7 +131,7 @@ public partial class MainWindow
         // usable only with a press work style. The turn gap is usable only for styles that
         // Imposer.Combined accepts. Duplex stays available only without a work style and only in
         // Normal, NxN or Leaflet mode.
-        BookletCopiesPanel.Visibility=booklet?Visibility.Visible:Visibility.Collapsed;gripMargin.IsEnabled=gripperEdge.IsEnabled=production;turnGap.IsEnabled=Imposer.Combined(work);DuplexInput.IsEnabled=!production&&(ModeInput.SelectedIndex==(int)LayoutMode.Normal||ModeInput.SelectedIndex==(int)LayoutMode.NxN||ModeInput.SelectedIndex==(int)LayoutMode.Leaflet);
+        BookletCopiesPanel.Visibility=booklet?Visibility.Visible:Visibility.Collapsed;gripMargin.IsEnabled=gripperEdge.IsEnabled=production;turnGap.IsEnabled=Imposer.Combined(work);DuplexInput.IsEnabled=!production&&(ModeInput.SelectedIndex==(int)LayoutMode.NUp||ModeInput.SelectedIndex==(int)LayoutMode.CutStack||ModeInput.SelectedIndex==(int)LayoutMode.Leaflet);
         // Combined styles fill half the form and generate the backs on the other half, so the
         // copies hint changes meaning with the style.
         copiesHint.Text=Imposer.Combined(work)?"Copies per half-form. The other half receives their backs automatically; no intermediate PDF is needed.":"Repeat the complete booklet spread within this renravik. Rows/Columns below still describe the two pages within each spread.";
@@ -154,7 +154,7 @@ public partial class MainWindow
     /// </summary>
     internal void SaveReleasedDelivery(string path,byte[] bytes,PdfJob source,ProductionReleaseRecord record,byte[] checkEvidence)
     {
-        path=Path.GetFullPath(path);string recordPath=path+".release.json",checksPath=path+".release-checks.json";CheckNewOutputPath(path);CheckNewOutputPath(recordPath);CheckNewOutputPath(checksPath);
+        path=Path.GetFullPath(path);string recordPath=path+".release.json",checksPath=path+".release-checks.json";ProtectSource(path);ProtectSource(recordPath);ProtectSource(checksPath);
         // Any existing file or folder at one of the three paths stops the save before anything is
         // written.
         if(new[]{path,recordPath,checksPath}.Any(p=>File.Exists(p)||Directory.Exists(p)))throw new LayoutException("A released delivery needs a new filename so earlier PDF/release evidence stays intact. Choose another name; nothing was overwritten.");

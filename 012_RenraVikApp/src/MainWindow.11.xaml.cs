@@ -62,7 +62,7 @@ namespace RenraVik.App
             await LoadPdfAsync(fixture);
             // A 420 x 297 sheet in Fit mode with page 1 selected gives a fixed baseline for the
             // layout and printer-side checks that follow.
-            ApplySettings(new LayoutSettings { SheetWidth = 420, SheetHeight = 297, Mode = LayoutMode.Fit, SelectedPage = 1 });
+            ApplySettings(new LayoutSettings { SheetWidth = 420, SheetHeight = 297, Mode = LayoutMode.Repeat, SelectedPage = 1 });
             await RefreshPreviewAsync();
             var original = RequireJob();
             // The main page selection and printed side are kept so later checks can show that

@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
         // Inconsistent on purpose: a 297 × 210 flat face and a 1 × 2 repeat on a 450 × 320 sheet,
         // with crops, registration, label, fold marks and 3 mm bleed all on. The same object feeds
         // Validate, Propose, Explain and ApplySettings below.
-        LayoutSettings failing = new LayoutSettings { Mode = LayoutMode.Midi, Fold = new FoldSettings(FoldScheme.Accordion4, FoldInput.LeftToRight, 297, 210, 0, true), Rows = 1, Columns = 2, SheetWidth = 450, SheetHeight = 320, CropMarks = true, RegistrationMarks = true, SheetLabel = true, Bleed = 3 };
+        LayoutSettings failing = new LayoutSettings { Mode = LayoutMode.Folded, Fold = new FoldSettings(FoldScheme.AccordionFour, FoldInput.LeftToRight, 297, 210, 0, true), Rows = 1, Columns = 2, SheetWidth = 450, SheetHeight = 320, CropMarks = true, RegistrationMarks = true, SheetLabel = true, Bleed = 3 };
         Expect(() => AutoLayout.Validate(source.Pages, failing), "Photographed two-up mismatched flat size is reproduced as invalid");
         // Only index 0 is inspected, so the solver's preferred candidate must come first in the
         // returned list.
@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
 
         // Each scheme gets a sample whose page count comes from the fold catalogue, so the panel
         // count always fits. Every proposal found must still impose all pages at exactly 100%.
-        foreach (FoldScheme scheme in new[] { FoldScheme.Accordion4, FoldScheme.Accordion8, FoldScheme.Accordion12, FoldScheme.CrossFold6 })
+        foreach (FoldScheme scheme in new[] { FoldScheme.AccordionFour, FoldScheme.DoubleParallelFour, FoldScheme.CrossEight })
         {
             PdfJob foldSource = DocumentTools.Sample(Folding.Catalogue.Single(f => f.Scheme == scheme).InputPageCount, 100, 140, "fold.pdf");
             // `with` builds a modified copy: bleed is set to 0 and the scheme is swapped, while
@@ -311,7 +311,7 @@ public sealed partial class MainWindow : Window
             "Workspace retains the complete assembly provenance");
         // Replaying against the odd sample alone is expected to fail, because the recorded
         // assembly used different inputs.
-        Expect(() => ReplayOriginalProvenance(odd), "An exact reviewed assembly is not blindly replayed against unrelated sources");
+        Expect(() => DocumentTools.Apply(odd, commands.Last(c => c.Kind == "document-assembly")), "An exact reviewed assembly is not blindly replayed against unrelated sources");
 
         // Printed reports are real PDFs with recomputable provenance.
         WrittenReportResult report = WrittenReport.Create(RequireJob(), "Working source",
@@ -324,7 +324,7 @@ public sealed partial class MainWindow : Window
         string actualOutput = Path.Combine(output, "actual-written-output.pdf");
         // Exports the current layout together with the command list, so the file carries its
         // production record.
-        File.WriteAllBytes(actualOutput, RequireJob().Export(Imposer.Create(RequireJob().Pages, CurrentLayout()), commands: commands));
+        File.WriteAllBytes(actualOutput, RequireJob().Export(Imposer.Create(RequireJob().Pages, CurrentLayout()), editingCommands: commands));
         WrittenReportWindow outputReport = new WrittenReportWindow(this, RequireJob(), originalProductionSource, commands, CurrentLayout(),
             new PrintCheckOptions(3, false, 0), actualOutput);
         outputReport.Show();

@@ -39,9 +39,9 @@ public partial class MainWindow : Window
         // before the gripper and page labels, so those labels sit on top of them.
         if (plan is null || GuidesInput.IsChecked != true) return;
         DrawFoldingOverlays();
-        // Roll paper goes on only for SingleUp or ScaleToFit. Even then it skips the gripper block
+        // Roll paper goes on only for Repeat or N-up. Even then it skips the gripper block
         // below and gets only the page labels.
-        var s=plan.Settings; if(s.WorkStyle==PressWorkStyle.RollPaper&&s.Mode is not (LayoutMode.SingleUp or LayoutMode.ScaleToFit))return;
+        var s=plan.Settings; if(s.WorkStyle==PressWorkStyle.RollPaper&&s.Mode is not (LayoutMode.Repeat or LayoutMode.NUp))return;
         if(s.WorkStyle!=PressWorkStyle.RollPaper)
         {bool horizontal=s.Gripper is GripperEdge.Top or GripperEdge.Bottom;double thickness=s.GripperMargin*2;
         // The canvas is twice the sheet's size, so a 5 mm gripper margin becomes a strip 10 units
@@ -159,9 +159,9 @@ public partial class MainWindow : Window
         var choices=new WrapPanel();foreach(var all in new[]{true,false})
         {var button=new Button{Content=all?"Select all":"Clear selection",Padding=new Thickness(7,4,7,4)};button.Click+=(_,_)=>{foreach(var box in checkGroups.Values)box.IsChecked=all;InvalidatePrintChecks();};choices.Children.Add(button);}checks.Children.Add(choices);
         checks.Children.Add(new TextBlock{Text="Minimum effective image DPI"});checks.Children.Add(NumericInput.Wrap(minimumDpi,36,2400,10));checks.Children.Add(new TextBlock{Text="Minimum painted line width · pt"});checks.Children.Add(NumericInput.Wrap(minimumLine,0,10,0.05));checks.Children.Add(requireFonts);
-        // Loads the stored workspace profile again, records the current check request and the font
-        // setting into it, and saves the workspace.
-        var save=new Button{Content="Save these checks as my defaults"};save.Click+=(_,_)=>{Workspace.WithProfile(PrintInspection.Record(WorkspaceStorage.Load().Profile,CheckRequest(),requireFonts.IsChecked==true));SaveWorkspace();};checks.Children.Add(save);
+        // Stores the current check request, font setting included, as the preferences' check
+        // defaults.
+        var save=new Button{Content="Save these checks as my defaults"};save.Click+=(_,_)=>{try{programPreferences=programPreferences with{Checks=ReadCheckOptions()};SavePreferences(true);}catch(Exception ex){Error(ex.Message);}};checks.Children.Add(save);
         stack.Children.Add(new Expander{Header="Choose checks & thresholds",Content=checks,IsExpanded=false,Margin=new Thickness(0,4,0,10)});
         // As the labels say, 0 for bleed or for page count means no requirement.
         stack.Children.Add(new TextBlock{Text="Required bleed · mm (0 for none)"});stack.Children.Add(NumericInput.Wrap(requiredBleed,0,10,0.5));stack.Children.Add(new TextBlock{Text="Expected page count (0 for any)"});stack.Children.Add(NumericInput.Wrap(expectedPages,0,2000,1));
@@ -172,9 +172,9 @@ public partial class MainWindow : Window
         var run=new Button{Content="Run checks / check again"};run.Click+=(_,_)=>_=RunPrintChecksAsync();stack.Children.Add(run);stack.Children.Add(checkSummary);stack.Children.Add(showCheckPasses);stack.Children.Add(checkFindings);stack.Children.Add(checkDetail);
         // Showing or hiding passed results only refilters the existing findings and does not run
         // the checks again.
-        showCheckPasses.Checked+=(_,_)=>ShowFindings();showCheckPasses.Unchecked+=(_,_)=>ShowFindings();
+        showCheckPasses.Checked+=(_,_)=>PopulateChecks();showCheckPasses.Unchecked+=(_,_)=>PopulateChecks();
         checkFindings.SelectionChanged+=SelectFinding;
-        var show=new Button{Content="Show selected finding on page"};show.Click+=(_,_)=>_=InspectFindingAsync();stack.Children.Add(show);
+        var show=new Button{Content="Show selected finding on page"};show.Click+=(_,_)=>_=ShowCheckPageAsync();stack.Children.Add(show);
         var fix=new Button{Content="Auto Fix…",Background=new SolidColorBrush(Color.FromRgb(188,229,215))};fix.Click+=AutoFixClick;stack.Children.Add(fix);
         repairCheckButton.Click+=(_,_)=>RepairCheckedCopy();stack.Children.Add(repairCheckButton);
         var editBoxes=new Button{Content="Edit PDF boxes…"};editBoxes.Click+=(_,_)=>EditBoxes();stack.Children.Add(editBoxes);

@@ -265,10 +265,11 @@ namespace RenraVik.App
             // The language menu is wrapped in a bordered container and added to the same panel as
             // the experience selector.
             host.Children.Add(new Border { Name = "FocusedLanguageControl", Child = languageMenu, BorderBrush = Brushes.SlateGray, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(3), Padding = new Thickness(4, 2, 4, 2), Margin = new Thickness(4), ToolTip = "Choose the language for controls and help." });
+            var attention = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4), MaxWidth = 330 };
             var registration = new MenuItem { Header = "Registration & trials" };
             var trials = new MenuItem { Header = "Registration and 7 / 30-day trials…" }; trials.Click += PurchaseAddOnsClick; registration.Items.Add(trials);
             var paths = new MenuItem { Header = "Existing RenraVik licence…", ToolTip = "View or maintain your existing RenraVik tier licence." }; paths.Click += PurchasePathsClick; registration.Items.Add(paths);
-            var attention = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4), MaxWidth = 330 };
+            languageMenu.Items.Add(registration);
             host.Children.Add(attention);
             // Every 30 seconds the timer calls the trial CheckSoon.
             var attentionTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(30) }; attentionTimer.Tick += (_, __) => SharedRegistration.Trial.CheckSoon();
@@ -286,6 +287,17 @@ namespace RenraVik.App
             // handler.
             suggestion.Click += (_, __) => { try { RecordWish(); } catch (Exception x) { Warn(x.Message); } };
             host.Children.Add(suggestion);
+            void PurchaseAddOnsClick(object sender, RoutedEventArgs e) { new SharedRegistration.RegistrationWindow { Owner = this }.ShowDialog(); EvaluateAttention(true); }
+            void PurchasePathsClick(object sender, RoutedEventArgs e) { LicenceClick(sender, e); EvaluateAttention(true); }
+            // Asks for attention while no registration or trial is active; force rereads the stored state first.
+            void EvaluateAttention(bool force = false)
+            {
+                if (force) SharedRegistration.Trial.Reload();
+                bool active; try { active = SharedRegistration.LicensingClient.Current() is not null; } catch { active = false; }
+                attention.Text = active ? "" : "No active registration. Registration & trials starts a trial or registers this copy.";
+            }
+            void Warn(string message) => attention.Text = message;
+            void RecordWish() => SharedDesktop.DesktopFeedback.Show(this, ProductContext.Name, ProductContext.Version, Path.Combine(ProductContext.DataRoot, "Feedback"));
         }
     }
 }

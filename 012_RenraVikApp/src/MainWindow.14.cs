@@ -286,7 +286,7 @@ internal async Task VerifyReleaseUiAsync(string fixture, string evidence)
         ExperienceInput.SelectedIndex=2;ApplySettings(new());await LoadPdfAsync(source);
         // A single one-up, unscaled 210 x 297 sheet. It is kept so it can be restored after the
         // stale-layout check and reused for the delivery preview.
-        var layout=new LayoutSettings { SheetWidth=210,SheetHeight=297,Rows=1,Columns=1,Mode=LayoutMode.NoLayout,Scaling=Scaling.None };
+        var layout=new LayoutSettings { SheetWidth=210,SheetHeight=297,Rows=1,Columns=1,Mode=LayoutMode.NUp,Scaling=Scaling.None };
         await ApplyProductionLayout(layout,"Release fixture layout");
         // Limits the print checks to Fonts, with embedded fonts required.
         LoadCheckOptions(new PrintCheckOptions(0,false,0){ Selected=new[]{"Fonts"},RequireEmbeddedFonts=true });
@@ -297,7 +297,7 @@ internal async Task VerifyReleaseUiAsync(string fixture, string evidence)
         Expect(policy.SelectedIndex==0&&productionDetails.ReleasePolicy==null,"Existing jobs start with standard export and no inferred release policy");
         // The undo count taken before the change lets the next check prove that applying the
         // policy added exactly one undo step.
-        int undoBefore=history.UndoCount;policy.SelectedIndex=2;Click(production,"Apply production release policy");production.Close();
+        int undoBefore=history.UndoCount;policy.SelectedIndex=2;ClickButton(production,"Apply production release policy");production.Close();
         Expect(productionDetails.ReleasePolicy?.RequireRecordedProofApproval==true&&history.UndoCount==undoBefore+1,"Actual policy control applies required approval as one Undo step");
         await RestoreAsync(history.Undo(committed));Expect(productionDetails.ReleasePolicy==null,"Undo removes the optional release policy");
         await RestoreAsync(history.Redo(committed));Expect(productionDetails.ReleasePolicy?.RequireRecordedProofApproval==true,"Redo restores required proof approval");
@@ -323,7 +323,7 @@ internal async Task VerifyReleaseUiAsync(string fixture, string evidence)
         // Acknowledgement must stay disabled with neither field filled and with only the operator
         // filled. It becomes enabled once both operator and reference are entered. Cancel is then
         // chosen.
-        export.ReleaseReviewForVerification=w=>{Expect(w.Findings.Count>0&&w.Acknowledgement.IsEnabled==false,"Findings display and block acknowledgement until operator names");w.OperatorInput.Text="Release operator"; Expect(w.Acknowledgement.IsEnabled==false,"Blank reference still blocks");w.ReferenceInput.Text="Order 48 / quote Q-2026 / customer email 2026-03-03";Expect(w.Acknowledgement.IsEnabled,"Named release notes enable acknowledgement");w.Cancel.IsChecked=true;};
+        export.ReleaseReviewForVerification=w=>{Expect(w.Review.Findings.Length>0&&w.Acknowledgement.IsEnabled==false,"Findings display and block acknowledgement until operator names");w.OperatorInput.Text="Release operator"; Expect(w.Acknowledgement.IsEnabled==false,"Blank reference still blocks");w.ReferenceInput.Text="Order 48 / quote Q-2026 / customer email 2026-03-03";Expect(w.Acknowledgement.IsEnabled,"Named release notes enable acknowledgement");w.Close();};
         string cancelled=Path.Combine(evidence,"cancelled.pdf");saved=await export.SaveToAsync(cancelled);
         Expect(!saved&&!File.Exists(cancelled),"Cancelling release writes no output");
         export.ReleaseReviewForVerification=w=>{w.OperatorInput.Text="Generated operator";w.ReferenceInput.Text="Sample order / customer email";w.Acknowledgement.IsChecked=true;};
@@ -342,10 +342,10 @@ internal async Task VerifyReleaseUiAsync(string fixture, string evidence)
         saved=await export.SaveToAsync(released);
         Expect(!saved&&ProductionPackage.Hash(File.ReadAllBytes(released))==oldOutputHash,"Earlier released PDF and evidence cannot be overwritten");
         var beforeChange=productionDetails;
-        // The hook swaps in a with-expression copy of productionDetails that has BlankLast set
+        // The hook swaps in a with-expression copy of productionDetails with changed operator instructions
         // while the review is open, so the acknowledged review no longer matches the job. The
         // original details are restored afterwards.
-        export.ReleaseReviewForVerification=w=>{productionDetails=beforeChange with{Geometry=beforeChange.Geometry with{BlankLast=true}};w.Acknowledgement.IsChecked=true;};
+        export.ReleaseReviewForVerification=w=>{productionDetails=beforeChange with{OperatorInstructions=beforeChange.OperatorInstructions+" Leave the last position blank."};w.Acknowledgement.IsChecked=true;};
         string changed=Path.Combine(evidence,"changed-during-review.pdf");saved=await export.SaveToAsync(changed);
         Expect(!saved&&!File.Exists(changed),"Stale review cannot produce output");productionDetails=beforeChange;
         export.ReleaseReviewForVerification=w=>{w.OperatorInput.Text="Generated operator";w.ReferenceInput.Text="Sample order / customer email";w.Acknowledgement.IsChecked=true;};

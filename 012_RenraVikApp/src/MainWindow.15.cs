@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             var maxSize=(Width:sizes.Max(s=>s.Width),Height:sizes.Max(s=>s.Height));
             // Zero margins and gutters, Fit scaling, and no marks or labels give a one-up preview
             // where each panel sits alone on a sheet as large as the biggest panel.
-            ApplySettings(new LayoutSettings{Mode=LayoutMode.Standard,Fold=settings,Rows=1,Columns=1,
+            ApplySettings(new LayoutSettings{Mode=LayoutMode.Folded,Fold=settings,Rows=1,Columns=1,
                 SheetWidth=maxSize.Width,SheetHeight=maxSize.Height,Left=0,Right=0,Top=0,Bottom=0,GutterX=0,GutterY=0,
                 Scaling=Scaling.Fit,CropMarks=false,SheetLabel=false});
             changeName="Create folding panel sample";
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             // accepted sample match the settings checked above.
             dialog.SelectFold(FoldScheme.CFold); dialog.PanelOutput.SelectedIndex=0;
             await CaptureWorkshopAsync((FrameworkElement)dialog.Content,Path.Combine(evidence,"76-panel-sample-dialog.png"));
-            await AcceptSampleAsync(dialog);
+            await ClickCreateSampleAsync(dialog);
             Check(!dialog.IsVisible && job.Pages.Count==6 && history.UndoCount==historyBefore+1,"Create opens all separate panels as one Undoable working-document change",checks);
             // Outside and inside panels are merged and ordered by PageNumber, so expected[i] lines
             // up with job page i. Widths are compared within 0.002.
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
             // Cross fold, landscape, composed output: exactly two pages of 297 by 210 are
             // expected, labelled as the outside and inside faces.
             var composed=new SampleWindow(this); composed.Show(); composed.SelectFold(FoldScheme.Cross);
-            composed.Orientation.SelectedIndex=1; composed.PanelOutput.SelectedIndex=1; await AcceptSampleAsync(composed);
+            composed.Orientation.SelectedIndex=1; composed.PanelOutput.SelectedIndex=1; await ClickCreateSampleAsync(composed);
             Check(!composed.IsVisible && job.Pages.Count==2 && Math.Abs(job.Pages[0].Size(BoxKind.Media).Width-297)<0.002 && Math.Abs(job.Pages[0].Size(BoxKind.Media).Height-210)<0.002,"Cross-fold composed mode opens two actual A4 landscape faces",checks);
             Check(PdfReading.PageText(job,0).Contains("OUTSIDE FACE") && PdfReading.PageText(job,1).Contains("INSIDE FACE") && StatusText.Text.Contains("Flat faces"),
                 "Outside/inside source labels and matching-imposition guidance are retained",checks);
@@ -139,23 +139,23 @@ public partial class MainWindow : Window
             var invalid=new SampleWindow(this); invalid.Show(); invalid.SelectFold(FoldScheme.Accordion); invalid.Paper.SelectedItem="Custom";
             // An 80 by 60 accordion is too small for its panels. The dialog must stay open with
             // Create still enabled and explain the 30 mm requirement.
-            invalid.WidthInput.Text="80"; invalid.HeightInput.Text="60"; await AcceptSampleAsync(invalid);
+            invalid.WidthInput.Text="80"; invalid.HeightInput.Text="60"; await ClickCreateSampleAsync(invalid);
             Check(invalid.IsVisible && invalid.CreateButton.IsEnabled && invalid.Info.Text.Contains("30 mm") && job.Sha256==valid && history.UndoCount==beforeCommands,"Too-small panels explain the size requirement without replacing the job or adding history",checks);
             // A NaN width is non-finite and must be refused with the unfolded-face message, not
             // turned into a partial sample.
-            invalid.WidthInput.Text="NaN"; await AcceptSampleAsync(invalid);
+            invalid.WidthInput.Text="NaN"; await ClickCreateSampleAsync(invalid);
             Check(invalid.IsVisible && invalid.Info.Text.Contains("unfolded face") && job.Sha256==valid,"Nonfinite flat dimensions are blocked without a partial sample",checks);
             invalid.Close();
             // Index 0 switches on the Beginner workspace, so a 600 mm custom flat width must be
             // refused by the Beginner size rule.
             ExperienceInput.SelectedIndex=0; var beginner=new SampleWindow(this); beginner.Show();
-            beginner.SelectFold(FoldScheme.Half); beginner.Paper.SelectedItem="Custom"; beginner.WidthInput.Text="600"; beginner.HeightInput.Text="210"; await AcceptSampleAsync(beginner);
+            beginner.SelectFold(FoldScheme.Half); beginner.Paper.SelectedItem="Custom"; beginner.WidthInput.Text="600"; beginner.HeightInput.Text="210"; await ClickCreateSampleAsync(beginner);
             Check(beginner.IsVisible && beginner.Info.Text.Contains("Beginner") && job.Sha256==valid,"Beginner flat-size limits are enforced for generated folding samples",checks);
             beginner.Close();
             // A landscape gatefold with separate panels should give six pages with exactly two
             // distinct widths: the narrow wings and the wide centre.
             ExperienceInput.SelectedIndex=2; var gate=new SampleWindow(this); gate.Show(); gate.SelectFold(FoldScheme.Gatefold); gate.Orientation.SelectedIndex=1;
-            await AcceptSampleAsync(gate);
+            await ClickCreateSampleAsync(gate);
             Check(!gate.IsVisible && job.Pages.Count==6 && plan!=null && job.Pages.Select(p=>p.Size(BoxKind.Media).Width).Distinct().Count()==2,"Open-gate separate sample preserves narrow wings and wide centre with a valid preview",checks);
             // The view is switched to index 1 and the side display refreshed, then fitted, before
             // the full-window screenshot is captured.
@@ -190,7 +190,7 @@ public partial class MainWindow : Window
     /// field, so the next request builds a fresh window. Any error, including having no job, is
     /// shown in a message instead of thrown.
     /// </summary>
-    void OpenScanBatch(){try{if(scanBatchWindow!=null){scanBatchWindow.Activate();return;}RequireJob();var w=CreateScanBatchWindow();scanBatchWindow=w;CancelEventHandler close=(_,_)=>w.RequestCancel();Closing+=close;w.Closed+=(_,_)=>{Closing-=close;scanBatchWindow=null;};w.Show();}catch(Exception error){ReviewInteraction.Show(this,error.Message,"Scan cleanup batch");}}
+    void OpenScanBatch(){try{if(scanBatchWindow!=null){scanBatchWindow.Activate();return;}RequireJob();var w=CreateScanBatchWindow();scanBatchWindow=w;CancelEventHandler close=(_,e)=>{if(!w.ApproveOwnerClose())e.Cancel=true;};Closing+=close;w.Closed+=(_,_)=>{Closing-=close;scanBatchWindow=null;};w.Show();}catch(Exception error){ReviewInteraction.Show(this,error.Message,"Scan cleanup batch");}}
     /// <summary>
     /// Refused in commercial builds. It loads a generated example PDF as the host job, runs the
     /// batch window's own verification in testing mode with a profile under the output folder, and
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
     /// </summary>
     public async Task VerifyScanBatchAsync(string fixture,string output)
     {
-        if(Licensing.Commercial)throw new Exception("Positive scan integration requires explicit development build.");Directory.CreateDirectory(output);var host=Path.Combine(output,"host-original.pdf");File.WriteAllBytes(host,ScanBatch.Validate(ScanBatchExamples.Create()).SourceBytes());await LoadPdfAsync(host);string hash=RequireJob().Sha256;var w=CreateScanBatchWindow(Path.Combine(output,"profile"),true);w.Show();try{await w.Verify(output);if(RequireJob().Sha256!=hash)throw new Exception("Scan batch did not restore exact host source.");File.WriteAllText(Path.Combine(output,"host-checks.txt"),"PASS Actual RenraVik source capture, revision guard, reviewed replacement and history Undo preserve source.\n");}finally{w.Close();}
+        if(Licensing.Commercial)throw new Exception("Positive scan integration requires explicit development build.");Directory.CreateDirectory(output);var host=Path.Combine(output,"host-original.pdf");File.WriteAllBytes(host,ScanBatch.Validate(ScanBatchExamples.Create(0)).SourceBytes());await LoadPdfAsync(host);string hash=RequireJob().Sha256;var w=CreateScanBatchWindow(Path.Combine(output,"profile"),true);w.Show();try{await w.Verify(output);if(RequireJob().Sha256!=hash)throw new Exception("Scan batch did not restore exact host source.");File.WriteAllText(Path.Combine(output,"host-checks.txt"),"PASS Actual RenraVik source capture, revision guard, reviewed replacement and history Undo preserve source.\n");}finally{w.Close();}
     }
     internal async Task VerifyScanCleanupUiAsync(string fixture,string evidence)
     {
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
         Check(!window.ApplyButton.IsEnabled && RequireJob().Sha256==original.Sha256 && history.UndoCount==count,"Opening cleanup never changes the working PDF or adds Undo history",checks);
         // The deskew estimate runs at 150 DPI, while the saved before-image is rendered separately
         // at 100 DPI as evidence.
-        window.Dpi.Text="150";await ClickAndWaitAsync(window,window.EstimateButton);
+        window.Dpi.Text="150";await ClickScanCleanupAsync(window,window.EstimateButton);
         string before=Path.Combine(evidence,"native-scan-before.png");var beforePixels=await ScanPixelsAsync(original,0,100,CancellationToken.None);File.WriteAllBytes(before,ScanPng(beforePixels));
         File.WriteAllText(Path.Combine(evidence,"native-angle-evidence.json"),JsonSerializer.Serialize(new{angle=window.Angle.Text,explanation=window.Status.Text}));
         // tan(3.5°) ≈ 0.0612, times 0.175/(148/900) ≈ 1.064, gives about 0.0651, and atan of that
@@ -224,21 +224,21 @@ public partial class MainWindow : Window
         double expected=Math.Atan(Math.Tan(3.5*Math.PI/180)*0.175/(148d/900))*180/Math.PI;
         Check(double.TryParse(window.Angle.Text,out double suggested) && Math.Abs(suggested+expected)<0.2 && window.Status.Text.Contains("heuristic"),"Actual Windows-rendered scan gets a meaningful deskew suggestion at its physical page aspect ratio and honest confidence explanation",checks);
         window.Brightness.Text="-5";window.Contrast.Text="10";
-        await ClickAndWaitAsync(window,window.PreviewButton);
+        await ClickScanCleanupAsync(window,window.PreviewButton);
         // This page is image-only, so the after-preview must appear without the flatten
         // acknowledgement control and must report an image-only result.
         Check(window.Prepared!=null && window.HasAfter && window.Loss.Text.Contains("Image-only") && window.FlattenConsent.Visibility==Visibility.Collapsed,"Image-only source builds an actual after-PDF preview without inventing text/vector warnings",checks);
         Check(window.Dimensions.Text.Contains("unchanged page size") && RequireJob().Sha256==original.Sha256 && history.UndoCount==count,"Before/after size remains visible and preparation is read-only",checks);
         // With no acknowledgement ticked, Apply must leave the window open and the job unchanged,
         // with a status that asks for the acknowledgements.
-        await ClickAndWaitAsync(window,window.ApplyButton);
+        await ClickScanCleanupAsync(window,window.ApplyButton);
         Check(window.IsVisible && window.Status.Text.Contains("acknowledgements") && RequireJob().Sha256==original.Sha256
             ,"Apply requires the explicit selected-page rasterization acknowledgement",checks);window.UpdateLayout();
         await CaptureWorkshopAsync((FrameworkElement)window.Content,Path.Combine(evidence,"78-scan-cleanup-review.png"));
         // The prepared hash is recorded before applying, so the applied job, and later Redo, can
         // be compared byte for byte through its hash.
         string prepared=window.Prepared!.Sha256;File.WriteAllBytes(Path.Combine(evidence,"ui-cleaned-mixed.pdf"),window.Prepared.SourceBytes());
-        window.RasterConsent.IsChecked=true;await ClickAndWaitAsync(window,window.ApplyButton);
+        window.RasterConsent.IsChecked=true;await ClickScanCleanupAsync(window,window.ApplyButton);
         Check(!window.IsVisible && RequireJob().Sha256==prepared && history.UndoCount==count+1,"Reviewed correction applies all selected pages in exactly one Undo step",checks);
         Check(PdfReading.PageText(RequireJob(),1)==PdfReading.PageText(original,1),"Untouched page still carries exact extractable vector text",checks);
         Check(commands.Last().Kind=="scancleanup","Recorded cleanup marker prevents an incomplete automatically captured recipe",checks);
@@ -253,28 +253,28 @@ public partial class MainWindow : Window
         var vector=new ScanCleanupWindow(this);vector.Show();await vector.Ready;
         // Page 2 carries vector text, so preparing only that page must show the flatten
         // acknowledgement and an OCR loss warning.
-        vector.Range.Text="2";vector.Dpi.Text="150";await ClickAndWaitAsync(vector,vector.PreviewButton);
+        vector.Range.Text="2";vector.Dpi.Text="150";await ClickScanCleanupAsync(vector,vector.PreviewButton);
         Check(vector.Prepared!=null && vector.Pages.Value==2 && vector.HasAfter && vector.FlattenConsent.Visibility==Visibility.Visible && vector.Loss.Text.Contains("OCR"),
             "Selected vector/text page is shown automatically with visible OCR/vector loss explanation",checks);
-        vector.RasterConsent.IsChecked=true;await ClickAndWaitAsync(vector,vector.ApplyButton);
+        vector.RasterConsent.IsChecked=true;await ClickScanCleanupAsync(vector,vector.ApplyButton);
         Check(vector.IsVisible && RequireJob().Sha256==original.Sha256,"Text/vector flattening cannot apply with only the generic raster acknowledgement",checks);
         // Ticking a consent and then editing the angle must throw away the prepared result and
         // untick both consents.
         vector.FlattenConsent.IsChecked=true;vector.Angle.Text="0.1";
         Check(vector.Prepared==null && !vector.HasAfter && !vector.ApplyButton.IsEnabled && vector.RasterConsent.IsChecked==false && vector.FlattenConsent.IsChecked==false,
             "Changing settings discards stale after-preview and resets loss acknowledgements",checks);
-        vector.Angle.Text="NaN";await ClickAndWaitAsync(vector,vector.PreviewButton);
+        vector.Angle.Text="NaN";await ClickScanCleanupAsync(vector,vector.PreviewButton);
         Check(vector.Prepared==null && vector.Status.Text.Contains("finite") && RequireJob().Sha256==original.Sha256,"Invalid numeric input fails clearly without changing the PDF",checks);
         // Page 999 does not exist, so preparation must produce nothing rather than a result for
         // some other page.
-        vector.Angle.Text="0";vector.Range.Text="999";await ClickAndWaitAsync(vector,vector.PreviewButton);
+        vector.Angle.Text="0";vector.Range.Text="999";await ClickScanCleanupAsync(vector,vector.PreviewButton);
         Check(vector.Prepared==null && RequireJob().Sha256==original.Sha256,"Absent page selection is rejected without a partial result",checks);
         await CloseCleanupAsync(vector);
-        var stale=new ScanCleanupWindow(this);stale.Show();await stale.Ready;stale.Dpi.Text="150";await ClickAndWaitAsync(stale,stale.PreviewButton);
+        var stale=new ScanCleanupWindow(this);stale.Show();await stale.Ready;stale.Dpi.Text="150";await ClickScanCleanupAsync(stale,stale.PreviewButton);
         // A text edit commits a new revision while a prepared result is still pending, so applying
         // that older result must be refused.
         await ApplyToolAsync(new("text","2",15,35,10,0,"Changed while reviewing","",0));string changed=RequireJob().Sha256;
-        stale.RasterConsent.IsChecked=true;await ClickAndWaitAsync(stale,stale.ApplyButton);
+        stale.RasterConsent.IsChecked=true;await ClickScanCleanupAsync(stale,stale.ApplyButton);
         Check(stale.IsVisible && stale.Status.Text.Contains("changed") && RequireJob().Sha256==changed,"Changed working revision rejects the older prepared scan result",checks);
         await CloseCleanupAsync(stale);
         // Removes the text edit so the closing checks compare against the original hash again.

@@ -22,7 +22,6 @@ using System.Windows.Media;
 using RenraVik.Core;
 using RenraVik.Pdf;
 using RenraVik.BundleQueue;
-using RenraVik.WorkflowContract;
 namespace RenraVik.App;
 public partial class MainWindow:Window
 {
@@ -50,7 +49,7 @@ public partial class MainWindow:Window
             ExperienceInput.SelectedIndex=2;
             // The 320 × 230 sheet size is the text later looked for in the editor's before and
             // after size labels.
-            ApplySettings(new LayoutSettings{SheetWidth=320,SheetHeight=230,Rows=1,Columns=2,Duplex=DuplexMode.SplitDeck,CropMarks=true,RegistrationMarks=true,SheetLabel=true});
+            ApplySettings(new LayoutSettings{SheetWidth=320,SheetHeight=230,Rows=1,Columns=2,Duplex=DuplexMode.LongEdge,CropMarks=true,RegistrationMarks=true,SheetLabel=true});
             // The hash captured in job is the baseline that every later "source untouched" check
             // compares against.
             await LoadPdfAsync(source);PdfJob job=RequireJob();
@@ -153,10 +152,10 @@ public partial class MainWindow:Window
             checks.Add(Bool(ReadSettings().SheetEdits==null&&RequireJob().Sha256==job.Sha256,"One Undo restores the previous layout and exact source"));
             await RestoreAsync(history.Redo(committed!));
             checks.Add(Bool(ReadSettings().SheetEdits?.Length==3&&RequireJob().Sha256==job.Sha256,"One Redo restores the complete sheet sequence while retaining the source"));
-            await Evidence(editor);
+            await CloseToolAsync(editor);
             // A second editor is opened and closed at once to check that closing works even before
             // any work has been queued.
-            var closing=CreateSheetEditingWindow();windows.Add(closing);closing.Show();closing.Close();await Evidence(closing);
+            var closing=CreateSheetEditingWindow();windows.Add(closing);closing.Show();closing.Close();await CloseToolAsync(closing);
             checks.Add(Bool(windows.All(w=>!w.IsVisible),"Every sheet editor closes cleanly after native work drains"));
             // This is reached only if no check threw, so failed is always 0 here. The catch block
             // instead writes failed as 1 with the exception text and rethrows it.
@@ -166,7 +165,7 @@ public partial class MainWindow:Window
         catch(Exception ex)
         {File.WriteAllText(report,JsonSerializer.Serialize(new{passed=checks.Count,failed=1,checks,error=ex.ToString()},
                 new JsonSerializerOptions{WriteIndented=true}));throw;}
-        finally{foreach(var window in windows.Where(window=>window.IsVisible))await Evidence(window);}
+        finally{foreach(var window in windows.Where(window=>window.IsVisible))await CloseToolAsync(window);}
     }
     /// <summary>
     /// The name is used only when names exist, a job is loaded, the names match both the job hash

@@ -20,20 +20,12 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Windows;
 using RenraVik.Core;
-using RenraVik.Layout;
-using RenraVik.Preflight;
 using RenraVik.Pdf;
-using RenraVik.Audit;
-using RenraVik.Registration.Licensing;
-using RenraVik.Costing;
-using RenraVik.Exercise;
 using RenraVik.Workflow;
-using RenraVik.Signing;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using System.Windows.Media.Imaging;
 using IOPath = System.IO.Path;
-using RenraVik.WindowsControl;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
@@ -42,25 +34,11 @@ using System.Windows.Shapes;
 using System.Windows.Ink;
 using System.Windows.Threading;
 using Brushes = System.Windows.Media.Brushes;
-using InkStroke = RenraVik.Ink.InkStroke;
 using InkCanvas = System.Windows.Controls.InkCanvas;
-using RenraVik.Rubber;
-using RenraVik.Interchange;
-using RenraVik.Ocr;
 using RenraVik.BundleQueue;
 using RenraVik.WindowsDelivery;
-using RenraVik.Transport;
 using RenraVik.Intake;
-using RenraVik.HotFolders;
-using RenraVik.Masking;
-using AuditEvent = RenraVik.Audit.AuditEvent;
-using AuditLog = RenraVik.Audit.AuditLog;
-using RenraVik.Backup;
-using RenraVik.Accessibility;
 using RenraVik.WorkspaceClient;
-using RenraVik.Recovery;
-using RenraVik.Extract;
-using MuPdf = RenraVik.Rendering.MuPdf;
 using Canvas = System.Windows.Controls.Canvas;
 using Colors = System.Windows.Media.Colors;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -454,9 +432,10 @@ public partial class MainWindow {
   /// Throws with the message when the condition is false; unlike Check, nothing is recorded on
   /// success.
   /// </summary>
-  internal static void Require(bool condition, string message) {
+  internal static string Require(bool condition, string message) {
     if (!condition)
       throw new Exception(message);
+    return message;
   }
 
   /// <summary>
@@ -554,7 +533,7 @@ public partial class MainWindow {
   /// flag is passed through unchanged.
   /// </summary>
   void
-    MenuAction(
+    Item(
     ItemsControl parent,
     string title,
     Action run,

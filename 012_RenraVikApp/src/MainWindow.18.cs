@@ -29,6 +29,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Color = System.Windows.Media.Color;
 using PointF = System.Windows.Point;
+using PageRange = RenraVik.Core.PageRange;
 
 namespace RenraVik.App;
 
@@ -56,7 +57,7 @@ public partial class MainWindow : Window
         var sample = DocumentTools.Sample(2, 148, 210, Path.Combine(evidence, "policy-sample.pdf"));
         // The analysis runs on a thread-pool thread, and the await resumes on the UI thread where
         // the editor window is then created.
-        var review = await Task.Run(() => RenraVik.Workflow.WorkflowAnalyzer.Analyze(sample, profile.Layout));
+        var review = await Task.Run(() => RenraVik.Workflow.ProductionWorkflow.Review(profile.Workflow, sample));
         // Adds one Error-outcome finding to the real findings, so the editor has exactly one rule
         // that later checks expect to have a disabled acceptance control.
         var findings = review.Findings.Append(new RenraVik.Workflow.WorkflowFinding("fixture/required-fix", RenraVik.Pdf.CheckOutcome.Error, "Generated required repair", "This fixture error must be repaired; a policy cannot override it.", 2)).ToArray();
@@ -104,7 +105,7 @@ public partial class MainWindow : Window
                     CapturePolicyEditor(editor, evidence);
                     // The assertion after ShowDialog requires that this click leaves DialogResult
                     // true and Result set.
-                    Raise(editor.ApplyButton, "Apply policy");
+                    ClickButton(editor, "Apply named decisions to setup");
                 }
                 catch (Exception ex) { captureFailure = ex; editor.DialogResult = false; }
             };
@@ -475,9 +476,9 @@ public partial class MainWindow : Window
     private async Task DisplayJobAsync()
     {
         bool oldBusy = busy;
-        // Renders page 0 at width 750 and disposes the render after conversion. busy goes back to
-        // its earlier value rather than to false, so a call from RestoreAsync keeps busy set.
-        try { busy = true; UpdateBusyControls(); using var rendered = job!.Page(0, 750); Preview.Source = rendered.ToBitmapSource(); await Refresh(); }
+        // Renders page 0 at width 750. busy goes back to its earlier value rather than to false, so
+        // a call from RestoreAsync keeps busy set.
+        try { busy = true; UpdateBusyControls(); PreviewImage.Source = await RenderPreviewAsync(job!, 0, 750); await RefreshSourceAsync(); }
         finally { busy = oldBusy; }
     }
     internal bool Beginner => ExperienceInput.SelectedIndex == 0;
@@ -506,11 +507,11 @@ public partial class MainWindow : Window
     internal async Task<System.Windows.Media.Imaging.BitmapSource> ToolBitmapAsync(PdfJob document, int page = 0, uint width = 750)
     {
         bool oldBusy = busy;
-        // Contains no await, so it renders and returns on the caller's thread; busy is restored as
-        // in DisplayJobAsync.
-        try { busy = true; UpdateBusyControls(); using var original = document.Page(page, width); return original.ToBitmapSource(); }
-        finally { busy = oldBusy; }
+        // busy is restored as in DisplayJobAsync; renderBusy counts the renders still running.
+        try { busy = true; renderBusy++; UpdateBusyControls(); return await RenderPreviewAsync(document, page, width); }
+        finally { renderBusy--; busy = oldBusy; }
     }
+#if false // an earlier ApplyToolAsync; MainWindow.25.xaml.cs holds the current one
     internal async Task ApplyToolAsync(ToolRequest request, PdfJob? prepared = null)
     {
         // A null prepared means the tool runs here on a thread-pool thread with an undo snapshot;
@@ -565,11 +566,12 @@ public partial class MainWindow : Window
         catch (Exception ex) { MessageBox.Show(ex.Message, "RenraVik", MessageBoxButton.OK, MessageBoxImage.Error); }
         finally { if (snapshot) busy = oldBusy; if (snapshot) UpdateBusyControls(); }
     }
+#endif
     /// <summary>
     /// Compared by full path, the same form OnDocumentOpened stores, so relative and absolute forms
     /// of one file match.
     /// </summary>
-    private void ProtectSource(string path)
+    internal void ProtectSource(string path)
     {
         if (protectedSources.Contains(Path.GetFullPath(path)))
             throw new LayoutException("Choose a new filename. This path belongs to a source used in the job.");

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
 /// clamped, so at zoom 0.1 a thickness of 1 becomes about 6.67 rather than 10. Dashed guides use a
 /// 4-on, 3-off pattern.
 /// </summary>
-void AddGuideRectangle(PageRectangle r,Brush colour,bool dashed=false,double thickness=1){ if(r.Width<=0||r.Height<=0)return; var rect=new Rectangle{Width=r.Width*2,Height=r.Height*2,Stroke=colour,StrokeThickness=thickness/Math.Max(.15,zoom),StrokeDashArray=dashed?[4,3]:null}; Canvas.SetLeft(rect,r.X*2);Canvas.SetTop(rect,r.Y*2);Guides.Children.Add(rect); }
+void Dashed(PageRectangle r,Brush colour,bool dashed=false,double thickness=1){ if(r.Width<=0||r.Height<=0)return; var rect=new Rectangle{Width=r.Width*2,Height=r.Height*2,Stroke=colour,StrokeThickness=thickness/Math.Max(.15,zoom),StrokeDashArray=dashed?[4,3]:null}; Canvas.SetLeft(rect,r.X*2);Canvas.SetTop(rect,r.Y*2);Guides.Children.Add(rect); }
 /// <summary>
 /// Throws with the name when the condition fails and otherwise records it, so the list holds only
 /// passed checks in call order.
@@ -65,7 +65,9 @@ foreach(var grandchild in LogicalDescendants(child))yield return grandchild;
 /// Throws a plain Exception carrying the reason when false and does nothing otherwise; Ensure,
 /// Expect and Verify behave the same way.
 /// </summary>
+#if false // repeat of Require (MainWindow.17.xaml.cs)
 internal static void Require(bool ok,string why){if(!ok)throw new Exception(why);}
+#endif
 static void Check(bool value,string name,ref lk a)
 {
 if(!value)throw new Exception(name); a.checks.Add(name);
@@ -96,8 +98,10 @@ static void Check(bool value,string name,ref lw a)
 {
 if(!value)throw new InvalidOperationException(name); a.checks.Add(name);
 }
+#if false // repeats of Ensure and Expect (MainWindow.17.xaml.cs)
 internal static void Ensure(bool value,string why){if(!value)throw new Exception(why);}
 internal static void Expect(bool condition,string message){if(!condition)throw new Exception(message);}
+#endif
 // Clicks the single button whose Content matches, without style-based searching.
 internal static void ClickButton(DependencyObject window,string content)=>window.Walk<Button>().Single(b=>b.Content?.ToString()==content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 // Polls a caller-supplied predicate until it holds, failing with the message after 45 seconds.
@@ -210,7 +214,9 @@ if(capturedNow.Source.Sha256!=a.prepared.Original.Source.Sha256
 throw new LayoutException("The source, recorded steps or sheet layout changed. Refresh the sheet editor and review a new candidate.");
 }
 // Tolerance for geometry assertions: values within 0.0002 count as equal.
+#if false // repeat of NearlyEqual (MainWindow.17.xaml.cs)
 internal static bool NearlyEqual(double value,double expected)=>Math.Abs(value-expected)<0.0002;
+#endif
 // Clicks the numeric up-arrow repeat button beside the TextBox passed.
 internal static void ClickNumericUp(TextBox input)=>((RepeatButton)((StackPanel)((Grid)input.Parent).Children[1]).Children[0]).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 // Shuts the standardisation window through its own close wiring and returns only once its

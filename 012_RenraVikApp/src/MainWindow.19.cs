@@ -203,7 +203,7 @@ public partial class MainWindow
         var settings = ReadSettings() with
             {
                 ManualItems = items,
-                Mode = items.Length == 0 ? LayoutMode.Cut : LayoutMode.Manual
+                Mode = items.Length == 0 ? LayoutMode.CutStack : LayoutMode.Manual
             };
         ApplySettings(settings);
         selectedManual = -1;
@@ -271,6 +271,10 @@ public partial class MainWindow
         try { RequireJob(); BuildSequenceWindow().ShowDialog(); }
         catch (System.Exception ex) { Error(ex.Message); }
     }
+#if false // A repeat of the sequence dialog from another revision (its engine - CommandObserver, JobInspector,
+          // SequencePackage, EnvelopePdf, BatchOutputs... - stands nowhere). The built copy is SequenceEditor
+          // (MainWindow.xaml.Workspace.cs, MainWindow.22.xaml.cs, DialogClosures.cs) over RecipeFiles/ProductRecipes,
+          // which offers the same jobs: capture, import, from imposed PDF, save, play, batch, step editing, layout.
     /// <summary>
     /// Builds the sequence dialog. Its local functions and button handlers share the draft, layout,
     /// list and status variables through closures.
@@ -451,7 +455,7 @@ public partial class MainWindow
                 // The working collection is filled with one captured item per page (numbered from
                 // 1), so the recording can act on these copies.
                 System.Collections.ObjectModel.ObservableCollection<PageItem> working = [];
-                for (int i = 0; i < job.Pages.Count; i++) working.Add(CapturePageItem(job.Pages[i], i + 1, 0));
+                for (int i = 0; i < job.Pages.Count; i++) working.Add(ToPageItem(job.Pages[i]));
                 var observer = new CommandObserver(working);
                 // Outside Office the observer starts from the dialog's current layout.
                 var recording = ProductContext.IsOffice
@@ -470,7 +474,7 @@ public partial class MainWindow
                 // commands keeps the final layout record. draft drops records of the sequence edit
                 // kind, so only real steps are listed.
                 commands = observer.WithFinalLayout(proposal);
-                draft = commands.Where(c => c.Kind != ToolSpec.SequenceEditKind).ToList();
+                draft = commands.Where(c => c.Kind != RecipeFiles.SheetEditsGuardKind).ToList();
                 Refresh(draft.Count - 1);
                 status.Text = ProductContext.IsOffice
                     ? "Commands recorded. Office will keep its current page order when playing this saved sequence."
@@ -502,7 +506,7 @@ public partial class MainWindow
                 {
                     // The project is checked against a newly opened copy of the current source
                     // file, not the job held in memory.
-                    if (!ProductContext.TryLoadProject(File.ReadAllBytes(picker.FileName), PdfJob.Open(SourcePath, settings: DocumentSettings()), out var updated, out var importedLayout))
+                    if (!ProductContext.TryLoadProject(File.ReadAllBytes(picker.FileName), PdfJob.Open(RequireJob().SourcePath), out var updated, out var importedLayout))
                         throw new RenraVik.Core.LayoutException("Project sequence input must match the open document.");
                     commands = updated; layout = ProductContext.SequenceLayout(updated, importedLayout); draft = updated.Where(c => c.Kind != "sheet-edits-v1").ToList();
                 }
@@ -560,7 +564,7 @@ public partial class MainWindow
                     status.Text = "Reading imposed PDF...";
                     // The PDF is read asynchronously with the current document settings. Its steps
                     // are projected onto the dialog's layout.
-                    var loaded = await InputValidation.ReadPdfForImportAsync(picker.FileName, DocumentSettings());
+                    var loaded = await Task.Run(() => PdfJob.Open(picker.FileName));
                     var projected = ImposedCommands.ForInput(layout, loaded);
                     commands = projected;
                     layout = ProductContext.SequenceLayout(projected, layout);
@@ -596,9 +600,8 @@ public partial class MainWindow
                 };
                 if (picker.ShowDialog(this) != true) return;
                 var project = RequireJob();
-                // ProtectSource receives both the target and the source path before anything is
-                // built.
-                ProtectSource(picker.FileName, project.SourcePath);
+                // ProtectSource refuses the job's source paths before anything is built.
+                ProtectSource(picker.FileName);
                 // Inspect mode is checked first, so it saves job history even when running as
                 // Office.
                 var save = ProductContext.IsInspectMode
@@ -648,11 +651,11 @@ public partial class MainWindow
                         // Example: 128 × 1024 × 1024 is 134,217,728 bytes, and a larger file is
                         // rejected by name.
                         if (new FileInfo(f).Length > 128 * 1024 * 1024) throw new RenraVik.Core.LayoutException($"{Path.GetFileName(f)} is too large to process as one input.");
-                        var source = PdfJob.Open(f, settings: DocumentSettings());
-                        var result = DocumentTools.Apply(source, draft);
+                        var source = PdfJob.Open(f);
+                        var result = draft.Aggregate(source, DocumentTools.Apply);
                         // The layout is rebuilt for each result's pages, starting from the first
                         // page.
-                        var plan = Imposer.Create(result.Pages, result.BuildLayout(layout) with { SelectedPage = 0 });
+                        var plan = Imposer.Create(result.Pages, layout with { SelectedPage = 0 });
                         // Each envelope holds the original bytes, the imposed export and a command
                         // package that records the plan's capacity.
                         return (result, EnvelopePdf.Pack(
@@ -670,7 +673,7 @@ public partial class MainWindow
                     }
                     // Every output is validated before ProtectSource and before the batch package
                     // is built.
-                    foreach (var file in files) PdfJob.ValidateCandidate(file.Value, file.Key);
+                    foreach (var file in files) PdfJob.FromBytes(file.Value, file.Key);
                     ProtectSource(defaults.FileName);
                     batch = await Task.Run(() => BatchOutputs.Create(files));
                 }
@@ -701,7 +704,7 @@ public partial class MainWindow
                 if (index < 0) return;
                 // A step kind missing from the catalog is edited with the fit-canvas tool's
                 // dialog.
-                var spec = ToolCatalog.All.FirstOrDefault(t => t.Id == draft[index].Kind) ?? ToolCatalog.CreateFitCanvas;
+                var spec = ToolCatalog.All.FirstOrDefault(t => t.Id == draft[index].Kind) ?? ToolCatalog.All.First(t => t.Id == "resize");
                 var controls = new Dictionary<string, TextBox>();
                 var request = draft[index];
                 // A tool without fields skips the dialog and keeps its request as it is.
@@ -741,6 +744,7 @@ public partial class MainWindow
             window.Content = root;
             return window;
         }
+#endif
     /// <summary>
     /// Reads a ToolRequest field as text by key. A through D use the invariant culture, and an
     /// unknown key gives an empty string.

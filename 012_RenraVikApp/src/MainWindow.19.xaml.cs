@@ -5,7 +5,6 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
-using RenraVik.Commands;
 using RenraVik.Core;
 using RenraVik.Pdf;
 using Page = System.Windows.Controls.Page;
@@ -20,6 +19,7 @@ public partial class MainWindow : Window
     /// Unless given, the page panel is shown at width 250, the inspector at 340, thumbnails at 440,
     /// recovery at 60 seconds, and nullable settings stay null.
     /// </summary>
+#if false // repeat of record Preferences; MainWindow.18.xaml.cs holds the one built, whose defaults serve the callers that name only some values
     internal record Preferences(
         int Level, bool Hints, string[] Favourites, double NumberStep, int ProofDpi,
         double ProofDensity, PrintCheckOptions? Checks = null,
@@ -29,4 +29,5 @@ public partial class MainWindow : Window
         bool FitOnOpen = false, string? OutputFolder = null, string? PrintFileSuffix = null,
         int RecoverySeconds = 60, ShortcutBinding[]? Shortcuts = null,
         bool AutoSavePreferences = false, string? StartupWorkspace = null);
+#endif
 }

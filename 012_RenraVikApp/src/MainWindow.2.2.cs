@@ -63,10 +63,10 @@ public partial class MainWindow
         string queue = Path.Combine(output, "close-queue-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(Path.Combine(queue, "Input"));
         var profile = new HotFolderProfile("Close job test", Path.Combine(queue, "Input"), Path.Combine(queue, "Output"), Path.Combine(queue, "Attention"), new("Default", [], new(), 1, 2000), new(), false, 5, 1);
         var session = StartHotFolder(profile);
-        // Passes decision to RequestCloseAsync as the choice for the close prompt, together with
-        // the save flag, the path provider and the exit flag.
+        // Answers the close prompt with decision and the save flag through the close checks'
+        // dialog step, capturing the prompt first when a file name is given.
         async Task CloseWithChoiceAsync(CloseChoice decision, bool save, Func<string?>? path, bool exit, string? capture)
-            => await RequestCloseAsync(save, path, exit, decision);
+            => await new CloseChecks { owner = this, output = output }.Choose(decision, save, path!, exit, capture!);
         await CloseWithChoiceAsync(CloseChoice.Cancel, false, null, false, "51-close-choice.png");
         Check(job?.Sha256 == working && session.Running && history.UndoCount > 0, "Cancel changed the job, queue or Undo history.");
         await CloseWithChoiceAsync(CloseChoice.Cancel, false, null, true, "52-exit-confirmation.png");

@@ -29,11 +29,10 @@ using RenraVik.Core;
 using RenraVik.BundleQueue;
 using RenraVik.Intake;
 using RenraVik.Pdf;
-using RenraVik.Pdf.Tools;
-using RenraVik.Pdf.Reading;
 using RenraVik.Workflow;
 using PdfSharp.Pdf;
 using SharedRegistration;
+using LicenceLease = RenraVik.Core.LicenceLease;
 
 namespace RenraVik.App;
 

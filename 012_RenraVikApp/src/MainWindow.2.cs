@@ -188,13 +188,13 @@ namespace RenraVik.App
             await LoadPdfAsync(input);
             // Two 148 × 210 pages fit side by side on the 420 × 297 sheet, so each booklet of
             // eight pages needs two sheets.
-            var settings = new LayoutSettings { Mode = LayoutMode.BookletSignatures, SheetWidth = 420, SheetHeight = 297, BookletAcross = 1, BookletDown = 1, SheetLabel = false };
+            var settings = new LayoutSettings { Mode = LayoutMode.Booklet, SheetWidth = 420, SheetHeight = 297, BookletAcross = 1, BookletDown = 1, SheetLabel = false };
             await ApplyProductionLayout(settings, "Finishing estimate generated layout");
             var source = RequireJob();
             // The layout is imposed again here so the fingerprints and estimates below come from
             // the same settings that were applied.
             var layout = Imposer.Create(source.Pages, settings);
-            var stock = new StockProfile("Generated A3", 420, 297, 120, 0.100, GrainDirection.LongEdge, 0.2m, Array.Empty<string>());
+            var stock = new StockProfile("Generated A3", 420, 297, 120, 0.100, GrainDirection.AlongWidth, 0.2m, Array.Empty<string>());
             var equipment = new EquipmentProfile("Generated equipment", 20, 20, 2000, 2000, 0, 0, 0, 0, 40, 400, true, 5, 10, 1000, 1000);
             // The colour assignment is bound to this plan fingerprint and artwork hash, marking
             // form 2 as colour, so a later check can prove apply kept it unchanged.
@@ -245,9 +245,9 @@ namespace RenraVik.App
                 // Forces layout so the screenshot shows the calculated figures.
                 window.UpdateLayout();
                 await CaptureWorkshopAsync((FrameworkElement)window.Content, Path.Combine(evidence, "77-finishing-estimate.png"));
-                // Flush lets the apply finish on the dispatcher before the cost checks read
+                // Closing the estimate lets the apply drain before the cost checks read
                 // productionDetails.
-                window.Acknowledge(true); window.ApplyReviewed(); await Flush(window);
+                window.Acknowledge(true); window.ApplyReviewed(); await CloseFinishingEstimateAsync(window);
                 // A single added Undo step shows that all finishing times were written together.
                 Check(history.UndoCount == before + 1 && Near(productionDetails.Costs.OtherMinutes, 42.3), "Explicit apply stores all finishing times in one Undo step");
                 Check(productionDetails.Costs.FormColours.PlanFingerprint == colourMap.PlanFingerprint && productionDetails.Costs.FormColours.ArtworkSha256 == colourMap.ArtworkSha256 && productionDetails.Costs.FormColours.ColourFormNumbers.SequenceEqual(colourMap.ColourFormNumbers) && productionDetails.Costs.Quantity == 101 && productionDetails.Costs.MonoClick == 0.012m && productionDetails.Costs.SetupMinutes == 9, "Apply preserves quantity prices press setup and reviewed form-colour assignments");
@@ -257,7 +257,7 @@ namespace RenraVik.App
                 await RestoreAsync(history.Undo(committed)); Check(Near(productionDetails.Costs.CutMinutes, 5) && productionDetails.Quotation != null, "Undo restores previous times and quotation review");
                 await RestoreAsync(history.Redo(committed)); Check(Near(productionDetails.Costs.FoldMinutes, 24.22) && productionDetails.Quotation == null, "Redo restores reviewed finishing times and quote invalidation");
             }
-            finally { await Flush(window); await Flush(setup); }
+            finally { await CloseFinishingEstimateAsync(window); await CloseFinishingEstimateAsync(setup); }
             string repeat = Path.Combine(evidence, "finishing-repeat.renravikpack");
             // Round-trips through a saved package to show the applied times and the colour
             // provenance survive on disk.
@@ -282,7 +282,7 @@ namespace RenraVik.App
                 stale.SetProfile(rates with { Folding = new(true, 0, 0, 0, "Unknown folder") }); await stale.CalculateAsync();
                 Check(stale.Estimate?.CanApply == false && !stale.ApplyButton.IsEnabled, "Missing effective rate is explained and cannot be partially applied");
             }
-            finally { await Flush(stale); await Flush(altered); }
+            finally { await CloseFinishingEstimateAsync(stale); await CloseFinishingEstimateAsync(altered); }
             // Written only after both the main and the stale-review checks have passed.
             File.WriteAllText(Path.Combine(evidence, "finishing-estimate-ui-results.json"), JsonSerializer.Serialize(new { passed = true, count = checks.Count, checks }, new JsonSerializerOptions { WriteIndented = true }));
         }

@@ -186,14 +186,14 @@ public partial class MainWindow : Window, IComponentConnector
         // The saved package is reopened from disk, so the check sees what was stored and not
         // in-memory state.
         WorkspaceContents reopened = WorkspacePackage.Open(workspace, true);
-        Expect(reopened.Documents.Any((WorkspaceStoredDocument d) => d.Id == result.Document.Id && d.RevisionHash == result.Document.Sha256 && d.Role == DocumentRole.Assembled), "Workspace reopen retains exact dragged output");
+        Expect(reopened.Documents.Any((WorkspaceStoredDocument d) => d.Package.Working.Sha256 == result.Document.Sha256 && d.Package.Manifest.Job.Commands.Any(c => c.Kind == "document-assembly")), "Workspace reopen retains exact dragged output");
         // A single host Undo must revert the whole assembly, restoring A's exact pre-assembly
         // hash.
         await RestoreAsync(history.Undo(committed));
         Expect(RequireJob().Sha256 == jobA.Sha256, "Host document Undo restores destination before assembly");
         // Switching to B confirms that committing into A and undoing it left the other source
         // untouched.
-        await SwitchDocumentAsync(bId, refreshReport: true);
+        await SwitchDocumentAsync(bId);
         Expect(RequireJob().Sha256 == jobB.Sha256, "Assembly and destination Undo preserve the other source document");
         Expect(File.ReadAllBytes(aFile).SequenceEqual(jobA.SourceBytes()) && File.ReadAllBytes(bFile).SequenceEqual(jobB.SourceBytes()), "Final original file hashes remain unchanged");
         File.WriteAllText(Path.Combine(output, "assembly-reorder-ui-results.json"), JsonSerializer.Serialize(new
@@ -358,14 +358,14 @@ public partial class MainWindow : Window, IComponentConnector
             // layout alternatives to be offered.
             LayoutSettings layoutSettings = new LayoutSettings
             {
-                Left = 300.0
+                Left = 300.0,
+                Right = 300.0
             };
-            layoutSettings.Right = 300.0;
             PrintCheckReport report = PrintInspection.Check(original, new PrintCheckOptions(3.0), layoutSettings);
             AutoFixRoute[] routes = AutoFix.Explain(original, report).First((AutoFixIssue f) => f.Finding.Title == "Imposition cannot be built").Routes;
-            // Every offered route must reduce a side value or change a size mode, so none repeats
+            // Every offered route must reduce a side value or change the sheet size, so none repeats
             // the failing layout.
-            Expect(routes.Length > 1 && routes.All((AutoFixRoute r) => layoutSettings.Left > r.Settings.Left || layoutSettings.Right > r.Settings.Right || layoutSettings.WidthMode != r.Settings.WidthMode || layoutSettings.HeightMode != r.Settings.HeightMode), "Layout alternatives are validated and presented as choices");
+            Expect(routes.Length > 1 && routes.All((AutoFixRoute r) => r.Layout is { } l && (layoutSettings.Left > l.Left || layoutSettings.Right > l.Right || layoutSettings.SheetWidth != l.SheetWidth || layoutSettings.SheetHeight != l.SheetHeight)), "Layout alternatives are validated and presented as choices");
             Expect(File.ReadAllBytes(path).SequenceEqual(original.SourceBytes()), "All repair operations preserve the original disk file");
             viewer.UpdateLayout();
             await CaptureWorkshopAsync((FrameworkElement)viewer.Content, Path.Combine(output, "autofix-window.png"));

@@ -16,7 +16,7 @@ using RenraVik.Core;
 using RenraVik.Intake;
 using RenraVik.Pdf;
 using System.Net.Mail;
-using Interchange;
+using DesktopInterchange;
 using Windows.UI.Popups;
 using Windows.Graphics.Printing;
 using Windows.Media.Ocr;
@@ -25,6 +25,7 @@ using Windows.Storage;
 using Windows.Storage.FileProperties;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
+using Placement = RenraVik.Core.Placement;
 
 namespace RenraVik.App;
 

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
     /// to failed, and then the window is closed. On success the window stays open, and the raised
     /// Click on "Use these marks" is the step that acts on it.
     /// </summary>
-    async void ConfirmNativeMarks(NativeMarksWindow window, string output, Action<bool, string> require, Action<Exception> failed)
+    async void ConfirmNativeMarks(BoxMarksWindow window, string output, Action<bool, string> require, Action<Exception> failed)
     {
         try
         {
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
             // The screenshot is taken before this check, so the image exists even if the check
             // fails.
             require(window.Read().Sets.Length == 3, "Native form retains independent mark sets");
-            ((UIElement)FindByContent(window, "Use these marks")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            ((UIElement)LabelledButton(window, "Use these marks")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
         catch (Exception exception)
         {
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
 
     static Action OpenCorruptPackage(string corrupt) => () => WorkspacePackage.Open(corrupt, true);
 
-    void ApplyFormColours(FormColourMap map)
+    internal void ApplyFormColours(FormColourMap map)
     {
         // The nested with expressions replace only FormColours and keep every other cost and
         // detail value.

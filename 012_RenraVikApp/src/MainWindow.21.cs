@@ -27,8 +27,6 @@ using RenraVik.BundleQueue;
 using RenraVik.Intake;
 using RenraVik.Control;
 using RenraVik.Pdf;
-using RenraVik.Pdf.Tools;
-using RenraVik.Pdf.Reading;
 using RenraVik.Workflow;
 using SharedRegistration;
 using Brushes = System.Windows.Media.Brushes;
@@ -179,7 +177,7 @@ public partial class MainWindow : Window
                 // Fields are read against the current settings into a new record; any exception
                 // here or below is shown in status and DialogResult stays unset, so the editor
                 // remains open.
-                result = JsonSerializer.Deserialize<RenraVik.Core.LayoutSettings>(ReadFields(settings, typeof(RenraVik.Core.LayoutSettings), fields));
+                result = JsonSerializer.Deserialize<RenraVik.Core.LayoutSettings>(ApplyInputs(settings, typeof(RenraVik.Core.LayoutSettings), fields));
                 // With no sheet field groups the deserialized SheetEdits are kept; otherwise every
                 // sheet edit is rebuilt from its own fields.
                 if (sheetFields.Count > 0)
@@ -196,7 +194,7 @@ public partial class MainWindow : Window
             // index comes from the Select overload, so the i-th group of fields is read against
             // the i-th existing sheet edit, which needs settings.SheetEdits to have at least as
             // many entries as sheetFields.
-            return JsonSerializer.Deserialize<SheetEdit>(ReadFields(settings.SheetEdits[index], typeof(SheetEdit), sheet));
+            return JsonSerializer.Deserialize<SheetEdit>(ApplyInputs(settings.SheetEdits[index], typeof(SheetEdit), sheet));
         }
     }
 }

@@ -323,7 +323,7 @@ await Dispatcher.Yield(DispatcherPriority.ContextIdle);
 private sealed class ToolsLease{
 public MainWindow owner;
 public Panel toolbar;
-internal void OpenRedaction(object sender,RoutedEventArgs e){try{new RedactionWindow(owner).ShowDialog();}catch(Exception ex){owner.Error(ex.Message);}}
+internal void OpenRedaction(object sender,RoutedEventArgs e){try{new RedactionWindow(owner,owner.RequireJob(),[]).ShowDialog();}catch(Exception ex){owner.Error(ex.Message);}}
 /// <summary>
 /// The page number is one-based: page 3 selects list index 2 in source view, or side index 2
 /// otherwise. Outside source view, nothing happens without a plan.

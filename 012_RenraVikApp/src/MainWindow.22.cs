@@ -79,7 +79,7 @@ public partial class MainWindow
 
             // Prepares a review with no edits, so the result must report no change and keep Apply
             // disabled.
-            await ClickAsync(review, review.PrepareButton);
+            await ClickAccessibilityAsync(review, review.PrepareButton);
             Check(review.Prepared?.Changed == false && !review.ApplyButton.IsEnabled && review.Changes.Text.Contains("No changes"),
                 "An unchanged review is a no-op with no Apply action");
 
@@ -108,7 +108,7 @@ public partial class MainWindow
             review.SelectNode(figure.Id);
             await review.LastOperation;
             review.AltInput.Text = "A reviewed upward teal trend, rising from left to right.";
-            await ClickAsync(review, review.PrepareButton);
+            await ClickAccessibilityAsync(review, review.PrepareButton);
             Check((review.Prepared?.Changed ?? false) && review.Prepared.After.CanEdit && review.Changes.Text.Contains("Figure description") && review.Changes.Text.Contains("Order under"),
                 "Review presents exact sibling-order and Figure-description changes together");
             Check(!review.ApplyButton.IsEnabled && review.Status.Text.Contains("keep existing tags"),
@@ -136,7 +136,7 @@ public partial class MainWindow
             // end up with exactly these bytes.
             var reviewed = review.Prepared.Document.Sha256;
             review.Acknowledge.IsChecked = true;
-            await ClickAsync(review, review.ApplyButton);
+            await ClickAccessibilityAsync(review, review.ApplyButton);
             Check(!review.IsVisible && RequireJob().Sha256 == reviewed && history.UndoCount == undoCount + 1,
                 "Reviewed order and alternative text apply together in one Undo step");
             Check(DocumentAccessibility.Inspect(RequireJob(), CancellationToken.None).Nodes.Single(n => n.Role == "Figure").Alt.Contains("reviewed upward"),
@@ -203,11 +203,11 @@ public partial class MainWindow
             stale.SelectNode(staleFigure.Id);
             await stale.LastOperation;
             stale.AltInput.Text = "Another reviewed description.";
-            await ClickAsync(stale, stale.PrepareButton);
+            await ClickAccessibilityAsync(stale, stale.PrepareButton);
             stale.Acknowledge.IsChecked = true;
             await CreateSampleAsync(2, 210, 297);
             var replacement = RequireJob().Sha256;
-            await ClickAsync(stale, stale.ApplyButton);
+            await ClickAccessibilityAsync(stale, stale.ApplyButton);
             // Apply must leave the window open with a "changed" status and keep the replacement
             // bytes, instead of writing the earlier review onto them.
             Check(stale.IsVisible && stale.Status.Text.Contains("changed") && RequireJob().Sha256 == replacement,

@@ -24,7 +24,7 @@ namespace RenraVik.App;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class pr
+    private sealed partial class SequenceEditor
     {
         /// <summary>
         /// Replaces the draft with the open document's commands, minus sheet-edits-v1 entries, and
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
                         var batchJob = ProductRecipes.Play(PdfJob.Open(file), recipe);
                         return ProductContext.IsOffice
                             ? batchJob.SourceBytes()
-                            : batchJob.Export(Imposer.Create(batchJob.Pages, recipe.Layout), steps: recipe.Steps);
+                            : batchJob.Export(Imposer.Create(batchJob.Pages, recipe.Layout), editingCommands: recipe.Steps);
                     });
                     // Eight hex characters from a fresh GUID keep names distinct, so flyer.pdf
                     // becomes something like flyer-batch-1a2b3c4d.pdf.
@@ -250,7 +250,7 @@ public partial class MainWindow : Window
         internal Task SaveDrawSettings() { window.SaveSettings(context.path); return Task.CompletedTask; }
     }
 
-    private sealed class EasyProductionCheck
+    private sealed partial class EasyProductionCheck
     {
         public List<string> checks;
         public EasyProductionItemWindow editor;

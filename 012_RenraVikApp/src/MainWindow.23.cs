@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         // ShowDialog returns; the exception is then rethrown below.
         Dispatcher.BeginInvoke(new Action(() =>
         {
-            try { window.OkClick(window, new RoutedEventArgs()); }
+            try { ClickButton(window, "Use these marks"); }
             catch (Exception ex) { error = ex; window.Close(); }
         }));
         Check(window.ShowDialog().GetValueOrDefault(), "Native mark settings accepted");
@@ -118,13 +118,13 @@ public partial class MainWindow : Window
         {
             Check(LogicalDescendants(easy).OfType<CheckBox>().Any(c => c.Content?.ToString() == label), "Easy production exposes " + label);
         }
-        Check(((UIElement)FindByContent(easy, "Cutting / finishing guide")).IsEnabled, "Easy production offers the cutting guide");
+        Check(((UIElement)LabelledButton(easy, "Cutting / finishing guide")).IsEnabled, "Easy production offers the cutting guide");
         easy.Close();
 
-        var gang = new GangPlannerWindow(this, null, GangProduct.BusinessCards, Path.Combine(output, "gang-store"));
+        var gang = new GangPlannerWindow(this, null, GangProduct.Card, Path.Combine(output, "gang-store"));
         gang.Show();
         await Task.Delay(50);
-        Check(((UIElement)FindByContent(gang, "Cutting / finishing guide")).IsEnabled, "Specialist planner offers the same cutting guide");
+        Check(((UIElement)LabelledButton(gang, "Cutting / finishing guide")).IsEnabled, "Specialist planner offers the same cutting guide");
         gang.Close();
 
         var manual = OpenManual("guide-box-marks");

@@ -89,7 +89,7 @@ namespace RenraVik.App
         var s = ReadSettings();
         // Signature imposition is not carried over to assembled pages; the layout falls back to
         // single mode without manual items.
-        if (s.Mode == LayoutMode.SignaturesImposed) s = s with { Mode = LayoutMode.Single, ManualItems = [] };
+        if (s.Mode == LayoutMode.Booklet) s = s with { Mode = LayoutMode.Single, ManualItems = [] };
         s = s with { SelectedPage = 0 };
         Imposer.Create(assembled!.Pages, s);
         // Prove the revision entirely offscreen before changing the active

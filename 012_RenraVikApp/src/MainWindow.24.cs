@@ -91,7 +91,7 @@ public partial class MainWindow
         await RestoreAsync(history.Redo(committed!)); checks.Add(RequireJob().Sha256==candidate.Document.Sha256 && jobTimeline!.Steps[0].Commands[0].A==7 ? "Redo restores revised settings/results without replaying the wrong original" : throw new InvalidOperationException("Redo drifted"));
         // After Redo the live job is the candidate, so applying again from the old timeline must
         // be refused.
-        await ExpectRejectedAsync(async()=>await ApplyTimelineAsync(retained,retained,candidate),"Stale reviewed job-step candidate is refused");
+        await ExpectReject(async()=>await ApplyTimelineAsync(expected,retained,candidate),"Stale reviewed job-step candidate is refused");
         var packagePath=System.IO.Path.Combine(output,"editable-history.renravikjob");
         // Saves and reopens the job with its timeline; the format version must be 4 and both steps
         // must remain.

@@ -20,17 +20,14 @@ using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using RenraVik.Api;
 using RenraVik.BundleQueue;
 using RenraVik.Control;
 using RenraVik.Core;
-using RenraVik.Hold;
 using RenraVik.Intake;
 using RenraVik.Pdf;
-using RenraVik.PressReady;
 using SharedRegistration;
 using RenraVik.WindowsDelivery;
-using Workflow;
+using RenraVik.Workflow;
 using Windows.Data.Pdf;
 using Windows.Storage;
 
@@ -42,7 +39,7 @@ public partial class MainWindow : Window
     /// Opens a package as a detached job and takes its timeline, assets, details and any approved
     /// proof from the package.
     /// </summary>
-    private async Task OpenVerifiedCompleteAsync(VerifiedRepeatPackage verified, string title)
+    internal async Task AcceptSharedPackageAsync(VerifiedRepeatPackage verified, string title)
     {
         // Both flags are shared with other operations, so opening while either is set would change
         // the job under them.
@@ -110,7 +107,7 @@ public partial class MainWindow : Window
             foreach (var request in commands.Where(c => c.File.Length > 0))
                 protectedSources.Add(Path.GetFullPath(request.File));
             ApplySettings(layout);
-            LoadCheckOptions(productionDetails.Checks ?? new(3, false, ColorSeparationScope.DocumentAdvisory));
+            LoadCheckOptions(productionDetails.Checks ?? new());
             sideIndex = 0; await DisplayJobAsync();
             // DisplayJobAsync is expected to fill imposed and plan; if either is null, the throw
             // sends control to the rollback below.
@@ -145,7 +142,7 @@ public partial class MainWindow : Window
     /// Opens a shared revision's PDF and layout as a detached job without importing production
     /// details, proofs or approvals.
     /// </summary>
-    private async Task OpenVerifiedSharedSnapshotAsync(SuiteJob shared, PdfJob source, string workspaceId)
+    internal async Task OpenVerifiedSharedSnapshotAsync(SuiteJob shared, PdfJob source, string workspaceId)
     {
         if (busy || draftSaving) throw new LayoutException("Wait for the current PDF/save operation before opening the shared snapshot.");
         var oldSha = job?.Sha256;

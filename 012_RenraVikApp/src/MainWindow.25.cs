@@ -12,6 +12,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using RenraVik.Core;
+using RenraVik.Pdf;
 
 namespace RenraVik.App;
 
@@ -46,7 +48,7 @@ public partial class MainWindow
             production.UpdateLayout();
             Verify(Descendants<System.Windows.Controls.TextBlock>(production)
                 .Any(t => t.Text.Length > 40), "A production tab is blank.");
-            await SnapshotAsync(production, $"40-production-tab-{i}");
+            await CaptureWindowAsync(production, output, $"40-production-tab-{i}");
         }
         // Hiding and showing again before closing checks that the window comes back after being
         // hidden.
@@ -102,9 +104,9 @@ public partial class MainWindow
         // giving a known visual difference from the original.
         var reworked = DocumentTools.Apply(job, new ToolRequest(
             "text", "all", 20, 20, 20, 0, "REVISION CHANGE", "", 0));
-        var comparison = new RevisionComparisonWindow(this, job, reworked);
+        var comparison = new RevisionComparisonWindow(this, job, reworked, "Before", "After");
         comparison.Show(); await comparison.Ready;
-        await SnapshotAsync(comparison, "41-revision-differences");
+        await CaptureWindowAsync(comparison, output, "41-revision-differences");
         Verify(Descendants<System.Windows.Controls.Image>(comparison).All(
             i => i.Source != null), "Revision panes did not render.");
         var zooms = Descendants<PreviewZoom>(comparison).ToArray();
@@ -125,8 +127,8 @@ public partial class MainWindow
         // The rebuilt document must keep every page, carry no font resources or annotations, and
         // its raw bytes read as UTF-8 must not contain the customer name recorded earlier.
         var region = new RedactionArea(0, 0, 0, 50, 40);
-        var redacted = await RebuildRedactedAsync(
-            job, new[] { region }, 150, null, null);
+        var redacted = await RedactAsync(
+            job, 150, new[] { region }, null!, null!);
         File.WriteAllBytes(Path.Combine(output, "ui-redacted.pdf"),
             redacted.SourceBytes());
         Verify(redacted.Pages.Count == job.Pages.Count
@@ -134,9 +136,9 @@ public partial class MainWindow
             "Redaction retained fonts/links or lost pages.");
         Verify(!System.Text.Encoding.UTF8.GetString(redacted.SourceBytes()).Contains(
             "TEST CUSTOMER"), "Approval text leaked into sanitized output.");
-        var redaction = new RedactionWindow(this);
+        var redaction = new RedactionWindow(this, job, []);
         redaction.Show(); await redaction.Ready;
-        await SnapshotAsync(redaction, "42-redaction-tool");
+        await CaptureWindowAsync(redaction, output, "42-redaction-tool");
         redaction.Hide(); redaction.Show(); redaction.UpdateLayout(); redaction.Close();
 
         // The page holds one word, Incorrect, so the grid must show exactly one WordRow.
@@ -159,11 +161,11 @@ public partial class MainWindow
             job.Sha256, "reviewed", new[] { reviewed }, null));
         File.WriteAllBytes(Path.Combine(output, "ui-reviewed-ocr.pdf"),
             editedPdf.SourceBytes());
-        await SnapshotAsync(ocr, "43-reviewed-ocr-words");
+        await CaptureWindowAsync(ocr, output, "43-reviewed-ocr-words");
         ocr.Close();
 
         var navigation = new DocumentNavigationWindow(this);
-        navigation.Show(); await SnapshotAsync(navigation, "44-document-navigation");
+        navigation.Show(); await CaptureWindowAsync(navigation, output, "44-document-navigation");
         navigation.Hide(); navigation.Show(); navigation.UpdateLayout();
         // After the hide and show, exactly two TextBoxes must be present in the navigation window.
         Verify(Descendants<System.Windows.Controls.TextBox>(navigation).Count()

@@ -22,16 +22,17 @@ using PdfSharp.Pdf.IO;
 using RenraVik.Control;
 using RenraVik.Intake;
 using Path = System.IO.Path;
+using PageRange = RenraVik.Core.PageRange;
 
 namespace RenraVik.App;
 
 public partial class MainWindow : Window
 {
  /// <summary>
- /// A caller may pass an already processed job in prepared; otherwise IdentityProofProcessor.Apply
+ /// A caller may pass an already processed job in prepared; otherwise DocumentTools.Apply
  /// runs on a thread pool task. The product, license and busy checks throw before busy is set.
  /// </summary>
- private async Task ApplyToolAsync(ToolRequest request, PdfJob? prepared = null)
+ internal async Task ApplyToolAsync(ToolRequest request, PdfJob? prepared = null)
  {
   if (ProductContext.IsOffice) ProductContext.Require(request.Kind);
   Licensing.RequireTool(request.Kind);
@@ -41,7 +42,7 @@ public partial class MainWindow : Window
   {
    ValidateToolPaper(request);
    var input = RequireJob();
-   var next = prepared ?? await Task.Run(() => IdentityProofProcessor.Apply(input, request));
+   var next = prepared ?? await Task.Run(() => DocumentTools.Apply(input, request));
    var settings = ReadSettings();
    if(request.Kind=="stripinfo") settings = settings with {IncludeLayoutInfo=false};
    // Gutters are raised to at least twice the bleed: with A=3, GutterX 4 and GutterY 8, the result
@@ -50,7 +51,7 @@ public partial class MainWindow : Window
    // A tool may change page count (split/blank). Drop stale manual overrides
    // instead of applying them to the wrong page after the job grows or shrinks;
    // Auto remains a valid continuity-preserving choice.
-   if(settings.Mode==LayoutMode.Manual && next.Pages.Count!=input.Pages.Count) settings = settings with {Mode=LayoutMode.Auto,ManualItems=Array.Empty<ManualItem>()};
+   if(settings.Mode==LayoutMode.Manual && next.Pages.Count!=input.Pages.Count) settings = settings with {Mode=LayoutMode.NUp,ManualItems=Array.Empty<ManualItem>()};
    // SelectedPage is clamped to the new last page: a job that drops from 10 pages to 4 with page 7
    // selected uses 3. Any exception here aborts before the commit.
    if(!ProductContext.IsOffice) Imposer.Create(next.Pages, settings with {SelectedPage=Math.Min(settings.SelectedPage,next.Pages.Count-1)});
@@ -73,9 +74,8 @@ public partial class MainWindow : Window
   // were drawn on. A command stores its range, so each command carries only
   // the rectangles for those pages — Apply and Reset keep working per command.
   var multiple = drafts.Select(t=>t.Page).Distinct().Count()>1;
-  // The last argument holds the draft's page only when the drafts span several pages; otherwise it
-  // is null.
-  var requests = drafts.Select(t=>new ToolRequest("masktape",null,range,t.A,t.B,t.C,t.D,t.Color,0,t.Mode,0,t.Page,0,null,multiple?t.Page:null)).ToArray();
+  // With drafts on several pages (or "current"), each command covers only its draft's page.
+  var requests = drafts.Select(MaskRequest(multiple,range)).ToArray();
   // Check every rectangle against its page before mutating the loaded document.
   foreach(var request in requests)foreach(var pageIndex in PageRange.Parse(request.Range,input.Pages.Count))
   {
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
    // Both heavy operations must fully finish before we publish the committed
    // pair. If either throws, the original job, commands and sidecar state remain
    // untouched and another Apply can safely reuse the same draft rectangles.
-   var next=await Task.Run(()=>TapeProcessor.MaskTape(input,requests));
+   var next=await Task.Run(ApplyRequests(input,requests));
    Imposer.Create(next.Pages,settings);
    // These rectangles are now bound to the accepted document revision.
    lastTape=drafts;

@@ -27,7 +27,7 @@ namespace RenraVik.App;
 internal sealed record DocumentViewState(PdfJob? Source, byte[]? Output, LayoutPlan? Layout, int Revision);
 
 /// <summary>A moveable portrait production sheet that stays synchronized with the current job state.</summary>
-internal sealed class PortraitDocumentWindow : Window
+internal sealed partial class PortraitDocumentWindow : Window
 {
     private readonly MainWindow host;
     private readonly DispatcherTimer timer;
@@ -216,7 +216,7 @@ internal sealed class PortraitDocumentWindow : Window
                     // Box overlays are passed along for either view, although the box panel is
                     // enabled only in the source view.
                     var showing = boxInputs.Where(x => x.Value.IsChecked.GetValueOrDefault()).Select(x => x.Key).ToArray();
-                    var image = await host.RenderDocumentViewAsync(state, source, selected, showing);
+                    var image = await host.RenderViewAsync(source, selected, state, showing);
                     if (closed || stopping) return;
                     // Stale if invalidated, if the job state changed, or if the view was switched
                     // during the render; the loop then draws the latest state instead of showing
@@ -229,7 +229,7 @@ internal sealed class PortraitDocumentWindow : Window
                     if (source)
                     {
                         var page = state.Source.Pages[selected];
-                        var media = page.Size(BoxKind.MediaBox), crop = page.Size(BoxKind.CropBox);
+                        var media = page.Size(BoxKind.MediaBox); var crop = page.Size(BoxKind.CropBox);
                         size.Text = $"Page {selected + 1} of {count} · Media {media.Width:0.##} × {media.Height:0.##} mm · Crop {crop.Width:0.##} × {crop.Height:0.##} mm · PDF rotation {page.Rotation}°";
                     }
                     else size.Text = $"{state.Layout!.Sheets[selected].Label} · {state.Layout.Settings.SheetWidth:0.##} × {state.Layout.Settings.SheetHeight:0.##} mm · side {selected + 1} of {count}";

@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             // Single throws unless exactly one button has that caption. After the same ten-second
             // wait, the plan must be in standard booklet mode. Side 0 is then shown and fitted to
             // the view.
-            await scene((FrameworkElement)ez.Content,"3 · Choose booklet and paper","Booklet → Standard → SRA3 → Use this imposition","Select Booklet and Standard for an ordinary digital printer. This example uses S R A three stock, with crop marks. Auto fit places two booklet copies on each sheet at one hundred percent. Confirm your printer accepts the stock, then choose Use this imposition.");Descendants<Button>(ez).Single(b=>b.Content?.ToString()=="Use this imposition").RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));for(int i=0;i<200&&ez.IsVisible;i++)await Task.Delay(50);if(ez.IsVisible||plan?.Settings.Mode!=LayoutMode.BookletStandard)throw new Exception("Tutorial easy layout was not applied.");sideIndex=0;await ShowSideAsync();FitClick(this,new RoutedEventArgs());
+            await scene((FrameworkElement)ez.Content,"3 · Choose booklet and paper","Booklet → Standard → SRA3 → Use this imposition","Select Booklet and Standard for an ordinary digital printer. This example uses S R A three stock, with crop marks. Auto fit places two booklet copies on each sheet at one hundred percent. Confirm your printer accepts the stock, then choose Use this imposition.");Descendants<Button>(ez).Single(b=>b.Content?.ToString()=="Use this imposition").RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));for(int i=0;i<200&&ez.IsVisible;i++)await Task.Delay(50);if(ez.IsVisible||plan?.Settings.Mode!=LayoutMode.Booklet)throw new Exception("Tutorial easy layout was not applied.");sideIndex=0;await ShowSideAsync();FitClick(this,new RoutedEventArgs());
             // Switches to side 1 before the next scene, so the narration about the reverse matches
             // the display.
             await scene((FrameworkElement)Content,"4 · Inspect the outside pair","Page 8 beside page 1 is intentional: they form the outside of the booklet.","The first sheet places page eight beside page one, twice. Each pair is the outside of one booklet. The two repeated copies will be cut apart before folding. RenraVik calculates the pairs for you. Use Next to inspect the other sides.");sideIndex=1;await ShowSideAsync();
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             var doc = await PdfDocument.LoadFromStreamAsync(stream.AsRandomAccessStream());
             DocumentName.Text = Path.GetFileName(current.SourcePath);
             DocumentSummary.Text = $"{current.Pages.Count} pages · working copy\n{commands.Length} recorded editing commands";
-            var items = current.Pages.Select(item => new PageItem(item)).ToArray();
+            var items = current.Pages.Select(ToPageItem).ToArray();
             // Updating is true only while the list is rebound and selected. The saved page is
             // clamped into range: 12 with eight pages selects index 7.
             updating = true;PageList.ItemsSource = items;PageList.SelectedIndex = Math.Clamp(extras.SelectedPage, 0, items.Length - 1);updating = false;

@@ -24,7 +24,7 @@ namespace RenraVik.App;
 
 public partial class MainWindow : Window
 {
-    private async Task OpenPathAsync(string path)
+    internal async Task LoadPdfAsync(string path)
     {
         // A second open is ignored while one is running, and the finally block always clears busy
         // again, including after an error.
@@ -63,7 +63,7 @@ public partial class MainWindow : Window
             {
                 // The previous document's coordinates or page references are meaningless
                 // for the new workspace; preserve formatting but return to normal layout.
-                settings = settings with { Mode = LayoutMode.Layout, ManualItems = Array.Empty<ManualItem>() };
+                settings = settings with { Mode = LayoutMode.NUp, ManualItems = Array.Empty<ManualItem>() };
             }
             // Selection goes back to page 0 because the new document may have fewer pages than the
             // old one.
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
         finally { busy = false; OpenButton.IsEnabled = true; }
     }
 
-    private static async Task<BitmapSource> RenderPageAsync(PdfJob source, LayoutPlan layout, int page)
+    internal async Task<BitmapSource> PreviewLayoutPageAsync(PdfJob source, LayoutPlan layout, int page)
     {
         // Task.Run moves the export off the UI thread, and only page 0 of the result is rendered.
         byte[] pdf = await Task.Run(() => source.Export(layout, page));
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
         return await RenderAsync(document, 0, 1200, 12_000_000);
     }
 
-    private static async Task<BitmapSource> RenderPageAtDpiAsync(PdfJob source, int page, int dpi, double scale)
+    internal static async Task<BitmapSource> PrintBitmapAsync(PdfJob source, int page, int dpi, double scale)
     {
         var physical = source.Pages[page].Size(BoxKind.BleedBox);
         // Millimetres are converted to pixels through inches. For example, 210 × 297 mm at 300 dpi
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
         return await RenderAsync(document, 0, (uint)Math.Max(1, width), 64_000_000);
     }
 
-    private static async Task<BitmapSource> RenderTransientAsync(byte[] bytes)
+    internal async Task<BitmapSource> PrinterPreviewAsync(byte[] bytes)
     {
         using MemoryStream renderStream = new(bytes);
         var document = await Windows.Data.Pdf.PdfDocument.LoadFromStreamAsync(renderStream.AsRandomAccessStream());

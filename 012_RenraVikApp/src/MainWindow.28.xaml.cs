@@ -30,7 +30,7 @@ namespace RenraVik.App;
 
 public partial class MainWindow : Window
 {
-    static async Task<PdfJob> RedactAsync(PdfJob source, int dpi, IReadOnlyList<RedactionArea> areas, Func<bool> cancelled, Action<string> progress)
+    internal static async Task<PdfJob> RedactAsync(PdfJob source, int dpi, IReadOnlyList<RedactionArea> areas, Func<bool> cancelled, Action<string> progress)
     {
         // Settings are rejected before any page is rendered, so a bad request fails without doing
         // any work.
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             if ((long)pixelWidth * pixelHeight > 32_000_000 || pixelWidth > 16_000 || pixelHeight > 16_000) throw new LayoutException("This page exceeds the 32-million-pixel redaction limit. Reduce DPI or process smaller page sizes.");
             // The page is split into its own one-page PDF, so index 0 is always the page to
             // render. The split runs on a worker thread.
-            var singlePage = await Task.Run(() => new Galreren.PdfSplitter().Separate(source.SourceBytes(), new[] { i })); using var stream = new MemoryStream(singlePage.SourceBytes()); var document = await Windows.Data.Pdf.PdfDocument.LoadFromStreamAsync(stream.AsRandomAccessStream());
+            var singlePage = await Task.Run(() => DocumentTools.Apply(source, new ToolRequest("extract", (i + 1).ToString()))); using var stream = new MemoryStream(singlePage.SourceBytes()); var document = await Windows.Data.Pdf.PdfDocument.LoadFromStreamAsync(stream.AsRandomAccessStream());
             // Only the areas for page i are burned in. The running total counts encoded PNG bytes
             // across all pages.
             var raster = await RenderAsync(document, 0, (uint)pixelWidth, 32_000_000); var redacted = BurnRedactions(raster, size.width, size.height, areas.Where(a => a.Page == i)); var png = new PngBitmapEncoder(); png.Frames.Add(BitmapFrame.Create(redacted)); using var image = new MemoryStream(); png.Save(image); total += image.Length;
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
             pages.Add(new ProofPage(image.ToArray(), size.width, size.height));
         }
         // Assembly happens only after every page has passed its checks.
-        return await Task.Run(() => new PdfDocumentAssembler().AssembleRaster(pages));
+        return await Task.Run(() => RasterDocument.Create(pages, source.SourcePath));
     }
 
     static async Task<RecognizedPage> RecognizeAsync(PdfJob source, int index, string language)
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         // TryCreateFromLanguage returns null when that language is not installed, and this turns
         // it into a LayoutException.
         var engine = Windows.Media.Ocr.OcrEngine.TryCreateFromLanguage(new Windows.Globalization.Language(language)) ?? throw new LayoutException("That Windows OCR language is unavailable. Install its OCR language feature in Windows Settings, reopen RenraVik, then try again.");
-        var singlePage = await Task.Run(() => new Galreren.PdfSplitter().Separate(source.SourceBytes(), new[] { index }));
+        var singlePage = await Task.Run(() => DocumentTools.Apply(source, new ToolRequest("extract", (index + 1).ToString())));
         using var stream = new MemoryStream(singlePage.SourceBytes());
         var document = await Windows.Data.Pdf.PdfDocument.LoadFromStreamAsync(stream.AsRandomAccessStream());
         var size = singlePage.Pages[0].Size();
@@ -105,11 +105,11 @@ public partial class MainWindow : Window
 
     async Task StartLicenceRefreshAsync()
     {
-        licenceRefreshTimer.Tick += LicenceRefreshTimerTick;
+        licenceRefreshTimer.Tick += OnLicenceRefreshTick;
         // The timer starts before the first refresh is awaited, so a tick can arrive while that
         // refresh is still running.
         licenceRefreshTimer.Start();
-        Closed += MainWindowClosed;
+        Closed += StopLicenceRefresh;
         await RefreshLicenceQuietlyAsync();
     }
 }

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Windows.Storage.Streams;
-using RenraVik.App.Properties;
 using RenraVik.Core;
 using RenraVik.Pdf;
 
@@ -15,7 +14,7 @@ namespace RenraVik.App;
 /// <summary>Main desktop window and workflow coordination.</summary>
 public partial class MainWindow : Window
 {
-    private async Task RenderAsync()
+    internal async Task RefreshPreviewAsync()
     {
         debounce.Stop(); int rev = ++revision;
         ExportButton.IsEnabled = false;
@@ -25,7 +24,7 @@ public partial class MainWindow : Window
         if (ProductContext.IsOffice) { await RefreshOfficeDocumentAsync(); return; }
         try
         {
-            ImposedPlan nextPlan = Imposer.Create(currentJob.Pages, ReadSettings());
+            LayoutPlan nextPlan = Imposer.Create(currentJob.Pages, ReadSettings());
             StatusText.Text = "Building vector PDF preview…";
             await previewGate.WaitAsync();
             byte[] result, output;
@@ -33,10 +32,10 @@ public partial class MainWindow : Window
             {
                 if (rev != revision) return;
                 ToolRequest[] jobCommands = commands.ToArray();
-                output = await Task.Run(() => RenraVikRenderer.Impose(currentJob, nextPlan, jobCommands));
+                output = await Task.Run(() => currentJob.Export(nextPlan, editingCommands: jobCommands));
                 result = output;
                 if (nextPlan.Settings.CropMarks && nextPlan.Settings.BoxMarks?.Sets.Any(x => x.Print != x.Preview) == true)
-                    result = await Task.Run(() => RenraVikRenderer.AddBoxMarks(currentJob, nextPlan));
+                    result = await Task.Run(() => currentJob.Export(nextPlan, editingCommands: jobCommands, previewMarks: true));
             }
             finally { previewGate.Release(); }
             if (rev != revision) return;
@@ -85,7 +84,7 @@ public partial class MainWindow : Window
         BitmapImage result = new(); result.BeginInit(); result.CacheOption = BitmapCacheOption.OnLoad; result.StreamSource = image; result.EndInit(); result.Freeze();
         return result;
     }
-    private async Task<BitmapSource> RenderViewAsync(bool source, int page, DocumentViewState state, PageBoxKind[] selectedBoxes)
+    internal async Task<BitmapSource> RenderViewAsync(bool source, int page, DocumentViewState state, PageBoxKind[] selectedBoxes)
     {
         if (!source)
         {
@@ -109,7 +108,7 @@ public partial class MainWindow : Window
             {
                 DisplayBox displayed = PageGeometry.Box(sourcePage, kind);
                 PageRectangle rectangle = PageGeometry.Project(displayed.Bounds, PageGeometry.Upright(sourcePage), rotation);
-                Pen pen = new((Brush)new BrushConverter().ConvertFromString(BoxColours[kind].BorderHex)!, 2);
+                Pen pen = new((Brush)new BrushConverter().ConvertFromString(BoxColours[kind].Colour)!, 2);
                 if (!displayed.Explicit) pen.DashStyle = DashStyles.Dash;
                 drawing.DrawRectangle(null, pen, new Rect(rectangle.X * scale, rectangle.Y * scale, rectangle.Width * scale, rectangle.Height * scale));
             }
@@ -118,14 +117,14 @@ public partial class MainWindow : Window
         result.Render(visual); result.Freeze(); return result;
     }
 
-    private async Task CheckPrintabilityAsync()
+    internal async Task RunPrintChecksAsync()
     {
         var input = RequireJob(); int rev = ++checkRevision;
         var options = ReadCheckOptions();
         LayoutSettings? settings = null; string? settingsProblem = null;
         try { settings = ReadSettings(); } catch (LayoutException exception) { settingsProblem = exception.Message; }
         checkSummary.Text = "Checking page boundaries and PDF resources…";
-        var report = await Task.Run(() => PrintPreflight.Check(input, settings, options));
+        var report = await Task.Run(() => PrintInspection.Check(input, options, settings));
         if (rev != checkRevision || !ReferenceEquals(input, job))
         {
             checkSummary.Text = "The PDF or settings changed while checking. Run checks again.";

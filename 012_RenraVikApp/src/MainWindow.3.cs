@@ -80,7 +80,7 @@ internal async Task VerifyGangPlannerAsync(string output)
     var source = DocumentTools.Sample(2, 85, 55, IoPath.Combine(output, "cards.pdf"));
     File.WriteAllBytes(source.SourcePath, source.SourceBytes());
     await LoadPdfAsync(source.SourcePath);
-    var planner = new GangPlannerWindow(this, source, GangProduct.PostcardOrFlyer, IoPath.Combine(output, "queue"));
+    var planner = new GangPlannerWindow(this, source, GangProduct.Postcard, IoPath.Combine(output, "queue"));
     planner.Show();
     await Task.Delay(100);
     var store = planner.Store;
@@ -89,7 +89,7 @@ internal async Task VerifyGangPlannerAsync(string output)
     var back = store.Capture(source, 1);
     var hot = new GangOrder
     {
-        Reference = "EXPRESS-A", Customer = "Native fixture", Product = GangProduct.PostcardOrFlyer,
+        Reference = "EXPRESS-A", Customer = "Native fixture", Product = GangProduct.Postcard,
         Quantity = 5, Ready = true, HoldReason = "", Stock = "350gsm uncoated", Back = back, Front = front,
         Service = GangService.SameDay, Due = DateTimeOffset.UtcNow.AddDays(3),
         Numbers = new() { Enabled = true, Sequence = "fixture-cards", Start = 101, X = 5, Y = 5 }
@@ -105,7 +105,7 @@ internal async Task VerifyGangPlannerAsync(string output)
     planner.Refresh();
     planner.UpdateLayout();
     await CaptureWorkshopAsync((FrameworkElement)((ContentControl)planner).Content, IoPath.Combine(output, "01-order-pool.png"));
-    var editor = new GangOrderEditor(planner, store, GangProduct.NcrMultipart, source);
+    var editor = new GangOrderEditor(planner, store, GangProduct.Ncr, source);
     editor.Show();
     await Task.Delay(100);
     await CaptureWorkshopAsync((FrameworkElement)((ContentControl)editor).Content, IoPath.Combine(output, "02-ncr-order-editor.png"));
@@ -130,18 +130,18 @@ internal async Task VerifyGangPlannerAsync(string output)
     Check(store.Read().Runs.Length == 1, "Release persisted once");
     Check(File.Exists(IoPath.Combine(output, "kit", "press-0001.pdf")) && File.Exists(IoPath.Combine(output, "kit", "master-traveller.pdf")), "Production kit contains press PDF, master traveller and order records");
     // Each allocation is recorded as fully accepted. The later check expects every order's
-    // Fulfilled to equal its Quantity, which holds only if an order's allocations add up to its
+    // accepted count to equal its Quantity, which holds only if an order's allocations add up to its
     // quantity.
     foreach (var a in run.Plan.Allocations)
         store.RecordOutcome(run.Plan.Id, a.OrderId, 0, a.Quantity, true, "Native test operator", "All fixture units accepted", false);
-    store.Stage(run.Plan.Id, GangStage.Staged, "Native test operator", "Identified piles packed");
+    store.Stage(run.Plan.Id, GangStage.Packed, "Native test operator", "Identified piles packed");
     planner.Refresh();
     await CaptureWorkshopAsync((FrameworkElement)((ContentControl)planner).Content, IoPath.Combine(output, "05-released-actuals.png"));
-    Check(store.Read().Runs[0].Stage == GangStage.Staged && store.Read().Orders.All(o => o.Fulfilled == o.Quantity), "Accepted actuals and packing history persist without advancing unresolved serials");
+    Check(store.Read().Runs[0].Stage == GangStage.Packed && store.Read() is var pool && pool.Orders.All(o => GangPlanning.Accepted(pool, o.Id) == o.Quantity), "Accepted actuals and packing history persist without advancing unresolved serials");
     planner.Close();
     // The planner is reopened with no source PDF over the same queue folder, so the run can only
     // come from what the store persisted.
-    var reopened = new GangPlannerWindow(this, null, GangProduct.PostcardOrFlyer, IoPath.Combine(output, "queue"));
+    var reopened = new GangPlannerWindow(this, null, GangProduct.Postcard, IoPath.Combine(output, "queue"));
     reopened.Show();
     await Task.Delay(100);
     Check(reopened.Store.Read().Runs[0].Plan.Id == run.Plan.Id, "Reopening the planner retains the same frozen job bag");
@@ -152,7 +152,7 @@ internal async Task VerifyGangPlannerAsync(string output)
     File.WriteAllText(IoPath.Combine(output, "gang-ui-results.json"), JsonSerializer.Serialize(new { passed = true, checks }, GangOrderStore.Json));
 }
 
-internal void OpenGangPlanner(GangProduct product = GangProduct.PostcardOrFlyer)
+internal void OpenGangPlanner(GangProduct product = GangProduct.Postcard)
 {
     // Failures while constructing or showing the planner are reported through Error rather than
     // propagating to the caller.

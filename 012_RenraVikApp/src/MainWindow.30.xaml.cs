@@ -20,9 +20,9 @@ namespace RenraVik.App;
 
 public partial class MainWindow : Window
 {
-    private static async Task<ScanPixels> RenderScanPixelsAsync(PdfJob source, int page, int dpi, CancellationToken cancellation)
+    internal static async Task<ScanPixels> ScanPixelsAsync(PdfJob source, int page, int dpi, CancellationToken cancellation)
     {
-        (double Width, double Height) size = source.Pages[page].Size(BoxKind.Media, 0);
+        var size = source.Pages[page].Size(BoxKind.Media, 0);
         // Page size is in millimetres, so dividing by 25.4 gives inches and multiplying by DPI
         // gives pixels, rounded up. For example, 210 mm at 300 dpi gives 2480.3, so the width is
         // 2481.
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         return new ScanPixels(formatConvertedBitmap.PixelWidth, formatConvertedBitmap.PixelHeight, pixels);
     }
 
-    private async Task ShowSourcePageAsync()
+    internal async Task ShowSourceAsync()
     {
         if (job is null || !SourceView)
         {
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            (double Width, double Height) size = current.Pages[page].Size(BoxKind.Media, 0);
+            var size = current.Pages[page].Size(BoxKind.Media, 0);
             // The surface is sized at two units per millimetre, so a 210 mm page is 420 units wide
             // whatever the bitmap resolution.
             SheetSurface.Width = size.Width * 2.0;

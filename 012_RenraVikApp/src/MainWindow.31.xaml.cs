@@ -12,6 +12,7 @@ using System.Windows;
 using RenraVik.Core;
 using RenraVik.Pdf;
 using RenraVik.WindowsDelivery;
+using System.Windows.Threading;
 
 namespace RenraVik.App;
 

@@ -137,12 +137,12 @@ public partial class MainWindow : Window
         var sample = BookletMaker.Example(0);
         // A signature of 6 is not a multiple of four.
         TestInvalid("Invalid signature held", () => BookletMaker.Prepare(sample.Source, sample.Options with { SignaturePages = 6 }));
-        TestInvalid("Undersized actual-size sheet held", () => toolWindow(ToolKind.BookletMaker, sample.Source));
+        TestInvalid("Undersized actual-size sheet held", () => BookletMaker.Prepare(sample.Source, sample.Options with { SheetWidth = 20, SheetHeight = 20 }));
         TestInvalid("Nonfinite creep held", () => BookletMaker.Prepare(sample.Source, sample.Options with { Creep = double.NaN }));
         // A job saved with FitToPage scaling carries a setting this window does not expose.
         // Opening it must throw rather than drop that setting.
         var advanced = Path.Combine(output, "advanced.renravikjob"); RenraVik.Pdf.SavedJob.Save(advanced, sample.Source, BookletMaker.Settings(sample.Options) with { Scaling = RenraVik.Core.Scaling.FitToPage }, Array.Empty<ToolRequest>(), null, true);
-        TestInvalid("Advanced job is held instead of silently losing settings", () => OpenProject(advanced, false));
+        TestInvalid("Advanced job is held instead of silently losing settings", () => BookletMaker.OpenJob(advanced));
         // The window must stay enabled while help is open.
         workshop.HelpForCheck(); Assert(workshop.IsEnabled, "Help is non-modal");
         string[] languages = ["en", "de", "fr", "es", "it", "pt"];

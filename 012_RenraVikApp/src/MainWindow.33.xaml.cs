@@ -27,7 +27,7 @@ public partial class MainWindow : Window{
  /// </summary>
  async Task BundleQueueUiAsync(string evidence,string? fixture){Directory.CreateDirectory(evidence);var checks=new List<string>();
   // A failed condition throws at once, so no later step runs and no results file is written.
-  void f(bool ok,string q){if(!ok)throw new InvalidOperationException(q);checks.Add(q);Release.Log("BundleQueueUi",q);}
+  void f(bool ok,string q){if(!ok)throw new InvalidOperationException(q);checks.Add(q);System.Diagnostics.Trace.WriteLine("BundleQueueUi: "+q);}
   // The open job's hash and the undo count are captured here so later checks can prove that
   // grouped submission never touched the main document.
   ExperienceInput.SelectedIndex=2;ApplySettings(new LayoutSettings());await LoadPdfAsync(fixture);string original=RequireJob().Sha256;int undo=history.UndoCount;
@@ -69,7 +69,7 @@ public partial class MainWindow : Window{
    }finally{intake.Close();}
    // The polling wait lets the background watcher pick up the submitted folder. The returned tuple
    // holds findings and a message.
-   await WaitAsync(()=>session.Queue.Snapshot().Any(r=>r.State==BundleQueueState.Ready));var ready=session.Queue.Snapshot().Single(r=>r.State==BundleQueueState.Ready);var recordedProof=BundleWorkflowsWindow.ReadRecordedFindings(profile,ready);
+   await WaitForAsync(()=>session.Queue.Snapshot().Any(r=>r.State==BundleQueueState.Ready));var ready=session.Queue.Snapshot().Single(r=>r.State==BundleQueueState.Ready);var recordedProof=BundleWorkflowsWindow.ReadRecordedFindings(profile,ready);
    f(recordedProof.Item1.Any(finding=>finding.Code=="equipment/Marks and physical qualification"),"Completed-job review reads hash-verified production findings");
    string delivered=ready.OutputDirectory??throw new InvalidOperationException("Completed output is missing.");
    // The READY file is required along with the PDFs, price, findings and repeat pack.
@@ -80,15 +80,15 @@ public partial class MainWindow : Window{
    using(var zip=System.IO.Compression.ZipFile.OpenRead(Path.Combine(delivered,"repeat.renravikpack")))f(zip.Entries.Any(e=>e.FullName.Contains("original",StringComparison.OrdinalIgnoreCase)),"Repeat output retains source assets");
    // This folder has a manifest but no READY marker, so the scan must leave the queue at its
    // single earlier record.
-   var folder=Path.Combine(profile.Input,"unfinished");Directory.CreateDirectory(folder);File.WriteAllText(Path.Combine(folder,"manifest.json"),"{}");await Task.Run(()=>session.Queue.ScanAsync());
+   var folder=Path.Combine(profile.Input,"unfinished");Directory.CreateDirectory(folder);File.WriteAllText(Path.Combine(folder,"manifest.json"),"{}");await Task.Run(()=>session.Queue.ScanOnceAsync());
    f(session.Queue.Snapshot().Count==1,"An incomplete folder without READY remains unprocessed");
    // An empty manifest with a READY marker must yield an Invalid record and a JSON explanation
    // under Attention.
-   string badJob=Path.Combine(profile.Input,"bad-job");Directory.CreateDirectory(badJob);File.WriteAllText(Path.Combine(badJob,"manifest.json"),"{}");File.WriteAllText(Path.Combine(badJob,"READY"),"broken");await Task.Run(()=>session.Queue.ScanAsync());
+   string badJob=Path.Combine(profile.Input,"bad-job");Directory.CreateDirectory(badJob);File.WriteAllText(Path.Combine(badJob,"manifest.json"),"{}");File.WriteAllText(Path.Combine(badJob,"READY"),"broken");await Task.Run(()=>session.Queue.ScanOnceAsync());
    var bad=session.Queue.Snapshot().Single(r=>r.State==BundleQueueState.Invalid);
    f(!string.IsNullOrWhiteSpace(bad.Message)&&Directory.GetFiles(profile.Attention,"*.json",SearchOption.AllDirectories).Length>0,"Malformed ready job produces a persistent explained Attention result");
    // The monitor should show two rows: the completed job and the held one.
-   await WaitAsync(()=>setup.Rows.Items.Count==2);
+   await WaitForAsync(()=>setup.VisibleJobCount==2);
    f(setup.JobDetail.Contains("Job reference:"),"Live monitor displays completed and held records with their explanation");
    var held=BundleWorkflowsWindow.ReadRecordedFindings(profile,bad);
    f(held.Item1.Length==0&&held.Item2.Contains("READY"),"Held I/O jobs retain their exact explanation without inventing an acceptable check");
@@ -100,12 +100,12 @@ public partial class MainWindow : Window{
    setup.Hide();setup.Show();setup.Width+=12;await Task.Delay(100);setup.UpdateLayout();f(((FrameworkElement)setup.Content).ActualWidth>700,"Grouped workflow setup and monitor redraw after hide/show and resize");
    // The restart reuses the same profile folders, so the rescan must find the earlier output
    // rather than produce it again.
-   CloseCurrentJob();f(job==null&&session.Running&&session.Queue.IsRunning,"Closing the main job keeps the grouped workflow running");await StopBundleWorkflowAsync(session);var resumed=StartBundleWorkflow(profile);await Task.Run(()=>resumed.Queue.ScanAsync());
+   CloseCurrentJob();f(job==null&&session.Running&&session.Queue.IsRunning,"Closing the main job keeps the grouped workflow running");await StopBundleWorkflowAsync(session);var resumed=StartBundleWorkflow(profile);await Task.Run(()=>resumed.Queue.ScanOnceAsync());
    f(resumed.Queue.Snapshot().Count(r=>r.State==BundleQueueState.Ready)==1&&resumed.Queue.Snapshot().Single(r=>r.State==BundleQueueState.Ready).OutputDirectory==delivered,"Stop and restart preserve the existing verified output without duplicate production");
    setup.Close();f(resumed.Queue.IsRunning,"Closing grouped setup leaves the watcher running");
    // The restarted watcher keeps running after the test and is stopped only when the main window
    // closes.
-   File.WriteAllText(Path.Combine(evidence,"grouped-output-path.txt"),delivered);File.WriteAllText(Path.Combine(evidence,"bundle-ui-results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=true,count=checks.Count,checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));Closed+=(_,_)=>_=resumed.StopAsync();}
+   File.WriteAllText(Path.Combine(evidence,"grouped-output-path.txt"),delivered);File.WriteAllText(Path.Combine(evidence,"bundle-ui-results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=true,count=checks.Count,checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));Closed+=(_,_)=>_=StopBundleWorkflowAsync(resumed);}
   finally{if(setup.IsVisible)setup.Close();}
  }
 }

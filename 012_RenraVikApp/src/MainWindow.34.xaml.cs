@@ -36,7 +36,7 @@ void Check(bool passed, string name)
 }
 // FormCostWindow is handed this callback, and the checks expect it to run only on ApplyChoices,
 // which is the step that saves costs and adds Undo history.
-void ApplyReviewedFormColours(FormColourMap map) => ApplyFormColourMap(map);
+void ApplyReviewedFormColours(FormColourMap map) => ApplyFormColours(map);
 
 // The same generator with true produces the replacement artwork later, which the checks describe
 // as same-sized.
@@ -158,7 +158,7 @@ try
     Check(productionDetails.Costs.FormColours.ColourFormNumbers.SequenceEqual(new[]{1,2,3,4}) && history.UndoCount==undoCount+1,"Existing Apply reviewed form charges saves one explicit Undoable change");
     // The estimate uses the saved costs and the job hash that the map is bound to. With all four
     // forms charged colour, no mono impressions are expected.
-    var estimate = ProductionMath.Estimate(Imposer.Create(job.Pages,layout),new RenraVik.Core.StockProfile("Generated",210d,297d,120d,0.1,RenraVik.Core.GrainDirection.LongGrain,0m,null),productionDetails.Costs,job.Sha256);
+    var estimate = ProductionMath.Estimate(Imposer.Create(job.Pages,layout),new RenraVik.Core.StockProfile("Generated",210d,297d,120d,0.1,RenraVik.Core.GrainDirection.AlongHeight,0m,null),productionDetails.Costs,job.Sha256);
     Check(estimate.Clicks==4 && estimate.MonoImpressions==0 && estimate.ColourImpressions==40,"Entered mono and colour rates charge exact suggested form counts");
     // Undo and then Redo must move the saved map out and back in, bound to the same artwork hash.
     await RestoreAsync(history.Undo(committed));

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         ExperienceInput.SelectedIndex = 2;
         // This same fold value is reused for the map window, the Easy window and the redo equality
         // check, so all of them compare against one instance.
-        var fold = new FoldSettings(FoldScheme.Crossfold, FoldInput.Width, 296, 210, 0, true);
+        var fold = new FoldSettings(FoldScheme.Crossfold, FoldInput.Panels, 296, 210, 0, true);
         var folded = Path.Combine(evidence, "crossfold-eight-panels.pdf");
         File.WriteAllBytes(folded, PanelSamples.Create(fold, folded).SourceBytes());
         // Resetting to default settings before loading gives a known starting arrangement that the
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         var saved = Path.Combine(evidence, "folded.renravikjob");
         SavedJob.Save(saved, job, layout, [], null, true);
         var (reopened, reopenedState) = SavedJob.Open(saved, true); Check(reopenedState.Layout.Fold == layout.Fold && reopened.Sha256 == job.Sha256, "Saved job reopens the exact folding pattern and source");
-        var artwork = new StockProfile("SRA3", layout.SheetWidth, layout.SheetHeight, 120, 0.1, GrainDirection.Short);
+        var artwork = new StockProfile("SRA3", layout.SheetWidth, layout.SheetHeight, 120, 0.1, GrainDirection.AlongHeight);
         var equipment = new EquipmentProfile("Unspecified", 20, 20, 2000, 2000, 0, 0, 0, 0, 40, 400, true, 5, 80, 1000, 1000);
         Check(FoldingProduction.Check(printerPlan, artwork, equipment).Any(f => f.Problem.Contains("both grain directions")), "Crossfold production check explains unavoidable cross-grain folds");
         // An unknown-grain stock is used here so that the instruction text is checked separately

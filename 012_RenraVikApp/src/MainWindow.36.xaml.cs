@@ -38,7 +38,7 @@ public partial class MainWindow {
   // count expected to survive per-form review and come back on fallback.
   var costs=new RunCosts(10,1,1,10,1,0.01m,0.10m,decimal.Zero,0,decimal.Zero,0,0,0,0,"GBP");
   productionDetails=new ProductionDetails("FORM-COST-FIXTURE","","","",
-   new StockProfile("Generated A4",210,297,120,0.1,GrainDirection.Long,0.20m,null),
+   new StockProfile("Generated A4",210,297,120,0.1,GrainDirection.AlongHeight,0.20m,null),
    new EquipmentProfile("Generated press",20,20,2000,2000,0,0,0,0,40,400,true,5,80,1000,1000),costs,null,null);
   CommitProductionDetails("Generated cost assumptions");
   // Every window opened here is closed in a finally block, so a failed check still tears the UI
@@ -186,7 +186,7 @@ public partial class MainWindow {
   // style's map.
   foreach(var style in new[]{PressWorkStyle.WorkAndTurn,PressWorkStyle.WorkAndTumble}){
    await ApplyProductionLayout(paired with{WorkStyle=style,SheetWidth=450,SheetHeight=640,Duplex=DuplexMode.None},"Generated "+style);
-   productionDetails=productionDetails with{Stock=new StockProfile("Generated SRA2",450,640,120,0.1,GrainDirection.Long,0.2m,null),
+   productionDetails=productionDetails with{Stock=new StockProfile("Generated SRA2",450,640,120,0.1,GrainDirection.AlongHeight,0.2m,null),
     Costs=costs with{UnitsPerRun=2,MakeReadySheets=0,WastePercent=0,FormColours=null}};
    CommitProductionDetails("Generated combined assumptions");
    centre=new ProductionCentreWindow(this); centre.Show(); SettleWindow(centre);

@@ -87,9 +87,9 @@ public partial class MainWindow
             await ExpectRejectedAsync(dialog.ApplyAsync, "DeviceGray changes cannot apply without acknowledgement");
             // 999 must clamp to the last page (2) and -5 to the first page (1); awaiting
             // LastRender lets DisplayedPage reflect each commit.
-            dialog.Navigator.Set(999, commit:true); await dialog.LastRender!;
+            dialog.Navigator.Set(999, notify:true); await dialog.LastRender!;
             Check(dialog.DisplayedPage==2 && dialog.Navigator.Value==2, "Page spinner is bounded to the real selected page count");
-            dialog.Navigator.Set(-5, commit:true); await dialog.LastRender!;
+            dialog.Navigator.Set(-5, notify:true); await dialog.LastRender!;
             dialog.BeforeZoom.Set(1.5);dialog.AfterZoom.Set(1.5);
             Check(dialog.DisplayedPage==1 && dialog.BeforeZoom.Factor==1.5 && dialog.AfterZoom.Factor==1.5, "Both preview zoom controls remain available");
             dialog.BeforeZoom.Set(1);dialog.AfterZoom.Set(1);

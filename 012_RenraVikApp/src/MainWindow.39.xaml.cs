@@ -78,7 +78,7 @@ public partial class MainWindow:Window
    // changes survive the file round trip.
    window.SetRevisionForCheck(2);
    window.SetRuleForCheck(rule with{Name="Two to four-page A5 jobs",MaximumPages=4});
-   await ClickAsync(window,"Add / update rule");
+   await ClickTileAndWaitAsync(window,"Add / update rule");
    checks.Add(Require(window.RuleCount==1&&window.Status.Contains("Rule saved"),"Add/update edits the selected rule without creating a duplicate identity"));
    string routingV2=Path.Combine(root,"router-v2.renravikroutes");
    // captured now holds the revision-2 file, so every later LoadCapture uses the edited rule.
@@ -117,11 +117,11 @@ public partial class MainWindow:Window
    // explanation is checked again.
    window.Hide();window.Show();window.Width+=8;await Dispatcher.Yield(DispatcherPriority.Render);window.UpdateLayout();
    checks.Add(Require(window.IsVisible&&((FrameworkElement)window.Content).ActualWidth>1000&&window.DecisionText.Contains("Ready"),"Routing setup redraws its match explanation after hide/show and resize"));
-   await ClickAsync(window,"Start this router");session=window.SelectedSession??throw new InvalidOperationException(window.Status);
+   await ClickTileAndWaitAsync(window,"Start this router");session=window.SelectedSession??throw new InvalidOperationException(window.Status);
    checks.Add(Require(session.Running&&session.Queue.IsRunning&&window.Status.Contains("Watching Input"),"Actual Start button registers the generated empty Input and launches the router"));
    // A second start on the same Input is expected to be refused with a visible status, not to add
    // a watcher.
-   await ClickAsync(window,"Start this router");
+   await ClickTileAndWaitAsync(window,"Start this router");
    checks.Add(Require(RoutingSessions.Count(s=>s.Running)==1&&window.Status.Contains("already running"),"Starting the same Input twice is held visibly without a second watcher"));
    // Clearing the reference keeps the finally block from closing this window a second time.
    window.Close();window=null;
@@ -136,7 +136,7 @@ public partial class MainWindow:Window
    // The bytes are written under a .part name and then renamed, so the PDF only appears in Input
    // once it is fully written.
    File.WriteAllBytes(incoming,job.SourceBytes());File.Move(incoming,ready1);
-   await WaitAsync(()=>preparing.Task.IsCompleted,"Router did not begin the generated delivery: "+session.Queue.Status);
+   await WaitUntilAsync(()=>preparing.Task.IsCompleted,"Router did not begin the generated delivery: "+session.Queue.Status);
    checks.Add(Require(preparing.Task.IsCompleted,"Stable completed producer rename reaches actual captured workflow preparation"));
    window=new RoutingWindow(this);window.Show();window.LoadCapture(captured);window.RefreshForCheck();
    await Dispatcher.Yield(DispatcherPriority.Background);
@@ -147,7 +147,7 @@ public partial class MainWindow:Window
    await Task.Delay(80);
    checks.Add(Require(window.IsBusy&&session.Running,"Stop remains visibly busy while an actual preparation is active"));
    release.Set();
-   await WaitAsync(()=>!session.Running&&!session.Queue.IsRunning,"Stop did not drain the active routing delivery");
+   await WaitUntilAsync(()=>!session.Running&&!session.Queue.IsRunning,"Stop did not drain the active routing delivery");
    checks.Add(Require(!session.Running&&!session.Queue.IsRunning,"Stop drains active work and releases the watcher session"));
    // Single throws unless exactly one record is Complete, and a missing OutputPath throws with
    // that record's message.
@@ -161,7 +161,7 @@ public partial class MainWindow:Window
    await CaptureWorkshopAsync((FrameworkElement)window.Content,Path.Combine(evidence,"95-routing-delivered-and-stopped.png"));
    // The original job-delivery.pdf is still in Input, so the restarted router must not produce a
    // second output.
-   await ClickAsync(window,"Start this router");resumed=window.SelectedSession??throw new InvalidOperationException(window.Status);
+   await ClickTileAndWaitAsync(window,"Start this router");resumed=window.SelectedSession??throw new InvalidOperationException(window.Status);
    // The poll runs on the thread pool and checks up to 80 times at 250 ms, about 20 seconds at
    // most, then lets the check decide.
    await Task.Run(async()=>{for(int i=0;i<80&&resumed.Records.All(r=>r.State!="Complete");i++)await Task.Delay(250);});

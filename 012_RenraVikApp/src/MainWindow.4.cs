@@ -115,7 +115,7 @@ public partial class MainWindow
             // captured when A was added: its source hash must equal sampleA's, and page 3 must
             // still contain "03".
             File.WriteAllText(aPath, "Changed after capture by the verification fixture");
-            await ClickAsync(window, window.PreviewButton);
+            await ClickIntakeAsync(window, window.PreviewButton);
             Expect(window.Prepared != null && window.HasPreview && window.ApplyButton.IsEnabled, "Preview action did not produce a visible, applicable PDF: " + window.Status);
             Expect(job.Sha256 == original && history.UndoCount == originalHistory, "Preview changed the current job.");
             IntakeResult result = window.Prepared;
@@ -147,11 +147,11 @@ public partial class MainWindow
             string notFolder = Path.Combine(output, "not-a-folder.txt");
             File.WriteAllText(notFolder, "TEST ONLY");
             window.RetentionFolder = notFolder;
-            await ClickAsync(window, window.ApplyButton);
+            await ClickIntakeAsync(window, window.ApplyButton);
             Expect(window.IsVisible && window.Status.Contains("unchanged") && job.Sha256 == original && history.UndoCount == originalHistory, "Failed archive save changed or closed the current job.");
             checks.Add("Failed retention write reports the problem and preserves the current job");
             window.RetentionFolder = Path.Combine(output, "archives");
-            await ClickAsync(window, window.ApplyButton);
+            await ClickIntakeAsync(window, window.ApplyButton);
             // A successful Apply closes the window, makes the job byte-identical to the previewed
             // document, and adds exactly one undo step.
             Expect(!window.IsVisible && job.Sha256 == result.Document.Sha256 && history.UndoCount == originalHistory + 1, "Apply was not exactly one history change: " + window.Status);
@@ -170,7 +170,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    CheckNewOutputPath(source);
+                    ProtectSource(source);
                     throw new Exception("An original assembly source can be overwritten.");
                 }
                 catch (LayoutException)
@@ -440,12 +440,14 @@ public partial class MainWindow
             else
             {
                 // The with-expression copies the startup layout so the stored preference is not
-                // modified. Manual mode becomes Automatic and manual items are cleared, because
+                // modified. Manual mode becomes N-up and manual items are cleared, because
                 // they belonged to a job that is no longer open.
-                layout = startup with { };
-                layout.Mode = startup.Mode == LayoutMode.Manual ? LayoutMode.Automatic : startup.Mode;
-                layout.ManualItems = Array.Empty<ManualItem>();
-                layout.SelectedPage = 0;
+                layout = startup with
+                {
+                    Mode = startup.Mode == LayoutMode.Manual ? LayoutMode.NUp : startup.Mode,
+                    ManualItems = Array.Empty<ManualItem>(),
+                    SelectedPage = 0
+                };
             }
             ApplySettings(layout);
             sideIndex = 0;

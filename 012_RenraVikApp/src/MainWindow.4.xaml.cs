@@ -21,7 +21,6 @@ using Microsoft.Win32;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using RenraVik.Core;
-using RenraVik.Core.Inks;
 using RenraVik.Pdf;
 using RenraVik.Workflow;
 using WpfButton=System.Windows.Controls.Button;
@@ -36,7 +35,9 @@ public partial class MainWindow:Window{
 /// Serialized workspace record. Format and Version must equal "RenraVik desktop workspace" and 1
 /// on read. Favourites may be null, as the built-in fallback layouts pass.
 /// </summary>
+#if false // repeat of record DesktopWorkspaceFile; MainWindow.18.xaml.cs holds the one built, with defaults
 internal sealed record DesktopWorkspaceFile(string Format,int Version,double Width,double Height,bool ShowPagePanel,double PagePanelWidth,double InspectorWidth,double ThumbnailHeight,int View,string Tab,bool Hints,double NumberStep,string[] Favourites);
+#endif
 /// <summary>
 /// When the window is maximized or minimized, RestoreBounds is stored so the normal size comes
 /// back. A selected tab with a null header is saved as "Layout". If no TabItem is selected,
@@ -113,7 +114,9 @@ internal void SetPreferenceSavingMode(bool automatic)=>AcceptPreferences(program
 /// Depth-first pre-order walk of the logical tree. Children that are not DependencyObjects, such as
 /// plain string content, are skipped.
 /// </summary>
+#if false // repeat of LogicalDescendants (MainWindow.18.xaml.cs)
 static IEnumerable<DependencyObject> LogicalDescendants(DependencyObject root){foreach(var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>()){yield return child;foreach(var nested in LogicalDescendants(child))yield return nested;}}
+#endif
 /// <summary>
 /// Titles are matched ordinally against button content, including access-key underscores and
 /// ellipses. In the office edition every toolbar button not listed in autoHidden is collapsed. In

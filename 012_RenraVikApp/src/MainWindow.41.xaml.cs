@@ -127,8 +127,8 @@ public partial class MainWindow
         // A fresh preview against the new revision supplies the fingerprint the retry request
         // needs.
         JsonElement retryPreview = await jobs.ClientForVerification.CallAsync("packages.preview", new { jobId, expectedRevision = jobs.Viewed.Revision, name = "retry.renravikpack", packageBase64 = Convert.ToBase64String(package) });
-        var pending = new SharedPending("package", Guid.NewGuid().ToString("N"), jobs.WorkspaceId, jobId, jobs.Viewed.Revision, "Generated", "retry.renravikpack", Convert.ToBase64String(package), null, "", 0);
-        pending.PackageReviewFingerprint = retryPreview.GetProperty("reviewFingerprint").GetString();
+        var pending = new SharedPending("package", Guid.NewGuid().ToString("N"), jobs.WorkspaceId, jobId, jobs.Viewed.Revision, "Generated", "retry.renravikpack", Convert.ToBase64String(package), null, "", 0)
+            { PackageReviewFingerprint = retryPreview.GetProperty("reviewFingerprint").GetString() };
         // The request is persisted to the store before the check-in call is made directly through
         // the client. The server therefore accepts it while the window never sees the response,
         // which mimics a lost reply.

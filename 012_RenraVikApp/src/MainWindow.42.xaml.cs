@@ -244,7 +244,7 @@ public partial class MainWindow : Window
             window.ReviewAcknowledgement.IsChecked = true;
             // Starting from a custom width of 210, the check expects 211 after one NumericDown on
             // the width field, with the candidate and acknowledgement cleared.
-            NumericDown(window.WidthInput);
+            ClickNumericUp(window.WidthInput);
             Check(NearlyEqual(window.OptionsForCheck().WidthMm.Value, 211) && window.Prepared == null && !window.ApplyButton.IsEnabled && window.ReviewAcknowledgement.IsChecked == false, "Mouse spin control increases custom width and invalidates the previous candidate");
             // A non-finite width must fail inspection with a message mentioning "finite" and leave
             // the job hash unchanged.

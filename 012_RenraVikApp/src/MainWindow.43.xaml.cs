@@ -24,6 +24,9 @@ public partial class MainWindow
 {
  async Task ver(string evidence){
   Directory.CreateDirectory(evidence);var checks=new List<string>();
+  void fvg(bool ok,string name){if(!ok)throw new InvalidOperationException(name);checks.Add(name);}
+  // A refused Apply raises the product's LayoutException and leaves the job and history as they were.
+  async Task fvh(Func<Task> apply,string name){var sha=RequireJob().Sha256;int undo=history.UndoCount;try{await apply();}catch(LayoutException){fvg(RequireJob().Sha256==sha&&history.UndoCount==undo,name);return;}throw new InvalidOperationException(name);}
   var source=Path.Combine(evidence,"thin-line-source.pdf");
   using(var document=new PdfDocument()){
    document.Options.ColorMode=PdfColorMode.Undefined;

@@ -27,7 +27,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shell;
-using Windows.Printing.Workflow;
 using RenraVik.Pdf;
 using Microsoft.Win32;
 
@@ -175,14 +174,14 @@ public partial class MainWindow : Window
             uiChecks.Check(jobTimeline!.TryCapturedCommandAsset(commands!.Length-1, out var savedMergeBytes) &&
                 savedMergeBytes!.SequenceEqual(mergeBytes), "Job history retains exact merge asset bytes");
             var jobPath = Path.Combine(output, "variable-data.renravikjob");
-            SavedJob.Save(jobPath, RequireJob(), ReadSettings(), commands!, jobTimeline, captureToolState: true);
-            var reopenedState = SavedJob.Open(jobPath, captureToolState: true);
+            SavedJob.Save(jobPath, RequireJob(), ReadSettings(), commands!, jobTimeline, validateLayout: true);
+            var reopenedState = SavedJob.Open(jobPath, validateLayout: true);
             uiChecks.Check(reopenedState.Job.Sha256 == prepared.Document.Sha256 && reopenedState.State.Timeline != null,
                 "Saved job round-trip retains exact merged result and history");
             var mergedRecipe = jobTimeline!.ToRecipe("Repeat captured merge");
             // Replaying the recipe on the original template must reproduce the four-page sequence
             // of the prepared document.
-            uiChecks.Check(SavedJob.Play(originalJob, mergedRecipe, usedCorrection: true).Pages.Count == 4,
+            uiChecks.Check(SavedJob.Play(originalJob, mergedRecipe, validateLayout: true).Pages.Count == 4,
                 "Retained merge exports a usable sequence for captured-data repeat output");
             // Undo must return the template hash with its approval, and Redo must return the
             // merged hash without the approval.

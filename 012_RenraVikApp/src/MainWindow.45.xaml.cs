@@ -135,14 +135,14 @@ public partial class MainWindow : Window
                 await RestoreAsync(history.Undo(committed)!); Check(RequireJob().Sha256 == originalJob.Sha256, "Private Undo restores the exact original working source");
                 await RestoreAsync(history.Redo(committed)!); Check(RequireJob().Sha256 == prepared.Document.Sha256, "Redo restores the exact sanitized working PDF");
                 Check(File.ReadAllBytes(twoPageFixture).SequenceEqual(originalJob.SourceBytes()), "Original source file remains untouched throughout preparation, save and Apply");
-                await CaptureWindowAsync(window);
+                await CaptureWindowAsync(window, output, "vector-redaction-applied");
                 // The single-page sample is written to disk because LoadPdfAsync opens it by path.
                 var unsupportedDoc = DocumentTools.Sample(1, 100, 120, Path.Combine(output, "unsupported-source.pdf")); File.WriteAllBytes(unsupportedDoc.SourcePath, unsupportedDoc.SourceBytes());
                 ApplySettings(new LayoutSettings()); await LoadPdfAsync(unsupportedDoc.SourcePath); var unsupported = CreateVectorRedactionWindow(); windows.Add(unsupported); unsupported.Show(); await unsupported.Ready;
                 Check(unsupported.Inspection?.CanPrepare == false && unsupported.Prepared is null && unsupported.ApplyButton.IsEnabled == false, "Unsupported arbitrary-PDF content is visibly held with no raster fallback or partial recipient");
-                await CaptureWindowAsync(unsupported);
+                await CaptureWindowAsync(unsupported, output, "vector-redaction-unsupported");
                 // This window is closed as soon as it is shown, to capture the cancelled case.
-                var cancelled = CreateVectorRedactionWindow(); windows.Add(cancelled); cancelled.Show(); cancelled.Close(); await CaptureWindowAsync(cancelled);
+                var cancelled = CreateVectorRedactionWindow(); windows.Add(cancelled); cancelled.Show(); cancelled.Close(); await CaptureWindowAsync(cancelled, output, "vector-redaction-cancelled");
                 // failed = 0 is only reached when every step above completed without throwing.
                 File.WriteAllText(result, JsonSerializer.Serialize(new { passed = checks.Count, failed = 0, checks }, new JsonSerializerOptions { WriteIndented = true }));
             }
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         catch (Exception captureFailure) { failure = captureFailure; }
 
         // Remaining visible windows are captured whether or not the run failed.
-        foreach (var shown in windows.Where(w => w.IsVisible)) await CaptureWindowAsync(shown);
+        foreach (var shown in windows.Where(w => w.IsVisible)) await CaptureWindowAsync(shown, output, "open-window-" + windows.IndexOf(shown));
         // ExceptionDispatchInfo rethrows the parked exception with its original stack trace.
         if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
     }

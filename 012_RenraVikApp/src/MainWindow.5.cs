@@ -188,7 +188,7 @@ public partial class MainWindow : Window {
                 detail.Text = "Select an applied step to inspect or edit its complete stored descriptor.";
                 return;
             }
-            detail.Text = $"{draft[index].Kind}\n{CommandTimelineStep.Precise(draft[index])}";
+            detail.Text = $"{draft[index].Name}\n{JsonSerializer.Serialize(draft[index], new JsonSerializerOptions { WriteIndented = true })}";
         }
         // Copies the draft before editing so the change can be classified afterwards. Step 0 gets
         // a fixed setup note; every other step gets a note from DescribeCollectionSetup built from
@@ -198,7 +198,7 @@ public partial class MainWindow : Window {
             if (index < 0) { detail.Text = "Select a step to edit."; return; }
             var draftsBeforeEdit = draft.ToList();
             var setup = index == 0 ? "Original input will be used by downstream steps." : DescribeCollectionSetup(draft, index);
-            var result = StepSettingsWindow.Show(window, CommandTimelineStep.Definition(draft[index]), setup);
+            var result = StepSettingsWindow.Show(window, draft[index], setup);
             // A null result means the settings dialog was cancelled, and the draft stays
             // unchanged.
             if (result == null) return;
@@ -249,8 +249,9 @@ public partial class MainWindow : Window {
         AddAction("Save reusable sequence…", () => {
             RequireJob();
             if (draft.Count == 0) throw new LayoutException("Add at least one step before saving a sequence.");
-            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Template|*" + TimelineTemplateStore.Extension };
-            if (dialog.ShowDialog(window) == true) TimelineTemplateStore.Save(dialog.FileName, 1, CommandTimelineStep.ProductionOptions(captured.Layout), TimelineInputPresets.Sequence(draft));
+            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "RenraVik sequence (*.renravikseq)|*.renravikseq" };
+            // The draft is replayed so the sequence holds only reusable commands (JobTimeline.ToRecipe refuses captured-only steps).
+            if (dialog.ShowDialog(window) == true) RecipeFiles.Save(dialog.FileName, JobTimeline.Reapply(retained, draft, captured.Document, captured.Layout).Timeline.ToRecipe(System.IO.Path.GetFileNameWithoutExtension(dialog.FileName)) with { Layout = captured.Layout });
             return Task.CompletedTask;
         });
         // Unticking disables apply, and ticking enables it only while a candidate exists.
@@ -352,7 +353,7 @@ public partial class MainWindow : Window {
             result = JsonSerializer.Deserialize<LayoutSettings>(EditNode(settings, typeof(LayoutSettings), fields));
             // Index i pairs each field dictionary with the sheet edit it was built from, because
             // sheetFields was filled in the same order as settings.SheetEdits.
-            if (sheetFields.Count > 0) result = result!.Value with { SheetEdits = sheetFields.Select((f, i) => JsonSerializer.Deserialize<SheetEdit>(EditNode(settings.SheetEdits![i], typeof(SheetEdit), f))!).ToArray() };
+            if (sheetFields.Count > 0) result = result! with { SheetEdits = sheetFields.Select((f, i) => JsonSerializer.Deserialize<SheetEdit>(EditNode(settings.SheetEdits![i], typeof(SheetEdit), f))!).ToArray() };
             window.DialogResult = true;
         } catch (Exception e) { status.Text = e.Message; } };
         window.ShowDialog();

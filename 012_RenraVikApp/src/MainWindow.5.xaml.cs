@@ -237,7 +237,7 @@ public partial class MainWindow
             // The check expects the left bleed to move from 3 to 3.5. Any edit must clear the
             // review, the candidate and the acknowledgement, so an edited plan can never be
             // applied.
-            FocusValue(window.LeftInput);
+            Plus(window.LeftInput);
             Check(Near(window.OptionsForCheck().BleedLeftMm, 3.5) && window.Prepared is null
                 && window.Review is null && !window.ApplyButton.IsEnabled
                 && window.ReviewAcknowledgement.IsChecked == false,
@@ -298,7 +298,7 @@ public partial class MainWindow
                 "Centred placement keeps physical trim size and computes separate mixed-page offsets");
             // The navigator is still on page 4, so top-left keeps that page's centred rectangle at
             // 20, 25.
-            window.SetPlacementForCheck(DrawPagePlacement.TopLeft);
+            window.SetPlacementForCheck((int)DrawPagePlacement.TopLeft);
             Check(Near(window.OptionsForCheck().XMm, 20)
                 && Near(window.OptionsForCheck().YMm, 25)
                 && window.PlacementNote.Contains("top-left"),
@@ -327,7 +327,7 @@ public partial class MainWindow
             // The preset is saved first. Trying to save over the fixture PDF must throw, and
             // Task.Run lets the assertion await that synchronous failure.
             window.SetOptionsForCheck(compact); window.SaveSettings(presetPath);
-            await AssertRejectsAsync(
+            await ExpectReject(
                 () => Task.Run(() => window.SaveSettings(path)),
                 "Saving reusable settings cannot overwrite a protected source file");
             window.SetOptionsForCheck(compact with { WidthMm = 95, Pages = "2" });
@@ -340,13 +340,13 @@ public partial class MainWindow
 
             // Index 0 selects beginner mode. A 30 × 40 trim with 3 mm bleed gives a 36 × 46 outer
             // page, which is below 50 mm, so apply stays unavailable.
-            ExperienceInput.SelectedIndex = 0; await WaitAsync();
+            ExperienceInput.SelectedIndex = 0; await RunAsync();
             window.SetOptionsForCheck(compact with { WidthMm = 30, HeightMm = 40 });
             await window.InspectAsync();
             Check(window.Review is not null && window.Status.Contains("50–450")
                 && !window.ApplyButton.IsEnabled,
                 "Beginner limits are explained against the outer page dimensions");
-            ExperienceInput.SelectedIndex = 2; await WaitAsync();
+            ExperienceInput.SelectedIndex = 2; await RunAsync();
 
             // Prepares a candidate first; the rotation then changes the working job underneath it,
             // so applying the older candidate must be rejected.
@@ -359,7 +359,7 @@ public partial class MainWindow
                 RequireJob(), changed, "Generated draw-page stale fixture",
                 [new ToolRequest("rotate", "1", 90, 0, 0, 0, "", "", 0)]);
             window.ReviewAcknowledgement.IsChecked = true;
-            await AssertRejectsAsync(window.ApplyAsync, "A changed working source rejects the older exact candidate");
+            await ExpectReject(window.ApplyAsync, "A changed working source rejects the older exact candidate");
 
             // Rebind to the previous source, complete the coherent modal and commit.
             await RestoreAsync(history.Undo(committed));

@@ -219,7 +219,7 @@ public partial class MainWindow
     /// </summary>
     internal async Task ExportDrawPageImageAsync(PdfJob source, int pageIndex)
     {
-        Window dialog = new() { Owner = OwnedWindows.OfType<DrawPageWindow>().FirstOrDefault() ?? this, Title = "Export reviewed page as PNG", Width = 485, Height = 310, Background = Brushes.White, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        Window dialog = new() { Owner = (Window?)OwnedWindows.OfType<DrawPageWindow>().FirstOrDefault() ?? this, Title = "Export reviewed page as PNG", Width = 485, Height = 310, Background = Brushes.White, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         StackPanel stack = new() { Margin = new Thickness(20) }; dialog.Content = stack;
         stack.Children.Add(new TextBlock { Text = "Export this reviewed page including its bleed as RGB pixels on white. Text and vectors become pixels in this image only. The PDF working copy retains its vectors.", TextWrapping = TextWrapping.Wrap });
         ComboBox dpi = new() { ItemsSource = new[] { 150, 300, 600 }, SelectedIndex = 1, Margin = new Thickness(0, 10, 0, 10) };
@@ -277,7 +277,7 @@ public partial class MainWindow
         PngBitmapEncoder encoder = new(); encoder.Frames.Add(BitmapFrame.Create(image));
         using (FileStream output = File.Create(path)) encoder.Save(output);
         byte[] original = File.ReadAllBytes(path);
-        ImagePage page = ImagePageFiles.Capture(path);
+        CapturedImagePage page = ImagePageFiles.Capture(path);
         Check("Import retains the encoded pixel dimensions", page.Pixels.PixelWidth == 480 && page.Pixels.PixelHeight == 600);
         // 480 px at 120 dpi is 4 inches, which is 101.6 mm. 600 px is 5 inches, which is 127 mm.
         Check("Image resolution supplies physical page dimensions", Math.Abs(page.WidthMm - 101.6) < .05 && Math.Abs(page.HeightMm - 127) < .05);
@@ -325,7 +325,7 @@ public partial class MainWindow
         // At 600 dpi, a 2000 mm side would need about 47,244 px. Export must throw rather than
         // lower the resolution.
         PdfJob huge = ImagePageFiles.Create(page, 2000, 2000);
-        await Held(() => ImagePageFiles.ExportPngAsync(huge, 0, 600, huge.BaseOutputPath(OutputRole.ImageExport, "png")), "Oversized image export is held rather than silently reducing resolution");
+        await Held(() => ImagePageFiles.ExportPngAsync(huge, 0, 600, Path.Combine(evidence, "oversized-image-export.png")), "Oversized image export is held rather than silently reducing resolution");
         await CaptureWorkshopAsync((FrameworkElement)Content, Path.Combine(evidence, "99-image-page-preview.png"));
         File.WriteAllText(Path.Combine(evidence, "image-pages-ui-results.json"), System.Text.Json.JsonSerializer.Serialize(new { passed = checks.Count, failed = 0, checks }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
     }

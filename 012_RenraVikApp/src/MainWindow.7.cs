@@ -80,7 +80,7 @@ public partial class MainWindow : Window
                 if (!pagesOnly)
                 {
                     var preview=MouseMenus.Group(menu,"Preview & zoom");
-                    Item(preview,"Document window…",OpenDocumentView);
+                    Item(preview,"Document window…",() => OpenDocumentView());
                     if (!ProductContext.IsOffice) Item(preview, "Renravik", () => PreviewViewInput.SelectedIndex = 0, loaded);
                     Item(preview, "Source page", () => PreviewViewInput.SelectedIndex = 1, loaded);
                     Item(preview, "Zoom in", () => ZoomInClick(this, new RoutedEventArgs()), loaded);
@@ -340,8 +340,8 @@ public partial class MainWindow : Window
         OrientationInput.SelectedIndex = s.SheetWidth > s.SheetHeight ? 1 : 0; SelectPaper(s.SheetWidth, s.SheetHeight);
         ModeInput.SelectedIndex = (int)s.Mode; RotationInput.SelectedIndex = s.Rotation / 90; BoxInput.SelectedIndex = (int)s.Box; ScaleInput.SelectedIndex = (int)s.Scaling;
         CropInput.IsChecked = s.CropMarks; RegistrationInput.IsChecked = s.RegistrationMarks; LabelInput.IsChecked = s.SheetLabel;
-        // Rows and columns are left editable for every mode except SheetwiseNonRepeat and Manual.
-        RowsInput.IsEnabled = ColumnsInput.IsEnabled = s.Mode is not LayoutMode.SheetwiseNonRepeat and not LayoutMode.Manual;
+        // Rows and columns are left editable for every mode except Booklet and Manual.
+        RowsInput.IsEnabled = ColumnsInput.IsEnabled = s.Mode is not LayoutMode.Booklet and not LayoutMode.Manual;
         SetModeAvailability((int)s.Mode); DuplexInput.SelectedIndex = (int)s.Duplex; SignatureInput.Text = s.SignaturePages.ToString(); CreepInput.Text = s.Creep.ToString(System.Globalization.CultureInfo.CurrentCulture);
         BleedInput.Text = s.Bleed.ToString(System.Globalization.CultureInfo.CurrentCulture);
         IncludeInfoInput.IsChecked = s.IncludeLayoutInfo; RightBindingInput.IsChecked = s.RightBinding; RepeatAllInput.IsChecked = s.RepeatAll;

@@ -101,15 +101,15 @@ public partial class MainWindow : Window
             ImageWorkshop.SavePdf(prepared, Path.Combine(output, "contact-" + id + ".pdf"));
         }
         ShouldFail(() => ImageWorkshop.Prepare(project with { Options = project.Options with { Dpi = 0 } }), "zero DPI rejected");
-        ShouldFail(() => ImageWorkshop.Prepare(project with { Options = project.Options with { Columns = 20, Rows = 20, MarginMillimetres = 100 } }), "impossible contact geometry rejected");
-        ShouldFail(() => ImageWorkshop.Prepare(project with { Options = project.Options with { CaptionPoints = 100, ContactGapMillimetres = 100 } }), "caption overflow rejected rather than clipped");
+        ShouldFail(() => ImageWorkshop.Prepare(project with { Options = project.Options with { Columns = 20, Rows = 20, Margin = 100 } }), "impossible contact geometry rejected");
+        ShouldFail(() => ImageWorkshop.Prepare(project with { Options = project.Options with { Gap = 100 } }), "caption overflow rejected rather than clipped");
         ShouldFail(() => ImageWorkshop.Prepare(project, new CancellationToken(true)), "cancelled preparation rejected");
-        // Passes 5001 copies of one path, one more than FromFiles is expected to accept.
-        ShouldFail(() => ImageWorkshop.FromFiles(Enumerable.Repeat(Path.Combine(output, "tall-page.png"), 5001)), "oversized image count rejected");
+        // Passes 5001 copies of one image, more than a project may hold.
+        ShouldFail(() => ImageWorkshop.Validate(project with { Assets = Enumerable.Repeat(project.Assets[0], 5001).ToArray() }), "oversized image count rejected");
         // Overwrites four bytes at offset 16 with 100000 (big-endian), so the encoded header
         // claims an oversized image that Inspect must reject before decoding.
         var huge = (byte[])project.Assets[0].Bytes.Clone(); System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(huge.AsSpan(16, 4), 100_000);
-        ShouldFail(() => ImageWorkshop.Inspect(new ImageWorkshop.Asset("huge.png", huge)), "oversized encoded header rejected before image decode");
+        ShouldFail(() => ImageWorkshop.Inspect(new ImageWorkshop.Asset("huge.png", "", huge), 1), "oversized encoded header rejected before image decode");
         // Saving twice to the same path must keep the previous file as a .bak copy.
         var path = Path.Combine(output, "test.imagework.json"); ImageWorkshop.SaveProject(path, project); ImageWorkshop.SaveProject(path, project); Check(File.Exists(path + ".bak"), "project replacement retains backup");
         var fresh = Path.Combine(output, "fresh"); Directory.CreateDirectory(fresh); File.Copy(path, Path.Combine(fresh, "portable.imagework.json"));
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
         var beforeLanguage = work.ProjectForCheck().Assets.Select(a => a.Caption).ToArray();
         foreach (var code in new[] { "en", "de", "fr", "es", "it", "pt" })
         {
-            DesktopLanguage.Set(code, remember: false);
+            DesktopLanguage.Set(code, save: false);
             work.UpdateLayout();
             Check(work.Title == DesktopLanguage.TranslateIn("Images and contact sheets", code), "native window language " + code);
             // Captions are authored text and must be identical before and after each language
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         }
         // Resets to English so the later button lookups by English captions, such as "Apply to
         // job", still match.
-        DesktopLanguage.Set("en", remember: false);
+        DesktopLanguage.Set("en", save: false);
         work.Close();
         // Checks both the in-memory host job and a fresh open of the fixture file against the hash
         // taken at the start.

@@ -293,7 +293,7 @@ public partial class MainWindow
                     && window.Status.Text.Contains("Captured"),
                 "Choosing an installed static TTF captures bytes and requires a fresh review",
                 checks);
-            await ClickReadyAsync(window, window.ReviewButton);
+            await PressOcrFontAsync(window, window.ReviewButton);
             ReadCheck(window.Prepared != null && window.Report?.CanApply == true
                     && window.HasPreview,
                 "Actual broader-font review produces both native PDF previews", checks);
@@ -324,7 +324,7 @@ public partial class MainWindow
             File.WriteAllText(Path.Combine(evidence, "ui-ocr-font-report.json"),
                 JsonSerializer.Serialize(window.Report));
             window.Acknowledge.IsChecked = true;
-            await ClickReadyAsync(window, window.ApplyButton);
+            await PressOcrFontAsync(window, window.ApplyButton);
             ReadCheck(!window.IsVisible
                     && RequireJob()!.Sha256 == expected
                     && history.UndoCount == undoBefore + 1,
@@ -370,11 +370,11 @@ public partial class MainWindow
             stale.Show();
             await stale.Ready;
             await stale.SelectFontAsync(font);
-            await ClickReadyAsync(stale, stale.ReviewButton);
+            await PressOcrFontAsync(stale, stale.ReviewButton);
             stale.Acknowledge.IsChecked = true;
             await CreateSampleAsync(1, 148, 210);
             string changed = RequireJob()!.Sha256;
-            await ClickReadyAsync(stale, stale.ApplyButton);
+            await PressOcrFontAsync(stale, stale.ApplyButton);
             ReadCheck(stale.IsVisible && stale.Status.Text.Contains("changed")
                     && RequireJob()!.Sha256 == changed,
                 "Source replacement blocks a previously reviewed font layer", checks);
@@ -385,7 +385,7 @@ public partial class MainWindow
             invalid.Show();
             await invalid.Ready;
             await invalid.SelectFontAsync(font);
-            await ClickReadyAsync(invalid, invalid.ReviewButton);
+            await PressOcrFontAsync(invalid, invalid.ReviewButton);
             string generated = Path.Combine(evidence, "invalid-font.ttf");
             File.WriteAllText(generated, "generated invalid TTF");
             try
@@ -400,7 +400,7 @@ public partial class MainWindow
                     && !invalid.ApplyButton.IsEnabled,
                 "Invalid replacement choice clears stale after-preview and prepared layer",
                 checks);
-            await ClickReadyAsync(invalid, invalid.ReviewButton);
+            await PressOcrFontAsync(invalid, invalid.ReviewButton);
             ReadCheck(invalid.Prepared == null
                     && invalid.Status.Text.Contains("not been captured"),
                 "Failed font selection cannot silently fall back to Noto",

@@ -16,6 +16,7 @@ using System.Text.Json;
 using RenraVik.Core;
 using RenraVik.Pdf;
 namespace RenraVik.App;
+using Control = System.Windows.Controls.Control;
 
 public partial class MainWindow : Window
 {
@@ -154,7 +155,7 @@ public partial class MainWindow : Window
         await OpenAssembledDocumentAsync(assembled);
         // The assembled document opens as a third tab in booklet fold-and-saddle mode, leaving the
         // cover and body tabs open.
-        Check(documents.Count == 3 && RequireJob().Sha256 == assembled.Document.Sha256 && ReadSettings().Mode == LayoutMode.BookletFoldAndSaddle, "Assembly opens in its own booklet tab while retaining both originals");
+        Check(documents.Count == 3 && RequireJob().Sha256 == assembled.Document.Sha256 && ReadSettings().Mode == LayoutMode.Booklet, "Assembly opens in its own booklet tab while retaining both originals");
         var assembledId = activeDocument!.Value;
         File.WriteAllBytes(Path.Combine(output, "assembled-reading.pdf"), assembled.Document.SourceBytes());
         File.WriteAllBytes(Path.Combine(output, "assembled-imposed.pdf"), imposed!);
@@ -317,18 +318,17 @@ public partial class MainWindow : Window
             LayoutFixButtons.Children.Add(upgrade);
         }
         // A manual-pages layout with no items offers to place the currently selected source page.
-        if (settings is { Mode: LayoutMode.ManualPages, ManualItems.Length: 0 })
+        if (settings is { Mode: LayoutMode.Manual, ManualItems.Length: 0 })
         {
             Button addPage = new() { Content = "Add selected page", Padding = new(8, 4, 8, 4), Margin = new(0, 2, 8, 2), ToolTip = "Places the selected source page on this sheet." };
-            addPage.Click += (_, _) => { PagesInput.Text = LayoutDiagnostics.SelectedPageText(job?.Pages ?? Array.Empty<SourcePage>(), selectedPage); ApplySettings(ReadSettings()); _=RefreshPreviewAsync(); };
+            addPage.Click += (_, _) => AddManual(sideIndex);
             LayoutFixButtons.Children.Add(addPage);
         }
         if (committed != null)
         {
             Button restore = new() { Content = "Restore last valid layout", Padding = new(8, 4, 8, 4), Margin = new(0, 2, 8, 2), ToolTip = "Keeps the current PDF and restores the last working layout settings." };
-            // Restoring passes the committed snapshot with its plate cache and keeps the current
-            // PDF.
-            restore.Click += (_, _) => _ = RestoreAsync(committed, committed.PlateCache);
+            // Restoring the committed snapshot keeps the current PDF.
+            restore.Click += (_, _) => _ = RestoreAsync(committed);
             LayoutFixButtons.Children.Add(restore);
         }
         string? fieldName = problem.Field;
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
             sourceOnScreenKey = null;
             // Sheet view needs both a plan and a preview document to navigate. Without them, a
             // stored layout problem is shown again instead.
-            if (plan != null && previewDocument != null) await NavigateAsync();
+            if (plan != null && previewDocument != null) await ShowSideAsync();
             else if (lastLayoutProblem != null) LayoutErrorPanel.Visibility = Visibility.Visible;
         }
         // UpdateLayout forces WPF's measure and arrange passes right away, so fitting uses the

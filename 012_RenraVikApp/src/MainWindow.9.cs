@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             await window.Ready;
             Check(window.FindFontsButton.IsEnabled && window.FindFontsButton.ToolTip.ToString()!.Contains("No text leaves"),
                 "Explicit local-font search is available with privacy and limit hover guidance");
-            await ClickAndWaitAsync(window, window.FindFontsButton);
+            await ClickOcrFontAsync(window, window.FindFontsButton);
             Check(window.SearchResult?.Candidates.Length == 2 && window.SearchResult.Candidates[0].Path == malgun &&
                 window.Suggestions.Items.Count == 2,
                 "Actual Find button presents ranked candidates from inspected font bytes");
@@ -86,11 +86,11 @@ public partial class MainWindow : Window
                 "Selected row explains actual coverage and embedding rights before capture");
             window.UpdateLayout();
             await CaptureWorkshopAsync((FrameworkElement)window.Content, Path.Combine(evidence, "84-ocr-font-suggestions.png"));
-            await ClickAndWaitAsync(window, window.UseFontButton);
+            await ClickOcrFontAsync(window, window.UseFontButton);
             Check(!window.SearchPanel.IsExpanded && window.Prepared == null && !window.ApplyButton.IsEnabled &&
                 window.Status.Text.Contains("nothing has been applied"),
                 "Using a suggestion captures its matching font but still requires explicit full review");
-            await ClickAndWaitAsync(window, window.ReviewButton);
+            await ClickOcrFontAsync(window, window.ReviewButton);
             Check(window.Prepared != null && window.HasPreview && window.Report.CanApply &&
                 window.Prepared.Record.Font.Sha256 == window.SearchResult!.Candidates[0].FontSha256,
                 "Complete text and actual before/after PDF are reviewed against the chosen captured font");
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
             // result can be compared with it.
             string expected = window.Prepared.Document.Sha256;
             window.Acknowledge.IsChecked = true;
-            await ClickAndWaitAsync(window, window.ApplyButton);
+            await ClickOcrFontAsync(window, window.ApplyButton);
             Check(RequireJob().Sha256 == expected && history.UndoCount == historyCount + 1,
                 "Only acknowledged Apply commits one Undo entry");
             // Undo and Redo work on the shared history with committed as the current state, and
@@ -128,14 +128,14 @@ public partial class MainWindow : Window
             OcrFontWindow cancel = new(this, RequireJob(), record) { FontPaths = BlockingFonts };
             cancel.Show();
             await cancel.Ready;
-            ClickButton(cancel.FindFontsButton);
+            Click(cancel.FindFontsButton);
             // Waits off the UI thread so the dispatcher stays free to run the search window;
             // returns false if the search has not started after 30 seconds.
             bool running = await Task.Run(() => started.Wait(TimeSpan.FromSeconds(30)));
             Check(running && cancel.CancelSearchButton.IsEnabled, "A running search exposes a working cancel control");
             // The cancel click comes before resume is released, so cancellation happens while the
             // scan is still blocked.
-            ClickButton(cancel.CancelSearchButton);
+            Click(cancel.CancelSearchButton);
             resume.Set();
             await cancel.LastOperation;
             Check((cancel.SearchResult?.Cancelled ?? false) && cancel.Suggestions.Items.Count == 0 &&
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
             OcrFontWindow stale = new(this, RequireJob(), record) { FontPaths = BlockingFonts };
             stale.Show();
             await stale.Ready;
-            ClickButton(stale.FindFontsButton);
+            Click(stale.FindFontsButton);
             if (!await Task.Run(() => started.Wait(TimeSpan.FromSeconds(30))))
                 throw new Exception("Search did not start");
             // Replaces the job while the search is blocked; the new hash is kept so the test can
@@ -169,12 +169,12 @@ public partial class MainWindow : Window
             OcrFontWindow staleChoice = new(this, RequireJob(), record) { FontPaths = () => [noto, malgun] };
             staleChoice.Show();
             await staleChoice.Ready;
-            await ClickAndWaitAsync(staleChoice, staleChoice.FindFontsButton);
+            await ClickOcrFontAsync(staleChoice, staleChoice.FindFontsButton);
             staleChoice.Suggestions.SelectedIndex = 0;
             // This time the source changes after the search has finished but before Use is
             // clicked, so completed suggestions must be discarded.
             await CreateSampleAsync(1, 148, 210);
-            await ClickAndWaitAsync(staleChoice, staleChoice.UseFontButton);
+            await ClickOcrFontAsync(staleChoice, staleChoice.UseFontButton);
             Check(staleChoice.SearchResult == null && staleChoice.Suggestions.Items.Count == 0 &&
                 staleChoice.Prepared == null && staleChoice.SearchStatus.Text.Contains("discarded"),
                 "A later source change clears already-completed suggestions before candidate selection");
@@ -188,16 +188,16 @@ public partial class MainWindow : Window
             OcrFontWindow modified = new(this, RequireJob(), record) { FontPaths = () => [copy] };
             modified.Show();
             await modified.Ready;
-            await ClickAndWaitAsync(modified, modified.FindFontsButton);
+            await ClickOcrFontAsync(modified, modified.FindFontsButton);
             modified.Suggestions.SelectedIndex = 0;
             // Overwrites the ranked candidate with different bytes after the search and selection,
             // before it is used.
             File.Copy(malgun, copy, true);
-            await ClickAndWaitAsync(modified, modified.UseFontButton);
+            await ClickOcrFontAsync(modified, modified.UseFontButton);
             Check(modified.Prepared == null && !modified.ApplyButton.IsEnabled &&
                 modified.Status.Text.Contains("changed since the search"),
                 "A font changed after inspection cannot silently substitute for the ranked candidate");
-            await ClickAndWaitAsync(modified, modified.ReviewButton);
+            await ClickOcrFontAsync(modified, modified.ReviewButton);
             Check(modified.Prepared == null && modified.Status.Text.Contains("changed since the search"),
                 "Changed candidate stays held through Review until a fresh choice");
             await CloseAsync(modified);
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
             OcrFontWindow closing = new(this, RequireJob(), record) { FontPaths = BlockingFonts };
             closing.Show();
             await closing.Ready;
-            ClickButton(closing.FindFontsButton);
+            Click(closing.FindFontsButton);
             if (!await Task.Run(() => started.Wait(TimeSpan.FromSeconds(30))))
                 throw new Exception("Search did not start");
             // Closes while the scan is blocked, and only then releases it, so the search finishes
@@ -269,9 +269,9 @@ public partial class MainWindow : Window
             {
                 System.Windows.Controls.Button button = new()
                 {
-                    Content = $"{OfficeCopy.PrimarySymbol} {Language.Text(label)}",
+                    Content = $"{OfficeCopy.PrimarySymbol} {SharedDesktop.DesktopLanguage.Translate(label)}",
                     Margin = new Thickness(0, 0, 6, 4), MinHeight = 26,
-                    Padding = new Thickness(8, 2, 8, 2), ToolTip = Language.Text(label)
+                    Padding = new Thickness(8, 2, 8, 2), ToolTip = SharedDesktop.DesktopLanguage.Translate(label)
                 };
                 button.Click += (_, __) => action();
                 actions.Children.Add(button);

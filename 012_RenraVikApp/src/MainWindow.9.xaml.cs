@@ -29,7 +29,7 @@ public partial class MainWindow : Window
     /// Clears the canvas and rebuilds every overlay, so it can run after any change. It returns
     /// early while Guides is null, when no job is loaded, or, in sheet view, when no plan exists.
     /// </summary>
-    void DrawAllOverlays()
+    internal void DrawGuides()
     {
         // For each ticked box kind, it finds the page's box, projects its bounds through the given
         // matrix with height r, and draws it dashed when the PDF left the box at its default (not
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         // check, where an unrelated source must not replay the review.
         ExperienceInput.SelectedIndex=2;var simpleSource=Path.Combine(output,"earlier.pdf");var earlier=DocumentTools.Sample(1,70,100,simpleSource);File.WriteAllBytes(simpleSource,earlier.SourceBytes());await LoadPdfAsync(simpleSource);RequireJob();var undo=history.UndoCount;
         var raw=File.ReadAllBytes(rawPath);
-        Expect(()=>LoadPdfAsync(rawPath,raw),"Interactive raw source remains rejected by default PDF import");
+        Expect(()=>LoadPdfAsync(rawPath),"Interactive raw source remains rejected by default PDF import");
         var candidate=await PdfFlattening.PrepareAsync(raw,rawPath,new(FlatteningMode.RequestedOutput,FlatteningAppearance.AsIs,300));
         await AcceptFlatteningAsync(candidate);
         Check(RequireJob().Sha256==candidate.Document.Sha256,"Flattening imports only exact reviewed admitted output");
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         var reopened=SavedJob.Open(saved);Check(reopened.Item2.Timeline!.ReadCapturedAsset(rawAsset).SequenceEqual(raw) && reopened.Item1.Sha256==candidate.Document.Sha256,"Saved job reopens exact raw asset and converted working revision");
         var package=Path.Combine(output,"flattened.renravikpack");SaveProductionPackage(package);var workflow=ProductionPackage.Open(package);
         Check(workflow.Manifest.Job.Timeline!.ReadCapturedAsset(rawAsset).SequenceEqual(raw),"Complete repeat package retains the private raw original");
-        Expect(()=>CaptureProof("0+CMYK+BLEED"),"New flattened revision cannot inherit an old proof approval");
+        Expect(()=>RecordProductionApproval("TEST CUSTOMER","0+CMYK+BLEED"),"New flattened revision cannot inherit an old proof approval");
         // The proof is rendered from the same working job and layout it is captured against, so
         // the approval is tied to that revision's hash.
         var working=RequireJob();var settings=ReadSettings();var options=new ProofOptions(72,30,true,false);
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
         Check(RequireJob().Sha256==grayCandidate.Document.Sha256 && history.UndoCount==undo+1,"Further raster conversion applies exact bytes in one Undo step");
         Check(!ApprovalCurrent && productionProof==null,"Further appearance revision clears old proof and approval");
         Check(jobTimeline.Steps.Length==2,"Applying retained candidate does not duplicate conversion steps");
-        Expect(()=>CaptureProof("0+CMYK+BLEED"),"Changed appearance requires another exact revision proof");
+        Expect(()=>RecordProductionApproval("TEST CUSTOMER","0+CMYK+BLEED"),"Changed appearance requires another exact revision proof");
         await RestoreAsync(history.Undo(committed));Check(RequireJob().Sha256==working.Sha256 && ApprovalCurrent,"Undo restores prior reviewed vector revision and exact proof approval");
         await RestoreAsync(history.Redo(committed));Check(!ApprovalCurrent && RequireJob().Sha256==grayCandidate.Document.Sha256,"Redo restores raster revision with approval hold");
         // Passing the earlier sample as the base makes the sources differ, so accepting must

@@ -222,8 +222,8 @@ internal sealed class SharedPdfPreview : Window
                     // The sheet size comes from the MediaBox and the trim size from the TrimBox,
                     // both in millimetres.
                     var page = document.Pages[index];
-                    (double sw, double sh) = page.Size(BoxKind.MediaBox, UnitSystem.Millimeters);
-                    (double tw, double th) = page.Size(BoxKind.TrimBox, UnitSystem.Millimeters);
+                    (double sw, double sh) = page.Size(BoxKind.MediaBox);
+                    (double tw, double th) = page.Size(BoxKind.TrimBox);
                     dimensions.Text = $"Page {index + 1} / {document.Pages.Count} · PDF sheet {sw:0.##} × {sh:0.##} mm · trim {tw:0.##} × {th:0.##} mm\nPreview only. Zoom is relative to fit; the saved PDF is unchanged.";
                 }
             }

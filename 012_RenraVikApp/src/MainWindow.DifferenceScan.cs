@@ -27,8 +27,10 @@ internal sealed partial class RevisionComparisonWindow
         leftZoom=new PreviewZoom(left);rightZoom=new PreviewZoom(right);
         // Two equal star columns split the width evenly around the auto-sized divider.
         var grid=new Grid(); grid.Resources[SystemColors.WindowBrushKey]=(Brush)Resources[SystemColors.WindowBrushKey];grid.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)});grid.ColumnDefinitions.Add(new(){Width=GridLength.Auto});grid.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)});
+        // Row 0 holds the page controls, row 1 the previews and divider, row 2 the rendering bar.
+        grid.RowDefinitions.Add(new(){Height=GridLength.Auto});grid.RowDefinitions.Add(new());grid.RowDefinitions.Add(new(){Height=GridLength.Auto});
         grid.Children.Add(panels);
-        var divider=new Border{Width=10,Background=(Brush)Resources[SystemColors.WindowBrushKey],Cursor=Cursors.SizeWE,Child=new Rectangle{Fill=(Brush)Resources["ThemeMutedBrush"],Width=2,HorizontalAlignment=System.Windows.HorizontalAlignment.Center}};Grid.SetColumn(divider,1);grid.Children.Add(divider);
+        var divider=new Border{Width=10,Background=(Brush)Resources[SystemColors.WindowBrushKey],Cursor=Cursors.SizeWE,Child=new Rectangle{Fill=(Brush)Resources["ThemeMutedBrush"],Width=2,HorizontalAlignment=System.Windows.HorizontalAlignment.Center}};Grid.SetColumn(divider,1);Grid.SetRow(divider,1);grid.Children.Add(divider);
         var nav = PageNavigator.Create(before.Pages.Count, after.Pages.Count); navigation = nav.State;
         // Every page change re-renders, and with rapid changes ShowPage's token leaves only the
         // newest result on screen.
@@ -38,8 +40,8 @@ internal sealed partial class RevisionComparisonWindow
         var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal }; row.Children.Add(PrefightControls.Label("CompanyPageMustBe", 0, System.Windows.Media.Brushes.Transparent) is Label label ? label : throw new Exception(ErrorText.InternalInvalid)); nav.Install(row, 0); number.Foreground=System.Windows.Media.Brushes.White;row.Children.Add(scan);row.Children.Add(sync); Grid.SetColumnSpan(row,3);grid.Children.Add(row);
         // Whichever zoom changes, the other matches it while the fit-together box, ticked by
         // default, stays ticked.
-        leftZoom.Changed+=()=>{if(sync.IsChecked==true)rightZoom.Match(leftZoom);};
-        rightZoom.Changed+=()=>{if(sync.IsChecked==true)leftZoom.Match(rightZoom);};
+        leftZoom.ViewChanged+=()=>{if(sync.IsChecked==true)rightZoom.Match(leftZoom);};
+        rightZoom.ViewChanged+=()=>{if(sync.IsChecked==true)leftZoom.Match(rightZoom);};
         highlight=new CheckBox{Style=PrefightControls.CheckBox("HighlightChanges"),Content=ResourceCache.String("HighlightChanges"),IsChecked=true};sizes=new TextBlock{Foreground=Brushes.White,FontFamily=new System.Windows.Media.FontFamily("SF Mono, Menlo, Consolas"),Margin=new Thickness(10,0,0,0),MaxWidth=700};
         status=new TextBlock{Text=ResourceCache.String("CompareCompletePages"),Foreground=Brushes.White,TextWrapping=System.Windows.TextWrapping.Wrap,MaxWidth=620,Margin=new Thickness(0,0,14,0)};
         var toolRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal }; toolRow.Children.Add(highlight);
@@ -51,7 +53,7 @@ internal sealed partial class RevisionComparisonWindow
         var resultsPanel=new DockPanel();var resultsLabel = PrefightControls.Label("DifferenceResults", 0, System.Windows.Media.Brushes.Transparent) is Label label2 ? label2 : throw new Exception(ErrorText.InternalInvalid); resultsPanel.Children.Add(resultsLabel);resultsPanel.Children.Add(results);
         DockPanel.SetDock(resultsPanel, Dock.Bottom);
         var function=new DockPanel();function.Children.Add(status);function.Children.Add(resultsPanel);
-        var workbench=new PreviewDockHost{TopLeft=sizes,TopRight=toolRow,BottomCenter=function};
+        var workbench=new PreviewDockHost{TopLeft=sizes,TopRight=toolRow,BottomCenter=function,Center=grid};
         Content=workbench;
         // Ready stays null until the window loads, then holds the first render.
         Loaded+=(_,__)=>Ready=ShowPage();

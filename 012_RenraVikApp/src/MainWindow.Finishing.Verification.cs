@@ -63,7 +63,7 @@ public partial class MainWindow
         // The stock matches the 450 × 320 sheet, so no size mismatch is reported until the taller
         // work-and-tumble sheet is used later.
         productionDetails = new ProductionDetails("FINISHING-TEST", "", "", "",
-            new StockProfile("Example SRA3", 450, 320, 120, 0.1, GrainDirection.Long, 0m, null),
+            new StockProfile("Example SRA3", 450, 320, 120, 0.1, GrainDirection.AlongWidth, 0m, null),
             null, null, null, null);
         CommitProductionDetails("Generated finishing stock");
         // Captured once so that later checks can confirm the guide is bound to these artwork bytes

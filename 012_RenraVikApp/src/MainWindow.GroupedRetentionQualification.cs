@@ -40,7 +40,7 @@ public partial class MainWindow : Window
             "", "", new("Fixture stock", 210, 297, 100, .1, GrainDirection.Unknown, 0),
             new("Fixture press", 20, 20, 330, 490, 0, 0, 0, 0, 40, 400, true, 5, 80, 1000, 1000),
             new(10, 1, 0, 3, 0, .01m, .05m, 0, 0, 20, 10, 0, 0, 0, "GBP")),
-            normalization: new(null, null, true, true, scope: "Generated retention qualification only; no physical printing."));
+            Policy: new(null, null, true, true, AcceptanceReason: "Generated retention qualification only; no physical printing."));
         // A new GUID folder per run keeps these queue roots apart from earlier runs and from the
         // input file.
         var root = Path.Combine(output, $"generated-{Guid.NewGuid():N}");

@@ -66,7 +66,7 @@ namespace RenraVik.App
 	                // The candidate is built from the fixture's own bytes and labelled as an
 	                // unchanged PDF, so only font inspection is exercised, with no window
 	                // involved.
-	                var snowbirdDocument = PdfJob.Open(ebook); var unembedded = ImportReviewFiles.InspectPdfFonts(new ImportCandidate(snowbirdDocument.SourceBytes(), ebook, snowbirdDocument, "Unchanged PDF"));
+	                var snowbirdDocument = PdfJob.Open(ebook); var unembedded = ImportReviewFiles.InspectPdfFonts(new ImportCandidate(snowbirdDocument.SourceBytes(), ebook, snowbirdDocument, "Unchanged PDF", [], false));
 	                Expect(unembedded.CustomerProofRequired && unembedded.Findings.Any(f=>f.Contains("Fonts not embedded")),
 	                    "Unembedded PDF fonts produce a specific warning and customer-proof hold");
 
@@ -79,7 +79,7 @@ namespace RenraVik.App
 	                    // empty or false options. This is why the expected page count is one for
 	                    // the workbook and two for the others.
 	                    var office = new OfficeImportOptions("Microsoft Office", name == "excel.xlsx" ? "2" : "", name == "excel.xlsx" ? 2 : 0, name == "excel.xlsx", false, false, false, false);
-	                    var conversion = await OfficeImportConverter.ConvertAsync(bytes, source, office);
+	                    var conversion = await OfficeImportConverter.ConvertAsync(bytes, source, office, CancellationToken.None);
 	                    var document = PdfJob.FromBytes(conversion.Pdf, source);
 	                    Expect(document.Pages.Count == (name == "excel.xlsx" ? 1 : 2), $"{name} uses native converter with expected pages and selected worksheet");
                     Expect(document.FontResources > 0, $"{name} preserves PDF text rather than rasterising whole pages");
@@ -161,9 +161,9 @@ namespace RenraVik.App
 	                ProductionPackage.Save(packagePath, job, null, ReadSettings(), commands, new ProductionDetails("","","","", null, null, null, null, null), null, null, jobTimeline);
 	                var package = ProductionPackage.Open(packagePath);
 	                Expect(package.Manifest.Job.Timeline != null && package.Manifest.Job.Commands.Any(c=>c.Kind=="reviewed-import"), "Shared job package retains import receipt and captured original history");
-	                // Setting OperatorNote first makes the job differ from the reviewed one, so
-	                // ApplyReviewedImport is expected to throw rather than replay.
-	                Throws(() => { job!.OperatorNote = "edited first"; ApplyReviewedImport(); }, "Reviewed import cannot silently replay on changed artwork");
+	                // Rotating a page first makes the artwork differ from the reviewed one, so replaying
+	                // the reviewed-import step is expected to throw.
+	                Throws(() => DocumentTools.Apply(DocumentTools.Apply(job!, new ToolRequest("rotate", "1", 90)), commands.Single(c => c.Kind == "reviewed-import")), "Reviewed import cannot silently replay on changed artwork");
 	                Expect(File.ReadAllBytes(plain).SequenceEqual(plainBytes), "All import/review operations preserve original PDF");
 
 	                // For Normal and then Maximized, owned, nested and modal windows are closed
@@ -198,13 +198,13 @@ namespace RenraVik.App
 	                // Goes through the real main-window opening path. The check expects the job
 	                // hash to match the plain sample bytes, exactly one reviewed-import command
 	                // and a one-step timeline.
-	                await ReopenArtAsync(true);
+	                await ReopenArtAsync(plain, true);
 	                Expect(job?.Sha256 == ProductionPackage.Hash(plainBytes) && commands.Single().Kind == "reviewed-import" && jobTimeline?.Steps.Length == 1,
 	                    "Real main opening adopts the reviewed PDF and retained import history");
 	                // The active hash and tab count are captured so the cancelled additional
 	                // import (false) can be shown to leave both unchanged.
 	                var activeHash = RequireJob().Sha256; var tabCount = documents.Count;
-	                await ReopenArtAsync(false);
+	                await ReopenArtAsync(plain, false);
 	                Expect(job?.Sha256 == activeHash && documents.Count == tabCount, "Cancelling real additional-document import restores the active job and tab count");
 	                // The help window is closed at once so it does not outlive the check.
 	                var help = OpenManual("guide-import-review"); Expect(help.CurrentId == "guide-import-review", "Import guide is available from the floating documentation window"); help.Close();

@@ -100,14 +100,15 @@ public partial class MainWindow
     internal async Task ApplyTapeAsync(string range)
     {
         PdfJob original = RequireJob();
-        int[] pages = original.ParsePageRange(range); int page = PageList.SelectedIndex;
+        int[] pages = RenraVik.Core.PageRange.Parse(range, original.Pages.Count); int page = PageList.SelectedIndex;
         // The drafts are recorded in history before masking, so Undo afterwards gets back the
         // draft set that was applied.
         tapeHistory.Push($"Apply {tapeDrafts.Length} tape rectangles", tapeDrafts);
         PageRectangle[] rects = [.. tapeDrafts.Where(t => t.Page == page).Select(t => t.Rectangle)];
-        // MaskPagesAsync returns a new job that replaces the field, and the preview reloads only
-        // if the shown page was masked.
-        job = await service.MaskPagesAsync(original, pages, rects);
+        // Each rectangle is one mask step over the range; the new job replaces the field, and the
+        // preview reloads only if the shown page was masked.
+        string masked = string.Join(",", pages.Select(p => p + 1));
+        job = await Task.Run(() => rects.Aggregate(original, (current, r) => DocumentTools.Apply(current, new ToolRequest("mask", masked, r.X, r.Y, r.Width, r.Height))));
         if (pages.Contains(page)) await ShowSourceAsync();
         SetStatus($"Masked {pages.Length} page(s). Tape is included in preview and imposition.");
     }

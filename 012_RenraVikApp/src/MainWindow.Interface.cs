@@ -26,7 +26,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Interchange;
+using DesktopInterchange;
 using RenraVik.Control;
 using RenraVik.Core;
 using RenraVik.Intake;

@@ -59,11 +59,11 @@ public partial class MainWindow
         ApplySettings(new());
         await LoadPdfAsync(source);
         await ApplyProductionLayout(new() { SheetWidth = 210, SheetHeight = 297, Rows = 1, Columns = 1,
-            Mode = LayoutMode.RepeatCells, Scaling = Scaling.Fit, Duplex = DuplexMode.Off }, "Generated quotation layout");
+            Mode = LayoutMode.Repeat, Scaling = Scaling.Fit, Duplex = DuplexMode.Off }, "Generated quotation layout");
         // These assumptions fix the production cost that every later figure is traced from: 4.20
         // at default terms.
         productionDetails = new ProductionDetails("QUOTE-TEST", "Example Customer", "", "", new(
-            "Example A4", 210, 297, 120, .10, GrainDirection.ShortEdge, .20m),
+            "Example A4", 210, 297, 120, .10, GrainDirection.AlongWidth, .20m),
             new("Example press", 20, 20, 2000, 2000, 0, 0, 0, 0, 40, 400, true, 5, 80, 1000, 1000),
             new(10, 1, 0, 0, 0, .01m, .05m, 0, 0, 0, 0, 0, 0, 0, "GBP"));
         CommitProductionDetails("Generated quotation assumptions");
@@ -119,7 +119,7 @@ public partial class MainWindow
             int undo = history.UndoCount;
             // Raising Click on the button found by its caption drives the same handler a user
             // click would.
-            Single(MouseMenus.Walk<Button>(quote), b => b.Content?.ToString() == "Keep terms in this job").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            MouseMenus.Walk<Button>(quote).Single(b => b.Content?.ToString() == "Keep terms in this job").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Require(productionDetails.Quotation?.Terms.MarkupPercent == 50 && history.UndoCount == undo + 1, "Keeping reviewed terms creates one Undoable job change");
             string package = Path.Combine(evidence, "quotation-job.renravikpack");
             // Saving and reopening the package proves the kept terms and the artwork binding
@@ -169,7 +169,7 @@ public partial class MainWindow
             Require(reopened.Result is null && !reopened.HasPreview, "Changing pricing method invalidates the previous quotation and PDF preview");
             Throws(() => reopened.SaveCustomerPdf(Path.Combine(evidence, "stale-pricing-mode.pdf")), "Unreviewed margin mode cannot save the prior markup quotation");
             reopened.SetField("margin", "25"); await reopened.RefreshAsync();
-            Require(reopened.Result!.Request.Terms.PricingMode == QuotationPricingMode.TargetGrossMarginPercent &&
+            Require(reopened.Result!.Request.Terms.PricingMode == QuotationPricingMode.TargetGrossMargin &&
                 reopened.Result.Request.Terms.MarkupPercent == 0m && reopened.Result.Request.Terms.TargetGrossMarginPercent == 25,
                 "Margin mode sends only the active target and does not silently reuse the disabled markup draft");
             // Worked figures: 4.20 / (1 − 0.25) = 5.60, less a 10% discount (0.56) gives 5.04.
@@ -189,7 +189,7 @@ public partial class MainWindow
             // Text from every page is joined and lower-cased so the word checks below catch any
             // casing.
             string marginText = string.Join("\n", Enumerable.Range(0, PdfJob.Open(marginPdf).Pages.Count).Select(p =>
-                DocumentTools.Text(marginPdf, p))).ToLowerInvariant();
+                PdfReading.PageText(PdfJob.Open(marginPdf), p))).ToLowerInvariant();
             Require(!marginText.Contains("margin") && !marginText.Contains("markup") && !marginText.Contains("profit") &&
                 !marginText.Contains("production cost"), "Margin customer PDF does not reveal internal selling method or profit assumptions");
             using (JsonDocument doc = JsonDocument.Parse(File.ReadAllBytes(marginInternal))) Require(
@@ -197,18 +197,18 @@ public partial class MainWindow
                 doc.RootElement.GetProperty("quotation").GetProperty("Request").GetProperty("Terms").GetProperty("TargetGrossMarginPercent").GetDecimal() == 25,
                 "Separate internal JSON records the exact target and realized goods profit");
             int undo = history.UndoCount;
-            Single(MouseMenus.Walk<Button>(reopened), b => b.Content?.ToString() == "Keep terms in this job").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            Require(history.UndoCount == undo + 1 && productionDetails.Quotation.Terms.PricingMode == QuotationPricingMode.TargetGrossMarginPercent,
+            MouseMenus.Walk<Button>(reopened).Single(b => b.Content?.ToString() == "Keep terms in this job").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Require(history.UndoCount == undo + 1 && productionDetails.Quotation.Terms.PricingMode == QuotationPricingMode.TargetGrossMargin,
                 "Keeping margin terms is one Undoable job edit");
             // An undo followed by a redo, each applied through RestoreAsync, must move between the
             // markup and margin methods in turn.
             await RestoreAsync(history.Undo(committed!));
-            Require(productionDetails.Quotation.Terms.PricingMode == QuotationPricingMode.MarkupPercent, "Undo restores the former markup pricing method");
+            Require(productionDetails.Quotation.Terms.PricingMode == QuotationPricingMode.MarkupOnCost, "Undo restores the former markup pricing method");
             await RestoreAsync(history.Redo(committed!));
             Require(productionDetails.Quotation.Terms.TargetGrossMarginPercent == 25, "Redo restores the reviewed margin target");
             string marginPackage = Path.Combine(evidence, "margin-job.renravikpack");
             SaveProductionPackage(marginPackage); await OpenProductionPackage(marginPackage);
-            Require(productionDetails.Quotation.Terms.PricingMode == QuotationPricingMode.TargetGrossMarginPercent &&
+            Require(productionDetails.Quotation.Terms.PricingMode == QuotationPricingMode.TargetGrossMargin &&
                 productionDetails.Quotation.Terms.TargetGrossMarginPercent == 25, "Complete repeat package retains the chosen pricing method and target");
             // A 100% target would divide cost by zero, so the refresh must refuse it and name the
             // value in the status.

@@ -68,8 +68,7 @@ public partial class MainWindow
         Check(first.Revision == 2 && window.Pending is null &&
                          window.JobsList.Items.Count == 1,
             "Actual new-job button commits PDF and layout and clears its retry record");
-        Check(first.Artifacts.Single(a => a.Kind ==
-                         ArtifactKind.WorkingPdf).Sha256 == originalSource &&
+        Check(first.Artifacts.Single(a => a.Role == "artwork").Sha256 == originalSource &&
                          first.Layout != null,
             "New shared snapshot retains exact working PDF bytes and current layout");
         Check(RequireJob().Sha256 == originalSource,
@@ -87,7 +86,7 @@ public partial class MainWindow
             Check(true,
                 "Open local workspace owns its data folder exclusively");
         }
-        var source = first.Artifacts.Single(a => a.Kind == ArtifactKind.WorkingPdf);
+        var source = first.Artifacts.Single(a => a.Role == "artwork");
         var destination = Path.Combine(evidence, "shared-source.pdf");
         await window.SaveArtifactAsync(source, destination);
         Check(Convert.ToHexString(SHA256.HashData(
@@ -137,13 +136,11 @@ public partial class MainWindow
             manualFixture.SourceBytes(), CurrentLayout());
         await window.CheckInAsync(snapshot, "Generated manual revision");
         Check(window.Viewed?.Revision == 3 &&
-                         window.Viewed.Artifacts.Single(a => a.Kind ==
-                         ArtifactKind.WorkingPdf).Sha256 == manualFixture.Sha256,
+                         window.Viewed.Artifacts.Single(a => a.Role == "artwork").Sha256 == manualFixture.Sha256,
             "Manual check-in creates a new exact artwork revision");
         await window.ViewRevisionAsync(2);
         Check(window.Viewed!.Revision == 2 &&
-                         window.Viewed.Artifacts.Single(a => a.Kind ==
-                         ArtifactKind.WorkingPdf).Sha256 == originalSource,
+                         window.Viewed.Artifacts.Single(a => a.Role == "artwork").Sha256 == originalSource,
             "Historical browse retains the earlier artwork without restoring it");
         // Opening revision 2 must load its PDF into the main window and leave an Undo entry.
         await window.OpenViewedAsync();
@@ -164,8 +161,7 @@ public partial class MainWindow
         // history.
         await window.RestoreViewedAsync();
         Check(window.Viewed?.Revision == 4 &&
-                         window.Viewed.Artifacts.Single(a => a.Kind ==
-                         ArtifactKind.WorkingPdf).Sha256 == originalSource,
+                         window.Viewed.Artifacts.Single(a => a.Role == "artwork").Sha256 == originalSource,
             "Shared restore creates a new revision while retaining later history");
 
         // An outside configure call moves the job from 4 to 5, so the window's next check-in,
@@ -281,7 +277,7 @@ public partial class MainWindow
         await window.DisconnectAsync();
         // The HTTP checks run only when a host is given and add to the same checks list.
         if (controlHost != null)
-            await VerifySharedHttpUiAsync(window, evidence, controlHost, checks);
+            await TestSharedHostConnectionAsync(window, evidence, controlHost, checks);
         }
         catch (Exception error)
         {

@@ -69,7 +69,7 @@ sealed class SizeSplitWindow:Window {
   // the -1 of the first fill into 0. Localize sets initializing, so this refill does not trigger
   // an example load.
   localizers.Add(()=>{var s=Math.Max(0,examples.SelectedIndex);examples.ItemsSource=new[]{T("Current open document"),T("Example: 24-page mixed board pack"),T("Example: 16-page oversized archive")};examples.SelectedIndex=s;});
-  var options=new WrapPanel(); header.Children.Add(options); Label(options,"Maximum per PDF · MiB"); options.Children.Add(size.WithButton("Maximum per PDF · MiB")); Hint(size,"Maximum size of each saved PDF in MiB: 1 MiB = 1,048,576 bytes. Email overhead is additional.");
+  var options=new WrapPanel(); header.Children.Add(options); Label(options,"Maximum per PDF · MiB"); options.Children.Add(SharedDesktop.SpeechDraft.WithButton(size,"Maximum per PDF · MiB")); Hint(size,"Maximum size of each saved PDF in MiB: 1 MiB = 1,048,576 bytes. Email overhead is additional.");
   // The prepare, save and cancel fields are passed in so AddButton configures those same
   // instances, which Run later enables and disables.
   AddButton(options,"Prepare size preview", async()=>await PrepareAsync(),"Calculate exact output bytes and page ranges before any files are saved.",prepare);
@@ -183,5 +183,5 @@ sealed class SizeSplitWindow:Window {
  /// runs the normal invalidation path, and the help helpers assume ShowHelp has already opened the
  /// help window.
  /// </summary>
- internal Task PrepareForCheck(decimal? value){if(value!=null)size.Text=value.Value.ToString(CultureInfo.CurrentCulture);return PrepareAsync();}internal void InvalidateForCheck()=>size.Text="11";internal void LanguageForCheck(string code)=>language.SelectedIndex=Array.IndexOf(SizeSplitText.Codes,code);internal void HelpForCheck()=>ShowHelp();internal int HelpSearchForCheck(string query)=>helpWindow!.SearchForCheck(query);internal Task ExampleForCheck(int index)=>SelectExample(index);internal string[] HeadersForCheck()=>rows.Columns.Select(c=>c.Header?.ToString()??"").ToArray();internal double HelpSizeForCheck(double? value)=>helpWindow!.SizeForCheck(value);internal FrameworkElement HelpContentForCheck()=>(FrameworkElement)helpWindow!.Content;
+ internal Task PrepareForCheck(decimal? value = null){if(value!=null)size.Text=value.Value.ToString(CultureInfo.CurrentCulture);return PrepareAsync();}internal void InvalidateForCheck()=>size.Text="11";internal void LanguageForCheck(string code)=>language.SelectedIndex=Array.IndexOf(SizeSplitText.Codes,code);internal void HelpForCheck()=>ShowHelp();internal int HelpSearchForCheck(string query)=>helpWindow!.SearchForCheck(query);internal Task ExampleForCheck(int index)=>SelectExample(index);internal string[] HeadersForCheck()=>rows.Columns.Select(c=>c.Header?.ToString()??"").ToArray();internal double HelpSizeForCheck(double? value = null)=>helpWindow!.SizeForCheck(value);internal FrameworkElement HelpContentForCheck()=>(FrameworkElement)helpWindow!.Content;
 }

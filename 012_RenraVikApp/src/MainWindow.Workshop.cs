@@ -71,7 +71,7 @@ public partial class MainWindow
             // at x = 450 / 2 = 225, the position the held-cut check uses later.
             var layout=new LayoutSettings
             {
-                Mode=LayoutMode.BookletTwoUp,SheetWidth=450,SheetHeight=320,
+                Mode=LayoutMode.Booklet,SheetWidth=450,SheetHeight=320,
                 Rows=1,Columns=2,GutterX=0,Scaling=Scaling.Fit
             };
             await ApplyProductionLayout(layout,"Finishing workflow fixture");

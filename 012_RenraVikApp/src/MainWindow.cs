@@ -371,7 +371,7 @@ public partial class MainWindow : Window
             new Recipe("UI layout", Array.Empty<ToolRequest>(), CurrentLayout(), 1, 2000),
             new PrintCheckOptions(0, false, 0),
             new ProductionDetails("", "", "", "",
-                new StockProfile("UI stock", 450, 320, 100, 0.1, GrainDirection.Long, 0.04m, null),
+                new StockProfile("UI stock", 450, 320, 100, 0.1, GrainDirection.AlongWidth, 0.04m, null),
                 new EquipmentProfile("UI press", 20, 20, 2000, 2000, 0, 0, 0, 0, 40, 400, true, 5, 80, 1000, 1000),
                 new RunCosts(10, 1, 0, 3, 0, 0.01m, 0.05m, 0m, 0, 20m, 10, 0, 0, 0, "GBP"),
                 null, null),

@@ -107,8 +107,8 @@ public partial class MainWindow
         var same=ImpositionProofExamples.Prepare(0);
         // Narrowing the media to 300 leaves too little room for artwork that must stay at actual
         // size, so the export must throw.
-        Throws(()=>same.Item1.Export(same.Item2 with{Settings=same.Item2.Settings with{MediaWidth=300}},null,null,false),"Undersized actual-size sheet rejected");
-        Check(EasyImposition.Prepare(same.Item1.Pages,same.Item2.Settings,"A3",LayoutMode.Loose,true).Fits,"Existing Easy imposition automatically fits A3 at actual size");
+        Throws(()=>same.Item1.Export(same.Item2 with{Settings=same.Item2.Settings with{SheetWidth=300}},null,null,false),"Undersized actual-size sheet rejected");
+        Check(EasyImposition.Prepare(same.Item1.Pages,same.Item2.Settings,"A3",LayoutMode.NUp,true).Fits,"Existing Easy imposition automatically fits A3 at actual size");
         for(int l=0;l<6;l++)
         {
             w.LanguageForCheck(l);Check(w.IsVisible,"Six-language native gallery "+l);

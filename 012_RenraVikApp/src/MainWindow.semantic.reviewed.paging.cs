@@ -76,7 +76,7 @@ public partial class MainWindow
                 tagging.Rows[7].Role = SemanticRole.Figure;
                 tagging.Rows[7].Alt = "A teal colour sample.";
                 tagging.ChangedForCheck();
-                await ClickAndWaitAsync(tagging, tagging.PrepareButton);
+                await ClickSemanticTaggingAsync(tagging, tagging.PrepareButton);
                 Check(checks, (tagging.Prepared?.After.CanEdit ?? false) && tagging.HasPreview,
                     "Explicit roles prepare a real tagged PDF and both actual page previews");
 
@@ -97,7 +97,7 @@ public partial class MainWindow
                 tagging.TitleInput.Text += " amended";
                 Check(checks, tagging.Prepared == null && !tagging.ApplyButton.IsEnabled && tagging.ViewedPages == 0,
                     "Changing document properties invalidates candidate, acknowledgement and page review");
-                await ClickAndWaitAsync(tagging, tagging.PrepareButton);
+                await ClickSemanticTaggingAsync(tagging, tagging.PrepareButton);
                 // The second round marks a page before acknowledging, the reverse of the first
                 // round, and Apply must still end up enabled.
                 tagging.Pages.Set(1, true);
@@ -116,7 +116,7 @@ public partial class MainWindow
                 productionProof = new byte[] { 1, 2, 3 };
                 proofWorkingSha = original.Sha256;
                 proofLayoutSha = ProductionPackage.LayoutHash(ReadSettings());
-                await ClickAndWaitAsync(tagging, tagging.ApplyButton);
+                await ClickSemanticTaggingAsync(tagging, tagging.ApplyButton);
                 Check(checks, RequireJob().Sha256 == tagged && history.UndoCount == undoCount + 1,
                     "Applying new tags adopts exact retained candidate as one Undo step");
                 Check(checks, productionProof == null && proofWorkingSha == "" && productionDetails.Approval == null,
@@ -140,7 +140,7 @@ public partial class MainWindow
                 foreach (var row in stale.Rows)
                     row.Role = row.Kind == "Image" ? SemanticRole.Artifact : SemanticRole.Paragraph;
                 stale.ChangedForCheck();
-                await ClickAndWaitAsync(stale, stale.PrepareButton);
+                await ClickSemanticTaggingAsync(stale, stale.PrepareButton);
                 stale.Pages.Set(2, true);
                 await stale.LastOperation;
                 stale.Reviewed.IsChecked = true;
@@ -150,7 +150,7 @@ public partial class MainWindow
                 var rotated = DocumentTools.Apply(original, new ToolRequest("rotate", "1", 180d, 0d, 0d, 0d, "", "", 0));
                 await AcceptReviewedDocumentAsync(original, rotated, "Native stale semantic test",
                     new[] { new ToolRequest("rotate", "1", 180d, 0d, 0d, 0d, "", "", 0) }, false, null);
-                await ClickAndWaitAsync(stale, stale.ApplyButton);
+                await ClickSemanticTaggingAsync(stale, stale.ApplyButton);
                 // Passes only if the job still holds the rotated revision and the status mentions
                 // the change.
                 Check(checks, RequireJob().Sha256 == rotated.Sha256 && stale.Status.Contains("changed"),

@@ -38,6 +38,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace RenraVik.App;
+using Control = System.Windows.Controls.Control;
 
 public partial class MainWindow : Window
 {

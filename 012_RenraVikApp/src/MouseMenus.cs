@@ -17,6 +17,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 namespace RenraVik.App;
+using Control = System.Windows.Controls.Control;
 
 internal static class MouseMenus
 {
@@ -212,7 +213,7 @@ internal static class MouseMenus
     /// Lazy depth-first pre-order walk that includes the root, recursing one iterator per tree
     /// level.
     /// </summary>
-    internal static IEnumerable<T> Walk<T>(DependencyObject root) where T : DependencyObject
+    internal static IEnumerable<T> Walk<T>(this DependencyObject root) where T : DependencyObject
     {
         if (root is T match) yield return match;
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)

@@ -22,7 +22,7 @@ using RenraVik.Core;
 using RenraVik.Pdf;
 
 namespace RenraVik.App;
-internal sealed class OcrFontWindow:Window
+internal sealed partial class OcrFontWindow:Window
 {
 private readonly MainWindow host;
 private readonly PdfJob source;

@@ -65,7 +65,7 @@ internal sealed class OcrWordsWindow : Window
         var canvas = new Canvas { Background = Brushes.White };
         // The status line reports width and height in mm, and Draw divides word positions by them.
         // page.Page is zero-based.
-        var (width, height) = Raster.MmBox(source.Document.PageSize(page.Page));
+        var (width, height) = source.Pages[page.Page].Size();
         // Rows cannot be added. A word is dropped by clearing its Text, because blank rows are
         // skipped when the page is rebuilt.
         var grid = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, ItemsSource = rows, Height = 300 };
@@ -114,7 +114,7 @@ internal sealed class OcrWordsWindow : Window
             {
                 // Requests a 750-pixel-wide rendering. The canvas then takes the actual bitmap
                 // size.
-                var image = await host.ToolBitmapAsync(source, page.Page, widthPixels: 750);
+                var image = await host.ToolBitmapAsync(source, page.Page, width: 750);
                 // Giving the canvas the bitmap's pixel size, with a Fill brush, makes the scale
                 // used in Draw line up exactly with the image.
                 canvas.Width = image.PixelWidth; canvas.Height = image.PixelHeight;
@@ -142,7 +142,7 @@ internal sealed class OcrWordsWindow : Window
         // pixels, it stays aligned with the image at any window size. Close is the cancel button,
         // so Escape closes the window without setting Result.
         Content = new DockPanel { Margin = new Thickness(14) }.End(
-            new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) }.Children(
+            new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) }.With(
                 new Button { Content = SharedDesktop.DesktopLanguage.Translate("Close"), IsCancel = true, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) }, save))
             .Fill(
                 new TextBlock { Text = T("Edit misrecognized words to improve search at the selected point. Unapplied corrections are not retained; saving inserts the corrected search layer."), Margin = new Thickness(0, 0, 0, 6), TextWrapping = System.Windows.TextWrapping.Wrap },

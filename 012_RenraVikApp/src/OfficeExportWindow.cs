@@ -42,14 +42,16 @@ internal sealed class OfficeExportWindow : Window
     /// task, so callers can await the initial render.
     /// </summary>
     internal Task Ready { get; private set; } = Task.CompletedTask;
-    internal OfficeExportWindow(MainWindow host)
+    internal OfficeExportWindow(MainWindow host, PdfJob source)
     {
         // The job is fixed for the window's lifetime, and its hash is later checked against
         // whatever the host holds at save time.
-        this.host = host; source = host.RequireJob();
+        this.host = host; this.source = source;
         Owner = host; Title = "Office · Save PDF"; Width = 760; Height = 700;
         Background = System.Windows.Media.Brushes.White;
-        settings = DeliverySettings.Load();
+        settings = new DeliverySettings(DocumentDelivery.ReadProperties(source.SourceBytes()),
+            new OutputSecurity(false, "", "", true, true, false, false, true, true, false, true), "", "", true);
+        pages.SetRange(source.Pages.Count);
         var panel = new StackPanel { Margin = new Thickness(24) };
         Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         panel.Children.Add(new TextBlock { Text = source.SourcePath, TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold });
@@ -64,7 +66,7 @@ internal sealed class OfficeExportWindow : Window
         properties.Click += (_, _) =>
         {
             if (working) return;
-            var configure = new OutputSettingsWindow(this, settings, source.Pages.Count, includeSheet: false);
+            var configure = new OutputSettingsWindow(this, settings, source.Pages.Count);
             if (configure.ShowDialog() == true && configure.Result != null)
             {
                 settings = configure.Result;

@@ -3,7 +3,7 @@
  */
 using System.IO.Compression; using System.Text; using System.Text.Json; using System.Text.Json.Serialization;
 using System.Windows.Media.Imaging; using Microsoft.Win32;
-using RenraVik.Bundle; using RenraVik.Pdf; using RenraVik.WindowsDelivery; using RenraVik.WorkspaceClient; using SharedDesktop;
+using RenraVik.BundleQueue; using RenraVik.Pdf; using RenraVik.WindowsDelivery; using RenraVik.WorkspaceClient; using SharedDesktop;
 namespace RenraVik.App;
 /// <summary>
 /// ToString gives list text such as "Flyer · 4 pages" from the job's page count.

@@ -47,6 +47,15 @@ internal sealed class PageNavigator : StackPanel
     /// Typing "abc" on page 3 therefore restores "3".
     /// </summary>
     void Commit(){if(!updating)Set(int.TryParse(input.Text,out var value)?value:Value,true);}
+    /// <summary>A navigator over the page count the function gives when it is made.</summary>
+    public PageNavigator(Func<int> count):this(){SetRange(count());}
+    /// <summary>A navigator over the larger of the page counts, with its number field (see-through, for a dark board) for styling.</summary>
+    internal static Slot Create(params int[] counts){var navigator=new PageNavigator();navigator.SetRange(counts.Max());navigator.input.Background=System.Windows.Media.Brushes.Transparent;return new(navigator,navigator.input);}
+    internal sealed record Slot(PageNavigator State,TextBox Number){internal void Install(Panel panel,int margin){State.Margin=new Thickness(margin,0,0,0);panel.Children.Add(State);}}
+    /// <summary>Adds the navigator to the panel and hands its page changes to the window.</summary>
+    internal void Design(Panel panel,Func<int,Task> changed){panel.Children.Add(this);Changed+=async page=>await changed(page);}
+    /// <summary>Hands page changes to the window and returns the navigator for its panel.</summary>
+    internal PageNavigator Panel(Func<int,Task> changed,Thickness margin){Changed+=async page=>await changed(page);Margin=margin;return this;}
     /// <summary>
     /// A count of 0 still gives Maximum 1. Example: on page 7 of 10, SetRange(4) moves Value to 4
     /// without raising Changed.

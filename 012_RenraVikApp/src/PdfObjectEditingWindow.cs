@@ -58,7 +58,7 @@ internal sealed class PdfObjectEditingWindow : Window
     /// </summary>
     internal Task InspectPageForCheck(int page)
     {
-        pages.Set(page, refresh: false);
+        pages.Set(page, notify: false);
         return InspectAsync();
     }
     public PdfObjectEditingWindow(MainWindow host)

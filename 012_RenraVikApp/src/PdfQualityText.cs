@@ -10,7 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
-using RenraVik.SharedDesktop;
+using SharedDesktop;
 
 namespace RenraVik.App;
 

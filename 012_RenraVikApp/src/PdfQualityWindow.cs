@@ -25,6 +25,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
 namespace RenraVik.App;
+using Control = System.Windows.Controls.Control;
 internal sealed class PdfQualityWindow:Window{
     /// <summary>
     /// Tooltip keys per element, kept untranslated so TranslateExtras can apply the current

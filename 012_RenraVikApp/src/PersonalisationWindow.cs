@@ -30,6 +30,7 @@ using RenraVik.Pdf;
 using RenraVik.Workflow;
 
 namespace RenraVik.App;
+using Control = System.Windows.Controls.Control;
 
 /// <summary>Simple Beginner → Standard → Advanced personalisation for desktop users.</summary>
 internal sealed class PersonalisationWindow : Window, IContextualFix

@@ -36,6 +36,9 @@ internal record PrintPlacement(Rect Artwork, Rect Printable, bool Clipped, doubl
 sealed class PdfPrintPaginator : DocumentPaginator
 {
     PdfJob job; int[] pages; Rect printable; bool fit; int dpi;
+    /// <summary>pages are zero-based; media is the paper size and printable its imageable area, both in 96-per-inch units.</summary>
+    public PdfPrintPaginator(PdfJob job, int[] pages, Size media, Rect printable, bool fit, int dpi)
+    { this.job = job; this.pages = pages; PageSize = media; this.printable = printable; this.fit = fit; this.dpi = dpi; }
     public override bool IsPageCountValid => true;
     public override int PageCount => pages.Length;
     public override Size PageSize { get; set; }

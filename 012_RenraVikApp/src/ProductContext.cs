@@ -63,3 +63,5 @@ public static class ProductContext
     public static void Require(string id)
     { if (!Allows(id)) throw new LayoutException($"This tool belongs to {OtherName}. Save this job or use Send to {OtherName} to continue there."); }
 }
+/// <summary>The edition a launcher starts: RenraVikPOC the default one, RenraVikOffice Office.</summary>
+public enum DesktopProduct { PrintImposer, Office }

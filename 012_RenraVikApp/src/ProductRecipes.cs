@@ -22,8 +22,8 @@ internal static class ProductRecipes
         // Every other step kind must be available in the current product.
         foreach (var t in recipe.Steps)
             if (t.Kind != "sheet-edits-v1") ProductContext.Require(t.Kind);
-        // Outside Office the flag is true, so sheet edits run; inside Office it is false, and any
-        // recipe with non-empty sheet edits has already thrown.
-        return SavedJob.Play(input, recipe, executeSheetEdits: !ProductContext.IsOffice);
+        // Outside Office the flag is true, so the layout with its sheet edits is checked; inside
+        // Office it is false, and any recipe with non-empty sheet edits has already thrown.
+        return SavedJob.Play(input, recipe, validateLayout: !ProductContext.IsOffice);
     }
 }

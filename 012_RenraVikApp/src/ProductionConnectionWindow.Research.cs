@@ -23,6 +23,7 @@ using FontWeights = System.Windows.FontWeights;
 using Window = System.Windows.Window;
 
 namespace RenraVik.App;
+using Control = System.Windows.Controls.Control;
 
 /// <summary>
 /// A deliberate, calculation-only private planning record.
@@ -436,7 +437,7 @@ Plan fingerprint: {record.Binding.PlanFingerprint}";
             throw new LayoutException(
                 "Artwork, layout, costs, destination or assumptions changed. Refresh and review before saving.");
         // The host's path check runs before any bytes are written.
-        host.CheckNewOutputPath(path);
+        host.ProtectSource(path);
         var bytes = ProductionExchange.Bytes(record);
         // CreateNew throws if the file already exists, so an existing record is never overwritten;
         // each save produces a new file.

@@ -214,3 +214,6 @@ internal sealed class QueueDeliveryWindow : Window
     void DescribeSecurity() =>
         securitySummary.Text = credentialId is null ? "No output password protection selected." : "Account-protected credential: " + credentialId + ". Passwords are excluded from saved profiles and queue reports.";
 }
+
+/// <summary>What a delivery dialog sets up: a queue's own delivery, printer PDF properties only, or an extra proof.</summary>
+internal enum QueueDeliveryPurpose { Individual, PrinterOnly, AdditionalProof }

@@ -19,7 +19,7 @@ using RenraVik.Pdf;
 
 namespace RenraVik.App;
 
-internal sealed class QuotationWindow : Window
+internal sealed partial class QuotationWindow : Window
 {
     /// <summary>
     /// The same options serialize both the fingerprint input and the internal record, so
@@ -146,7 +146,7 @@ internal sealed class QuotationWindow : Window
                 T("specification"), T("notes"), T("issuer"), T("customerAddress"), T("issuerAddress"), T("contact")),
             new QuotationTerms(pricingModeInput.SelectedIndex == 1 ? 0 : N("markup"), N("discount"), N("delivery"), N("tax"))
             { PricingMode = pricingModeInput.SelectedIndex == 1
-                  ? QuotationPricingMode.MarginOfSellingPrice : QuotationPricingMode.MarkupOnCost,
+                  ? QuotationPricingMode.TargetGrossMargin : QuotationPricingMode.MarkupOnCost,
               TargetGrossMarginPercent = pricingModeInput.SelectedIndex == 1 ? N("margin") : 0 },
             new QuotationBinding(c.ArtworkSha256, c.LayoutSha256));
     }
@@ -199,7 +199,7 @@ internal sealed class QuotationWindow : Window
             // target margin.
             if (result.GoodsGrossProfit < 0)
                 message.Text += "\nThe discounted goods price is below the estimated production cost. Review selling price, discount and cost assumptions before sharing.";
-            else if (result.Request.Terms.PricingMode == QuotationPricingMode.MarginOfSellingPrice &&
+            else if (result.Request.Terms.PricingMode == QuotationPricingMode.TargetGrossMargin &&
                 result.Request.Terms.DiscountPercent > 0)
                 message.Text += "\nThe target margin applies before discount. Review the realized goods margin above; delivery and tax do not restore it.";
             updatingNavigator = true; Navigator.SetRange(preview.Pages.Count); updatingNavigator = false;
@@ -276,14 +276,14 @@ internal sealed class QuotationWindow : Window
     internal void SaveCustomerPdf(string path)
     {
         // Both the freshness check and the path check run before anything is written.
-        RequireCurrent(); host.CheckNewOutputPath(path);
-        host.RequireJob().SaveNew(path, pdf!, allowExistingPath: false);
+        RequireCurrent(); host.ProtectSource(path);
+        host.RequireJob().SaveNew(path, pdf!, replaceExisting: false);
         message.Text = "Customer quotation saved. Nothing has been sent; the PDF excludes internal pricing assumptions.";
     }
 
     internal void SaveInternalRecord(string path)
     {
-        RequireCurrent(); host.CheckNewOutputPath(path);
+        RequireCurrent(); host.ProtectSource(path);
         var record = new
         {
             schema = "RenraVik.QuotationRecord/1",

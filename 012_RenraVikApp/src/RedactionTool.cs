@@ -12,6 +12,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using RenraVik.Core;
 using RenraVik.Pdf;
+using Dialogs = SharedDesktop.LocalizedDialogs;
 namespace RenraVik.App;
 /// <summary>
 /// Page is zero-based. X and Y run from the crop box's top-left corner, and all values use the
@@ -27,7 +28,7 @@ internal sealed class RedactionWindow:Window {
  /// <summary>
  /// areas is a copy, so edits here leave the caller's collection unchanged.
  /// </summary>
- public RedactionWindow(MainWindow h,PdfJob j,IEnumerable<RedactionArea> existing){host=h;original=j;pages=new(()=>host.PageCount(original));areas=existing.ToList();Title="Redact pages";Width=1050;Height=790;MinWidth=780;MinHeight=620;FlowDirection=FlowDirection.LeftToRight;FocusManager.SetFocusedElement(this,pages);Dialogs.Attach(this);SharedDesktop.HelpButton.Attach(this,ResourceGuide.Topic("Redact pages…"));
+ public RedactionWindow(MainWindow h,PdfJob j,IEnumerable<RedactionArea> existing){host=h;original=j;pages=new(()=>original.Pages.Count);areas=existing.ToList();Title="Redact pages";Width=1050;Height=790;MinWidth=780;MinHeight=620;FlowDirection=FlowDirection.LeftToRight;FocusManager.SetFocusedElement(this,pages);Dialogs.Attach(this);SharedDesktop.HelpButton.Attach(this,ResourceGuide.Topic("Redact pages…"));
   // Clear removes only the current page's rectangles, and any DPI edit invalidates a built
   // preview.
   var panel=new StackPanel{Margin=new Thickness(12),Width=250,FlowDirection=FlowDirection.LeftToRight};panel.Children.Add(new TextBlock{Text="Draw true-removal rectangles on page:",TextWrapping=TextWrapping.Wrap,FontWeight=FontWeights.SemiBold});pages.Design(panel,async d=>await ShowPage());panel.Children.Add(new TextBlock{Text="Each drag adds a red 'change to black' rectangle. Preview is recognized, then each selected page is rasterized. Export this result; do not file source-containing job packages.",TextWrapping=TextWrapping.Wrap,Foreground=System.Windows.Media.Brushes.DimGray});var undo=new Button{Content="Remove last rectangle"};undo.Click+=(_,_)=>Undo();panel.Children.Add(undo);var clear=new Button{Content="Clear this page"};clear.Click+=(_,_)=>{if(working)return;areas.RemoveAll(r=>r.Page==pages.Value-1);Invalidate();DrawAreas();};panel.Children.Add(clear);var dpire=new WrapPanel();dpire.Children.Add(new TextBlock{Text="DPI (150–600, 300 recommended):"});dpire.Children.Add(dpi);panel.Children.Add(dpire);dpi.TextChanged+=(_,_)=>Invalidate();panel.Children.Add(build);panel.Children.Add(apply);panel.Children.Add(confirm);panel.Children.Add(status);
@@ -42,7 +43,7 @@ internal sealed class RedactionWindow:Window {
   // Non-numeric text throws from double.Parse and an out-of-range value throws from CheckedInt;
   // both messages go to status and leave prepared null. After the rebuild, ShowPage shows the new
   // pixels because prepared is now set.
-  build.Click+=async(_,_)=>{try{working=true;cancelled=false;build.IsEnabled=dpi.IsEnabled=pages.IsEnabled=false;var d=DocumentTools.CheckedInt(double.Parse(dpi.Text),150,600,"redaction DPI");prepared=await host.RebuildRedactedAsync(original,areas,d,text=>status.Text=text,()=>cancelled);if(!closed){await ShowPage();apply.IsEnabled=true;status.Text="Sanitized preview ready. Check every rectangle/page, then Apply. Export the resulting PDF; do not send its source-containing job package.";}}catch(Exception ex){prepared=null;status.Text=ex.Message;}finally{working=false;build.IsEnabled=true;dpi.IsEnabled=pages.IsEnabled=true;}};
+  build.Click+=async(_,_)=>{try{working=true;cancelled=false;build.IsEnabled=dpi.IsEnabled=pages.IsEnabled=false;var d=DocumentTools.CheckedInt(double.Parse(dpi.Text),150,600,"redaction DPI");prepared=await MainWindow.RedactAsync(original,d,areas,()=>cancelled,text=>status.Text=text);if(!closed){await ShowPage();apply.IsEnabled=true;status.Text="Sanitized preview ready. Check every rectangle/page, then Apply. Export the resulting PDF; do not send its source-containing job package.";}}catch(Exception ex){prepared=null;status.Text=ex.Message;}finally{working=false;build.IsEnabled=true;dpi.IsEnabled=pages.IsEnabled=true;}};
   // Without a built preview and the tick, only a message appears. Failures keep the window open.
   apply.Click+=async(_,_)=>{try{if(prepared is null||confirm.IsChecked!=true)throw new LayoutException("Review the sanitized result and tick the explanation before applying.");await host.AcceptReviewedDocumentAsync(original,prepared,"Apply true raster redaction",[new ToolRequest("redaction","all",0,0,0,0,"Manual sanitized raster rebuild; requires a fresh interactive review on each source","")]);Close();}catch(Exception ex){status.Text=ex.Message;}};
   // A close during a build is refused but still sets cancelled, which the rebuild callback reads.

@@ -88,7 +88,7 @@ namespace RenraVik.App
         /// so the caller's record keeps its values. It then takes the fold from the editor, else
         /// the stored fold, else the default, and zeroes creep, signature pages and right binding.
         /// </summary>
-        LayoutSettings FoldingSettings(LayoutSettings s){if(s.Mode!=LayoutMode.Folding)return s;var x=s with{};x.Fold=foldEditor?.Read()??s.Fold??new FoldSettings(FoldScheme.LeafletCrossfold,FoldInput.CompleteLeafletPairs,297,210);x.Creep=0;x.SignaturePages=0;x.RightBinding=false;return x;}
+        LayoutSettings FoldingSettings(LayoutSettings s){if(s.Mode!=LayoutMode.Folding)return s;return s with{Fold=foldEditor?.Read()??s.Fold??new FoldSettings(FoldScheme.LeafletCrossfold,FoldInput.CompleteLeafletPairs,297,210),Creep=0,SignaturePages=0,RightBinding=false};}
         /// <summary>
         /// Null-conditional, so calling this before InitializeFolding only refreshes the panel
         /// state.
@@ -110,12 +110,16 @@ namespace RenraVik.App
         /// size. The floors of 0.2 and 0.5 cap how large they grow when zoomed far out.
         /// </summary>
         void DrawFoldingOverlays(){if(plan?.Folding==null||GuidesInput.IsChecked!=true)return;foreach(var u in plan.Folding.Units.Where(u=>u.FormNumber==sideIndex+1)){foreach(var line in u.Lines){Guides.Children.Add(new Line{X1=line.X1*2,Y1=line.Y1*2,X2=line.X2*2,Y2=line.Y2*2,Stroke=Brushes.DarkOrchid,StrokeThickness=1.5/Math.Max(.2,zoom),StrokeDashArray=new DoubleCollection{5,3}});var label=new TextBlock{Text="FOLD "+line.Order,FontSize=10/Math.Max(.5,zoom),Foreground=Brushes.DarkOrchid,Background=Brushes.White,Padding=new Thickness(2)};Canvas.SetLeft(label,line.X1+line.X2);Canvas.SetTop(label,line.Y1+line.Y2);Guides.Children.Add(label);}}}
+#if false // Self-check of another revision's fold editor: nothing calls it, and its half-form-set input,
+          // creep field and modal prepare step (FoldInput.HalfFormSets, FoldEditor.Creep,
+          // PrepareWithModalAsync) stand nowhere; the built fold editor has panels/flat faces and tuck only.
         /// <summary>
         /// Loads a gate-fold draft and types 420, 99 and 99 into the flat width, tuck and creep
         /// boxes. It waits briefly so the layout settles, screenshots the editor, and requires the
         /// modal prepare step to report success.
         /// </summary>
         internal async Task VerifyFoldingUiAsync(string fixture,string evidence){foldEditor.Load(new FoldSettings(FoldScheme.LeafletGateFold,FoldInput.HalfFormSets,200,150,40));FoldingPanel.UpdateLayout();Directory.CreateDirectory(evidence);foldEditor.FlatWidth.Text="420";foldEditor.Tuck.Text="99";foldEditor.Creep.Text="99";await Task.Delay(50);await CaptureWorkshopAsync((FrameworkElement)Content,Path.Combine(evidence,"editor.png"));if(!await PrepareWithModalAsync())throw new Exception("Natural fold proof failed");}
+#endif
         /// <summary>
         /// Fold self-check. The host's job hash is recorded first so the final check can prove that
         /// neither the loaded job nor the fixture on disk was altered.
@@ -144,7 +148,7 @@ namespace RenraVik.App
             // For every FoldScheme, the sorted source indices must equal 0 to InputPageCount minus
             // one, which proves each input panel is placed exactly once. The separate-faces input
             // must give two source pages with one placement per sheet.
-            foreach(var s in Enum.GetValues<FoldScheme>()){var f=new FoldSettings(s,FoldInput.CompleteLeafletPairs,320,220);var r=FoldLayoutProof.Prepare(f);eq(r.Plan.Sheets.Count==2,"Existing template has paired faces "+s);eq(r.Plan.Sheets.SelectMany(s=>s.Placements).Select(p=>p.SourceIndex!.Value).Order().SequenceEqual(Enumerable.Range(0,Folding.Template(f).Definition.InputPageCount)),"Every input panel appears exactly once "+s);var c=FoldLayoutProof.Prepare(f with{Input=FoldInput.SeparateInsideOutsideFaces});eq(c.Source.Pages.Count==2&&c.Plan.Sheets.All(x=>x.Placements.Count==1),"Existing composed-face route "+s);}
+            foreach(var s in Enum.GetValues<FoldScheme>()){var f=new FoldSettings(s,FoldInput.CompleteLeafletPairs,320,220);var r=FoldLayoutProof.Prepare(f);eq(r.Plan.Sheets.Count==2,"Existing template has paired faces "+s);eq(r.Plan.Sheets.SelectMany(s=>s.Placements).Select(p=>p.SourceIndex!.Value).Order().SequenceEqual(Enumerable.Range(0,Folding.Template(f).Definition.InputPageCount)),"Every input panel appears exactly once "+s);var c=FoldLayoutProof.Prepare(f with{Input=FoldInput.SeparateInsideOutsideFaces});eq(c.Job.Pages.Count==2&&c.Plan.Sheets.All(x=>x.Placements.Count==1),"Existing composed-face route "+s);}
             ex(()=>FoldLayoutProof.Prepare(new FoldSettings(FoldScheme.Roll,FoldInput.CompleteLeafletPairs,300,210,11)),"Out-of-range tuck rejected");ex(()=>FoldLayoutProof.Prepare(new FoldSettings(FoldScheme.Half,FoldInput.CompleteLeafletPairs,double.NaN,210)),"Nonfinite dimension rejected");
             for(var i=0;i<6;i++){log.LanguageForCheck(i);eq(log.IsVisible&&log.Rendered,"Six-language fold workspace "+i);await CaptureWorkshopAsync((FrameworkElement)((ContentControl)log).Content,Path.Combine(output,"language-"+i+".png"));}
             log.ShowHelp();eq(log.IsEnabled,"Modeless fold help");log.Close();eq(RequireJob().Sha256==hash&&RenraVik.Pdf.PdfJob.Open(fixture).Sha256==hash,"Host and disk artwork preserved");

@@ -21,6 +21,7 @@ using System.Windows.Media;
 using RenraVik.Core;
 using SharedDesktop;
 using Pdf = RenraVik.Pdf;
+using PageRange = RenraVik.Core.PageRange;
 namespace RenraVik.App;
 internal static class ScanBatchText
 {
@@ -87,7 +88,7 @@ internal static class ScanBatchText
 /// The prepared PDF is only a preview until ApplyAsync hands it to the host, and the source job is
 /// never modified here.
 /// </summary>
-internal sealed class ScanCleanupWindow : Window
+internal sealed partial class ScanCleanupWindow : Window
 {
     private readonly MainWindow host;
     private readonly Pdf.PdfJob source;
@@ -173,7 +174,7 @@ internal sealed class ScanCleanupWindow : Window
         Status.Text="Measuring horizontal text-line alignment on this page…";
         // The viewed page is rasterized at 100 DPI, and the estimate itself runs on the thread
         // pool.
-        var pixels=await host.ScanPixelsAsync(source,Pages.Value-1,100,cancellation.Token);
+        var pixels=await MainWindow.ScanPixelsAsync(source,Pages.Value-1,100,cancellation.Token);
         var estimate=await Task.Run(()=>Pdf.ScanCleanup.Estimate(pixels,cancellation.Token),cancellation.Token);
         // The angle is written only when the estimate returns a value; otherwise only the
         // explanation is shown.
@@ -201,7 +202,7 @@ internal sealed class ScanCleanupWindow : Window
         {
             cancellation.Token.ThrowIfCancellationRequested();
             Status.Text=$"Preparing selected page {index+1} of {source.Pages.Count} at {dpi} DPI…";
-            var pixels=await host.ScanPixelsAsync(source,index,dpi,cancellation.Token);
+            var pixels=await MainWindow.ScanPixelsAsync(source,index,dpi,cancellation.Token);
             var png=MainWindow.ScanPng(await Task.Run(()=>Pdf.ScanCleanup.Adjust(pixels,options,cancellation.Token),cancellation.Token));
             // The running total of PNG sizes is capped at 240 × 1024 × 1024 = 251,658,240 bytes.
             // Dictionary.Add would throw if the same page index appeared twice.

@@ -9,7 +9,7 @@
  */
 using System.Windows; using System.Windows.Controls; using System.Windows.Media; using System.Windows.Media.Imaging; using System.Collections.ObjectModel; using RenraVik.Core; using RenraVik.Pdf; using System.Text.Json;
 namespace RenraVik.App;
-sealed class SemanticTaggingWindow:Window{
+sealed partial class SemanticTaggingWindow:Window{
  readonly MainWindow host; readonly PdfJob source; readonly Image before=new(){Stretch=Stretch.Uniform},after=new(){Stretch=Stretch.Uniform};
  readonly CancellationTokenSource cancellation=new(); readonly SemaphoreSlim gate=new(1,1);
  /// <summary>

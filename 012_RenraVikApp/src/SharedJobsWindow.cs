@@ -26,7 +26,7 @@ using RenraVik.Pdf;
 
 namespace RenraVik.App;
 
-internal sealed class SharedJobsWindow : Window
+internal sealed partial class SharedJobsWindow : Window
 {
     /// <summary>
     /// Appended by the constructor or elsewhere to the help text. Its claims about claims, timeouts
@@ -429,7 +429,7 @@ internal sealed class SharedJobsWindow : Window
         // Single throws unless exactly one artifact carries the revision's source ID.
         var source = selected.Artifacts.Single(a => a.Id == selected.SourceArtifactId);
         var downloaded = await ReadArtifactAsync(source);
-        await host.AcceptSharedSnapshotAsync(PdfJob.FromBytes(downloaded.Bytes, "Shared-" + selected.Id + "-r" + selected.Revision + ".pdf"), selected, Client.WorkspaceId);
+        await host.OpenVerifiedSharedSnapshotAsync(selected, PdfJob.FromBytes(downloaded.Bytes, "Shared-" + selected.Id + "-r" + selected.Revision + ".pdf"), Client.WorkspaceId);
         status.Text = "Opened a detached snapshot. Undo restores the previous working job. Save a shared revision explicitly after editing.";
     }
     /// <summary>

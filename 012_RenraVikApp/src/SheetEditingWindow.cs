@@ -19,7 +19,7 @@ using RenraVik.Pdf;
 
 namespace RenraVik.App;
 
-internal sealed class SheetEditingWindow:Window{
+internal sealed partial class SheetEditingWindow:Window{
     private readonly MainWindow host;
     /// <summary>
     /// Snapshots the live job. RefreshCurrent keeps one as the baseline in original, and

@@ -21,7 +21,7 @@ using RenraVik.Pdf;
 
 namespace RenraVik.App;
 
-internal sealed class StandardisePagesWindow : Window
+internal sealed partial class StandardisePagesWindow : Window
 {
     /// <summary>
     /// Supplies the Beginner mode flag, the page list selection and ToolBitmapAsync, which renders

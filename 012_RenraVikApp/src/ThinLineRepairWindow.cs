@@ -20,12 +20,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
+using PageRange = RenraVik.Core.PageRange;
 namespace RenraVik.App
 {
     // Review-first wrapper for narrow vector line-work. Nothing is changed until a
     // complete successful review exists and both Before/After PDF previews for the
     // selected pages have rendered. The original artwork remains in History.
-    internal class ThinLineRepairWindow : Window
+    internal partial class ThinLineRepairWindow : Window
     {
         private readonly MainWindow host;
         private readonly Func<PdfJob> capture;

@@ -12,6 +12,7 @@ using System.IO;
 using RenraVik.Core;
 using RenraVik.Pdf;
 using System.Windows; using System.Windows.Controls; using System.Windows.Media; using System.Windows.Media.Imaging;
+using PageRange = RenraVik.Core.PageRange;
 namespace RenraVik.App; public sealed class ToolWindow : Window, IContextualFix {
  /// <summary>
  /// The TextBoxes in fields are the only store Request reads from; combo boxes and the paper preset

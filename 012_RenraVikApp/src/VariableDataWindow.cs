@@ -307,7 +307,7 @@ internal sealed class VariableDataWindow : Window
     /// </summary>
     private void Protect(string path)
     {
-        host.CheckNewOutputPath(path);
+        host.ProtectSource(path);
         if (capturedInput is null && Path.GetFullPath(path).Equals(Path.GetFullPath(csvPath.Text), StringComparison.OrdinalIgnoreCase))
             throw new LayoutException("Choose a new output path; the CSV is an input.");
         if (File.Exists(path)) throw new LayoutException("Choose a new filename. Existing merge/layout files are preserved.");

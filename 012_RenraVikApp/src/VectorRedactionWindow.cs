@@ -26,7 +26,7 @@ using System.Windows.Media.Imaging;
 
 namespace RenraVik.App;
 
-sealed class VectorRedactionWindow : Window
+sealed partial class VectorRedactionWindow : Window
 {
     private readonly MainWindow host;
     private readonly PdfJob original;
@@ -386,7 +386,7 @@ sealed class VectorRedactionWindow : Window
         if (!applied) RequireCurrent();
         if (!string.Equals(Path.GetExtension(path), ".pdf", StringComparison.OrdinalIgnoreCase))
             throw new LayoutException("Recipient delivery must be a PDF file, never a source-containing job package.");
-        host.CheckNewOutputPath(path);
+        host.ProtectSource(path);
         var bytes = Prepared.Document.SourceBytes();
         // Re-hashes the bytes about to be written and compares them with the receipt's output
         // fingerprint.

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Windows.Media.SpeechSynthesis;
 using Windows.UI.Text;
-using RenraVik.App.Document;
+using RenraVik.Pdf;
 using RenraVik.Core;
 
 namespace RenraVik.App;

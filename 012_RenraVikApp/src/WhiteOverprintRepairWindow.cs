@@ -10,7 +10,7 @@ namespace RenraVik.App;
 using System;
 using System.Linq;
 
-class WhiteOverprintRepairWindow:System.Windows.Window{
+partial class WhiteOverprintRepairWindow:System.Windows.Window{
  /// <summary>
  /// capture returns the host's current job and is re-read before applying to detect edits; neutral
  /// picks which repair engine Preview and Prepare call.

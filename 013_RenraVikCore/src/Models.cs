@@ -46,4 +46,4 @@ public readonly record struct Matrix(Double A, Double B, Double C, Double D, Dou
         (A * x + C * y + E, B * x + D * y + F);
 }
 
-public record LayoutFix(String Label, String Explanation, LayoutSettings Settings);
+public record LayoutFix(String Label, String Explanation, LayoutSettings Settings, string Requires = "");

@@ -148,6 +148,33 @@ public sealed class ControlTests : IAsyncLifetime
         Assert.Equal(JsonValueKind.Object, (await client.CallAsync(operation, arguments)).ValueKind);
     }
 
+    /// <summary>
+    /// Hidden operations whose names the client refuses (underscores) or that start the helper
+    /// process, called through ControlService.InvokeAsync as the host calls them.
+    /// </summary>
+    [Theory]
+    [InlineData("standardise.inspect", """{"jobId":"$job","expectedRevision":1,"options":{}}""")]
+    [InlineData("pdf.integrity.inspect", """{"jobId":"$job","expectedRevision":1}""")]
+    [InlineData("pdf.compression.inspect", """{"jobId":"$job","expectedRevision":1,"options":{}}""")]
+    [InlineData("pdf.stamp_batch.prepare", """{"jobId":"$job","expectedRevision":1,"idempotencyKey":"k","sources":[{"jobId":"$job","expectedRevision":1,"name":"A"}]}""")]
+    [InlineData("screenshots.guide.prepare", """{"jobId":"$job","expectedRevision":1,"idempotencyKey":"k","exampleIndex":0}""")]
+    [InlineData("ocr.search.prepare", """{"jobId":"$job","expectedRevision":1,"idempotencyKey":"k","language":"en-US"}""")]
+    [InlineData("receipts.prepare", """{"jobId":"$job","expectedRevision":1,"idempotencyKey":"k","language":"en-US"}""")]
+    [InlineData("pdf.comparison.prepare", """{"jobId":"$job","expectedRevision":1,"idempotencyKey":"k","rightJobId":"$job","rightExpectedRevision":1,"settings":{}}""")]
+    public async Task ServiceOperationAnswersForItsJob(string operation, string args)
+    {
+        var data = folder + "-service";
+        try
+        {
+            using var service = new ControlService(data);
+            async Task<JsonElement> Invoke(string name, object value) => (JsonElement)await service.InvokeAsync(name, ControlJson.Element(value));
+            var job = await Invoke("jobs.import", new { idempotencyKey = "import", inputs = new[] { new { name = "art.pdf", dataBase64 = Pdf(2) } } });
+            var result = await Invoke(operation, JsonDocument.Parse(args.Replace("$job", Id(job))).RootElement);
+            Assert.Equal(Id(job), result.GetProperty("jobId").GetString());
+        }
+        finally { Directory.Delete(data, true); }
+    }
+
     [Fact]
     public async Task RefusalsCarryTheirCodes()
     {

@@ -9,6 +9,9 @@ using System.Windows;
 
 public static class LocalizedDialogs
 {
+    /// <summary>Shows the window's captions, buttons and tooltips in the current language once it has loaded.</summary>
+    public static void Attach(Window window) => window.Loaded += (_, _) => DesktopLanguage.RegisterTree(window);
+
     public static MessageBoxResult Show(Window owner, string text, string caption,
         MessageBoxButton buttons = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
         => MessageBox.Show(owner, DesktopLanguage.Translate(text), DesktopLanguage.Translate(caption), buttons, icon);

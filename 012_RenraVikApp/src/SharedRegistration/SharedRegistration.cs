@@ -5,7 +5,7 @@
  * at a time. A second namespace holds JSON-saved preference and workspace state types, plus view
  * preferences bound to getter and setter delegates.
  */
-using System; using System.Collections.Generic; using System.Threading.Tasks; using System.Diagnostics; using System.Text.Json; using System.Windows; using System.Windows.Controls; using System.Windows.Media; using SharedDesktop; using DesktopInterchange; using Interchange;
+using System; using System.Collections.Generic; using System.Threading.Tasks; using System.Diagnostics; using System.Text.Json; using System.Windows; using System.Windows.Controls; using System.Windows.Media; using SharedDesktop; using DesktopInterchange;
 namespace SharedRegistration
 {
 public sealed class RegistrationWindow : Window

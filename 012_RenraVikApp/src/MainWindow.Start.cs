@@ -1,0 +1,29 @@
+/*
+ * What the launchers run once the main window shows: the start-up calls, then the command line.
+ * Saved queues resume on every launch, the Windows sign-in one (--resume-hotfolders) included;
+ * --verify-import <fixtures> <output> runs the import self-check and ends the process; one file
+ * argument opens as at a companion hand-off.
+ */
+namespace RenraVik.App;
+
+public partial class MainWindow
+{
+    internal async Task StartAsync(string[] args)
+    {
+        ResumeConfiguredHotFolders();
+        // The timer's first quiet refresh is dropped while the start-up refresh runs.
+        _ = RefreshLicenceAtStartupAsync();
+        _ = StartLicenceRefreshAsync();
+        InitializeProductionCentre();
+        if (args is ["--verify-import", var fixtures, var output])
+        {
+            try { await CheckImportReviewAsync(output, fixtures); Environment.Exit(0); }
+            catch (Exception error) { File.WriteAllText(Path.Combine(output, "ui-error.txt"), error.ToString()); Environment.Exit(1); }
+        }
+        else if (args is [var file] && file != "--resume-hotfolders")
+        {
+            try { await OpenStartupDocumentAsync(Path.GetFullPath(file)); }
+            catch (Exception error) { Error(error.Message); }
+        }
+    }
+}
