@@ -1,6 +1,6 @@
 /*
  * Runs a PDF comparison in a second process and also implements that process's side of the
- * exchange. Prepare starts the helper with --compare-helper and writes one JSON Request to its
+ * exchange. Prepare starts RenraVikIccWorker.exe with --compare-pdf-stdio and writes one JSON Request to its
  * standard input, carrying both PDFs' bytes, fingerprints and names. It then reads one JSON
  * Response from standard output. RunAsync, on the helper side, reads and validates the Request,
  * renders both jobs at the shared Scale, and always writes back either a Review or an error

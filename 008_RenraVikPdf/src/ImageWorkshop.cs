@@ -92,7 +92,7 @@ public static class ImageWorkshop
     /// values sit at fixed offsets after the IHDR tag. For JPEG the code walks segments until it
     /// finds a frame segment.
     /// </summary>
-    private static (int Width, int Height) EncodedDimensions(byte[] data, bool png)
+    internal static (int Width, int Height) EncodedDimensions(byte[] data, bool png)
     {
         if (png)
         {

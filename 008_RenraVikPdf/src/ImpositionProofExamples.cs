@@ -11,7 +11,7 @@ public static class ImpositionProofExamples
     {
         // Only 0 to 2 are valid, matching Names and the parallel page-count and mode arrays.
         if (index < 0 || index > 2) throw new RenraVik.Core.LayoutException("Choose one of the three proof examples.");
-        // Index 2 gives 37 pages and PageUp mode.
+        // Index 2 gives 37 pages and CutStack mode.
         var pages = new[] { 23, 7, 37 }; var document = DocumentTools.Sample(pages[index], 85, 55, $"DG095-example-{index}.pdf");
         var settings = new RenraVik.Core.LayoutSettings { SheetWidth = 297, SheetHeight = 210, Rows = 3, Columns = 3, Left = 15, Right = 15, Top = 15, Bottom = 15, GutterX = 4, GutterY = 4,
             Scaling = RenraVik.Core.Scaling.Fit, Box = RenraVik.Core.BoxKind.Trim, Mode = new[] { RenraVik.Core.LayoutMode.NUp, RenraVik.Core.LayoutMode.Repeat, RenraVik.Core.LayoutMode.CutStack }[index], RepeatAll = true, CropMarks = true, RegistrationMarks = true, SheetLabel = true };

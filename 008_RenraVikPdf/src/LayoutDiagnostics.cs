@@ -16,7 +16,7 @@ public sealed record LayoutProblem(string Title, string Cause, string Advice, La
 
 public static class LayoutDiagnostics
 {
-    static readonly (string Name, double Long, double Short)[] Papers = [("SRA3", 450, 320), ("A3", 420, 297), ("SRA2", 640, 450), ("SRA1", 900, 640)];
+    static readonly string[] Papers = ["SRA3", "A3", "SRA2", "SRA1"];
 
     public static LayoutProblem Explain(IReadOnlyList<SourcePage> pages, LayoutSettings? layout, string detail)
     {
@@ -32,7 +32,7 @@ public static class LayoutDiagnostics
         }
         // Paper is tried from the nearest common press sheet upward, landscape first; marks,
         // bleed, margins and mode are kept.
-        foreach (var (name, longSide, shortSide) in Papers)
+        foreach (var (name, (shortSide, longSide)) in Papers.Select(n => (n, Imposer.Papers[n])))
             foreach (var landscape in new[] { true, false })
                 Try($"{name} {(landscape ? "landscape" : "portrait")} ({Mm(landscape ? longSide : shortSide)} × {Mm(landscape ? shortSide : longSide)} mm)",
                     "Uses larger paper; pages, marks, bleed and margins stay as set.",
@@ -44,10 +44,6 @@ public static class LayoutDiagnostics
             fixes.Count == 0 ? "No single change to paper, repeat or scaling builds it. Review the page size, margins and mode." : "Preview a proposal before applying it; each one imposes these pages as listed.",
             [.. fixes], Field(cause));
     }
-
-    /// <summary>The one-based number of the selected page, as the manual page list expects it.</summary>
-    public static string SelectedPageText(IReadOnlyList<SourcePage> pages, int selectedPage) =>
-        pages.Count == 0 ? "" : (Math.Clamp(selectedPage, 0, pages.Count - 1) + 1).ToString(CultureInfo.InvariantCulture);
 
     /// <summary>The input for a margin, bleed or repeat named in the cause; other causes name none.</summary>
     static string? Field(string cause) =>

@@ -39,7 +39,7 @@ public static class DeliveryPdf
         using var stream = new MemoryStream(); output.Save(stream, false); return stream.ToArray();
     }
     /// <summary>
-    /// Any mode not named here, including FullyCustom, falls through to "Manual placements".
+    /// Any mode not named here, including Manual, falls through to "Manual placements".
     /// </summary>
     static string ModeName(Core.LayoutMode mode) => mode switch { Core.LayoutMode.Sequential => "Sequential N-up", Core.LayoutMode.StepRepeat => "Step and repeat", Core.LayoutMode.Booklet => "Saddle-stitch booklet", Core.LayoutMode.CutStack => "Cut and stack", Core.LayoutMode.Folded => "Panel folding / crossfolding", _ => "Manual placements" };
     /// <summary>

@@ -24,8 +24,7 @@ public static class ScreenshotGuides
         if (png is null || png.Length < 33 || png[0] != 0x89 || png[1] != (byte)'P' || png[2] != (byte)'N' || png[3] != (byte)'G'
             || System.Text.Encoding.ASCII.GetString(png, 12, 4) != "IHDR")
             throw new LayoutException("The screenshot is not a PNG image.");
-        int Read(int offset) => png[offset] << 24 | png[offset + 1] << 16 | png[offset + 2] << 8 | png[offset + 3];
-        var (width, height) = (Read(16), Read(20));
+        var (width, height) = ImageWorkshop.EncodedDimensions(png, true);
         if (width < 1 || height < 1 || width > 8000 || height > 8000 || (long)width * height > 16_000_000)
             throw new LayoutException("Screenshots must be at most 8,000 × 8,000 and 16 million pixels.");
         return (width, height);

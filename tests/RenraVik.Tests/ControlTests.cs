@@ -132,6 +132,7 @@ public sealed class ControlTests : IAsyncLifetime
     [InlineData("office.text", """{"jobId":"$job"}""")]
     [InlineData("metadata.inspect", """{"jobId":"$job"}""")]
     [InlineData("navigation.inspect", """{"jobId":"$job"}""")]
+    [InlineData("links.preview", """{"jobId":"$job","edit":{"operation":"Remove","pages":"1"}}""")]
     [InlineData("pages.inspect", """{"jobId":"$job"}""")]
     [InlineData("forms.state", """{"jobId":"$job"}""")]
     [InlineData("folding.catalogue", "{}")]
@@ -150,17 +151,21 @@ public sealed class ControlTests : IAsyncLifetime
 
     /// <summary>
     /// Hidden operations whose names the client refuses (underscores) or that start the helper
-    /// process, called through ControlService.InvokeAsync as the host calls them.
+    /// process, called through ControlService.InvokeAsync as the host calls them, on a configured
+    /// job at revision 2.
     /// </summary>
     [Theory]
-    [InlineData("standardise.inspect", """{"jobId":"$job","expectedRevision":1,"options":{}}""")]
-    [InlineData("pdf.integrity.inspect", """{"jobId":"$job","expectedRevision":1}""")]
-    [InlineData("pdf.compression.inspect", """{"jobId":"$job","expectedRevision":1,"options":{}}""")]
-    [InlineData("pdf.stamp_batch.prepare", """{"jobId":"$job","expectedRevision":1,"idempotencyKey":"k","sources":[{"jobId":"$job","expectedRevision":1,"name":"A"}]}""")]
-    [InlineData("screenshots.guide.prepare", """{"jobId":"$job","expectedRevision":1,"idempotencyKey":"k","exampleIndex":0}""")]
-    [InlineData("ocr.search.prepare", """{"jobId":"$job","expectedRevision":1,"idempotencyKey":"k","language":"en-US"}""")]
-    [InlineData("receipts.prepare", """{"jobId":"$job","expectedRevision":1,"idempotencyKey":"k","language":"en-US"}""")]
-    [InlineData("pdf.comparison.prepare", """{"jobId":"$job","expectedRevision":1,"idempotencyKey":"k","rightJobId":"$job","rightExpectedRevision":1,"settings":{}}""")]
+    [InlineData("standardise.inspect", """{"jobId":"$job","expectedRevision":2,"options":{}}""")]
+    [InlineData("pdf.integrity.inspect", """{"jobId":"$job","expectedRevision":2}""")]
+    [InlineData("pdf.compression.inspect", """{"jobId":"$job","expectedRevision":2,"options":{}}""")]
+    [InlineData("pdf.stamp_batch.prepare", """{"jobId":"$job","expectedRevision":2,"idempotencyKey":"k","sources":[{"jobId":"$job","expectedRevision":2,"name":"A"}]}""")]
+    [InlineData("screenshots.guide.prepare", """{"jobId":"$job","expectedRevision":2,"idempotencyKey":"k","exampleIndex":0}""")]
+    [InlineData("ocr.search.prepare", """{"jobId":"$job","expectedRevision":2,"idempotencyKey":"k","language":"en-US"}""")]
+    [InlineData("receipts.prepare", """{"jobId":"$job","expectedRevision":2,"idempotencyKey":"k","language":"en-US"}""")]
+    [InlineData("pdf.comparison.prepare", """{"jobId":"$job","expectedRevision":2,"idempotencyKey":"k","rightJobId":"$job","rightExpectedRevision":2,"settings":{}}""")]
+    [InlineData("jobs.package", """{"jobId":"$job","expectedRevision":2,"idempotencyKey":"k"}""")]
+    [InlineData("quotations.preview", """{"jobId":"$job","inputs":{"stock":{},"costs":{},"equipment":{},"details":{"reference":"Q1","customer":"C","title":"T","issueDate":"2026-01-01"},"terms":{}}}""")]
+    [InlineData("finishing.estimate", """{"jobId":"$job","stock":{},"equipment":{},"costs":{},"rates":{}}""")]
     public async Task ServiceOperationAnswersForItsJob(string operation, string args)
     {
         var data = folder + "-service";
@@ -169,8 +174,10 @@ public sealed class ControlTests : IAsyncLifetime
             using var service = new ControlService(data);
             async Task<JsonElement> Invoke(string name, object value) => (JsonElement)await service.InvokeAsync(name, ControlJson.Element(value));
             var job = await Invoke("jobs.import", new { idempotencyKey = "import", inputs = new[] { new { name = "art.pdf", dataBase64 = Pdf(2) } } });
+            var plan = await Invoke("jobs.plan", new { jobId = Id(job) });
+            await Invoke("jobs.configure", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "configure", layout = plan.GetProperty("plan").GetProperty("settings") });
             var result = await Invoke(operation, JsonDocument.Parse(args.Replace("$job", Id(job))).RootElement);
-            Assert.Equal(Id(job), result.GetProperty("jobId").GetString());
+            Assert.Equal(Id(job), result.TryGetProperty("jobId", out var jobId) ? jobId.GetString() : Id(result));
         }
         finally { Directory.Delete(data, true); }
     }
