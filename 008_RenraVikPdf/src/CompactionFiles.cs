@@ -142,7 +142,7 @@ public sealed class CompactionFiles : IDisposable
         return last!;
     }
 
-    static FileStream OpenFile(string path, FileAccess access, FileShare share, FileMode mode = FileMode.Open)
+    internal static FileStream OpenFile(string path, FileAccess access, FileShare share, FileMode mode = FileMode.Open)
     {
         var info = new FileInfo(path);
         if (info.Exists && (info.LinkTarget is not null || info.Attributes.HasFlag(FileAttributes.ReparsePoint))) throw new LayoutException("Queue storage refuses links and reparse points: " + info.Name);

@@ -53,11 +53,7 @@ public sealed class RoutingFiles : IDisposable
     {
         var full = Path.GetFullPath(path);
         pins.Pin(Path.GetDirectoryName(full)!);
-        var info = new FileInfo(full);
-        if (info.Exists && info.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new LayoutException("Routing storage refuses links and reparse points: " + info.Name);
-        var stream = new FileStream(full, mode, access, share);
-        if (File.GetAttributes(stream.SafeFileHandle).HasFlag(FileAttributes.Directory)) { stream.Dispose(); throw new LayoutException("Expected a file, found a folder: " + info.Name); }
-        return stream;
+        return CompactionFiles.OpenFile(full, access, share, mode);
     }
 
     static byte[] ReadAll(FileStream stream, long limit)

@@ -37,12 +37,13 @@ public static class SheetEditing
     /// <summary>Zero-based output sides the edit applies to: front sides are even, back sides odd.</summary>
     public static int[] SelectedSides(LayoutPlan plan, SheetEdit edit)
     {
-        var count = plan.Sheets.Count;
+        // Only paired plans alternate front and back forms; an unpaired form is a front.
+        var count = plan.Sheets.Count; var paired = ProductionMath.Paired(plan.Settings);
         return edit.Sides switch
         {
             SheetEditSides.All => Enumerable.Range(0, count).ToArray(),
-            SheetEditSides.Front => Enumerable.Range(0, count).Where(i => i % 2 == 0).ToArray(),
-            SheetEditSides.Back => Enumerable.Range(0, count).Where(i => i % 2 == 1).ToArray(),
+            SheetEditSides.Front => Enumerable.Range(0, count).Where(i => !paired || i % 2 == 0).ToArray(),
+            SheetEditSides.Back => Enumerable.Range(0, count).Where(i => paired && i % 2 == 1).ToArray(),
             _ => PageRange.Parse(edit.Range, count).Distinct().Order().ToArray(),
         };
     }

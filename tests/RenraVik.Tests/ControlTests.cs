@@ -36,14 +36,23 @@ public sealed class ControlTests : IAsyncLifetime
         return Convert.ToBase64String(stream.ToArray());
     }
 
-    internal static Task<JsonElement> Import(Client client, string key = "import", int pages = 2) =>
-        client.CallAsync("jobs.import", new { idempotencyKey = key, title = "Test job", inputs = new[] { new { name = "art.pdf", dataBase64 = Pdf(pages) } } });
+    /// <summary>One call through the client, or through a ControlService as the host makes it.</summary>
+    internal delegate Task<JsonElement> Call(string operation, object args);
+
+    internal static Call Through(Client client) => (operation, args) => client.CallAsync(operation, args);
+
+    internal static Task<JsonElement> Import(Client client, string key = "import", int pages = 2) => Import(Through(client), key, pages);
+
+    internal static Task<JsonElement> Import(Call call, string key = "import", int pages = 2, string? pdf = null) =>
+        call("jobs.import", new { idempotencyKey = key, title = "Test job", inputs = new[] { new { name = "art.pdf", dataBase64 = pdf ?? Pdf(pages) } } });
 
     /// <summary>Plans the job's current pages with the default layout and saves that plan's settings.</summary>
-    internal static async Task<JsonElement> Configure(Client client, JsonElement job, string key = "configure")
+    internal static Task<JsonElement> Configure(Client client, JsonElement job, string key = "configure") => Configure(Through(client), job, key);
+
+    internal static async Task<JsonElement> Configure(Call call, JsonElement job, string key = "configure")
     {
-        var plan = await client.CallAsync("jobs.plan", new { jobId = Id(job) });
-        return await client.CallAsync("jobs.configure", new { jobId = Id(job), expectedRevision = Rev(job), idempotencyKey = key, layout = plan.GetProperty("plan").GetProperty("settings") });
+        var plan = await call("jobs.plan", new { jobId = Id(job) });
+        return await call("jobs.configure", new { jobId = Id(job), expectedRevision = Rev(job), idempotencyKey = key, layout = plan.GetProperty("plan").GetProperty("settings") });
     }
 
     internal static async Task<JsonElement> Export(Client client, JsonElement job) =>
@@ -51,7 +60,7 @@ public sealed class ControlTests : IAsyncLifetime
 
     internal static string Id(JsonElement job) => job.GetProperty("id").GetString()!;
     internal static int Rev(JsonElement job) => job.GetProperty("revision").GetInt32();
-    static JsonElement Artifact(JsonElement job, string role) => job.GetProperty("artifacts").EnumerateArray().Single(a => a.GetProperty("role").GetString() == role);
+    internal static JsonElement Artifact(JsonElement job, string role) => job.GetProperty("artifacts").EnumerateArray().Single(a => a.GetProperty("role").GetString() == role);
 
     [Fact]
     public async Task CapabilitiesAndWorkspaceInfoIdentifyTheWorkspace()

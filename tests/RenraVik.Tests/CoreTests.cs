@@ -268,6 +268,9 @@ public class CoreTests
         Assert.Equal(new[] { 0, 2 }, SheetEditing.SelectedSides(plan, Edit(SheetEditSides.Front)));
         Assert.Equal(new[] { 1, 3 }, SheetEditing.SelectedSides(plan, Edit(SheetEditSides.Back)));
         Assert.Equal(new[] { 1, 3 }, SheetEditing.SelectedSides(plan, Edit(SheetEditSides.Range, "4,2")));
+        var simplex = Imposer.Create(Pages(12), Grid(LayoutMode.NUp));
+        Assert.Empty(SheetEditing.SelectedSides(simplex, Edit(SheetEditSides.Back)));
+        Assert.Equal(simplex.Sheets.Count, SheetEditing.SelectedSides(simplex, Edit(SheetEditSides.Front)).Length);
         Assert.Throws<LayoutException>(() => Imposer.Create(Pages(12), plan.Settings with { SheetEdits = [Edit(SheetEditSides.Range, "9")] }));
         Assert.Throws<LayoutException>(() => Imposer.Create(Pages(12), plan.Settings with { SheetEdits = [Edit(SheetEditSides.All) with { Target = SheetEditTarget.Slots, Slots = "999" }] }));
         Assert.Throws<LayoutException>(() => SheetEditing.ValidateFields(Edit(SheetEditSides.All) with { Target = SheetEditTarget.Viewport, Operation = "mask" }));

@@ -8,9 +8,9 @@ namespace RenraVik.Tests;
 
 public class EnginesTests
 {
-    static readonly string Stubs = Path.Combine(FindRoot(AppContext.BaseDirectory), "stubs");
+    internal static readonly string Stubs = Path.Combine(FindRoot(AppContext.BaseDirectory), "stubs");
     static string FindRoot(string dir) => Directory.Exists(Path.Combine(dir, "stubs")) ? dir : FindRoot(Path.GetDirectoryName(dir)!);
-    static string Launcher => Path.Combine(Stubs, "Ghostscript", "program", "gswin64c.exe");
+    internal static string Launcher => Path.Combine(Stubs, "Ghostscript", "program", "gswin64c.exe");
 
     static byte[] CmykPdf()
     {

@@ -1,0 +1,181 @@
+/*
+ * One operation group of the control service each (ICC, book cover, connections, workflow, queues,
+ * grouped retention, cards, scan cleanup, coverage and the licensed page-box/split/bundle tools),
+ * through WorkspaceClient.OpenLocal and CallAsync; the client refuses names with underscores, so
+ * those go to a ControlService as the host calls it.
+ */
+using System.IO.Compression;
+using System.Text.Json;
+using PdfSharp.Pdf;
+using RenraVik.Control;
+using Xunit;
+using static RenraVik.Tests.ControlTests;
+using Client = RenraVik.WorkspaceClient.WorkspaceClient;
+
+namespace RenraVik.Tests;
+
+public sealed class ControlGroupTests : IAsyncLifetime
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "renravik-groups-" + Guid.NewGuid().ToString("N"));
+    Client client = null!;
+    ControlService? service;
+    Call call = null!;
+
+    public Task InitializeAsync() { client = Client.OpenLocal(folder); call = Through(client); return Task.CompletedTask; }
+
+    public async Task DisposeAsync()
+    {
+        await client.DisposeAsync(); Directory.Delete(folder, true);
+        if (service is null) return;
+        service.Dispose(); Directory.Delete(folder + "-host", true);
+    }
+
+    /// <summary>Switches this test's calls to a ControlService of its own, as the host calls it.</summary>
+    void UseHost()
+    {
+        service = new ControlService(folder + "-host");
+        call = async (operation, args) => (JsonElement)await service.InvokeAsync(operation, ControlJson.Element(args));
+    }
+
+    async Task<int> Revision(JsonElement job) => Rev(await call("jobs.get", new { jobId = Id(job) }));
+
+    static readonly object Production = new { jobNumber = "J-1", stock = new { name = "Silk 150" }, equipment = new { name = "Press A" }, costs = new { } };
+    static readonly object Policy = new { allowAllWarnings = true, allowAllNotChecked = true, acceptanceReason = "Generated test artwork only." };
+
+    /// <summary>A configured job with a queue made from it and that job captured as one pending submission.</summary>
+    async Task<(JsonElement Job, string Queue, string Submission)> Submitted()
+    {
+        var job = await Configure(call, await Import(call));
+        var queue = Id(await call("automation.create", new { jobId = Id(job), expectedRevision = 2, idempotencyKey = "queue", name = "Leaflets", production = Production, checks = new { }, policy = Policy }));
+        var submission = await call("automation.submit", new { queueId = queue, jobId = Id(job), expectedRevision = 2, idempotencyKey = "submit" });
+        return (job, queue, Id(submission));
+    }
+
+    static string Profile(string name) => Convert.ToBase64String(File.ReadAllBytes(Path.Combine(EnginesTests.Stubs, "Ghostscript", "iccprofiles", name)));
+
+    [Fact]
+    public async Task IccReviewOfAPageWithoutRgbPaintsHoldsThePreparation()
+    {
+        using var blank = new PdfDocument();
+        blank.AddPage();
+        using var stream = new MemoryStream();
+        blank.Save(stream);
+        var job = await Import(call, pdf: Convert.ToBase64String(stream.ToArray()));
+        var request = new { jobId = Id(job), expectedRevision = 1, pages = new[] { 1 }, sourceRgb = new { name = "srgb.icc", dataBase64 = Profile("srgb.icc") }, destinationCmyk = new { name = "cmyk.icc", dataBase64 = Profile("default_cmyk.icc") } };
+        var review = await call("icc.inspect", request);
+        Assert.False(review.GetProperty("canPrepare").GetBoolean());
+        Assert.Equal(("RGB", "CMYK"), (review.GetProperty("review").GetProperty("sourceProfile").GetProperty("colourSpace").GetString(), review.GetProperty("review").GetProperty("destinationProfile").GetProperty("colourSpace").GetString()));
+        var held = await Assert.ThrowsAsync<ControlException>(() => call("icc.prepare", new { request.jobId, request.expectedRevision, request.pages, request.sourceRgb, request.destinationCmyk, idempotencyKey = "icc", reviewFingerprint = review.GetProperty("reviewFingerprint").GetString(), selectedPaintIds = Array.Empty<string>(), sourceAssumptionAcknowledged = true, profileUseAcknowledged = true }));
+        Assert.Equal(("ICC_HELD", 409), (held.Code, held.Status));
+        Assert.Equal(1, await Revision(job));
+    }
+
+    [Fact]
+    public async Task BookCoverIsPreparedThenAdoptedAsTheSource()
+    {
+        var job = await Import(call);
+        var options = new { geometry = new { kind = "Paperback", faceWidth = 148, faceHeight = 210, spine = 10 }, artworkMode = "Panels", background = "#FFFFFF" };
+        var inspected = await call("bookcover.inspect", new { jobId = Id(job), expectedRevision = 1, options });
+        Assert.Equal(312, inspected.GetProperty("plan").GetProperty("width").GetDouble());
+        var prepared = await call("bookcover.prepare", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "cover", options, reviewFingerprint = inspected.GetProperty("reviewFingerprint").GetString() });
+        var adopted = await call("bookcover.apply", new { jobId = Id(job), expectedRevision = 2, idempotencyKey = "adopt", reviewArtifactId = prepared.GetProperty("reviewArtifactId").GetString(), reviewFingerprint = prepared.GetProperty("reviewFingerprint").GetString(), reviewAcknowledged = true });
+        Assert.Equal(prepared.GetProperty("candidate").GetProperty("id").GetString(), adopted.GetProperty("sourceArtifactId").GetString());
+        Assert.Equal(3, Rev(adopted));
+    }
+
+    [Fact]
+    public async Task ConnectionExportRetainsTheReviewedExchange()
+    {
+        var job = await Configure(call, await Import(call));
+        var inputs = new { connection = new { target = "SetFlow", hostKind = "Local" }, stock = new { }, equipment = new { }, costs = new { } };
+        var preview = await call("connections.preview", new { jobId = Id(job), inputs });
+        Assert.True(preview.GetProperty("canExport").GetBoolean());
+        var fingerprint = preview.GetProperty("reviewFingerprint").GetString();
+        var exported = await call("connections.export", new { jobId = Id(job), expectedRevision = 2, idempotencyKey = "exchange", inputs, reviewFingerprint = fingerprint, reviewAcknowledged = true });
+        var record = Artifact(exported, "production-exchange");
+        Assert.Equal("setflow-production-exchange.json", record.GetProperty("name").GetString());
+        var download = await client.DownloadAsync(Id(exported), record.GetProperty("id").GetString()!);
+        Assert.Equal(fingerprint, JsonDocument.Parse(download.Bytes).RootElement.GetProperty("reviewFingerprint").GetString());
+    }
+
+    [Fact]
+    public async Task WorkflowProducesACheckedBundle()
+    {
+        var job = await Configure(call, await Import(call));
+        var produced = await call("workflow.produce", new { jobId = Id(job), expectedRevision = 2, idempotencyKey = "produce", production = Production, policy = Policy });
+        Assert.Equal(3, Rev(produced));
+        var bundle = Artifact(produced, "production-bundle");
+        using var zip = new ZipArchive(new MemoryStream((await client.DownloadAsync(Id(produced), bundle.GetProperty("id").GetString()!)).Bytes));
+        Assert.Contains(zip.Entries, e => e.FullName == "production/READY");
+        Assert.Contains(zip.Entries, e => e.FullName == "suite-job.json");
+    }
+
+    [Fact]
+    public async Task QueueCapturesASubmissionAndStartIsHeldByTheLicence()
+    {
+        var (_, queue, submission) = await Submitted();
+        Assert.Equal("Pending", (await call("automation.submission", new { queueId = queue, submissionId = submission })).GetProperty("state").GetString());
+        Assert.Equal("OPERATION_REFUSED", (await Assert.ThrowsAsync<ControlException>(() => call("automation.start", new { queueId = queue }))).Code);
+        var view = await call("automation.get", new { queueId = queue });
+        Assert.Equal((1, false), (view.GetProperty("submissionCount").GetInt32(), view.GetProperty("running").GetBoolean()));
+    }
+
+    [Fact]
+    public async Task GroupedBackupWaitsForAPreparedDelivery()
+    {
+        var (job, queue, submission) = await Submitted();
+        var refused = await Assert.ThrowsAsync<ControlException>(() => call("automation.backup", new { queueId = queue, submissionId = submission, jobId = Id(job), expectedRevision = 2, idempotencyKey = "backup" }));
+        Assert.Equal(("OUTPUT_NOT_READY", 409), (refused.Code, refused.Status));
+        Assert.Equal(2, await Revision(job));
+    }
+
+    [Fact]
+    public async Task BusinessCardsFillExactSheets()
+    {
+        var job = await Import(call);
+        var settings = new { cardWidth = 210, cardHeight = 297, sheetWidth = 450, sheetHeight = 320, columns = 2, rows = 1, bleed = 0 };
+        var prepared = await call("print.cards.prepare", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "cards", settings, requests = new[] { new { name = "Ann", frontPage = 1, backPage = 2, quantity = 3 } } });
+        var review = prepared.GetProperty("review");
+        Assert.Equal((2, 1), (review.GetProperty("physicalSheets").GetInt32(), review.GetProperty("blankCardPositions").GetInt32()));
+    }
+
+    [Fact]
+    public async Task ScanCleanupPreparesACandidateForEachPage()
+    {
+        UseHost();
+        var job = await Import(call);
+        var prepared = await call("pdf.scan_cleanup.prepare", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "scan", options = new { allowFlatten = true } });
+        Assert.Equal(2, prepared.GetProperty("review").GetProperty("pages").GetArrayLength());
+        Assert.Equal(2, await Revision(job));
+    }
+
+    [Fact]
+    public async Task CoverageRefusesAnUnqualifiedGhostscript()
+    {
+        var job = await Import(call);
+        var render = new { enginePath = EnginesTests.Launcher, cmykProfilePath = Path.Combine(EnginesTests.Stubs, "Ghostscript", "iccprofiles", "default_cmyk.icc") };
+        var refused = await Assert.ThrowsAsync<ControlException>(() => call("print.coverage.prepare", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "coverage", render, checks = new { } }));
+        Assert.Equal("OPERATION_REFUSED", refused.Code);
+        Assert.Contains("10.06.0", refused.Message);
+        Assert.Equal(1, await Revision(job));
+    }
+
+    /// <summary>Each group's work begins with a licensed prepare; without a licence the job stays as it was.</summary>
+    [Theory]
+    [InlineData("pdf.crop_bleed.prepare", """{"pages":"1","preset":{}}""")]
+    [InlineData("pdf.size_split.prepare", """{"maximumBytes":2000}""")]
+    [InlineData("pdf.extract_batch.prepare", """{"ranges":[{"name":"first","pages":"1"}]}""")]
+    [InlineData("pdf.indexed_bundle.prepare", """{"sources":[{"jobId":"$job","expectedRevision":1,"id":"A","title":"First"}],"settings":{"acknowledgeLoss":true}}""")]
+    [InlineData("pdf.toolbox.prepare", """{"inputs":[{"jobId":"$job","expectedRevision":1,"id":"A"}],"append":{"jobId":"$job","expectedRevision":1,"id":"B"}}""")]
+    public async Task LicensedPrepareIsRefusedAndChangesNothing(string operation, string args)
+    {
+        UseHost();
+        var job = await Import(call);
+        var request = JsonSerializer.Deserialize<Dictionary<string, object>>(args.Replace("$job", Id(job)))!;
+        request["jobId"] = Id(job); request["expectedRevision"] = 1; request["idempotencyKey"] = "licensed";
+        var refused = await Assert.ThrowsAsync<ControlException>(() => call(operation, request));
+        Assert.Equal("OPERATION_REFUSED", refused.Code);
+        Assert.Contains("Registration", refused.Message);
+        Assert.Equal(1, await Revision(job));
+    }
+}
