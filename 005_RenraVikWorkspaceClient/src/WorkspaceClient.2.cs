@@ -12,8 +12,6 @@ public sealed partial class WorkspaceClient
     {
         if (string.IsNullOrWhiteSpace(tokenFile) || !Path.IsPathFullyQualified(tokenFile) || !File.Exists(tokenFile))
             throw new ControlException("TOKEN_FILE", "Choose the running host's private token file by its full path.", 400);
-        if (new FileInfo(tokenFile).Length > 4096)
-            throw new ControlException("TOKEN_FILE", "The token file holds more than a token.", 400);
         var token = File.ReadAllText(tokenFile).Trim();
         if (token.Length == 0 || token.Any(c => c is <= ' ' or > '~'))
             throw new ControlException("TOKEN_FILE", "The token file must hold one printable token.", 400);

@@ -18,8 +18,6 @@ namespace RenraVik.Control;
 
 internal static class ControlHost
 {
-    const int RequestLimit = 96 * 1024 * 1024;
-
     static async Task<int> Main(string[] args)
     {
         if (args is not ["--serve", "--port", var portText, "--data", var data, "--token-file", var tokenFile] ||
@@ -67,7 +65,6 @@ internal static class ControlHost
             var path = request.Url!.AbsolutePath.Split('/');
             if (request.HttpMethod == "POST" && path is ["", "v1", "tools", var operation])
             {
-                if (request.ContentLength64 > RequestLimit) throw new ControlException("REQUEST_TOO_LARGE", "The request exceeds 96 MiB.", 413);
                 using var body = new MemoryStream();
                 await request.InputStream.CopyToAsync(body);
                 JsonDocument arguments;

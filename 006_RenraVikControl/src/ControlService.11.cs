@@ -212,7 +212,7 @@ public sealed partial class ControlService : IControlService, IDisposable
                 var result = DocumentTools.Apply(document, request);
                 if (result.Pages.Count > 2000) throw new ArgumentException("A page batch may produce at most 2,000 pages.");
                 steps.Add(new(steps.Count + 1, op.Kind, explanation, Summarize(document), Summarize(result), warnings));
-                findings.AddRange(warnings.Select(w => new PageToolFinding("Warning", op.Kind + " needs review", w, "Page operations")));
+                findings.AddRange(warnings.Select(new PageOperationFindingScope { op = op }.NeedsReview));
                 document = result;
         }
         cancellation.ThrowIfCancellationRequested();

@@ -43,12 +43,12 @@ public sealed partial class ControlService : IControlService, IDisposable
             }
             else
             {
-                // protectFormulas is passed as false for the CSV form; the XLSX call takes no such
+                // dataIsValues is passed as false for the CSV form; the XLSX call takes no such
                 // flag.
                 DesktopInterchange.Tabular.WriteCsv(
                     path,
                     table,
-                    protectFormulas: false,
+                    dataIsValues: false,
                     token);
             }
 

@@ -249,8 +249,7 @@ public sealed partial class ControlService : IControlService, IDisposable
 
     private DesignerDocument GetDesign(JobArgs a) => Design(a.JobId);
 
-    private object SimGet(DispatchArgs a) => simulator.List().SingleOrDefault(d => d.DispatchId == a.DispatchId)
-        ?? throw new ControlException("DISPATCH_NOT_FOUND", "The simulated dispatch was not found.", 404);
+    private object SimGet(DispatchArgs a) => simulator.Get(a.DispatchId);
 }
 
 /// <summary>

@@ -2,7 +2,7 @@
  * CSV and XLSX interchange for Table, with no spreadsheet library. Every write goes through
  * AtomicWrite: the bytes go to a temporary file beside the target, are flushed to disk and only
  * then moved over the target, so a failed or cancelled write leaves the old file as it was.
- * CSV is UTF-8 with a byte-order mark, every field quoted, CRLF line ends. With protectFormulas a
+ * CSV is UTF-8 with a byte-order mark, every field quoted, CRLF line ends. With dataIsValues (the default) a
  * text that a spreadsheet would run as a formula (leading =, +, -, @, tab or CR, and not a plain
  * number) gets a leading apostrophe, which ReadCsv takes off again. XLSX holds one worksheet,
  * "Data", of literal inline strings; reading accepts shared or inline strings and plain values
@@ -65,10 +65,10 @@ public static class Tabular
         }
     }
 
-    public static void WriteCsv(string path, Table table, bool protectFormulas = true, CancellationToken cancellation = default, IProgress<int>? progress = null)
+    public static void WriteCsv(string path, Table table, bool dataIsValues = true, CancellationToken cancellation = default, IProgress<int>? progress = null)
     {
         Validate(table);
-        AtomicWrite(path, stream => Csv(stream, table, protectFormulas, cancellation, progress), cancellation);
+        AtomicWrite(path, stream => Csv(stream, table, dataIsValues, cancellation, progress), cancellation);
         progress?.Report(100);
     }
 

@@ -13,8 +13,8 @@ internal static class AutoLayout
     /// <summary>Builds the layout and, for folded work, refuses a face that does not match the panels at 100%.</summary>
     internal static void Validate(IReadOnlyList<SourcePage> pages, LayoutSettings settings)
     {
-        var fold = settings.Mode == LayoutMode.Folded ? InferFold(pages, settings).Fold : settings.Fold;
-        if (Math.Abs(fold.FlatWidth - settings.Fold.FlatWidth) > .01 || Math.Abs(fold.FlatHeight - settings.Fold.FlatHeight) > .01)
+        if (settings.Mode == LayoutMode.Folded && InferFold(pages, settings).Fold is { } fold
+            && (Math.Abs(fold.FlatWidth - settings.Fold!.FlatWidth) > .01 || Math.Abs(fold.FlatHeight - settings.Fold.FlatHeight) > .01))
             throw new LayoutException("The unfolded face does not match the source panels at 100%.");
         Imposer.Create(pages, settings);
     }

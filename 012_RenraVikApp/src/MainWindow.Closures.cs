@@ -35,14 +35,14 @@ public partial class MainWindow
     struct OfflineOcrResult { public WrapPanel actions; }
 
     /// <summary>Self-check steps: a false condition throws with its name; the list form records a pass.</summary>
-    static string Check(bool ok, string name) => ok ? name : throw new Exception(name);
-    static void Check(bool ok, string name, List<string> checks) { if (!ok) throw new Exception(name); checks.Add(name); }
+    static string Check(bool ok, string name) => Require(ok, name);
+    static void Check(bool ok, string name, List<string> checks) => checks.Check(ok, name);
     static void Check(List<string> checks, bool ok, string name) => Check(ok, name, checks);
     static void Check(bool ok, string name, ref List<string> checks) => Check(ok, name, checks);
 
-    static string Bool(bool ok, string name) => ok ? name : throw new Exception(name);
+    static string Bool(bool ok, string name) => Require(ok, name);
     static bool Near(double value, double expected) => NearlyEqual(value, expected);
-    static void Fail(bool passed, string check) { if (!passed) throw new Exception(check); }
+    static void Fail(bool passed, string check) => Verify(passed, check);
     static void Expect(Action action, string name) => Throws(action, name);
     static async Task Expect(Func<Task> action, string name)
     {

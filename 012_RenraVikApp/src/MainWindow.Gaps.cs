@@ -15,7 +15,7 @@ namespace RenraVik.App;
 
 public partial class MainWindow
 {
-    /// <summary>Native page renders in progress (ToolBitmapAsync); closing a preview waits for none.</summary>
+    /// <summary>Native page renders in progress (ToolBitmapAsync); the shared-jobs checks wait until none runs.</summary>
     int renderBusy;
 
     internal StandardisePagesWindow CreateStandardisePagesWindow(Window? owner = null) =>

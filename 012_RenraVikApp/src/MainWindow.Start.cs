@@ -1,5 +1,6 @@
 /*
- * What the launchers run once the main window shows: the start-up calls, then the command line.
+ * What the launchers run: their Main (StartProgram), then, once the main window shows, the start-up
+ * calls and the command line.
  * Saved queues resume on every launch, the Windows sign-in one (--resume-hotfolders) included;
  * --verify-import <fixtures> <output> runs the import self-check and ends the process; one file
  * argument opens as at a companion hand-off.
@@ -8,6 +9,24 @@ namespace RenraVik.App;
 
 public partial class MainWindow
 {
+    /// <summary>
+    /// A launcher's Main: the Office import worker when asked for, else the application with this
+    /// edition's main window, whose start-up runs once it shows.
+    /// </summary>
+    internal static void StartProgram(string[] args, DesktopProduct edition)
+    {
+        if (OfficeImportConverter.RunWorkerIfRequested(args)) return;
+        var app = new Application();
+        WindowPresentation.Initialize();
+        ProductContext.Initialize(edition);
+        SharedDesktop.DesktopLanguage.Initialize(ProductContext.DataRoot);
+        var window = new MainWindow();
+        app.MainWindow = window;
+        window.Show();
+        window.Dispatcher.InvokeAsync(() => window.StartAsync(args));
+        app.Run();
+    }
+
     internal async Task StartAsync(string[] args)
     {
         ResumeConfiguredHotFolders();

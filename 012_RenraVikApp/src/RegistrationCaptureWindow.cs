@@ -157,8 +157,8 @@ public partial class MainWindow
                     status.Text = $"Correcting page {i + 1} of {source.Pages.Count}…";
                     var pixels = await ScanPixelsAsync(source, i, dpi, closing.Token);
                     var size = source.Pages[i].Size();
-                    if (chosen.Contains(i)) { var map = confirmed[i]; pixels = await Task.Run(() => ScanRegistration.Warp(pixels, map, dpi, closing.Token)); pages.Add(new ProofPage(Png(pixels), map.TargetWidth, map.TargetHeight)); }
-                    else pages.Add(new ProofPage(Png(pixels), size.Width, size.Height));
+                    if (chosen.Contains(i)) { var map = confirmed[i]; pixels = await Task.Run(() => ScanRegistration.Warp(pixels, map, dpi, closing.Token)); pages.Add(new ProofPage(ScanPng(pixels), map.TargetWidth, map.TargetHeight)); }
+                    else pages.Add(new ProofPage(ScanPng(pixels), size.Width, size.Height));
                 }
                 Prepared = await Task.Run(() => RasterDocument.Create(pages, source.SourcePath, "Registered scan"));
                 preparedFrom = source.Sha256;
@@ -167,8 +167,6 @@ public partial class MainWindow
             }
             finally { building = false; UpdateActions(); }
         }
-
-        static byte[] Png(ScanPixels pixels) => ScreenshotCapture.Encode(BitmapSource.Create(pixels.Width, pixels.Height, 96, 96, PixelFormats.Bgra32, null, pixels.Bgra, pixels.Width * 4));
 
         async Task Apply()
         {

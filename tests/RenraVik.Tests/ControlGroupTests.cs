@@ -6,7 +6,6 @@
  */
 using System.IO.Compression;
 using System.Text.Json;
-using PdfSharp.Pdf;
 using RenraVik.Control;
 using Xunit;
 using static RenraVik.Tests.ControlTests;
@@ -34,7 +33,7 @@ public sealed class ControlGroupTests : IAsyncLifetime
     void UseHost()
     {
         service = new ControlService(folder + "-host");
-        call = async (operation, args) => (JsonElement)await service.InvokeAsync(operation, ControlJson.Element(args));
+        call = Through(service);
     }
 
     async Task<int> Revision(JsonElement job) => Rev(await call("jobs.get", new { jobId = Id(job) }));
@@ -56,11 +55,7 @@ public sealed class ControlGroupTests : IAsyncLifetime
     [Fact]
     public async Task IccReviewOfAPageWithoutRgbPaintsHoldsThePreparation()
     {
-        using var blank = new PdfDocument();
-        blank.AddPage();
-        using var stream = new MemoryStream();
-        blank.Save(stream);
-        var job = await Import(call, pdf: Convert.ToBase64String(stream.ToArray()));
+        var job = await Import(call, pdf: Convert.ToBase64String(PdfTests.Pdf().SourceBytes()));
         var request = new { jobId = Id(job), expectedRevision = 1, pages = new[] { 1 }, sourceRgb = new { name = "srgb.icc", dataBase64 = Profile("srgb.icc") }, destinationCmyk = new { name = "cmyk.icc", dataBase64 = Profile("default_cmyk.icc") } };
         var review = await call("icc.inspect", request);
         Assert.False(review.GetProperty("canPrepare").GetBoolean());

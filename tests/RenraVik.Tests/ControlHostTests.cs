@@ -43,7 +43,7 @@ public sealed class ControlHostTests
             {
                 var job = await ControlTests.Import(client);
                 var exported = await ControlTests.Export(client, await ControlTests.Configure(client, job));
-                var printer = exported.GetProperty("artifacts").EnumerateArray().Single(a => a.GetProperty("role").GetString() == "printer");
+                var printer = ControlTests.Artifact(exported, "printer");
                 var download = await client.DownloadAsync(ControlTests.Id(exported), printer.GetProperty("id").GetString()!);
                 Assert.Equal(printer.GetProperty("sha256").GetString(), Convert.ToHexString(SHA256.HashData(download.Bytes)));
 

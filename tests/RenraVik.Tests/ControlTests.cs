@@ -4,8 +4,6 @@
  */
 using System.Security.Cryptography;
 using System.Text.Json;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 using RenraVik.Control;
 using Xunit;
 using Client = RenraVik.WorkspaceClient.WorkspaceClient;
@@ -21,25 +19,14 @@ public sealed class ControlTests : IAsyncLifetime
 
     public async Task DisposeAsync() { await client.DisposeAsync(); Directory.Delete(folder, true); }
 
-    internal static string Pdf(int pages)
-    {
-        using var document = new PdfDocument();
-        for (var i = 0; i < pages; i++)
-        {
-            var page = document.AddPage();
-            page.Width = XUnit.FromMillimeter(210); page.Height = XUnit.FromMillimeter(297);
-            using var graphics = XGraphics.FromPdfPage(page);
-            graphics.DrawRectangle(XBrushes.SteelBlue, 60, 60 + 20 * i, 300, 200);
-        }
-        using var stream = new MemoryStream();
-        document.Save(stream);
-        return Convert.ToBase64String(stream.ToArray());
-    }
+    internal static string Pdf(int pages) => Convert.ToBase64String(PartsTests.Pdf([.. Enumerable.Repeat((210.0, 297.0), pages)]));
 
     /// <summary>One call through the client, or through a ControlService as the host makes it.</summary>
     internal delegate Task<JsonElement> Call(string operation, object args);
 
     internal static Call Through(Client client) => (operation, args) => client.CallAsync(operation, args);
+
+    internal static Call Through(ControlService service) => async (operation, args) => (JsonElement)await service.InvokeAsync(operation, ControlJson.Element(args));
 
     internal static Task<JsonElement> Import(Client client, string key = "import", int pages = 2) => Import(Through(client), key, pages);
 
@@ -181,11 +168,9 @@ public sealed class ControlTests : IAsyncLifetime
         try
         {
             using var service = new ControlService(data);
-            async Task<JsonElement> Invoke(string name, object value) => (JsonElement)await service.InvokeAsync(name, ControlJson.Element(value));
-            var job = await Invoke("jobs.import", new { idempotencyKey = "import", inputs = new[] { new { name = "art.pdf", dataBase64 = Pdf(2) } } });
-            var plan = await Invoke("jobs.plan", new { jobId = Id(job) });
-            await Invoke("jobs.configure", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "configure", layout = plan.GetProperty("plan").GetProperty("settings") });
-            var result = await Invoke(operation, JsonDocument.Parse(args.Replace("$job", Id(job))).RootElement);
+            var call = Through(service);
+            var job = await Configure(call, await Import(call));
+            var result = await call(operation, JsonDocument.Parse(args.Replace("$job", Id(job))).RootElement);
             Assert.Equal(Id(job), result.TryGetProperty("jobId", out var jobId) ? jobId.GetString() : Id(result));
         }
         finally { Directory.Delete(data, true); }

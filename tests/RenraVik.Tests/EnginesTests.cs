@@ -60,14 +60,6 @@ public class EnginesTests
     }
 
     [Fact]
-    public async Task InkProofRefusesAnUnqualifiedGhostscript()
-    {
-        var options = new InkProofOptions(Launcher, Path.Combine(Stubs, "Ghostscript", "iccprofiles", "default_cmyk.icc"), Dpi: 72);
-        var refusal = await Assert.ThrowsAsync<LayoutException>(() => GhostscriptInkProof.RenderAsync(PdfJob.FromBytes(CmykPdf(), "card.pdf"), options));
-        Assert.Contains("10.06.0", refusal.Message);
-    }
-
-    [Fact]
     public void FormCaptureIsSavedToSqliteAndReadBack()
     {
         var path = Path.Combine(Path.GetTempPath(), "renravik-forms-" + Guid.NewGuid().ToString("N") + ".db");

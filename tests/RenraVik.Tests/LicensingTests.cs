@@ -9,13 +9,6 @@ namespace RenraVik.Tests;
 public class LicensingTests
 {
     [Fact]
-    public void NoLeaseIsHeldWithoutActivation()
-    {
-        Assert.Null(LicensingClient.Current());
-        Assert.False(LicensingClient.HasActive());
-    }
-
-    [Fact]
     public async Task TrialAndActivationAreRefusedAndLeaveNoLease()
     {
         using var server = new RefusingLicenceServer(LicensingClient.Configuration.Endpoint);

@@ -21,7 +21,7 @@ public sealed class PartsTests : IDisposable
     public void Dispose() => Directory.Delete(root, true);
 
     /// <summary>A PDF with one page per size (millimetres), each carrying a filled rectangle.</summary>
-    private static byte[] Pdf(params (double W, double H)[] pages)
+    internal static byte[] Pdf(params (double W, double H)[] pages)
     {
         using var document = new PdfDocument();
         foreach (var (w, h) in pages)

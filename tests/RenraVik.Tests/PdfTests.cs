@@ -15,7 +15,7 @@ namespace RenraVik.Tests;
 public class PdfTests
 {
     /// <summary>Pages of the given size in points, each with the same raw content stream.</summary>
-    static PdfJob Pdf(string content = "", int pages = 1, double width = 595, double height = 842, Action<PdfDocument, PdfPage>? setup = null)
+    internal static PdfJob Pdf(string content = "", int pages = 1, double width = 595, double height = 842, Action<PdfDocument, PdfPage>? setup = null)
     {
         using var document = new PdfDocument();
         for (int i = 0; i < pages; i++)
@@ -29,7 +29,7 @@ public class PdfTests
         return PdfJob.FromBytes(output.ToArray(), "test.pdf");
     }
 
-    static PdfDocument Open(byte[] bytes) => PdfReader.Open(new MemoryStream(bytes), PdfDocumentOpenMode.Import);
+    internal static PdfDocument Open(byte[] bytes) => PdfReader.Open(new MemoryStream(bytes), PdfDocumentOpenMode.Import);
 
     [Fact]
     public void ImpositionExportPlacesConfiguredLayout()
@@ -234,10 +234,9 @@ public class PdfTests
     public void QuotationPdfShowsTheCalculatedTotal()
     {
         var job = Pdf(pages: 1);
-        var settings = new LayoutSettings { SheetWidth = 210, SheetHeight = 297, Rows = 1, Columns = 1, Mode = LayoutMode.Repeat };
         var costs = new RunCosts(10, 1, 0, 0, 0, .01m, .05m, 0, 0, 0, 0, 0, 0, 0, "GBP");
-        var request = new QuotationRequest(ProductionMath.Estimate(Imposer.Create(job.Pages, settings), new StockProfile("A4", 210, 297, 120, .1, GrainDirection.Unknown, .2m), costs, job.Sha256),
-            costs, new QuotationDetails("Q-7", "Example Customer", "Flyers", "2026-09-16"), new QuotationTerms(), new QuotationBinding(job.Sha256, ProductionPackage.LayoutHash(settings)));
+        var request = new QuotationRequest(ProductionMath.Estimate(Imposer.Create(job.Pages, OneUp), new StockProfile("A4", 210, 297, 120, .1, GrainDirection.Unknown, .2m), costs, job.Sha256),
+            costs, new QuotationDetails("Q-7", "Example Customer", "Flyers", "2026-09-16"), new QuotationTerms(), new QuotationBinding(job.Sha256, ProductionPackage.LayoutHash(OneUp)));
         var quote = QuotationMath.Calculate(request);
         var pdf = PdfJob.FromBytes(QuotationDocument.Create(quote), "quote.pdf");
         var text = string.Concat(Enumerable.Range(0, pdf.Pages.Count).Select(i => PdfReading.PageText(pdf, i)));
@@ -292,7 +291,7 @@ public class PdfTests
         Assert.Equal((300, 200, 1), (asset.Width, asset.Height, asset.FirstPage));
     }
 
-    static readonly LayoutSettings OneUp = new() { SheetWidth = 210, SheetHeight = 297, Rows = 1, Columns = 1, Mode = LayoutMode.Repeat };
+    internal static readonly LayoutSettings OneUp = new() { SheetWidth = 210, SheetHeight = 297, Rows = 1, Columns = 1, Mode = LayoutMode.Repeat };
 
     [Fact]
     public void ReleaseNeedsMatchingRecordedApprovalWhenPolicyRequiresIt()
