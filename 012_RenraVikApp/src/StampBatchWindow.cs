@@ -34,6 +34,8 @@ internal sealed class StampBatchWindow : Window
         Add(buttons, "Open plan…", () => { var open = new OpenFileDialog { Filter = "Stamp plan|*.json" }; if (open.ShowDialog(this) == true) LoadForCheck(StampBatch.OpenSpecification(open.FileName)); });
         Add(buttons, "Save plan…", () => { var save = new SaveFileDialog { Filter = "Stamp plan|*.json" }; if (save.ShowDialog(this) == true) StampBatch.SaveSpecification(save.FileName, Specification()); });
         grid.ItemsSource = rows;
+        // Any edit after Prepare withdraws the reviewed numbers, so Save never publishes stale ones.
+        grid.CellEditEnding += (_, _) => plan = null; foreach (var box in new[] { template, start, digits }) box.TextChanged += (_, _) => plan = null;
     }
 
     void Add(Panel panel, string text, Action action)
