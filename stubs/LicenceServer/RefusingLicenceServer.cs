@@ -56,7 +56,7 @@ public sealed class RefusingLicenceServer : IDisposable
             {
                 using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
                 using var body = JsonDocument.Parse(await reader.ReadToEndAsync());
-                if (body.RootElement.TryGetProperty("action", out var value) && value.ValueKind == JsonValueKind.String)
+                if (body.RootElement.ValueKind == JsonValueKind.Object && body.RootElement.TryGetProperty("action", out var value) && value.ValueKind == JsonValueKind.String)
                 {
                     action = value.GetString()!;
                 }
