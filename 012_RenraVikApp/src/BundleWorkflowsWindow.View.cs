@@ -21,11 +21,12 @@ internal sealed partial class BundleWorkflowsWindow
         AddButton(steps, "Capture current workflow", CaptureAction, true);
         AddButton(steps, "Delivery…", SetupDelivery);
         AddButton(steps, "Review current policy", ReviewCurrentPolicyAsync);
+        AddButton(steps, "Refresh", () => { RefreshClick(this, new RoutedEventArgs()); return Task.CompletedTask; });
         setup.Children.Add(steps); setup.Children.Add(profileSummary);
         setup.Children.Add(policySummary); setup.Children.Add(acceptWarnings); setup.Children.Add(acceptUnchecked);
         setup.Children.Add(Text("Reason recorded with the acknowledgement")); setup.Children.Add(reason);
         var files = new WrapPanel();
-        AddButton(files, "Save profile…", SaveAction); AddButton(files, "Open profile…", LoadAction); AddButton(files, "Start", StartAction, true);
+        AddButton(files, "Save profile…", SaveAction); AddButton(files, "Open profile…", LoadAction); AddButton(files, "Start watching ready jobs", StartAction, true);
         AddButton(files, "Intake…", OpenIntake); AddButton(files, "Help", HelpAction); AddButton(files, "Hosting", HostingAction);
         setup.Children.Add(files);
 

@@ -38,9 +38,9 @@ internal sealed partial class ColourInspectionWindow
         var left = new DockPanel { Width = 430, Margin = new Thickness(0, 0, 12, 0) }; DockPanel.SetDock(left, Dock.Left); root.Children.Add(left);
         DockPanel.SetDock(detail, Dock.Bottom); left.Children.Add(detail); left.Children.Add(list);
         var view = new DockPanel(); root.Children.Add(view);
-        var nav = new StackPanel { Orientation = Orientation.Horizontal }; nav.Children.Add(Navigator); nav.Children.Add(Zoom); DockPanel.SetDock(nav, Dock.Top); view.Children.Add(nav);
+        var nav = new StackPanel { Orientation = Orientation.Horizontal }; nav.Children.Add(Navigator); DockPanel.SetDock(nav, Dock.Top); view.Children.Add(nav);
         DockPanel.SetDock(dimensions, Dock.Bottom); view.Children.Add(dimensions);
-        view.Children.Add(new ScrollViewer { Content = image, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto });
+        view.Children.Add(Zoom);
         Navigator.Changed += Select;
         list.SelectionChanged += (_, _) => { if (list.SelectedIndex >= 0) Select(list.SelectedIndex + 1); };
         reviewed.Checked += (_, _) => UpdateActions(); reviewed.Unchecked += (_, _) => UpdateActions();

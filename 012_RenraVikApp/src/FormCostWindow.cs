@@ -62,7 +62,7 @@ internal sealed class FormCostWindow : Window
         Add(bar, "Cancel", Close);
         var bottom = new StackPanel(); DockPanel.SetDock(bottom, Dock.Bottom); root.Children.Add(bottom); bottom.Children.Add(dimensions); bottom.Children.Add(status);
         DockPanel.SetDock(grid, Dock.Left); root.Children.Add(grid);
-        var view = new DockPanel(); DockPanel.SetDock(Zoom, Dock.Top); view.Children.Add(Zoom); view.Children.Add(new ScrollViewer { Content = image, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto }); root.Children.Add(view);
+        root.Children.Add(Zoom);
         grid.ItemsSource = Rows;
         Navigator.SetRange(Rows.Length, 1);
         Navigator.Changed += SelectForm;

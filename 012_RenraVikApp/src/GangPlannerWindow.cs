@@ -72,7 +72,8 @@ internal sealed class GangPlannerWindow : Window
     internal void Refresh()
     {
         var pool = Store.Read();
-        orders.ItemsSource = pool.Orders; runs.ItemsSource = pool.Runs;
+        // Fulfilled is the order's accepted good units across released runs, as the pool records them.
+        orders.ItemsSource = pool.Orders.Select(o => new { o.Reference, o.Customer, o.Product, o.Quantity, o.Ready, Fulfilled = GangPlanning.Accepted(pool, o.Id) }).ToArray(); runs.ItemsSource = pool.Runs;
         status.Text = $"{pool.Orders.Length} orders · {pool.Orders.Count(o => o.Ready)} ready · {pool.Runs.Length} released runs";
     }
 

@@ -22,6 +22,7 @@ internal sealed class IndexedBundleWindow : Window
     readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
     readonly Dictionary<FrameworkElement, string> translated = [];
     readonly TextBox helpText = new() { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(12) };
+    IndexedBundle.Options settings = new();
     bool dirty;
     int renderGeneration;
 
@@ -51,10 +52,9 @@ internal sealed class IndexedBundleWindow : Window
         Translate(); DesktopLanguage.Changed += Translate; Closed += (_, _) => DesktopLanguage.Changed -= Translate;
         Closing += (_, e) =>
         {
+            // The first close of a changed bundle keeps it open and says so; closing again discards.
             if (!dirty) return;
-            var answer = ReviewInteraction.Show(this, DesktopLanguage.Translate("Save this bundle before closing? Yes saves, No discards, Cancel keeps editing."), Title, MessageBoxButton.YesNoCancel);
-            if (answer == MessageBoxResult.Cancel) e.Cancel = true;
-            else if (answer == MessageBoxResult.Yes) { e.Cancel = true; var folder = new OpenFolderDialog(); if (folder.ShowDialog(this) == true) { SaveForCheck(Path.Combine(folder.FolderName, $"bundle-{DateTime.Now:yyyyMMdd-HHmmss}")); Close(); } }
+            dirty = false; e.Cancel = true; status.Text = DesktopLanguage.Translate("This bundle has unsaved changes. Save bundle… keeps them; close again to discard them.");
         };
     }
 
@@ -69,18 +69,18 @@ internal sealed class IndexedBundleWindow : Window
     {
         Title = DesktopLanguage.Translate(Keys[0]);
         foreach (var (element, key) in translated) if (element is ContentControl c) c.Content = DesktopLanguage.Translate(key); else if (element is TextBlock t) t.Text = DesktopLanguage.Translate(key);
-        helpText.Text = DesktopLanguage.Translate("Bundle help");
+        helpText.Text = IndexedBundleGuide.Text();
     }
 
     void Changed() { Prepared = null; image.Source = null; renderGeneration++; dirty = true; grid.Items.Refresh(); }
 
-    IndexedBundle.Options Options() => (Prepared?.Settings ?? new IndexedBundle.Options()) with { Title = title.Text.Trim(), Prefix = prefix.Text.Trim() };
+    IndexedBundle.Options Options() => settings with { Title = title.Text.Trim(), Prefix = prefix.Text.Trim() };
 
     IndexedBundle.Input[] Inputs() { grid.CommitEdit(); return rows.Select(r => new IndexedBundle.Input(r.Id, r.Title, r.Document)).ToArray(); }
 
     void Load(IndexedBundle.Input[] sources, IndexedBundle.Options settings)
     {
-        rows.Clear(); rows.AddRange(sources.Select(s => new IndexedBundleRow(s)));
+        rows.Clear(); rows.AddRange(sources.Select(s => new IndexedBundleRow(s))); this.settings = settings;
         title.Text = settings.Title; prefix.Text = settings.Prefix;
         Changed();
     }

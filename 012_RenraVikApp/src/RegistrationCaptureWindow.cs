@@ -34,7 +34,7 @@ public partial class MainWindow
 
         internal Task Ready => ready.Task;
         internal PageNavigator Pages { get; } = new();
-        internal TextBox Range { get; } = new() { Text = "all", MinWidth = 80 };
+        internal TextBox Range { get; } = new() { Text = "1", MinWidth = 80 };
         internal TextBox Dpi { get; } = new() { Text = "300", MinWidth = 50 };
         internal TextBox TargetWidth { get; } = new() { MinWidth = 60 };
         internal CheckBox RasterConsent { get; } = new() { Content = "I accept that the corrected pages become images (raster), replacing their text and vector content", Margin = new Thickness(0, 6, 0, 0) };

@@ -20,6 +20,7 @@ internal sealed partial class SharedJobsWindow
         jobs = new ListBox(); revisions = new ComboBox(); artifacts = new ListBox { MinHeight = 160 };
 
         var connect = new WrapPanel();
+        Add(connect, "Open local workspace…", async () => { var d = new Microsoft.Win32.OpenFolderDialog { Title = "Choose the Control data folder" }; if (d.ShowDialog(this) == true) await ConnectAsync(new SharedConnection(d.FolderName)); });
         Add(connect, "Connect…", ConnectDialogAsync); Add(connect, "Disconnect", DisconnectAsync); Add(connect, "Refresh", () => RefreshAsync(latest?.Id));
         var left = new DockPanel { Margin = new Thickness(0, 0, 14, 0) };
         var leftTop = new StackPanel();
@@ -38,7 +39,7 @@ internal sealed partial class SharedJobsWindow
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
         Grid.SetColumn(right, 1); grid.Children.Add(left); grid.Children.Add(right);
         var save = new WrapPanel();
-        Add(save, "Save as new job", SaveNewAsync); Add(save, "Check in changes", CheckInClickAsync);
+        Add(save, "Save current as NEW job", SaveNewAsync); Add(save, "Check in changes", CheckInClickAsync);
         Add(save, "Save current package…", SaveCurrentPackageClickAsync); Add(save, "Review opened package…", ReviewOpenPackageAsync);
         retry = Add(save, "Retry retained request", RetainAndReplayAsync); discard = Add(save, "Discard retained request", DiscardClickAsync);
         var footer = new StackPanel();

@@ -47,7 +47,7 @@ internal sealed class StampBatchWindow : Window
 
     void AddRow(PdfJob source, bool fromHost)
     {
-        rows.Add(new StampBatchRow { Name = Path.GetFileNameWithoutExtension(source.SourcePath), Snapshot = source, Host = fromHost, Exhibit = ((char)('A' + rows.Count % 26)).ToString() });
+        rows.Add(new StampBatchRow { Name = Path.GetFileNameWithoutExtension(source.SourcePath), Snapshot = source, Host = fromHost, CheckDisk = !fromHost, Exhibit = ((char)('A' + rows.Count % 26)).ToString() });
         Changed($"{rows.Count} source(s). Prepare to review the numbers.");
     }
 
@@ -68,7 +68,9 @@ internal sealed class StampBatchWindow : Window
         var current = plan ?? throw new LayoutException("Prepare the batch and review its numbers first.");
         var parent = new OpenFolderDialog { Title = "Choose where the new stamped folder goes" };
         if (parent.ShowDialog(this) != true) return;
-        var folder = StampBatch.Save(current, rows.Select(r => r.Snapshot.Sha256).ToArray(), parent.FolderName, $"stamped-{DateTime.Now:yyyyMMdd-HHmmss}");
+        // The hashes are read now: the host's working PDF for a host row, the file on disk for a disk row.
+        var hashes = rows.Select(r => r.Host ? host.RequireJob().Sha256 : r.CheckDisk ? ProductionPackage.Hash(File.ReadAllBytes(r.Snapshot.SourcePath)) : r.Snapshot.Sha256).ToArray();
+        var folder = StampBatch.Save(current, hashes, parent.FolderName, $"stamped-{DateTime.Now:yyyyMMdd-HHmmss}");
         status.Text = "Stamped batch saved to " + folder;
     }
 
