@@ -214,13 +214,21 @@ public sealed partial class ControlService : IControlService, IDisposable
     public IReadOnlyList<ControlTool> Tools => AllTools.Where(t => FocusedOperation(t.Name)).ToArray();
 
     /// <summary>
-    /// Deserializes with the shared ControlJson options. A JSON null argument deserializes to null
-    /// and is reported as an ARGUMENTS error with status 400 instead of reaching a handler. JSON
-    /// that does not fit T surfaces as the serializer's own JsonException.
+    /// Deserializes with the shared ControlJson options, refusing what the catalogue's schemas
+    /// refuse: a missing constructor parameter without a default, an unknown field and a null for a
+    /// non-nullable field. A JSON null argument deserializes to null and is reported as an
+    /// ARGUMENTS error with status 400 instead of reaching a handler. JSON that does not fit T
+    /// surfaces as the serializer's own JsonException.
     /// </summary>
     private static T Read<T>(JsonElement arguments) =>
-        JsonSerializer.Deserialize<T>(arguments, ControlJson.Options)
+        JsonSerializer.Deserialize<T>(arguments, RequestJson)
         ?? throw new ControlException("ARGUMENTS", "Tool arguments cannot be null.", 400);
+
+    private static readonly JsonSerializerOptions RequestJson = new(ControlJson.Options)
+    {
+        RespectRequiredConstructorParameters = true, RespectNullableAnnotations = true,
+        UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow
+    };
 
     /// <summary>
     /// Returns an artifact's bytes together with its stored name, media type and SHA-256 for a

@@ -3,8 +3,8 @@
  * call on an evaluation thread that Evaluations tracks; the thread takes the gate lock, so calls run
  * one at a time and are refused after Dispose. Each handler reads its typed arguments through
  * Read<T>, and its result comes back as a JSON element. Malformed arguments, refused document
- * edits and the workflow and simulator refusals become coded errors. The handlers for jobs.get,
- * jobs.revision, designer.get and simulation.get also live here.
+ * edits, designer validation failures and the workflow and simulator refusals become coded
+ * errors. The handlers for jobs.get, jobs.revision, designer.get and simulation.get also live here.
  */
 using System.Diagnostics;
 using System.Text.Json;
@@ -52,6 +52,10 @@ public sealed partial class ControlService : IControlService, IDisposable
             catch (WorkflowException exception)
             {
                 throw new ControlException(exception.Code, exception.Message, 422, exception.Findings);
+            }
+            catch (DesignerValidationException exception)
+            {
+                throw new ControlException("DESIGN_INVALID", exception.Message, 422, exception.Issues);
             }
             catch (PrintIntelligenceException exception)
             {

@@ -69,7 +69,7 @@ public sealed class ControlGroupTests : IAsyncLifetime
     public async Task BookCoverIsPreparedThenAdoptedAsTheSource()
     {
         var job = await Import(call);
-        var options = new { geometry = new { kind = "Paperback", faceWidth = 148, faceHeight = 210, spine = 10 }, artworkMode = "Panels", background = "#FFFFFF" };
+        var options = new { geometry = new { kind = "Paperback", faceWidth = 148, faceHeight = 210, spine = 10 }, artworkMode = "Panels", artwork = (object?)null, background = "#FFFFFF" };
         var inspected = await call("bookcover.inspect", new { jobId = Id(job), expectedRevision = 1, options });
         Assert.Equal(312, inspected.GetProperty("plan").GetProperty("width").GetDouble());
         var prepared = await call("bookcover.prepare", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "cover", options, reviewFingerprint = inspected.GetProperty("reviewFingerprint").GetString() });

@@ -5,6 +5,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using RenraVik.Control;
+using RenraVik.Designer;
 using Xunit;
 using Client = RenraVik.WorkspaceClient.WorkspaceClient;
 
@@ -182,6 +183,15 @@ public sealed class ControlTests : IAsyncLifetime
         var job = await Import(client);
         Assert.Equal("OPERATION", (await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("jobs.nothing", new { }))).Code);
         Assert.Equal("ARGUMENTS", (await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("jobs.get", new { jobId = 5 }))).Code);
+        var missing = await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("jobs.configure", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "no-layout" }));
+        Assert.Equal(("ARGUMENTS", 400), (missing.Code, missing.Status));
+        var unknown = await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("jobs.get", new { jobId = Id(job), revision = 1 }));
+        Assert.Equal(("ARGUMENTS", 400), (unknown.Code, unknown.Status));
+        var document = DesignerService.CreateTemplate("a5-leaflet");
+        document.Pages[0].Elements.Add(new DesignerElement { Kind = DesignerElementKind.Image, YMm = 100, Name = "Photo" });
+        var invalid = await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("designer.save", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "invalid", document }));
+        Assert.Equal(("DESIGN_INVALID", 422), (invalid.Code, invalid.Status));
+        Assert.Contains((IEnumerable<DesignerIssue>)invalid.Details!, i => i.Code == "missing-image");
         var stale = await Assert.ThrowsAsync<ControlException>(() => client.CallAsync("jobs.restore", new { jobId = Id(job), expectedRevision = 7, idempotencyKey = "stale", targetRevision = 1 }));
         Assert.Equal(("REVISION_CONFLICT", 409), (stale.Code, stale.Status));
         Assert.Equal("IDEMPOTENCY_CONFLICT", (await Assert.ThrowsAsync<ControlException>(() => Import(client, pages: 3))).Code);
