@@ -83,7 +83,7 @@ namespace RenraVik.App
             String before = job!.Sha256;
             // Tape is applied to the "even" range, and afterwards the pending drafts must be
             // cleared.
-            await ApplyTapeAsync("even"); Check(job.Sha256 != before && tapeDrafts.Length == 0, "Applying tape did not update the working PDF.");
+            await ApplyMaskingTapeAsync("even"); Check(job.Sha256 != before && tapeDrafts.Length == 0, "Applying tape did not update the working PDF.");
             job.SaveNew(Path.Combine(output, "ui-drawn-tape.pdf"), job.SourceBytes(), true);
             // Stepping the history back must return the exact previous hash, which shows that the
             // whole tape batch was recorded as a single change.

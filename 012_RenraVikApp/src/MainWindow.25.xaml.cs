@@ -62,7 +62,7 @@ public partial class MainWindow : Window
   }
   finally { busy = false; }
  }
- private async Task ApplyMaskingTapeAsync(string range)
+ internal async Task ApplyMaskingTapeAsync(string range)
  {
   if (busy) throw new LayoutException("Wait for the current operation to finish.");
   var input = RequireJob();

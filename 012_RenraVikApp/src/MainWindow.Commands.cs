@@ -211,19 +211,11 @@ public partial class MainWindow
         finally { busy = false; }
     }
     /// <summary>
-    /// A candidate reviewed from the open job (source) replaces it as one step; one reviewed from
-    /// an external original opens as a new document.
+    /// ApplyFlatteningCandidateAsync under its callers' argument order: a candidate reviewed from
+    /// the open job (source) replaces it as one step; one reviewed from an external original
+    /// becomes a new job whose one conversion step keeps the raw original.
     /// </summary>
-    internal async Task AcceptFlatteningAsync(FlatteningCandidate candidate, PdfJob? source = null)
-    {
-        if (source is not null)
-        {
-            if (candidate.OriginalSha256 != source.Sha256) throw new LayoutException("This appearance review belongs to another source. Review the current PDF again.");
-            await AcceptReviewedDocumentAsync(source, candidate.Document, "Flatten reviewed appearance", [new ToolRequest("flattening", "all", 0, 0, 0, 0, candidate.Journal)]);
-            return;
-        }
-        job = candidate.Document; OnDocumentOpened(); ApplySettings(ReadSettings() with { SelectedPage = 0 }); await DisplayJobAsync();
-    }
+    internal Task AcceptFlatteningAsync(FlatteningCandidate candidate, PdfJob? source = null) => ApplyFlatteningCandidateAsync(source, candidate);
     /// <summary>Opens a PDF; a password-protected one is opened with the owner password the operator types.</summary>
     async Task<PdfJob> OpenWithPasswordAsync(string path)
     {

@@ -20,7 +20,7 @@ public partial class MainWindow
             if (window.ShowDialog() != true || window.SelectedCandidate is not { } selected) return;
             // A null source is passed when the reviewed artwork came from an external original
             // rather than from the job.
-            await AcceptFlatteningAsync(selected, window.UsesExternalOriginal ? null : source);
+            await ApplyFlatteningCandidateAsync(window.UsesExternalOriginal ? null : source, selected);
             ShowExportWindow();
         }
         catch (Exception exception) { Error(exception.Message); }

@@ -1,7 +1,7 @@
 /*
  * Provides the main window's tape-masking and measuring behaviour. Tape edits go through
  * tapeHistory, which stores the prior draft array before each change. Every edit then refreshes
- * the tape window and redraws the guides, and the drafts reach the PDF only when ApplyTapeAsync
+ * the tape window and redraws the guides, and the drafts reach the PDF only when ApplyMaskingTapeAsync
  * replaces the job. The measuring code builds a ruler frame around PreviewScroll and keeps the two
  * endpoints in SheetSurface coordinates, where two units make one millimetre. Each endpoint is
  * tied to a key for the current document and view, so it is dropped when the view changes.

@@ -75,7 +75,7 @@ internal sealed class MaskingWindow : Window, IContextualFix
             // Disabling the button while awaiting stops a second click from starting another
             // apply; the finally block re-enables it even when the host throws.
             apply.IsEnabled = false;
-            try { await host.ApplyTapeAsync(scope.SelectedIndex switch { 1 => "all", 2 => "odd", 3 => "even", 4 => range.Text, _ => "current" }); }
+            try { await host.ApplyMaskingTapeAsync(scope.SelectedIndex switch { 1 => "all", 2 => "odd", 3 => "even", 4 => range.Text, _ => "current" }); }
             catch (Exception exception) { Message(exception.Message); }
             finally { apply.IsEnabled = true; }
         };

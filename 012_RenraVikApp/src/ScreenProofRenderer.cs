@@ -1,6 +1,7 @@
 /*
- * Renders the imposed sheets of a layout for the screen proof: the sheets are exported once, then
- * Windows' PDF renderer draws each one as a PNG at the proof's DPI, with its size in millimetres.
+ * Renders the screen proof: in reading order the source pages, otherwise the imposed sheets of the
+ * layout (exported once). Windows' PDF renderer draws each page as a PNG at the proof's DPI, with
+ * its size in millimetres, and the diagonal PROOF watermark is drawn over it at the proof's density.
  */
 using RenraVik.Core;
 using RenraVik.Pdf;
@@ -13,8 +14,8 @@ internal static class ScreenProofRenderer
 {
     internal static async Task<List<ProofPage>> RenderAsync(PdfJob source, LayoutPlan layout, ProofOptions options, Action<string>? progress = null, Func<bool>? cancelled = null)
     {
-        var sheets = await Task.Run(() => source.Export(layout));
-        var job = PdfJob.FromBytes(sheets, "proof-sheets.pdf");
+        var sheets = options.ReaderOrder ? source.SourceBytes() : await Task.Run(() => source.Export(layout));
+        var job = options.ReaderOrder ? source : PdfJob.FromBytes(sheets, "proof-sheets.pdf");
         using var stream = new MemoryStream(sheets);
         var document = await PdfDocument.LoadFromStreamAsync(stream.AsRandomAccessStream());
         var pages = new List<ProofPage>();
@@ -34,8 +35,32 @@ internal static class ScreenProofRenderer
             rendered.Seek(0);
             using var png = new MemoryStream();
             await rendered.AsStreamForRead().CopyToAsync(png);
-            pages.Add(new ProofPage(png.ToArray(), width, height));
+            pages.Add(new ProofPage(Watermark(png.ToArray(), options.Density), width, height));
         }
         return pages;
+    }
+
+    /// <summary>Draws "PROOF" corner to corner through the page centre in grey at density % opacity.</summary>
+    static byte[] Watermark(byte[] png, double density)
+    {
+        var image = System.Windows.Media.Imaging.BitmapFrame.Create(new MemoryStream(png), System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+        int w = image.PixelWidth, h = image.PixelHeight;
+        var visual = new DrawingVisual();
+        using (var context = visual.RenderOpen())
+        {
+            context.DrawImage(image, new Rect(0, 0, w, h));
+            var text = new FormattedText("PROOF", System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), Math.Min(w, h) / 4.0,
+                new SolidColorBrush(Color.FromArgb((byte)Math.Round(density * 2.55), 128, 128, 128)), 1);
+            context.PushTransform(new RotateTransform(-Math.Atan2(h, w) * 180 / Math.PI, w / 2.0, h / 2.0));
+            context.DrawText(text, new Point((w - text.Width) / 2, (h - text.Height) / 2));
+            context.Pop();
+        }
+        var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(visual);
+        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+        using var output = new MemoryStream();
+        encoder.Save(output);
+        return output.ToArray();
     }
 }

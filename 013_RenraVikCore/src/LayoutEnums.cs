@@ -43,7 +43,7 @@ public enum DuplexMode
 /// <summary>Index 0 is ordinary printing (no press work style).</summary>
 public enum PressWorkStyle
 {
-    Standard, WorkAndTurn, WorkAndTumble, Sheetwise, Perfecting,
+    Standard, Sheetwise, WorkAndTurn, WorkAndTumble, Perfecting,
     Duplex = Standard, RollPaper = Standard, FullSheet = Standard,
     SheetWorkAndTurn = WorkAndTurn, SheetWorkAndTumble = WorkAndTumble,
     Perfect = Sheetwise, WorkAndPerfect = Perfecting,
@@ -92,8 +92,8 @@ public enum FinishingCutAxis { Vertical, Horizontal }
 public enum LicenceTier
 {
     Office = 1, Business = 2, Automation = 3,
-    Basic = Office, Personal = Office, Commercial = Office,
-    Trial = Business, Starter = Business, Plus = Business, Studio = Business, Professional = Business, Full = Business, Worktop = Business,
+    Basic = Office, Personal = Office,
+    Commercial = Business, Trial = Business, Starter = Business, Plus = Business, Studio = Business, Professional = Business, Full = Business, Worktop = Business,
     Pro = Automation, Workshop = Automation, Connect = Automation, Compositor = Automation,
 }
 

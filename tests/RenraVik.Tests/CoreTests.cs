@@ -242,6 +242,19 @@ public class CoreTests
     }
 
     [Fact]
+    public void PressWorkStyleIndexesFollowTheWindowsChoiceLists()
+    {
+        // The main window and Easy imposition cast the index of their list (Standard, Sheetwise,
+        // Work and turn, Work and tumble, Perfecting) to the style.
+        var labels = Enumerable.Range(0, 5).Select(i => Imposer.Create(Pages(8), Grid(LayoutMode.NUp) with { WorkStyle = (PressWorkStyle)i }).Sheets[0].Label).ToArray();
+        Assert.DoesNotContain("·", labels[0]);
+        Assert.EndsWith("Sheetwise", labels[1]);
+        Assert.StartsWith("Work and turn", labels[2]);
+        Assert.StartsWith("Work and tumble", labels[3]);
+        Assert.EndsWith("Perfecting", labels[4]);
+    }
+
+    [Fact]
     public void ArtworkSheetEditsTurnChosenSlotsAboutTheirCentre()
     {
         var edits = new[] { new SheetEdit(SheetEditTarget.Slots, SheetEditSides.Range, "2", "1", "rotate", 90, 0, 0, 0, "", 0) };
