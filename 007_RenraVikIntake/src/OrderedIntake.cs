@@ -98,6 +98,9 @@ public static class OrderedIntake
         }
 
         using var output = new PdfDocument();
+        // Undefined colour mode: PDFsharp adds no DeviceRGB /Group to the pages, which the colour
+        // checks would flag.
+        output.Options.ColorMode = PdfColorMode.Undefined;
         output.Info.Title = title;
         output.Info.Creator = "RenraVik ordered document intake";
         // Start at PDF 1.7 and carry the highest version seen among the sources.

@@ -275,6 +275,7 @@ public static class DocumentTools
         using var input = new MemoryStream(job.SourceBytes());
         using var original = PdfReader.Open(input, PdfDocumentOpenMode.Import);
         using var output = new PdfDocument();
+        output.Options.ColorMode = PdfColorMode.Undefined;
         output.Version = Math.Max(17, original.Version);
         // The range becomes zero-based page indices. A set is enough because most kinds only ask
         // whether a page is selected.
@@ -686,6 +687,7 @@ public static class DocumentTools
         using var input = new MemoryStream(job.SourceBytes());
         using var original = PdfReader.Open(input, PdfDocumentOpenMode.Import);
         using var output = new PdfDocument();
+        output.Options.ColorMode = PdfColorMode.Undefined;
         var text = original.Internals.Catalog.Elements.GetString("/RenraVikLayout");
         if (string.IsNullOrEmpty(text)) throw new LayoutException("This PDF has no RenraVik 0.2 layout information. Use Tile / divide pages for simple untagged grids.");
         using var document = JsonDocument.Parse(text);
@@ -1129,6 +1131,7 @@ public static class DocumentTools
         using var input = new MemoryStream(job.SourceBytes());
         using var original = PdfReader.Open(input, PdfDocumentOpenMode.Import);
         using var output = new PdfDocument();
+        output.Options.ColorMode = PdfColorMode.Undefined;
         output.Version = Math.Max(17, original.Version);
         for (var pageIndex = 0; pageIndex < job.Pages.Count; pageIndex++)
         {

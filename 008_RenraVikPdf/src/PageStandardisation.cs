@@ -14,7 +14,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
@@ -69,7 +68,7 @@ public static class PageStandardisation
     private static string Hash<T>(T value) => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(value, Json))).ToLowerInvariant();
     /// <summary>
     /// Writes a double in plain positional notation because PDF number syntax has no exponent form;
-    /// values go into content streams and user notes.
+    /// values go into content streams, page boxes and user notes.
     /// </summary>
     private static string Number(double value)
     {
@@ -441,9 +440,10 @@ public static class PageStandardisation
         return new(review, result);
     }
     /// <summary>
-    /// Converts an origin and size into the two corner points PdfRectangle takes.
+    /// Converts an origin and size into the two corner points of a box array, written with Number
+    /// so the saved box reads back as the reviewed size (PdfRectangle keeps only 3 decimals).
     /// </summary>
-    private static PdfRectangle Rectangle(double x, double y, double w, double h) => new(new XPoint(x, y), new XPoint(x + w, y + h));
+    private static PdfLiteral Rectangle(double x, double y, double w, double h) => new($"[{Number(x)} {Number(y)} {Number(x + w)} {Number(y + h)}]");
     /// <summary>
     /// Replaces /Contents with an array: a new prefix stream, the original streams in order, then a
     /// closing Q. This brackets the old drawing inside the prefix's saved state. A page without

@@ -107,6 +107,7 @@ public sealed class PdfJob
             throw new LayoutException("This protected PDF contains optional-content layers. Export a flattened authorised copy so hidden layers are not changed during imposition.");
         using var owner = PdfReader.Open(path, ownerPassword, PdfDocumentOpenMode.Import);
         using var cleaned = new PdfDocument();
+        cleaned.Options.ColorMode = PdfColorMode.Undefined;
         cleaned.Version = owner.Version;
         cleaned.Info.Title = owner.Info.Title;
         cleaned.Info.Author = owner.Info.Author;
@@ -231,6 +232,9 @@ public sealed class PdfJob
         using var stream = new MemoryStream(bytes);
         using var source = PdfReader.Open(stream, PdfDocumentOpenMode.Import);
         using var doc = new PdfDocument();
+        // Undefined colour mode: PDFsharp adds no DeviceRGB /Group to the sheets, which the colour
+        // checks would flag.
+        doc.Options.ColorMode = PdfColorMode.Undefined;
         doc.Version = Math.Max(17, source.Version);
         doc.Info.Title = "RenraVik imposed document";
         doc.Info.Creator = "RenraVik " + typeof(PdfJob).Assembly.GetName().Version?.ToString(3);

@@ -24,6 +24,9 @@ public static class PdfSaveCompatibility
             metadata.Elements.SetName("/Type", "/Metadata"); metadata.Elements.SetName("/Subtype", "/XML");
             if (metadata.Stream is null) metadata.CreateStream(packet); else metadata.Stream.Value = packet;
         });
+        // Undefined colour mode: PDFsharp adds no DeviceRGB /Group to pages that have none, which
+        // the colour checks would flag.
+        document.Options.ColorMode = PdfColorMode.Undefined;
         document.Save(output, false);
         return output.ToArray();
     }

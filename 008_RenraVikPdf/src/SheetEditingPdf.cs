@@ -80,6 +80,7 @@ public static class SheetEditingPdf
             // Import mode is used here so the page can be copied into the new document.
             using var document = PdfReader.Open(stream, PdfDocumentOpenMode.Import);
             using var single = new PdfDocument();
+            single.Options.ColorMode = PdfColorMode.Undefined;
             single.Version = document.Version;
             single.Info.Title = document.Info.Title;
             single.Info.Creator = document.Info.Creator;

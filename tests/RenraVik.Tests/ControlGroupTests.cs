@@ -6,6 +6,7 @@
  */
 using System.IO.Compression;
 using System.Text.Json;
+using PdfSharp.Pdf;
 using RenraVik.Control;
 using Xunit;
 using static RenraVik.Tests.ControlTests;
@@ -153,6 +154,34 @@ public sealed class ControlGroupTests : IAsyncLifetime
         Assert.Equal("OPERATION_REFUSED", refused.Code);
         Assert.Contains("10.06.0", refused.Message);
         Assert.Equal(1, await Revision(job));
+    }
+
+    [Fact]
+    public async Task CustomStandardSizeIsPreparedAndAppliedExactly()
+    {
+        UseHost();
+        var job = await Import(call, pdf: Convert.ToBase64String(PartsTests.Pdf((210, 297), (297, 210), (215.9, 279.4), (148, 210))));
+        var options = new { size = "Custom", widthMm = 210, heightMm = 297 };
+        var inspected = await call("standardise.inspect", new { jobId = Id(job), expectedRevision = 1, options });
+        Assert.True(inspected.GetProperty("canPrepare").GetBoolean());
+        var prepared = await call("standardise.prepare", new { jobId = Id(job), expectedRevision = 1, options, idempotencyKey = "prepare", reviewFingerprint = inspected.GetProperty("reviewFingerprint").GetString() });
+        var applied = await call("standardise.apply", new { jobId = Id(job), expectedRevision = 2, idempotencyKey = "apply", reviewArtifactId = prepared.GetProperty("reviewArtifactId").GetString(), reviewFingerprint = prepared.GetProperty("reviewFingerprint").GetString(), reviewAcknowledged = true });
+        using var saved = PdfTests.Open(service!.Download(Id(job), applied.GetProperty("sourceArtifactId").GetString()!).Bytes);
+        Assert.All(saved.Pages.Cast<PdfPage>(), page => Assert.Equal((210, 297), (Math.Round(page.MediaBox.Width * 25.4 / 72, 9), Math.Round(page.MediaBox.Height * 25.4 / 72, 9))));
+    }
+
+    [Fact]
+    public async Task ImportedGrayArtworkStaysMonochromeThroughExport()
+    {
+        UseHost();
+        string Art(string content) => Convert.ToBase64String(PdfTests.Pdf(content, setup: (document, _) => document.Options.ColorMode = PdfColorMode.Undefined).SourceBytes());
+        var inputs = new[] { new { name = "gray.pdf", dataBase64 = Art("0 0 0 1 k 10 10 100 100 re f 0.5 g 10 200 50 50 re f") }, new { name = "red.pdf", dataBase64 = Art("1 0 0 rg 10 10 100 100 re f") } };
+        var job = await Configure(call, await call("jobs.import", new { idempotencyKey = "import", title = "Test job", inputs }));
+        var report = (await call("colour.inspect", new { jobId = Id(job) })).GetProperty("sourceReport").GetProperty("pages");
+        Assert.Equal(["MonochromeSafe", "ColourPresent"], report.EnumerateArray().Select(p => p.GetProperty("verdict").GetString()));
+        var exported = await call("jobs.export", new { jobId = Id(job), expectedRevision = 2, idempotencyKey = "export", kind = "printer", acceptWarnings = true, acceptNotChecked = true, acceptanceReason = "Test output" });
+        using var printer = PdfTests.Open(service!.Download(Id(exported), Artifact(exported, "printer").GetProperty("id").GetString()!).Bytes);
+        Assert.All(printer.Pages.Cast<PdfPage>(), page => Assert.False(page.Elements.ContainsKey("/Group")));
     }
 
     /// <summary>Each group's work begins with a licensed prepare; without a licence the job stays as it was.</summary>
