@@ -1,6 +1,7 @@
 /*
  * One operation group of the control service each (ICC, book cover, connections, workflow, queues,
- * grouped retention, cards, scan cleanup, coverage and the licensed page-box/split/bundle tools),
+ * grouped retention, cards, scan cleanup, coverage, page standardisation, colour through import and
+ * export, and the licensed page-box/split/bundle tools),
  * through WorkspaceClient.OpenLocal and CallAsync; the client refuses names with underscores, so
  * those go to a ControlService as the host calls it.
  */
