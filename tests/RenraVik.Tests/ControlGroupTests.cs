@@ -145,14 +145,18 @@ public sealed class ControlGroupTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task CoverageRefusesAnUnqualifiedGhostscript()
+    public async Task CoverageMeasuresThePlatesOfEachPage()
     {
-        var job = await Import(call);
-        var render = new { enginePath = EnginesTests.Launcher, cmykProfilePath = Path.Combine(EnginesTests.Stubs, "Ghostscript", "iccprofiles", "default_cmyk.icc") };
-        var refused = await Assert.ThrowsAsync<ControlException>(() => call("print.coverage.prepare", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "coverage", render, checks = new { } }));
-        Assert.Equal("OPERATION_REFUSED", refused.Code);
-        Assert.Contains("10.06.0", refused.Message);
-        Assert.Equal(1, await Revision(job));
+        UseHost();
+        var job = await Import(call, pdf: Convert.ToBase64String(EnginesTests.CmykJob().SourceBytes()));
+        var render = new { enginePath = EnginesTests.Launcher, cmykProfilePath = Path.Combine(EnginesTests.Stubs, "Ghostscript", "iccprofiles", "default_cmyk.icc"), dpi = 48 };
+        var prepared = await call("print.coverage.prepare", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "coverage", render, checks = new { } });
+        Assert.Equal(2, Rev(prepared));
+        var review = prepared.GetProperty("review");
+        var read = await call("print.coverage.read", new { jobId = Id(job), reviewArtifactId = prepared.GetProperty("reviewArtifactId").GetString(), artifactId = review.GetProperty("reportId").GetString() });
+        var page = Assert.Single(JsonDocument.Parse(Convert.FromBase64String(read.GetProperty("dataBase64").GetString()!)).RootElement.GetProperty("Pages").EnumerateArray());
+        Assert.Equal("10.06.0", page.GetProperty("Render").GetProperty("Engine").GetProperty("Version").GetString());
+        Assert.InRange(page.GetProperty("MeanProcessTac").GetDouble(), 1, 150);
     }
 
     /// <summary>Each group's work begins with a licensed prepare; without a licence the job stays as it was.</summary>

@@ -15,7 +15,6 @@ public class EnginesTests
     static byte[] CmykPdf()
     {
         using var document = new PdfDocument();
-        document.Options.CompressContentStreams = false; // Debian gs 10.0 and qpdf warn on PDFsharp 6.2 deflate checksums, and warnings hold a flattening.
         var page = document.AddPage();
         page.Width = XUnit.FromMillimeter(60); page.Height = XUnit.FromMillimeter(40);
         using (var graphics = XGraphics.FromPdfPage(page))
@@ -24,6 +23,8 @@ public class EnginesTests
         document.Save(stream, false);
         return stream.ToArray();
     }
+
+    internal static PdfJob CmykJob() => PdfJob.FromBytes(CmykPdf(), "card.pdf");
 
     static byte[] CommentedPdf()
     {
@@ -57,6 +58,45 @@ public class EnginesTests
         Environment.SetEnvironmentVariable("RENRAVIK_GHOSTSCRIPT", null);
         var missing = await Assert.ThrowsAsync<LayoutException>(() => PdfFlattening.PrepareAsync(CmykPdf(), "card.pdf", new FlatteningOptions(FlatteningMode.Raster, Dpi: 150)));
         Assert.Contains("Install Ghostscript", missing.Message);
+    }
+
+    static InkProofOptions Proof(string engine) => new(engine, Path.Combine(Stubs, "Ghostscript", "iccprofiles", "default_cmyk.icc"), Dpi: 48, TacThreshold: 120);
+
+    [Fact]
+    public async Task InkProofRendersEachPlateAndTheProcessTac()
+    {
+        var proof = await GhostscriptInkProof.RenderAsync(CmykJob(), Proof(Launcher));
+        Assert.Equal(["Cyan", "Magenta", "Yellow", "Black"], proof.Plates.Select(p => p.Name));
+        Assert.Equal("10.06.0", proof.Review.Engine.Version);
+        Assert.InRange(proof.Review.MaximumProcessTac, 120, 150); // C100 M50 through the CMYK profile
+        Assert.InRange(proof.Review.PixelsAboveThresholdPercent, 1, 99);
+    }
+
+    /// <summary>Only gswin64c.exe reporting 10.06.0 with gsdll64.dll beside it is accepted as the engine.</summary>
+    [Fact]
+    public async Task GhostscriptIsRefusedUnlessItIsTheQualifiedEngine()
+    {
+        var root = Directory.CreateTempSubdirectory("renravik-gs-").FullName;
+        try
+        {
+            var program = Directory.CreateDirectory(Path.Combine(root, "program")).FullName;
+            Directory.CreateSymbolicLink(Path.Combine(root, "iccprofiles"), Path.Combine(Stubs, "Ghostscript", "iccprofiles"));
+            var other = Path.Combine(program, "gswin64c.exe");
+            File.WriteAllText(other, "#!/bin/sh\necho 10.00.0\n");
+            File.SetUnixFileMode(other, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var named = await Assert.ThrowsAsync<LayoutException>(() => GhostscriptInkProof.RenderAsync(CmykJob(), Proof(Path.Combine(program, "gs"))));
+            Assert.Contains("gswin64c.exe", named.Message);
+            var alone = await Assert.ThrowsAsync<LayoutException>(() => GhostscriptInkProof.RenderAsync(CmykJob(), Proof(other)));
+            Assert.Contains("Ghostscript library", alone.Message);
+            Environment.SetEnvironmentVariable("RENRAVIK_GHOSTSCRIPT", other);
+            var flattening = await Assert.ThrowsAsync<LayoutException>(() => PdfFlattening.PrepareAsync(CmykPdf(), "card.pdf", new FlatteningOptions(FlatteningMode.Raster, Dpi: 150)));
+            Assert.Contains("gsdll", flattening.Message);
+            Environment.SetEnvironmentVariable("RENRAVIK_GHOSTSCRIPT", null);
+            File.WriteAllText(Path.Combine(program, "gsdll64.dll"), "");
+            var version = await Assert.ThrowsAsync<LayoutException>(() => GhostscriptInkProof.RenderAsync(CmykJob(), Proof(other)));
+            Assert.Contains("10.06.0", version.Message);
+        }
+        finally { Environment.SetEnvironmentVariable("RENRAVIK_GHOSTSCRIPT", null); Directory.Delete(root, true); }
     }
 
     [Fact]
