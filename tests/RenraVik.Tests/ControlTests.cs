@@ -164,16 +164,67 @@ public sealed class ControlTests : IAsyncLifetime
     [InlineData("finishing.estimate", """{"jobId":"$job","stock":{},"equipment":{},"costs":{},"rates":{}}""")]
     public async Task ServiceOperationAnswersForItsJob(string operation, string args)
     {
+        await WithService(async call =>
+        {
+            var job = await Configure(call, await Import(call));
+            var result = await call(operation, JsonDocument.Parse(args.Replace("$job", Id(job))).RootElement);
+            Assert.Equal(Id(job), result.TryGetProperty("jobId", out var jobId) ? jobId.GetString() : Id(result));
+        });
+    }
+
+    /// <summary>Runs the calls on a ControlService of its own data folder, as the host makes it, and removes the folder.</summary>
+    async Task WithService(Func<Call, Task> calls)
+    {
         var data = folder + "-service";
         try
         {
             using var service = new ControlService(data);
-            var call = Through(service);
-            var job = await Configure(call, await Import(call));
-            var result = await call(operation, JsonDocument.Parse(args.Replace("$job", Id(job))).RootElement);
-            Assert.Equal(Id(job), result.TryGetProperty("jobId", out var jobId) ? jobId.GetString() : Id(result));
+            await calls(Through(service));
         }
         finally { Directory.Delete(data, true); }
+    }
+
+    /// <summary>
+    /// The bundled receipt and form examples, imported as jobs and read by the helper's OCR through
+    /// ControlService.InvokeAsync as the host calls it.
+    /// </summary>
+    [Fact]
+    public async Task ReceiptExampleIsRecognizedReviewedAndReportedInGerman()
+    {
+        await WithService(async call =>
+        {
+            var job = await Import(call, pdf: Convert.ToBase64String(RenraVik.Pdf.ReceiptExamples.Bytes(0)));
+            var review = await call("receipts.prepare", new { jobId = Id(job), expectedRevision = 1, idempotencyKey = "prepare", language = "en-US" });
+            var records = (await call("receipts.find", new { jobId = Id(job), expectedRevision = 2, reviewArtifactId = review.GetProperty("reviewArtifactId").GetString(), query = "" })).GetProperty("records").EnumerateArray().ToArray();
+            Assert.Equal(6, records.Length);
+            Assert.Contains(records, r => r.GetProperty("supplier").GetString() == "Northside Office Supplies" && r.GetProperty("amount").GetString() == "10.8" && r.GetProperty("currency").GetString() == "EUR");
+            foreach (var record in records)
+            {
+                string Field(string name) => record.GetProperty(name).GetString()!;
+                var fields = new { supplier = Field("supplier"), date = Field("date"), amount = Field("amount"), currency = Field("currency"), number = Field("number"), category = "Office", notes = "", reviewed = true };
+                review = await call("receipts.review", new { jobId = Id(job), expectedRevision = review.GetProperty("revision").GetInt32(), idempotencyKey = "review-" + Field("id"), reviewArtifactId = review.GetProperty("reviewArtifactId").GetString(), receiptId = Field("id"), fields });
+            }
+            var report = await call("receipts.report", new { jobId = Id(job), expectedRevision = review.GetProperty("revision").GetInt32(), idempotencyKey = "report", reviewArtifactId = review.GetProperty("reviewArtifactId").GetString(), language = "de" });
+            var html = await call("receipts.read", new { jobId = Id(job), reviewArtifactId = report.GetProperty("reviewArtifactId").GetString(), artifactId = report.GetProperty("review").GetProperty("htmlId").GetString() });
+            var text = System.Net.WebUtility.HtmlDecode(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(html.GetProperty("dataBase64").GetString()!)));
+            Assert.Contains("<th>Lieferant</th>", text);
+            Assert.Contains("Summen nach Währung", text);
+        });
+    }
+
+    [Fact]
+    public async Task FormExampleIsReadIntoItsTemplateFields()
+    {
+        await WithService(async call =>
+        {
+            var job = await Import(call, pdf: Convert.ToBase64String(RenraVik.Pdf.FormCaptureExamples.Bytes(0)));
+            var saved = await call("forms.template", new { jobId = Id(job), databaseRevision = 0, template = RenraVik.Pdf.FormCaptureExamples.Template(0) });
+            var read = await call("forms.ocr", new { jobId = Id(job), expectedRevision = 1, databaseRevision = saved.GetProperty("databaseRevision").GetInt64(), templateHash = RenraVik.Pdf.DataCapture.Hash(RenraVik.Pdf.FormCaptureExamples.Template(0)) });
+            var drafts = read.GetProperty("book").GetProperty("drafts").EnumerateArray().ToArray();
+            Assert.Equal(6, drafts.Length);
+            var first = drafts[0].GetProperty("values").EnumerateArray().ToDictionary(v => v.GetProperty("field").GetString()!, v => v.GetProperty("value").GetString());
+            Assert.Equal(("WS-0001", "2026-01-05", "40.50"), (first["Reference"], first["Date"], first["Amount"]));
+        });
     }
 
     [Fact]

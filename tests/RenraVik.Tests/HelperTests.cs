@@ -70,6 +70,16 @@ public class HelperTests
         Assert.Single(PdfJob.FromBytes(prepared.Pdf, "cleaned.pdf").Pages);
     }
 
+    /// <summary>The bundled tilted-archive example: the helper straightens each page by its own estimate.</summary>
+    [Fact]
+    public async Task ScanBatchExampleIsStraightenedPageByPage()
+    {
+        var prepared = await ScanBatchWorker.Prepare(ScanBatchExamples.Create(0));
+        Assert.Equal(6, prepared.Pages.Length);
+        Assert.All(prepared.Pages, page => Assert.NotNull(page.AlignmentEvidence));
+        Assert.Equal(6, PdfJob.FromBytes(prepared.Pdf, "cleaned.pdf").Pages.Count);
+    }
+
     [Fact]
     public async Task OcrRecognizesWordsOfAnImage()
     {
