@@ -50,8 +50,10 @@ public static class DataCapture
         var culture = CultureInfo.GetCultureInfo(template.Culture);
         var values = template.Fields.Select(f =>
         {
-            string raw = string.Join(" ", page.Words.Where(w => w.X + w.Width / 2 >= f.X && w.X + w.Width / 2 <= f.X + f.Width && w.Y + w.Height / 2 >= f.Y && w.Y + w.Height / 2 <= f.Y + f.Height)
-                .OrderBy(w => Math.Round((w.Y + w.Height / 2) / Math.Max(w.Height, 0.1))).ThenBy(w => w.X).Select(w => w.Text.Trim()).Where(t => t.Length > 0));
+            var words = page.Words.Where(w => w.X + w.Width / 2 >= f.X && w.X + w.Width / 2 <= f.X + f.Width && w.Y + w.Height / 2 >= f.Y && w.Y + w.Height / 2 <= f.Y + f.Height).ToArray();
+            // One line height for the whole field, so words with and without descenders share a line.
+            double line = Math.Max(words.Select(w => w.Height).DefaultIfEmpty(0).Max(), 0.1);
+            string raw = string.Join(" ", words.OrderBy(w => Math.Round((w.Y + w.Height / 2) / line)).ThenBy(w => w.X).Select(w => w.Text.Trim()).Where(t => t.Length > 0));
             if (raw.Length == 0) return new CaptureValue(f.Name, raw, "", f.Required ? "Required value missing" : "");
             switch (f.Kind)
             {

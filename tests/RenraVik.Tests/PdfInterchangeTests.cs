@@ -175,11 +175,12 @@ public sealed class PdfInterchangeTests : IDisposable
     public void DataCaptureExtractsFieldsAndExportsOnlyReviewedRecords()
     {
         var template = new CaptureTemplate(1, "Invoices", 210, 297, "en-GB", "dd/MM/yyyy", [
-            new("Invoice", 20, 20, 80, 10), new("Date", 20, 40, 80, 10, CaptureKind.Date), new("Amount", 20, 60, 80, 10, CaptureKind.Number)]);
-        var page = new RecognizedPage(0, "", [new("001204", 22, 22, 20, 5), new("17/09/2026", 22, 42, 30, 5), new("£1,250.50", 22, 62, 25, 5), new("stray", 150, 150, 20, 5)]);
+            new("Invoice", 20, 20, 80, 10), new("Date", 20, 40, 80, 10, CaptureKind.Date), new("Amount", 20, 60, 80, 10, CaptureKind.Number), new("Name", 20, 80, 80, 10)]);
+        var page = new RecognizedPage(0, "", [new("001204", 22, 22, 20, 5), new("17/09/2026", 22, 42, 30, 5), new("£1,250.50", 22, 62, 25, 5), new("stray", 150, 150, 20, 5),
+            new("Anna", 22, 82, 12, 3.5), new("Berg", 36, 82, 12, 4.6)]);
         var sha = new string('A', 64);
         var record = DataCapture.Extract(template, page, sha, sha, "scan.pdf", 0);
-        Assert.Equal(["001204", "2026-09-17", "1250.50"], record.Values.Select(v => v.Value));
+        Assert.Equal(["001204", "2026-09-17", "1250.50", "Anna Berg"], record.Values.Select(v => v.Value));
         var held = DataCapture.Extract(template, page with { Words = [new("31/02/2026", 22, 42, 30, 5)] }, sha, sha, "scan.pdf", 1);
         Assert.Equal(["Required value missing", "Not a date in the form dd/MM/yyyy"], held.Values.Take(2).Select(v => v.Issue));
 
@@ -188,9 +189,9 @@ public sealed class PdfInterchangeTests : IDisposable
         var reviewed = dataset with { Records = [record with { Reviewed = true }] };
         var path = Path.Combine(root, "captured.csv");
         File.WriteAllBytes(path, DataCapture.Csv(reviewed));
-        Assert.Equal(["001204", "2026-09-17", "1250.50"], Tabular.ReadCsv(path).Rows.Single()[^3..]);
+        Assert.Equal(["001204", "2026-09-17", "1250.50"], Tabular.ReadCsv(path).Rows.Single()[^4..^1]);
         File.WriteAllBytes(path = Path.Combine(root, "captured.xlsx"), DataCapture.Xlsx(reviewed));
-        Assert.Equal("1250.50", Tabular.ReadXlsx(path, "Data").Rows.Single()[^1]);
+        Assert.Equal("1250.50", Tabular.ReadXlsx(path, "Data").Rows.Single()[^2]);
         Assert.Throws<LayoutException>(() => DataCapture.Csv(reviewed with { TemplateSha256 = sha }));
     }
 
