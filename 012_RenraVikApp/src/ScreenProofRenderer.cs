@@ -23,7 +23,7 @@ internal static class ScreenProofRenderer
         {
             if (cancelled?.Invoke() == true) throw new OperationCanceledException("Proof rendering was cancelled.");
             progress?.Invoke($"Rendering proof sheet {index + 1} of {document.PageCount}…");
-            var (width, height) = job.Pages[(int)index].Size();
+            var (width, height) = job.Pages[(int)index].Size(BoxKind.CropBox);
             using var page = document.GetPage(index);
             using var rendered = new InMemoryRandomAccessStream();
             await page.RenderToStreamAsync(rendered, new PdfPageRenderOptions
