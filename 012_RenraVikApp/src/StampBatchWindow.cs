@@ -78,12 +78,14 @@ internal sealed class StampBatchWindow : Window
     internal void LoadForCheck(StampBatch.Specification spec)
     {
         StampBatch.Validate(spec);
-        var sources = rows.Select(r => r.Snapshot).Append(host.RequireJob()).ToArray();
-        var loaded = spec.Rows.Select(r => new StampBatchRow
+        // A loaded row keeps its source row's Host / CheckDisk, so Save still reads that source's current bytes.
+        var sources = rows.Append(new StampBatchRow { Snapshot = host.RequireJob(), Host = true }).ToArray();
+        var loaded = spec.Rows.Select(r =>
         {
-            Name = r.Name, Pages = r.Pages, Exhibit = r.Exhibit, CaseReference = r.CaseReference,
-            Snapshot = sources.FirstOrDefault(s => s.Sha256.Equals(r.SourceSha256, StringComparison.OrdinalIgnoreCase))
-                ?? throw new LayoutException($"The source of \"{r.Name}\" is not open or has changed since the plan was saved.")
+            var row = (sources.FirstOrDefault(s => s.SourceSha256.Equals(r.SourceSha256, StringComparison.OrdinalIgnoreCase))
+                ?? throw new LayoutException($"The source of \"{r.Name}\" is not open or has changed since the plan was saved.")).Copy();
+            row.Name = r.Name; row.Pages = r.Pages; row.Exhibit = r.Exhibit; row.CaseReference = r.CaseReference;
+            return row;
         }).ToArray();
         template.Text = spec.Settings.Template; start.Text = spec.Settings.Start.ToString(); digits.Text = spec.Settings.Digits.ToString();
         rows.Clear(); rows.AddRange(loaded);
