@@ -15,7 +15,7 @@ public static class BusinessCardRecovery {
  public static void Write(string path,PdfJob source,BusinessCardDraft draft){
   // Every limit is checked before File.Create, so a rejected draft leaves any existing file at
   // path untouched.
-  if(draft.Version!=1||draft.SourceSha256!=source.Sha256||draft.Fields.Count>40||draft.Fields.Any(p=>p.Key.Length>80||p.Value.Length>20000)||draft.Requests.Length>100||draft.ImportedPaths is null||draft.ImportedPaths.Length>200||draft.ImportedPaths.Any(p=>p is null||p.Length>4096))throw new LayoutException("Business-card recovery data exceeds its supported limits.");
+  if(draft.Version!=1||draft.SourceSha256!=source.Sha256||draft.Fields.Count>40||draft.Fields.Any(p=>p.Key.Length>80||p.Value.Length>20000)||draft.Requests.Length>100||draft.Requests.Any(r=>r is null||r.Name is null||r.Name.Length>120)||draft.ImportedPaths is null||draft.ImportedPaths.Length>200||draft.ImportedPaths.Any(p=>p is null||p.Length>4096))throw new LayoutException("Business-card recovery data exceeds its supported limits.");
   using var file=File.Create(path);using var archive=new ZipArchive(file,ZipArchiveMode.Create);
   // The braces close this entry stream before draft.json is opened, because a ZipArchive in Create
   // mode allows only one open entry stream at a time.
@@ -36,8 +36,8 @@ public static class BusinessCardRecovery {
   var source=PdfJob.FromBytes(ms.ToArray(),path);
   using var draftStream=draftEntry.Open();
   var draft=JsonSerializer.Deserialize<BusinessCardDraft>(draftStream)?? throw new LayoutException("Recovery fields are empty.");
-  // Deserialized JSON can hold nulls, so this repeats Write's limits with null checks and also
-  // caps request names at 120 characters.
+  // Deserialized JSON can hold nulls, so this repeats Write's limits with null checks, including
+  // the 120-character cap on request names.
   if(draft.Version!=1||draft.SourceSha256!=source.Sha256||draft.Fields is null||draft.Requests is null||draft.Fields.Count>40||draft.Fields.Any(p=>p.Key.Length>80||p.Value is null||p.Value.Length>20000)||draft.Requests.Length>100||draft.Requests.Any(r=>r is null||r.Name is null||r.Name.Length>120)||draft.ImportedPaths is null||draft.ImportedPaths.Length>200||draft.ImportedPaths.Any(p=>p is null||p.Length>4096))throw new LayoutException("Recovery checksum, version or fields are invalid.");
   return(source,draft);
  }
