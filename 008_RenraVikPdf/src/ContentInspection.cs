@@ -52,10 +52,10 @@ public static class ContentInspection
         LayoutPlan? plan=null; if(layout!=null){try{plan=Imposer.Create(job.Pages,layout);}catch(LayoutException){}}
         foreach(var page in job.Pages)
         {
-            // Drops findings for disabled groups, and stops adding once 16000 findings exist
-            // across the whole job.
-            void add(string group,CheckOutcome result,string title,string detail,PageRectangle? area=null,string tool="")
-            {if(options.Enabled(group)&&findings.Count<16000)findings.Add(new(result,title,detail,page.Index,area,tool){Group=group});}
+            // Drops findings for disabled groups, and stops adding unforced findings once 16000
+            // findings exist across the whole job.
+            void add(string group,CheckOutcome result,string title,string detail,PageRectangle? area=null,string tool="",bool force=false)
+            {if(options.Enabled(group)&&(force||findings.Count<16000))findings.Add(new(result,title,detail,page.Index,area,tool){Group=group});}
             // Takes every placement of this page on any sheet; for example, placements at 0.5 and
             // 2 give minScale 0.5 and maxScale 2. A page with no placement gets 1 for both.
             int strokes=0;double minScale=plan==null?1:plan.Sheets.SelectMany(s=>s.Placements).Where(p=>p.SourceIndex==page.Index).Select(p=>p.Scale).DefaultIfEmpty(1).Min(),maxScale=plan==null?1:plan.Sheets.SelectMany(s=>s.Placements).Where(p=>p.SourceIndex==page.Index).Select(p=>p.Scale).DefaultIfEmpty(1).Max();
@@ -147,7 +147,7 @@ public static class ContentInspection
             if(findings.Count>=16000)incomplete.Add("Finding limit reached; additional objects are not listed.");
             // Disabled groups are still filtered by add, so only enabled groups receive the
             // NotChecked entry or the summary passes.
-            if(incomplete.Count>0)foreach(var group in new[]{"Images / DPI","Lines","Overprint"})add(group,CheckOutcome.NotChecked,"Content inspection is incomplete",string.Join(" ",incomplete)+" Earlier findings remain useful but a passed item is not a whole-page pass. Use specialist preflight for unsupported content.");
+            if(incomplete.Count>0)foreach(var group in new[]{"Images / DPI","Lines","Overprint"})add(group,CheckOutcome.NotChecked,"Content inspection is incomplete",string.Join(" ",incomplete)+" Earlier findings remain useful but a passed item is not a whole-page pass. Use specialist preflight for unsupported content.",force:true);
             else{add("Images / DPI",CheckOutcome.Pass,"Painted images inspected",$"{images} image placements inspected, including nested Forms.");add("Lines",CheckOutcome.Pass,"Painted strokes inspected",$"{strokes} stroked paths inspected. Filled shapes and text outlines are excluded.");add("Overprint",CheckOutcome.Pass,"Overprint operators inspected",$"{overprints} painted uses of overprint found. This does not simulate separations or certify visual appearance.");}
         }
         return findings;
