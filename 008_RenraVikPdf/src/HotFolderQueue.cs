@@ -249,7 +249,7 @@ public sealed class HotFolderQueue : IDisposable, IAsyncDisposable
         // fail because "D:\Jobs\Out" starts with "D:\Jobs\". The appended separator keeps
         // "D:\Jobs2" from matching "D:\Jobs".
         for (int i = 0; i < folders.Length; i++) for (int j = i + 1; j < folders.Length; j++)
-            if (!folders[i].Equals(folders[j], StringComparison.OrdinalIgnoreCase) &&
+            if (folders[i].Equals(folders[j], StringComparison.OrdinalIgnoreCase) ||
                 (folders[i].StartsWith(folders[j] + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
                  folders[j].StartsWith(folders[i] + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                 throw new LayoutException("Input, Output and Attention must be separate folders; none may contain another. This prevents output loops.");
