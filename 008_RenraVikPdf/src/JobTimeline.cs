@@ -319,6 +319,8 @@ public sealed partial class JobTimeline
                 {
                     InputSha256 = input.Sha256, OutputSha256 = current.Sha256,
                     CommandSha256 = CommandHash(step.Commands), InputPages = input.Pages.Count,
+                    Assets = Enumerable.Range(0, step.Commands.Length)
+                        .Select(r => r < step.Assets.Length ? step.Assets[r] : null).ToArray(),
                     OutputPages = current.Pages.Count,
                     AppliedUtc = samePdf ? step.AppliedUtc : DateTime.UtcNow,
                     BeforeLayout = step.Layout == null ? null : oldLayout,
