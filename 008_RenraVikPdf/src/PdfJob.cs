@@ -253,7 +253,14 @@ public sealed class PdfJob
             // attached to the form, and then the key is removed from both dictionaries.
             var resourceKey = "/RenraVikGroup" + Guid.NewGuid().ToString("N");
             var originalGroup = original.Elements["/Group"];
-            if (originalGroup is not null) originalResources.Elements[resourceKey] = originalGroup;
+            if (originalGroup is not null)
+            {
+                // A direct per-page copy keeps a shared resource dictionary from being imported
+                // once and reused without this page's key.
+                originalResources = (PdfDictionary)originalResources.Clone();
+                original.Elements["/Resources"] = originalResources;
+                originalResources.Elements[resourceKey] = originalGroup;
+            }
             // The staging page exists only to import the page content and resources into doc; it
             // is removed once the form holds them.
             var staging = doc.AddPage(original);
