@@ -355,11 +355,12 @@ public sealed class RoutingQueue : IDisposable, IAsyncDisposable {
             var captured = Load(value.Configuration);
             if (record.State == "Capturing") {
                 if (!files.Exists(Source(record.Id))) {
+                    files.Pin(Job(record.Id), true);
                     var raw = files.Read(Path.Combine(definition.Input, record.SourceName), 256 * 1024 * 1024);
                     // Recovery re-reads the original from Input and copies it only if its hash
                     // still matches the committed SourceSha256.
                     if (RoutingProfiles.Hash(raw) != record.SourceSha256) throw new LayoutException("Source changed before its committed capture completed. The recorded decision cannot use different bytes.");
-                    files.Pin(Job(record.Id), true); files.Write(Source(record.Id), raw, false, false);
+                    files.Write(Source(record.Id), raw, false, false);
                 }
                 var recovered = RoutingRules.Inspect(captured, SourceBytes(value), record.SourceName);
                 // The retained source is re-inspected under the stored configuration. A decision
