@@ -38,7 +38,7 @@ public sealed class TrueTypeFont
  {
   Path=System.IO.Path.GetFullPath(capturedName);Data=data.ToArray();
   // 0x00010000 is the TrueType-outline sfnt version, so collection and CFF headers fail here.
-  if(Data.Length<100||Data.Length>40*1024*1024||U32(0)!=0x00010000)throw new LayoutException("Choose a standalone TrueType-outline TTF font; font collections and CFF/variable fonts are not supported here.");
+  if(Data.Length<100||Data.Length>40*1024*1024||BinaryPrimitives.ReadUInt32BigEndian(Data.AsSpan(0,4))!=0x00010000u)throw new LayoutException("Choose a standalone TrueType-outline TTF font; font collections and CFF/variable fonts are not supported here.");
   try{
   // Table records start at byte 12 and are 16 bytes each. The count is capped at 200.
   int n=U16(4);if(n>200||12+n*16>Data.Length)throw new LayoutException("Invalid TrueType table count.");
