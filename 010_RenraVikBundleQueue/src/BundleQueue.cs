@@ -208,6 +208,7 @@ public sealed class BundleQueue:IDisposable,IAsyncDisposable
         // The old record is left as it was. An existing record for the new identity is reused,
         // otherwise a fresh record with zero attempts is created.
         if(o.Identity!=stored.SourceIdentity){var name=stored.Record.BundleName;var id=Id(name,profileHash,o.Identity);if(!records.TryGetValue(id,out stored))stored=new Stored(1,new(id,name,BundleQueueState.Processing,"Explicit retry selected a changed input revision.",null,DateTimeOffset.UtcNow,profileHash,o.ReadyHash,0),o.Identity);}
+        if(stored.Record.State==BundleQueueState.Retired||workflow.DeliveryRetention(Key(stored.Record.Id))is{State:not "Restored"})throw new LayoutException("This delivery is retired or has pending retention work. Restore its exact verified backup; Retry cannot reprint or recreate it.");
         if(o.Problem is not null)Attention(stored,"input-not-ready",o.Problem);
         else Process(stored);
     });
