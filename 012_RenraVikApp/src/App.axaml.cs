@@ -145,6 +145,7 @@ namespace RenraVik.App
             var idle = active == 0 && !closing;
             editor.IsEnabled = Pages.IsEnabled = Tree.IsEnabled = idle;
             PrepareButton.IsEnabled = idle && Inspection?.CanEdit == true;
+            Acknowledge.IsEnabled = idle && Prepared?.Changed == true;
             ApplyButton.IsEnabled = idle && Prepared?.Changed == true && Acknowledge.IsChecked == true;
             // Both arrows start disabled and are turned back on only for a selected tag whose
             // parent allows reordering.
