@@ -216,7 +216,7 @@ public sealed class BusinessCardWindow : Window
         Add(row, "Discard row edits", async () => { Remember(); LoadRow(grid.SelectedItem as BusinessCardRequest); await Task.CompletedTask; });
         // Does nothing without a selection; after removal the selection is cleared and Adopt
         // discards the prepared plan.
-        Add(row, "Delete design", async () => { if (grid.SelectedIndex >= 0) { Remember(); requests.RemoveAt(grid.SelectedIndex); Refresh(-1); LoadRow(null); Adopt(); } await Task.CompletedTask; });
+        Add(row, "Delete design", async () => { if (grid.SelectedIndex >= 0) { Remember(); requests.RemoveAt(SelectedRequest()); Refresh(-1); LoadRow(null); Adopt(); } await Task.CompletedTask; });
         Add(row, "Move up", async () => { Move(-1); await Task.CompletedTask; });
         Add(row, "Move down", async () => { Move(1); await Task.CompletedTask; });
         var actions = new WrapPanel(); controls.Children.Add(actions);
@@ -661,7 +661,7 @@ public sealed class BusinessCardWindow : Window
         var replacement = new BusinessCardRequest(fields["Design name"].Text, Whole("Front page"), Whole("Back page"), Whole("Quantity"));
         // With no selection the replacement is appended; otherwise it replaces the selected row in
         // a copy.
-        var copy = requests.ToList(); var index = grid.SelectedIndex; if (index < 0) { copy.Add(replacement); index = copy.Count - 1; } else copy[index] = replacement;
+        var copy = requests.ToList(); var index = SelectedRequest(); if (index < 0) { copy.Add(replacement); index = copy.Count - 1; } else copy[index] = replacement;
         // The whole candidate list is validated against the source and current settings before
         // anything changes, so a failure leaves the requests and undo history untouched.
         BusinessCards.Validate(Source().Source, Read(), copy);
@@ -670,9 +670,10 @@ public sealed class BusinessCardWindow : Window
         rowDirty = false;
         Adopt();
     }
+    private int SelectedRequest() => grid.SelectedItem is BusinessCardRequest row ? requests.FindIndex(r => ReferenceEquals(r, row)) : -1;
     private void Move(int delta)
     {
-        var from = grid.SelectedIndex; var to = from + delta;
+        var from = SelectedRequest(); var to = from + delta;
         // Swaps with the neighbour; out-of-range moves return before any undo entry is made.
         if (from < 0 || to < 0 || to >= requests.Count) return; Remember(); (requests[from], requests[to]) = (requests[to], requests[from]); Refresh(to); Adopt();
     }
