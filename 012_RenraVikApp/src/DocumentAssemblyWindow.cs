@@ -177,7 +177,7 @@ internal sealed class DocumentAssemblyWindow : Window, IContextualFix
         map.PreviewMouseLeftButtonUp += (_,_)=>dragCandidate=null;
         map.PreviewDragOver += MapDragOver;map.PreviewDrop += MapDrop;map.DragLeave += (_,_)=>ClearDropHighlight();
         // Requires Alt alone; Alt with Shift or Ctrl does not move rows.
-        map.PreviewKeyDown += (_,e)=>{if(Keyboard.Modifiers==ModifierKeys.Alt&&e.Key is System.Windows.Input.Key.Up or System.Windows.Input.Key.Down){e.Handled=true;TryMapAction(()=>MoveSelectedBy(e.Key==System.Windows.Input.Key.Up?-1:1));}};
+        map.PreviewKeyDown += (_,e)=>{System.Windows.Input.Key key=e.Key==System.Windows.Input.Key.System?e.SystemKey:e.Key;if(Keyboard.Modifiers==ModifierKeys.Alt&&key is System.Windows.Input.Key.Up or System.Windows.Input.Key.Down){e.Handled=true;TryMapAction(()=>MoveSelectedBy(key==System.Windows.Input.Key.Up?-1:1));}};
     }
     /// <summary>
     /// Runs a reorder action, showing any exception's translated message in status, and always
@@ -393,7 +393,7 @@ internal sealed class DocumentAssemblyWindow : Window, IContextualFix
         // Repeats the enablement checks after committing edits; setting DialogResult closes the
         // dialog, and closing is cancelled while a preview is still being prepared.
         apply.Click+=(_,_)=>{
-            CommitEdits(); if (!working && Result is not null)
+            try { CommitEdits(); } catch (Exception exception) { status.Text=exception.Message; return; } if (!working && Result is not null)
             {
                 if(reviewed.IsChecked==true && preparedKey == Key()) DialogResult = true;
             }
