@@ -107,7 +107,7 @@ sealed class EasyImpositionWindow:Window,IContextualFix
   FoldOptions.Changed+=async()=>{try{await Reload();}catch(Exception exception){generation++;apply.IsEnabled=false;status.Text=exception.Message;preview.Source=null;}};compare=Reload;
   mode.SelectionChanged+=async(_,_)=>{try{await Reload();}catch(Exception exception){status.Text=exception.Message;}};
   work.SelectionChanged+=async(_,_)=>{try{await Reload();}catch(Exception exception){status.Text=exception.Message;}};
-  marks.Checked+=async(_,_)=>await Reload();marks.Unchecked+=async(_,_)=>await Reload();
+  marks.Checked+=async(_,_)=>{try{await Reload();}catch(Exception exception){status.Text=exception.Message;}};marks.Unchecked+=async(_,_)=>{try{await Reload();}catch(Exception exception){status.Text=exception.Message;}};
   // ready is completed in finally so callers awaiting Ready are released even if the first reload
   // throws.
   Loaded+=async(_,_)=>{try{await Reload();}catch(Exception exception){status.Text=exception.Message;}finally{ready.TrySetResult();}};
