@@ -552,7 +552,7 @@ internal sealed class FinishingWorkflowWindow : Window
         public string Copies { get; set; } = "1";
         public string Width { get; set; } = "100";
         public string Height { get; set; } = "100";
-        public string Caliper { get; set; } = "0.1";
+        public string Caliper { get; set; } = 0.1.ToString(CultureInfo.CurrentCulture);
     }
 
     /// <summary>
