@@ -67,6 +67,10 @@ internal sealed class FoldLayoutProofWindow : Window
     /// </summary>
     private bool busy, translating;
     /// <summary>
+    /// Counts example changes, so a preparation can tell that its result is no longer wanted.
+    /// </summary>
+    private int generation;
+    /// <summary>
     /// Holds the open help window or null. The help window's Closed handler resets it.
     /// </summary>
     private Window? help;
@@ -123,6 +127,7 @@ internal sealed class FoldLayoutProofWindow : Window
             // Translate replaces the item list and restores the selection. Reacting to that would
             // reload the example and overwrite the user's edits.
             if (translating) return;
+            generation++;
             // The index is -1 while the list is cleared, and then there is nothing to load.
             if (examples.SelectedIndex >= 0)
                 foldEditor.Load(FoldLayoutProof.Examples[examples.SelectedIndex]);
@@ -275,6 +280,7 @@ internal sealed class FoldLayoutProofWindow : Window
         // The selection is set before busy. If the index changes, the example handler still loads
         // that example and clears old results.
         examples.SelectedIndex = index; busy = true;
+        var started = generation;
         progress.IsIndeterminate = true; progress.Visibility = Visibility.Visible;
         // Save stays disabled if preparation fails. Only the finally re-enables Prepare.
         prepare.IsEnabled = save.IsEnabled = false;
@@ -290,11 +296,14 @@ internal sealed class FoldLayoutProofWindow : Window
                 var item = FoldLayoutProof.Prepare(selectedFold);
                 return (item.Item1, item.Item2, Bytes: item.Item1.Export(item.Item2));
             });
+            if (started != generation) return;
             Source = made.Item1; Plan = made.Item2; Bytes = made.Bytes;
             // Setting the list's index to 0 also fires the form-list handler, so form 0 is
             // rendered twice.
             forms.ItemsSource = Plan.Sheets.Select(s => s.Label).ToArray(); forms.SelectedIndex = 0;
-            preview.Source = await ((MainWindow)Owner).PreviewLayoutPageAsync(Source, Plan, 0);
+            var shown = await ((MainWindow)Owner).PreviewLayoutPageAsync(Source, Plan, 0);
+            if (started != generation) return;
+            preview.Source = shown;
             status.Text = $"{Source.Pages.Count} source pages; {Plan.Sheets.Count} forms; {Plan.BlankCount} blank slots. 100%.";
             save.IsEnabled = true;
         }
