@@ -298,7 +298,7 @@ sealed class FontRecoveryWindow : Window
             // Stale results are dropped before they touch prepared, and the check repeats after
             // rendering because the choices may change during that await too.
             if (closed || token != generation) return; prepared = result; reviewed = requests; await ShowPages();
-            if (closed || token != generation) return;
+            if (closed || token != generation || prepared != result) return;
             // Apply is enabled only here, after a current result and its rendering have both
             // completed.
             status.Text = string.Join("\n", result.Changes); apply.IsEnabled = true;
@@ -326,6 +326,13 @@ sealed class FontRecoveryWindow : Window
             (double width, double height) = source.Pages[page].Size();
             dimensions.Text = $"Before: {width:0.###} × {height:0.###} mm   |   After: {width:0.###} × {height:0.###} mm · page {page + 1}";
         }
-        catch (Exception reason) { if (token == renderGeneration && !closed) status.Text = reason.Message; }
+        catch (Exception reason)
+        {
+            if (token == renderGeneration && !closed)
+            {
+                status.Text = reason.Message;
+                if (result != null && result == prepared) { prepared = null; apply.IsEnabled = false; }
+            }
+        }
     }
 }
