@@ -85,7 +85,7 @@ void Translate(){translating=true;Title=header.Text=Words[lang][0];prepare.Conte
 /// <summary>Tests the display mirror against a translated option without rendering a proof.</summary>
 internal void LanguageForCheck(int index){language.SelectedIndex=index;UpdateLayout();if(header.Text!=Words[index][0]||Words[index].Any(string.IsNullOrWhiteSpace))throw new Exception("Translation missing");}
 /// <summary>Render the chosen proof on a background task and show its first form.</summary>
-internal async Task PrepareAsync(int index){if(busy)return;examples.SelectedIndex=index;busy=true;progress.IsIndeterminate=true;progress.Visibility=Visibility.Visible;prepare.IsEnabled=save.IsEnabled=false;
+internal async Task PrepareAsync(int index){if(busy)return;examples.SelectedIndex=index;busy=true;progress.IsIndeterminate=true;progress.Visibility=Visibility.Visible;prepare.IsEnabled=save.IsEnabled=examples.IsEnabled=false;
 // Example creation and PDF export both run on a worker thread. Controls are touched only after the
 // await returns, and the exported bytes come from the same preview and layout that are later
 // saved.
@@ -93,7 +93,7 @@ try{var ready=await Task.Run(()=>{var made=Pdf.ImpositionProofExamples.Prepare(i
 // Setting forms.SelectedIndex also raises the forms handler, which renders sheet 0 as well. Save
 // is enabled only here, at the end of a successful try, so a failed prepare leaves it disabled.
 Source=ready.Preview;Plan=ready.Layout;Bytes=ready.bytes;forms.ItemsSource=Plan.Sheets.Select(s=>s.Label).ToArray();forms.SelectedIndex=0;preview.Source=await((MainWindow)Owner).PreviewLayoutPageAsync(Source,Plan,0);status.Text=$"{Source.Pages.Count} source pages; {Plan.Sheets.Count} forms; {Plan.BlankCount} blank slots. 100%.";save.IsEnabled=true;}
-finally{prepare.IsEnabled=true;busy=false;progress.IsIndeterminate=false;progress.Visibility=Visibility.Collapsed;}}
+finally{prepare.IsEnabled=examples.IsEnabled=true;busy=false;progress.IsIndeterminate=false;progress.Visibility=Visibility.Collapsed;}}
 /// <summary>Create deterministic, honest page-map rows using literal layout order.</summary>
 internal static DesktopInterchange.Table Map(Core.LayoutPlan p)=>new(new[]{"Form","Slot","SourcePage","Blank","Xmm","Ymm","Scale"},p.Sheets.SelectMany(s=>s.Placements.Select(x=>new[]{(s.Index+1).ToString(),(x.Slot+1).ToString(),x.SourceIndex is {}v?(v+1).ToString():"",(x.SourceIndex==null).ToString(),x.X.ToString(System.Globalization.CultureInfo.InvariantCulture),x.Y.ToString(System.Globalization.CultureInfo.InvariantCulture),x.Scale.ToString(System.Globalization.CultureInfo.InvariantCulture)})).ToList());
 /// <summary>Write the prepared proof into a new folder through a temporary staging folder.</summary>
