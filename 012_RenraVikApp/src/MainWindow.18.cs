@@ -538,8 +538,8 @@ public partial class MainWindow : Window
             if (before is not null)
             {
                 // With a snapshot, the command list is rebuilt from the snapshot's commands plus
-                // this request, replacing the append above.
-                commands = before.Commands.Append(request).ToArray();
+                // this request unless its kind is local, replacing the append above.
+                commands = DocumentTools.Local(request.Kind) ? before.Commands.ToArray() : before.Commands.Append(request).ToArray();
                 productionDetails = before.Details;
                 if (productionDetails is { Kind: "folding" or "binding" or "books" or "studio" } fdetails)
                 {
