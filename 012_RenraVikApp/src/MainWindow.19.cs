@@ -710,8 +710,9 @@ public partial class MainWindow
                 // A tool without fields skips the dialog and keeps its request as it is.
                 if (spec.Fields.Length == 0 || DocumentToolWindows.Options(this, spec, RequireJob(), ref request, controls, JobInspector.History))
                 {
+                    int at = System.Array.IndexOf(commands, draft[index]);
                     draft[index] = request;
-                    if (index < commands.Length) commands[index] = request;
+                    if (at >= 0) commands[at] = request;
                     Refresh(index);
                 }
             });
