@@ -38,7 +38,7 @@ public partial class MainWindow : Window
     /// </summary>
     private bool IsLinkCategory(RenraVik.Pdf.AccessibilityNode n) => n.Role == "P" && n.Text.Contains("FIRST");
     private bool IsAltTextCategory(RenraVik.Pdf.AccessibilityNode n) => n.Role == "Figure";
-    private bool IsTableCategory(RenraVik.Pdf.AccessibilityNode n) => n.Role == "Figure";
+    private bool IsTableCategory(RenraVik.Pdf.AccessibilityNode n) => n.Role == "Table";
     /// <summary>
     /// Null Content, or a null ToString result, makes the comparison null, and null == true is
     /// false.
