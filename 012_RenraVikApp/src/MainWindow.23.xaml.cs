@@ -37,9 +37,12 @@ namespace RenraVik.App
         // items and sheet edits that belonged to another document.
         if (original is null) s = s with { Mode = LayoutMode.Single, ManualItems = [], SheetEdits = null, SelectedPage = 0 };
         Imposer.Create(flattened.Pages, s);
+        var baselineSha = job?.Sha256;
         // The bitmap is discarded; rendering here makes any failure surface before state is
         // touched.
         await ToolBitmapAsync(flattened, 0, 750);
+        if (busy || job?.Sha256 != baselineSha)
+            throw new LayoutException("The working source changed during flattening preview. Prepare and review it again.");
         var req = new ToolRequest("flattening", "all", 0, 0, 0, 0, candidate.Journal);
         // A new job starts its command list with just this request; otherwise it is appended to
         // the existing commands.
