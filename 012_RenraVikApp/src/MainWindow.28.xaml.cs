@@ -97,9 +97,9 @@ public partial class MainWindow : Window
         return new RecognizedPage(index, result.Text, result.Lines.SelectMany(l => l.Words).Select(w =>
         {
             var r = w.BoundingRect;
-            // Word boxes are scaled by page size over bitmap size, then by 72. The vertical value
-            // takes the box's lower edge and subtracts it from the page height.
-            return new RecognizedWord(w.Text, r.X * size.width / bitmap.PixelWidth * 72, size.height - (r.Y + r.Height) * size.height / bitmap.PixelHeight * 72, r.Width * size.width / bitmap.PixelWidth * 72, r.Height * size.height / bitmap.PixelHeight * 72);
+            // Word boxes are scaled by page size over bitmap size, giving millimetres from the
+            // page's top-left, as the searchable layer and data capture read them.
+            return new RecognizedWord(w.Text, r.X * size.width / bitmap.PixelWidth, r.Y * size.height / bitmap.PixelHeight, r.Width * size.width / bitmap.PixelWidth, r.Height * size.height / bitmap.PixelHeight);
         }).ToArray(), result.TextAngle ?? 0);
     }
 
