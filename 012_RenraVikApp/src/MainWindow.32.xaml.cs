@@ -157,6 +157,6 @@ public partial class MainWindow : Window
         workshop.LanguageForCheck("en"); workshop.Width = 820; workshop.Height = 680; await CaptureWorkshopAsync((FrameworkElement)((ContentControl)workshop).Content!, Path.Combine(output, "booklet-small.png")); workshop.Close();
         Assert(RequireJob().Sha256 == sha && PdfJob.Open(fixture).Sha256 == sha, "Native module preserves original host and disk artwork");
         // The report holds the number of checks and every PASS or FAIL line.
-        File.WriteAllText(Path.Combine(output, "results.json"), JsonSerializer.Serialize(new { success = true, checks = checks.Count, details = checks }, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(Path.Combine(output, "results.json"), JsonSerializer.Serialize(new { success = checks.TrueForAll(c => c.StartsWith("PASS ")), checks = checks.Count, details = checks }, new JsonSerializerOptions { WriteIndented = true }));
     }
 }
