@@ -129,9 +129,9 @@ public partial class MainWindow:Window
    CloseCurrentJob();
    checks.Add(Require(this.job==null&&session.Running&&session.Queue.IsRunning,"Closing the current RenraVik job also leaves routing running"));
 
-   // Interlocked.Exchange lets only the first "Prepared " message complete the task, even if
+   // Interlocked.Exchange lets only the first "Preparing" message complete the task, even if
    // progress arrives on several threads.
-   session.Queue.Progress+=message=>{if(message.StartsWith("Prepared ",StringComparison.Ordinal)&&Interlocked.Exchange(ref preparationObserved,1)==0)preparing.TrySetResult();};
+   session.Queue.Progress+=message=>{if(message.StartsWith("Preparing",StringComparison.Ordinal)&&Interlocked.Exchange(ref preparationObserved,1)==0){preparing.TrySetResult();release.Wait();}};
    string incoming=Path.Combine(folders[0],"job-delivery.part"),ready1=Path.Combine(folders[0],"job-delivery.pdf");
    // The bytes are written under a .part name and then renamed, so the PDF only appears in Input
    // once it is fully written.
