@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         {
             // The progress callback cancels once progress reaches 33, so cancellation lands
             // partway through the three-image batch rather than before it starts.
-            ShouldFail(() => ImageWorkshop.SaveExtracted(extraction, pages.Document.Sha256, output, "mid-cancel", cancellation.Token, new Progress<int>(p => { if (p >= 33) cancellation.Cancel(); })), "mid-extraction cancellation observed");
+            ShouldFail(() => ImageWorkshop.SaveExtracted(extraction, pages.Document.Sha256, output, "mid-cancel", cancellation.Token, new ImmediateProgress(p => { if (p >= 33) cancellation.Cancel(); })), "mid-extraction cancellation observed");
             // A cancelled batch must not appear under its final name; instead a *.partial
             // directory containing INCOMPLETE.txt is expected.
             Check(!Directory.Exists(Path.Combine(output, "mid-cancel")) && Directory.GetDirectories(output, "*.partial").Any(d => File.Exists(Path.Combine(d, "INCOMPLETE.txt"))), "cancelled image batch is marked partial not published");
