@@ -89,7 +89,7 @@ public partial class MainWindow
         // Selecting a different example must clear the reviewed state, and preparing the selected
         // one must bring it back.
         w.SelectForCheck(0);Check(!w.ReviewedForCheck,"Changing example invalidates reviewed output");
-        await w.PrepareAsync(2);Check(w.ReviewedForCheck,"Preparing selected example restores reviewed output");
+        await w.PrepareAsync(0);Check(w.ReviewedForCheck,"Preparing selected example restores reviewed output");
         // Fixed realistic original: DG095 programme booklet geometry (10 pages, two blanks, six forms).
         var originalBooklet=DocumentTools.Sample(10,100,140,"DG095-booklet.pdf");
         // Ten pages at two per side pad up to twelve positions, which gives six forms and two
