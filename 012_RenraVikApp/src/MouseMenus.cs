@@ -266,7 +266,7 @@ internal static class MouseMenus
                 foreach (TabItem page in tabs.Items.Cast<TabItem>())
                 {
                     TabItem captured = page;
-                    Action(go, page.Header.ToString() ?? "Section", () => tabs.SelectedItem = captured);
+                    Action(go, page.Header?.ToString() ?? "Section", () => tabs.SelectedItem = captured);
                 }
             }
             CheckBox[] checkboxes = Walk<CheckBox>(window).Where(c => c.IsVisible && c.Content is string).ToArray();
