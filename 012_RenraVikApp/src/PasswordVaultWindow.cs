@@ -66,7 +66,7 @@ sealed class PasswordVaultWindow:Window
         Button("Copy owner password",e=>Clipboard.SetText(e.OwnerPassword));
         // ShowDialog blocks until the backup window closes, so the reload and refilter see any
         // records a restore just added.
-        var backup=new Button{Content="Portable encrypted backup / restore…"};backup.Click+=(_,_)=>{new VaultBackupWindow(this).ShowDialog();entries=new PasswordVault(null).Read().OrderByDescending(e=>e.CreatedUtc).ToArray();Refresh();};actions.Children.Add(backup);
+        var backup=new Button{Content="Portable encrypted backup / restore…"};backup.Click+=(_,_)=>{new VaultBackupWindow(this).ShowDialog();try{entries=new PasswordVault(null).Read().OrderByDescending(e=>e.CreatedUtc).ToArray();}catch(Exception ex){details.Text="Vault could not be opened: "+ex.Message;}Refresh();};actions.Children.Add(backup);
     }
 }
 
