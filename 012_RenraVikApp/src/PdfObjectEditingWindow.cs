@@ -38,10 +38,11 @@ internal sealed class PdfObjectEditingWindow : Window
     private PdfObjectReview? inspection;
     private PdfObjectEditResult? candidate;
     /// <summary>
-    /// Raised by Invalidate and on close. Each async step saves the value before it awaits and
+    /// Raised by Invalidate and on close. Preparation saves the value before it awaits and
     /// drops its result if the value has changed since.
     /// </summary>
     private int generation;
+    private int inspections;
     private bool closed, working;
     /// <summary>
     /// Completed after the first inspection on Loaded, even if that inspection fails, so callers
@@ -152,13 +153,13 @@ internal sealed class PdfObjectEditingWindow : Window
         // Everything is cleared before the await, so the old page's objects can never be edited
         // while the new page loads.
         Invalidate(); inspection = null; before.Source = null; objects.ItemsSource = null; prepare.IsEnabled = false;
-        var token = generation; var page = pages.Value;
+        var token = ++inspections; var page = pages.Value;
         try
         {
             var review = await Task.Run(() => PdfObjectEditing.Inspect(source, page));
-            // Drops the result if the window closed, another Invalidate ran, or the operator moved
+            // Drops the result if the window closed, another inspection started, or the operator moved
             // to another page while the inspection ran.
-            if (closed || generation != token || pages.Value != page) return;
+            if (closed || inspections != token || pages.Value != page) return;
             inspection = review;
             objects.ItemsSource = review.Objects;
             status.Text = $"{review.Objects.Length} supported objects. " + string.Join("\n", review.Holds);
