@@ -323,7 +323,7 @@ internal sealed class PdfQualityWindow:Window{
         }
         // Index 0 is the placeholder, so selected index 1 loads example 0. Ignored while Translate
         // rebuilds the list, during work, or when the user keeps the current review.
-        examples.SelectionChanged+=async(_,_)=>{if(setting||examples.SelectedIndex<1||busy)return;var index=examples.SelectedIndex-1;if(!MayReplace())return;await LoadExampleAsync(index);};
+        examples.SelectionChanged+=async(_,_)=>{if(setting||examples.SelectedIndex<1||busy)return;var index=examples.SelectedIndex-1;try{if(!MayReplace())return;}catch(Exception ex){Failure=ex.Message;status.Text=T("Needs attention: ")+T(ex.Message);return;}await LoadExampleAsync(index);};
         // Checked and Unchecked are both handled because a CheckBox raises a separate event for
         // each direction.
         scale.TextChanged+=(_,_)=>OptionChanged();quality.TextChanged+=(_,_)=>OptionChanged();keepLarger.Checked+=(_,_)=>OptionChanged();keepLarger.Unchecked+=(_,_)=>OptionChanged();
