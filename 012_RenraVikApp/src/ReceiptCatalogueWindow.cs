@@ -940,6 +940,7 @@ internal sealed class ReceiptCatalogueWindow : Window
         catch { RefreshRows(); throw; }
         selected = next;
         Populate();
+        if ((rows.SelectedItem as DisplayRow)?.Id != selected) RefreshRows();
     }
     /// <summary>
     /// Returns true when nothing is pending. Yes applies the draft, No reloads the record and drops
