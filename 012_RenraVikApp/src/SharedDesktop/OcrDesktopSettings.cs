@@ -380,8 +380,8 @@ public sealed class OcrDesktopSettings
                         views.First(v=>v.Name==field.Key).Minimum,
                         views.First(v=>v.Name==field.Key).Maximum));
                 else newState.Workspace.Views[field.Key]=value;
-            // Apply also runs ApplyHover, so a hover change takes effect here.
-            Validate(newState);AtomicSave(SettingsPath,newState);current=newState;Apply(newState.Workspace);status("Desktop preferences saved");}
+            // ApplyHover runs here, so a hover change takes effect here.
+            Validate(newState);AtomicSave(SettingsPath,newState);current=newState;applying=true;try{foreach(var view in views)view.Apply(newState.Workspace.Views[view.Name]);ApplyHover();}finally{applying=false;}status("Desktop preferences saved");}
         // Saves the automatic flag alone first. Turning it on then commits the whole draft;
         // turning it off cancels a pending save. On failure the box is reset to the stored flag.
         automatic.Click+=(_,_)=>{try{var next=Clone(current);next.Automatic=automatic.IsChecked==true;AtomicSave(SettingsPath,next);current=next;if(next.Automatic)Commit();else timer.Stop();}
