@@ -24,7 +24,10 @@ internal sealed record SizeSplitPreferences(
         // Files over 16384 bytes are refused before any text is read.
         if (new FileInfo(path).Length > 16384)
             throw new InvalidDataException("The settings file is invalid. Reset settings to restore defaults; the existing file is retained.");
-        var value = JsonSerializer.Deserialize<SizeSplitPreferences>(File.ReadAllText(path, Encoding.UTF8)) ??
+        SizeSplitPreferences? value;
+        try { value = JsonSerializer.Deserialize<SizeSplitPreferences>(File.ReadAllText(path, Encoding.UTF8)); }
+        catch (JsonException) { value = null; }
+        if (value is null)
             throw new InvalidDataException("The settings file is invalid. Reset settings to restore defaults; the existing file is retained.");
         // Limit is stored as text and parsed with the invariant culture. It must lie between 0.001
         // and 256 inclusive, so "300" fails. HelpSize must be exactly 16, 18, 22 or 28.
