@@ -47,7 +47,7 @@ namespace RenraVik.App
         private readonly TextBlock status = Text();
         private readonly TextBlock beforeSize = Text(), afterSize = Text(), details = Text();
         private readonly Image beforeImage = new() { Stretch = Stretch.Uniform };
-        private readonly Image afterImage = new() { Stretch = Stretch.None };
+        private readonly Image afterImage = new() { Stretch = Stretch.Uniform };
         private readonly CheckBox reviewed = new() { Content = "I reviewed the local review, before/after PDF previews, selected path strokes, whole-page holds and unchanged unsupported content", Margin = new Thickness(12,4,12,4) };
         private readonly Button refresh = new() { Content = "Analyze / refresh preview", Margin = new Thickness(0,0,8,0) };
         private readonly Button apply = new() { Content = "Apply supported repairs", Margin = new Thickness(0,0,8,0) };
