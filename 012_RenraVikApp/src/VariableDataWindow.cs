@@ -120,7 +120,7 @@ internal sealed class VariableDataWindow : Window
         Field(geometry, "Left · mm", x); Field(geometry, "Top · mm", y); Field(geometry, "Width · mm", width); Field(geometry, "Height · mm", height);
         Field(left, "Text size · pt", font); Field(left, "Section pages receiving this element", elementPages);
         Field(left, "Text RGB colour · #RRGGBB", colour); Field(left, "Optional element condition column", whenColumn); Field(left, "Show element when value equals", whenValue);
-        left.Children.Add(required); required.Checked += (_, _) => Invalidate(); required.Unchecked += (_, _) => Invalidate();
+        left.Children.Add(required); required.Checked += (_, _) => { if (!loading) Invalidate(); }; required.Unchecked += (_, _) => { if (!loading) Invalidate(); };
         var edits = new WrapPanel(); left.Children.Add(edits);
         Button(edits, "Add element", () =>
         {
@@ -308,7 +308,7 @@ internal sealed class VariableDataWindow : Window
     private void Protect(string path)
     {
         host.ProtectSource(path);
-        if (capturedInput is null && Path.GetFullPath(path).Equals(Path.GetFullPath(csvPath.Text), StringComparison.OrdinalIgnoreCase))
+        if (capturedInput is null && csvPath.Text.Length != 0 && Path.GetFullPath(path).Equals(Path.GetFullPath(csvPath.Text), StringComparison.OrdinalIgnoreCase))
             throw new LayoutException("Choose a new output path; the CSV is an input.");
         if (File.Exists(path)) throw new LayoutException("Choose a new filename. Existing merge/layout files are preserved.");
     }
