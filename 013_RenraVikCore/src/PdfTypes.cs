@@ -42,12 +42,13 @@ public record SourcePage(
     /// </summary>
     public PdfBox Box(BoxKind kind)
     {
-        // A missing TrimBox falls back to CropBox and then to MediaBox. Any other kind yields
-        // MediaBox.
+        // A missing TrimBox or BleedBox falls back to CropBox and then to MediaBox. Any other kind
+        // yields MediaBox.
         var b = kind switch
         {
             BoxKind.CropBox => CropBox ?? MediaBox,
             BoxKind.TrimBox => TrimBox ?? CropBox ?? MediaBox,
+            BoxKind.BleedBox => BleedBox ?? CropBox ?? MediaBox,
             _ => MediaBox,
         };
         return b.Intersect(MediaBox);
