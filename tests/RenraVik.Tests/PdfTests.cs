@@ -48,6 +48,8 @@ public class PdfTests
         var report = PrintInspection.Check(Pdf(pages: 3), new PrintCheckOptions(3, false, 4));
         Assert.Contains(report.Items, i => i.Title == "Page count" && i.Outcome == CheckOutcome.Error);
         Assert.Contains(report.Items, i => i.Title == "Finished size is not explicit" && i.Outcome == CheckOutcome.Warning);
+        var crowded = PrintInspection.Check(Pdf(string.Concat(Enumerable.Repeat("0 0 m 10 10 l S ", 16000))), new PrintCheckOptions { Selected = ["Lines"] });
+        Assert.Contains(crowded.Items, i => i.Title == "Content inspection is incomplete" && i.Outcome == CheckOutcome.NotChecked);
     }
 
     [Fact]
