@@ -98,6 +98,8 @@ public sealed class PdfInterchangeTests : IDisposable
         var packed = Encoding.UTF8.GetString(RoutingProfiles.Pack(RoutingProfiles.Capture(Router(A5Jobs))));
         Assert.Throws<LayoutException>(() => RoutingProfiles.Unpack(Encoding.UTF8.GetBytes(packed.Replace("Two-page A5 jobs", "Any jobs"))));
         Assert.Throws<LayoutException>(() => RoutingProfiles.Capture(Router(A5Jobs with { ProfileId = "ffffffffffffffffffffffffffffffff" })));
+        var target = Router(A5Jobs).Profiles[0].Profile;
+        Assert.Throws<LayoutException>(() => HotFolderQueue.Validate(target with { Output = target.Input }));
         foreach (var name in new[] { "../job.pdf", "CON.pdf", "job.pdf.", "a:b.pdf" }) Assert.Throws<LayoutException>(() => RoutingFiles.Name(name));
         Assert.Throws<LayoutException>(() => CompactionFiles.Child(root, "..\\outside.json"));
         Assert.Equal(Path.Combine(root, ".renravik-queue", "ABC"), CompactionFiles.Child(root, ".renravik-queue\\ABC"));
