@@ -297,7 +297,7 @@ public sealed class BusinessCardWindow : Window
         lower.Children.Add(grid); Grid.SetColumn(preview, 1); lower.Children.Add(preview);
         // With unapplied row edits the selection is put back to the last snapshot's row under
         // `loading`, so this handler does not run again for the revert.
-        grid.SelectionChanged += (_, _) => { if (!loading) { if (rowDirty) { loading = true; grid.SelectedIndex = last?.Selection ?? -1; loading = false; SetStatus("Apply or discard the design editor before selecting another row."); } else LoadRow(grid.SelectedItem as BusinessCardRequest); } };
+        grid.SelectionChanged += (_, _) => { if (!loading) { if (rowDirty) { loading = true; grid.SelectedItem = last is { Selection: >= 0 } s ? s.Rows[s.Selection] : null; loading = false; SetStatus("Apply or discard the design editor before selecting another row."); } else LoadRow(grid.SelectedItem as BusinessCardRequest); } };
         // Guarded because Translate, Restore, Open and Recover set SelectedIndex themselves.
         examples.SelectionChanged += (_, _) => { if (!loading) operation = Safe(ChangeExample); };
         duplex.SelectionChanged += (_, _) => Changed();
@@ -545,7 +545,7 @@ public sealed class BusinessCardWindow : Window
     /// <summary>
     /// Copies the request list into an array, so later list edits do not change stored snapshots.
     /// </summary>
-    private Snapshot SnapshotNow() => new(sourceOverride, sourceChoice, Values(), requests.ToArray(), grid.SelectedIndex);
+    private Snapshot SnapshotNow() => new(sourceOverride, sourceChoice, Values(), requests.ToArray(), SelectedRequest());
     /// <summary>
     /// Any new user action clears redo, as usual for linear undo history.
     /// </summary>
@@ -837,7 +837,7 @@ public sealed class BusinessCardWindow : Window
     /// Stores format version 1, the source hash, raw field texts, requests, selected row and
     /// imported paths, so protection can be rebuilt after recovery.
     /// </summary>
-    private BusinessCardDraft Draft(PdfJob source) => new(1, source.Sha256, Values(), requests.ToArray(), grid.SelectedIndex) { ImportedPaths = imports.ToArray() };
+    private BusinessCardDraft Draft(PdfJob source) => new(1, source.Sha256, Values(), requests.ToArray(), SelectedRequest()) { ImportedPaths = imports.ToArray() };
     private async Task<bool> SaveRecovery()
     {
         // Only one write runs at a time; a concurrent call returns false. Each write uses a unique
