@@ -333,7 +333,7 @@ internal sealed class PdfQualityWindow:Window{
         PreviewKeyDown+=(_,e)=>{if(e.Key==Key.F1){ShowHelp();e.Handled=true;}};
         // Gives the close guard the unsaved-review question in closing mode, a busy test, and a
         // callback that requests cancellation and asks the user to close again.
-        SharedDesktop.ReviewInteraction.InstallClose(this,()=>MayReplace(true),()=>busy,()=>{cancel?.Cancel();status.Text=T("Cancellation requested. Close again when the operation finishes.");});
+        SharedDesktop.ReviewInteraction.InstallClose(this,()=>{try{return MayReplace(true);}catch(Exception ex){Failure=ex.Message;status.Text=T("Needs attention: ")+T(ex.Message);return false;}},()=>busy,()=>{cancel?.Cancel();status.Text=T("Cancellation requested. Close again when the operation finishes.");});
         // Bumping both generations makes any pending preview or draft write drop its result.
         // Removing the language handler stops it being called for a closed window.
         Closed+=(_,_)=>{closed=true;previewGeneration++;draftGeneration++;draftTimer.Stop();cancel?.Cancel();help?.Close();SharedDesktop.DesktopLanguage.Changed-=Translate;};
