@@ -142,7 +142,7 @@ public partial class MainWindow : Window
             var saved=Path.Combine(output,"object-edited.renravikjob");SavedJob.Save(saved,RequireJob(),ReadSettings(),commands,jobTimeline);
             var reopened=SavedJob.Open(saved);Check(reopened.Item1.Sha256==result.Document.Sha256 && reopened.Item2.Timeline!=null,"Saved object-edited job retains exact revision and history");
             await CaptureWorkshopAsync((FrameworkElement)window.Content,Path.Combine(output,"object-edit-review.png"));window.Close();Check(!window.IsVisible,"Object editor closes cleanly");
-            File.WriteAllText(Path.Combine(output,"object-edit-ui-results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=checks.Count,failed=0,checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
+            File.WriteAllText(Path.Combine(output,"object-edit-ui-results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=checks.Count(c=>c.StartsWith("PASS ")),failed=checks.Count(c=>c.StartsWith("FAIL ")),checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
         }finally{window.Close();}
     }
     /// <summary>
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
         // throw.
         Expect(()=>AcceptFlatteningAsync(grayCandidate,earlier),"Changed-source sequence cannot blindly replay appearance review");
         await CaptureWorkshopAsync((FrameworkElement)Content,Path.Combine(output,"revised-proof-workspace.png"));
-        File.WriteAllText(Path.Combine(output,"revised-proof-ui-results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=checks.Count,failed=0,checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
+        File.WriteAllText(Path.Combine(output,"revised-proof-ui-results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=checks.Count(c=>c.StartsWith("PASS ")),failed=checks.Count(c=>c.StartsWith("FAIL ")),checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
     }
     /// <summary>
     /// Gives the toolbox a 750 renderer, the desktop translator, and a speech-draft button factory,
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
         // Resets to English, then confirms that both the loaded job and the fixture file on disk
         // still hash to the starting value.
         DesktopLanguage.Set("en",false);Check(RequireJob().Sha256==original && PdfJob.Open(fixture).Sha256==original,"Main host job and original file unchanged");
-        File.WriteAllText(Path.Combine(output,"results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=checks.Count,failed=0,checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
+        File.WriteAllText(Path.Combine(output,"results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=checks.Count(c=>c.StartsWith("PASS ")),failed=checks.Count(c=>c.StartsWith("FAIL ")),checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
     }
     /// <summary>Common book page names offered as presets.</summary>
     internal static PageNamePreset[] DefaultPageNames()=>[new("Front cover","Covers",true),new("Inside front cover","Covers",true),new("Inside back cover","Covers",true),new("Back cover","Covers",true),new("Title page","General",true),new("Contents","General",true),new("Chapter start","General",true),new("Notes","General",true),new("Blank page","General",true)];
