@@ -400,7 +400,7 @@ public sealed class ScreenshotGuidePreferences
                 if (!(double.TryParse(field.Value.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value)))
                     throw new ArgumentException($"{field.Key}: enter a number."); next.Workspace.Views[field.Key] = value;
             }
-            Validate(next); AtomicSave(SettingsPath, next); current = next; Apply(next.Workspace); status("Desktop preferences saved");
+            Validate(next); AtomicSave(SettingsPath, next); current = next; applying = true; try { foreach (var preference in views) preference.Apply(next.Workspace.Views[preference.Name]); ApplyHover(); } finally { applying = false; } status("Desktop preferences saved");
         }
         Button("Apply / Save settings", () => { ApplyDraft(); window.Close(); });
         Button("Cancel / Close", window.Close);
