@@ -574,7 +574,7 @@ public static class DocumentTools
         // A GUID-based name cannot collide with a real resource name on the page.
         var groupResource = "/PSGroup" + Guid.NewGuid().ToString("N");
         var group = source.Elements["/Group"];
-        if (group != null) resources.Elements[groupResource] = group;
+        if (group != null) { resources = (PdfDictionary)resources.Clone(); source.Elements["/Resources"] = resources; resources.Elements[groupResource] = group; }
         var copy = output.AddPage(source);
         var copyResources = copy.Elements.GetDictionary("/Resources")!;
         // If the import carried the parked group over, it becomes the copy's page group.
