@@ -43,6 +43,21 @@ public class PdfTests
     }
 
     [Fact]
+    public void ImpositionExportKeepsEachPageGroupOverSharedResources()
+    {
+        PdfDictionary? shared = null;
+        var job = Pdf("0 0 1 rg 10 10 100 100 re f", pages: 2, width: 297.64, height: 419.53, setup: (document, page) =>
+        {
+            if (shared is null) document.Internals.AddObject(shared = new PdfDictionary(document));
+            page.Elements["/Resources"] = shared.Reference;
+            page.Elements["/Group"] = new PdfDictionary(document) { Elements = { ["/S"] = new PdfName("/Transparency") } };
+        });
+        using var output = Open(job.Export(Imposer.Create(job.Pages, new LayoutSettings { SheetWidth = 420, SheetHeight = 297, Rows = 1, Columns = 2 })));
+        var forms = output.Pages[0].Resources.Elements.GetDictionary("/XObject")!;
+        Assert.All(new[] { "/P0", "/P1" }, key => Assert.True(forms.Elements.GetDictionary(key)!.Elements.ContainsKey("/Group")));
+    }
+
+    [Fact]
     public void PreflightReportsMissingTrimAndWrongPageCount()
     {
         var report = PrintInspection.Check(Pdf(pages: 3), new PrintCheckOptions(3, false, 4));
