@@ -58,6 +58,13 @@ public class PdfTests
     }
 
     [Fact]
+    public void FontChoiceRefusesAnImageAsInvalidFont()
+    {
+        var png = ImageWorkshop.EncodePng(40, 40, 3, [.. Enumerable.Range(0, 4800).Select(i => (byte)(i * i))]);
+        Assert.Throws<LayoutException>(() => new TrueTypeFont(png, "picture.png"));
+    }
+
+    [Fact]
     public void PreflightReportsMissingTrimAndWrongPageCount()
     {
         var report = PrintInspection.Check(Pdf(pages: 3), new PrintCheckOptions(3, false, 4));
