@@ -218,6 +218,15 @@ public class CoreTests
     }
 
     [Fact]
+    public void ChosenBleedBoxSizesThePlacement()
+    {
+        // The media is 10 mm larger than the 154 × 216 mm bleed box chosen for imposition.
+        var page = new SourcePage(0, new PdfBox(0, 0, Units.Pt(164), Units.Pt(226)), null, null, new PdfBox(Units.Pt(5), Units.Pt(5), Units.Pt(154), Units.Pt(216)), 0);
+        var placement = Imposer.Create([page], Grid(LayoutMode.NUp) with { Rows = 1, Columns = 1, Box = BoxKind.Bleed }).Sheets[0].Placements[0];
+        Assert.Equal((154, 216), (Math.Round(placement.Width, 6), Math.Round(placement.Height, 6)));
+    }
+
+    [Fact]
     public void ImposerRefusesInvalidLayouts()
     {
         Assert.Throws<LayoutException>(() => Imposer.Create(Pages(1, 210, 297), Grid(LayoutMode.NUp) with { Scaling = Scaling.ActualSize }));
