@@ -323,7 +323,7 @@ internal sealed class PdfQualityWindow:Window{
         }
         // Index 0 is the placeholder, so selected index 1 loads example 0. Ignored while Translate
         // rebuilds the list, during work, or when the user keeps the current review.
-        examples.SelectionChanged+=async(_,_)=>{if(setting||examples.SelectedIndex<1||busy)return;var index=examples.SelectedIndex-1;if(!MayReplace())return;await LoadExampleAsync(index);};
+        examples.SelectionChanged+=async(_,_)=>{if(setting||examples.SelectedIndex<1||busy)return;var index=examples.SelectedIndex-1;try{if(!MayReplace())return;}catch(Exception ex){Failure=ex.Message;status.Text=T("Needs attention: ")+T(ex.Message);return;}await LoadExampleAsync(index);};
         // Checked and Unchecked are both handled because a CheckBox raises a separate event for
         // each direction.
         scale.TextChanged+=(_,_)=>OptionChanged();quality.TextChanged+=(_,_)=>OptionChanged();keepLarger.Checked+=(_,_)=>OptionChanged();keepLarger.Unchecked+=(_,_)=>OptionChanged();
@@ -333,7 +333,7 @@ internal sealed class PdfQualityWindow:Window{
         PreviewKeyDown+=(_,e)=>{if(e.Key==Key.F1){ShowHelp();e.Handled=true;}};
         // Gives the close guard the unsaved-review question in closing mode, a busy test, and a
         // callback that requests cancellation and asks the user to close again.
-        SharedDesktop.ReviewInteraction.InstallClose(this,()=>MayReplace(true),()=>busy,()=>{cancel?.Cancel();status.Text=T("Cancellation requested. Close again when the operation finishes.");});
+        SharedDesktop.ReviewInteraction.InstallClose(this,()=>{try{return MayReplace(true);}catch(Exception ex){Failure=ex.Message;status.Text=T("Needs attention: ")+T(ex.Message);return false;}},()=>busy,()=>{cancel?.Cancel();status.Text=T("Cancellation requested. Close again when the operation finishes.");});
         // Bumping both generations makes any pending preview or draft write drop its result.
         // Removing the language handler stops it being called for a closed window.
         Closed+=(_,_)=>{closed=true;previewGeneration++;draftGeneration++;draftTimer.Stop();cancel?.Cancel();help?.Close();SharedDesktop.DesktopLanguage.Changed-=Translate;};

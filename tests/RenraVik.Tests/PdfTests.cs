@@ -43,11 +43,35 @@ public class PdfTests
     }
 
     [Fact]
+    public void ImpositionExportKeepsEachPageGroupOverSharedResources()
+    {
+        PdfDictionary? shared = null;
+        var job = Pdf("0 0 1 rg 10 10 100 100 re f", pages: 2, width: 297.64, height: 419.53, setup: (document, page) =>
+        {
+            if (shared is null) document.Internals.AddObject(shared = new PdfDictionary(document));
+            page.Elements["/Resources"] = shared.Reference;
+            page.Elements["/Group"] = new PdfDictionary(document) { Elements = { ["/S"] = new PdfName("/Transparency") } };
+        });
+        using var output = Open(job.Export(Imposer.Create(job.Pages, new LayoutSettings { SheetWidth = 420, SheetHeight = 297, Rows = 1, Columns = 2 })));
+        var forms = output.Pages[0].Resources.Elements.GetDictionary("/XObject")!;
+        Assert.All(new[] { "/P0", "/P1" }, key => Assert.True(forms.Elements.GetDictionary(key)!.Elements.ContainsKey("/Group")));
+    }
+
+    [Fact]
+    public void FontChoiceRefusesAnImageAsInvalidFont()
+    {
+        var png = ImageWorkshop.EncodePng(40, 40, 3, [.. Enumerable.Range(0, 4800).Select(i => (byte)(i * i))]);
+        Assert.Throws<LayoutException>(() => new TrueTypeFont(png, "picture.png"));
+    }
+
+    [Fact]
     public void PreflightReportsMissingTrimAndWrongPageCount()
     {
         var report = PrintInspection.Check(Pdf(pages: 3), new PrintCheckOptions(3, false, 4));
         Assert.Contains(report.Items, i => i.Title == "Page count" && i.Outcome == CheckOutcome.Error);
         Assert.Contains(report.Items, i => i.Title == "Finished size is not explicit" && i.Outcome == CheckOutcome.Warning);
+        var crowded = PrintInspection.Check(Pdf(string.Concat(Enumerable.Repeat("0 0 m 10 10 l S ", 16000))), new PrintCheckOptions { Selected = ["Lines"] });
+        Assert.Contains(crowded.Items, i => i.Title == "Content inspection is incomplete" && i.Outcome == CheckOutcome.NotChecked);
     }
 
     [Fact]
