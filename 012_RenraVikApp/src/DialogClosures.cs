@@ -1,8 +1,8 @@
 /*
  * The missing halves of three MainWindow helper classes whose actions are written elsewhere:
- * SequenceEditor (the sequence dialog: the short names MainWindow.22.xaml.cs uses, and its
- * builder), FeedbackSpeechCheckLease (the feedback window check, MainWindow.21.xaml.cs) and
- * EasyProductionCheck (MainWindow.22.xaml.cs).
+ * SequenceEditor (the sequence dialog: the short names MainWindow.SequenceActionsAndCheckHelpers.cs uses, and its
+ * builder), FeedbackSpeechCheckLease (the feedback window check, MainWindow.SelfCheckLeases.cs) and
+ * EasyProductionCheck (MainWindow.SequenceActionsAndCheckHelpers.cs).
  */
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
@@ -13,7 +13,7 @@ namespace RenraVik.App;
 
 public partial class MainWindow
 {
-    // The sequence dialog's actions (MainWindow.22.xaml.cs) were written against its state under
+    // The sequence dialog's actions (MainWindow.SequenceActionsAndCheckHelpers.cs) were written against its state under
     // short names; the state and view half is SequenceEditor (MainWindow.xaml.Workspace.cs).
     private sealed partial class SequenceEditor
     {

@@ -65,7 +65,7 @@ foreach(var grandchild in LogicalDescendants(child))yield return grandchild;
 /// Throws a plain Exception carrying the reason when false and does nothing otherwise; Ensure,
 /// Expect and Verify behave the same way.
 /// </summary>
-#if false // repeat of Require (MainWindow.17.xaml.cs)
+#if false // repeat of Require (MainWindow.SharedTablesAndCheckHelpers.cs)
 internal static void Require(bool ok,string why){if(!ok)throw new Exception(why);}
 #endif
 static void Check(bool value,string name,ref lk a)
@@ -98,7 +98,7 @@ static void Check(bool value,string name,ref lw a)
 {
 if(!value)throw new InvalidOperationException(name); a.checks.Add(name);
 }
-#if false // repeats of Ensure and Expect (MainWindow.17.xaml.cs)
+#if false // repeats of Ensure and Expect (MainWindow.SharedTablesAndCheckHelpers.cs)
 internal static void Ensure(bool value,string why){if(!value)throw new Exception(why);}
 internal static void Expect(bool condition,string message){if(!condition)throw new Exception(message);}
 #endif
@@ -214,7 +214,7 @@ if(capturedNow.Source.Sha256!=a.prepared.Original.Source.Sha256
 throw new LayoutException("The source, recorded steps or sheet layout changed. Refresh the sheet editor and review a new candidate.");
 }
 // Tolerance for geometry assertions: values within 0.0002 count as equal.
-#if false // repeat of NearlyEqual (MainWindow.17.xaml.cs)
+#if false // repeat of NearlyEqual (MainWindow.SharedTablesAndCheckHelpers.cs)
 internal static bool NearlyEqual(double value,double expected)=>Math.Abs(value-expected)<0.0002;
 #endif
 // Clicks the numeric up-arrow repeat button beside the TextBox passed.

@@ -35,7 +35,7 @@ public partial class MainWindow:Window{
 /// Serialized workspace record. Format and Version must equal "RenraVik desktop workspace" and 1
 /// on read. Favourites may be null, as the built-in fallback layouts pass.
 /// </summary>
-#if false // repeat of record DesktopWorkspaceFile; MainWindow.18.xaml.cs holds the one built, with defaults
+#if false // repeat of record DesktopWorkspaceFile; MainWindow.ClickWaitHelpersAndNestedTypes.cs holds the one built, with defaults
 internal sealed record DesktopWorkspaceFile(string Format,int Version,double Width,double Height,bool ShowPagePanel,double PagePanelWidth,double InspectorWidth,double ThumbnailHeight,int View,string Tab,bool Hints,double NumberStep,string[] Favourites);
 #endif
 /// <summary>
@@ -114,7 +114,7 @@ internal void SetPreferenceSavingMode(bool automatic)=>AcceptPreferences(program
 /// Depth-first pre-order walk of the logical tree. Children that are not DependencyObjects, such as
 /// plain string content, are skipped.
 /// </summary>
-#if false // repeat of LogicalDescendants (MainWindow.18.xaml.cs)
+#if false // repeat of LogicalDescendants (MainWindow.ClickWaitHelpersAndNestedTypes.cs)
 static IEnumerable<DependencyObject> LogicalDescendants(DependencyObject root){foreach(var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>()){yield return child;foreach(var nested in LogicalDescendants(child))yield return nested;}}
 #endif
 /// <summary>

@@ -12,7 +12,7 @@ namespace RenraVik.App;
 
 public partial class MainWindow : Window
 {
-#if false // an earlier MarksChanged; MainWindow.7.cs holds the current one
+#if false // an earlier MarksChanged; MainWindow.ConstructorMenusAndLayoutInputs.cs holds the current one
     void MarksChanged(object sender, RoutedEventArgs e)
     {
         // No refresh while _loading is set or CurrentDocument holds nothing.

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     /// Unless given, the page panel is shown at width 250, the inspector at 340, thumbnails at 440,
     /// recovery at 60 seconds, and nullable settings stay null.
     /// </summary>
-#if false // repeat of record Preferences; MainWindow.18.xaml.cs holds the one built, whose defaults serve the callers that name only some values
+#if false // repeat of record Preferences; MainWindow.ClickWaitHelpersAndNestedTypes.cs holds the one built, whose defaults serve the callers that name only some values
     internal record Preferences(
         int Level, bool Hints, string[] Favourites, double NumberStep, int ProofDpi,
         double ProofDensity, PrintCheckOptions? Checks = null,

@@ -511,7 +511,7 @@ public partial class MainWindow : Window
         try { busy = true; renderBusy++; UpdateBusyControls(); return await RenderPreviewAsync(document, page, width); }
         finally { renderBusy--; busy = oldBusy; }
     }
-#if false // an earlier ApplyToolAsync; MainWindow.25.xaml.cs holds the current one
+#if false // an earlier ApplyToolAsync; MainWindow.ToolAndTapeApply.cs holds the current one
     internal async Task ApplyToolAsync(ToolRequest request, PdfJob? prepared = null)
     {
         // A null prepared means the tool runs here on a thread-pool thread with an undo snapshot;

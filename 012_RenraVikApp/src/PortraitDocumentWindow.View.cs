@@ -1,5 +1,5 @@
 /*
- * The view of PortraitDocumentWindow (its behaviour is in MainWindow.26.cs), built in code: job
+ * The view of PortraitDocumentWindow (its behaviour is in PortraitDocumentWindow.cs), built in code: job
  * actions and source/press-sheet choice on top, page boxes and navigator, the zoomable page, the
  * searchable tool menus, and a timer that keeps the window in step with the main job.
  */

@@ -1,5 +1,5 @@
 /*
- * The state half of MainWindow.StepDraftWindow (its actions are in MainWindow.21.cs): the captured
+ * The state half of MainWindow.StepDraftWindow (its actions are in MainWindow.StepDraftAndSettingsEditor.cs): the captured
  * job and retained timeline, the draft steps, the recalculated candidate and the controls the
  * actions enable, with the three helpers they call.
  */
