@@ -14,7 +14,7 @@ namespace RenraVik.App;
 public partial class MainWindow
 {
     // The sequence dialog's actions (MainWindow.SequenceActionsAndCheckHelpers.cs) were written against its state under
-    // short names; the state and view half is SequenceEditor (MainWindow.xaml.Workspace.cs).
+    // short names; the state and view half is SequenceEditor (MainWindow.Workspace.cs).
     private sealed partial class SequenceEditor
     {
         MainWindow fye => owner;

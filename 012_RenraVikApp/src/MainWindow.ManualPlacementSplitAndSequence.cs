@@ -273,7 +273,7 @@ public partial class MainWindow
     }
 #if false // A repeat of the sequence dialog from another revision (its engine - CommandObserver, JobInspector,
           // SequencePackage, EnvelopePdf, BatchOutputs... - stands nowhere). The built copy is SequenceEditor
-          // (MainWindow.xaml.Workspace.cs, MainWindow.SequenceActionsAndCheckHelpers.cs, DialogClosures.cs) over RecipeFiles/ProductRecipes,
+          // (MainWindow.Workspace.cs, MainWindow.SequenceActionsAndCheckHelpers.cs, DialogClosures.cs) over RecipeFiles/ProductRecipes,
           // which offers the same jobs: capture, import, from imposed PDF, save, play, batch, step editing, layout.
     /// <summary>
     /// Builds the sequence dialog. Its local functions and button handlers share the draft, layout,
