@@ -43,10 +43,10 @@ void Dashed(PageRectangle r,Brush colour,bool dashed=false,double thickness=1){ 
 /// Throws with the name when the condition fails and otherwise records it, so the list holds only
 /// passed checks in call order.
 /// </summary>
-static void Check(bool b,string s,ref kq a){if(!b)throw new Exception(s);a.checks.Add(s);}
-static void Check(bool ok,string name,ref ku a)
+static void Check(bool ok,string name,ref kq result){if(!ok)throw new Exception(name);result.checks.Add(name);}
+static void Check(bool ok,string name,ref ku result)
 {
-if(!ok)throw new Exception(name); a.checks.Add(name);
+if(!ok)throw new Exception(name); result.checks.Add(name);
 }
 /// <summary>
 /// Depth-first pre-order walk: each child is yielded before its own descendants. Children that are
@@ -68,9 +68,9 @@ foreach(var grandchild in LogicalDescendants(child))yield return grandchild;
 #if false // repeat of Require (MainWindow.SharedTablesAndCheckHelpers.cs)
 internal static void Require(bool ok,string why){if(!ok)throw new Exception(why);}
 #endif
-static void Check(bool value,string name,ref lk a)
+static void Check(bool value,string name,ref lk result)
 {
-if(!value)throw new Exception(name); a.checks.Add(name);
+if(!value)throw new Exception(name); result.checks.Add(name);
 }
 bool IsSelectedCheckTool(ToolSpec t)=>t.Id==selectedCheck.Tool;
 /// <summary>
@@ -82,11 +82,11 @@ FieldSpec WithSelectedCheckRange(FieldSpec f)=>f.Key=="Range"?f with{Value=selec
 /// Async void handler: failures are caught here and shown in the summary text, because an exception
 /// leaving an async void method would not reach any caller.
 /// </summary>
-async void OnRunPrintChecks(object a,EventArgs b)
+async void OnRunPrintChecks(object sender,EventArgs args)
 {
 try{await RunPrintChecksAsync();}catch(Exception e){checkSummary.Text=e.Message;}
 }
-async void OnRerunPrintChecks(object a,EventArgs b)
+async void OnRerunPrintChecks(object sender,EventArgs args)
 {
 try{await RunPrintChecksAsync();}catch(Exception e){checkSummary.Text=e.Message;}
 }
@@ -94,9 +94,9 @@ try{await RunPrintChecksAsync();}catch(Exception e){checkSummary.Text=e.Message;
 /// Behaves like the other Check overloads but throws InvalidOperationException, so a catch on that
 /// type sees it.
 /// </summary>
-static void Check(bool value,string name,ref lw a)
+static void Check(bool value,string name,ref lw result)
 {
-if(!value)throw new InvalidOperationException(name); a.checks.Add(name);
+if(!value)throw new InvalidOperationException(name); result.checks.Add(name);
 }
 #if false // repeats of Ensure and Expect (MainWindow.SharedTablesAndCheckHelpers.cs)
 internal static void Ensure(bool value,string why){if(!value)throw new Exception(why);}
@@ -124,9 +124,9 @@ window.Walk<Button>().Single(b=>b.Content?.ToString()==caption).RaiseEvent(new R
 // at that moment, not at expiry.
 await WaitUntilAsync(()=>!window.IsBusy,window.Status);
 }
-static void Check(bool ok,string name,ref nc a)
+static void Check(bool ok,string name,ref nc result)
 {
-if(!ok)throw new InvalidOperationException(name); a.checks.Add(name);
+if(!ok)throw new InvalidOperationException(name); result.checks.Add(name);
 }
 // Click the window's create button and wait for that window to finish.
 internal static async Task ClickCreateSampleAsync(SampleWindow window)
@@ -138,9 +138,9 @@ window.CreateButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 var until=DateTime.UtcNow.AddSeconds(30);
 while(window.IsVisible&&!window.CreateButton.IsEnabled&&DateTime.UtcNow<until)await Task.Delay(30);
 }
-static void Check(bool pass,string description,ref nf a)
+static void Check(bool pass,string description,ref nf result)
 {
-if(!pass)throw new InvalidOperationException(description); a.checks.Add(description);
+if(!pass)throw new InvalidOperationException(description); result.checks.Add(description);
 }
 // Clicks a scan-cleanup window button and waits for the window's last operation.
 internal static async Task ClickScanCleanupAsync(ScanCleanupWindow window,Button button)
@@ -194,23 +194,23 @@ catch(LayoutException e) when(e.Message.Contains("already completed or discarded
 return false; // The window's own no-route verdict for an absent candidate.
 }
 }
-static void Check(bool value,string name,ref no a)
+static void Check(bool value,string name,ref no result)
 {
-if(!value)throw new Exception(name); a.checks.Add(name);
+if(!value)throw new Exception(name); result.checks.Add(name);
 }
 /// <summary>
 /// Layout is compared as serialized JSON text, so it matches only when every serialized value
 /// matches. Commands use SequenceEqual, so both order and count matter. Any single difference
 /// throws.
 /// </summary>
-void EnsurePreparedStateUnchanged(ref nq a)
+void EnsurePreparedStateUnchanged(ref SheetEditCandidate candidate)
 {
 var capturedNow=CaptureSheetEditingState();
 // The captured source, whole layout settings and recorded steps must equal those the
 // candidate was prepared under.
-if(capturedNow.Source.Sha256!=a.prepared.Original.Source.Sha256
-||JsonSerializer.Serialize(capturedNow.Layout)!=JsonSerializer.Serialize(a.prepared.Original.Layout)
-||!capturedNow.Commands.SequenceEqual(a.prepared.Original.Commands))
+if(capturedNow.Source.Sha256!=candidate.prepared.Original.Source.Sha256
+||JsonSerializer.Serialize(capturedNow.Layout)!=JsonSerializer.Serialize(candidate.prepared.Original.Layout)
+||!capturedNow.Commands.SequenceEqual(candidate.prepared.Original.Commands))
 throw new LayoutException("The source, recorded steps or sheet layout changed. Refresh the sheet editor and review a new candidate.");
 }
 // Tolerance for geometry assertions: values within 0.0002 count as equal.
@@ -238,7 +238,7 @@ if(!value)throw new Exception(why);
 }
 // Page-level shortcuts: Delete, ctrl+c/x/v, plus ctrl+a on the
 // thumbnail list when it owns the keyboard.
-async void OnPageShortcutKeyDown(object a,KeyEventArgs e)
+async void OnPageShortcutKeyDown(object sender,KeyEventArgs e)
 {
 // Stops when another handler already took the key, when page editing is off, or when
 // PageShortcutFocus rejects the focused element.
@@ -256,17 +256,17 @@ if(System.Windows.Input.Keyboard.Modifiers==ModifierKeys.Control&&e.Key==Key.A&&
 if(action is not null){e.Handled=true;await PageCommandAsync(action);}
 }
 // A left click on the preview hands keyboard focus to its scroll host.
-void OnPreviewMouseDown(object a,MouseButtonEventArgs e)
+void OnPreviewMouseDown(object sender,MouseButtonEventArgs e)
 {if(e.ChangedButton==MouseButton.Left)PreviewScroll.Focus();}
-void Check(bool ok,string name,ref pd a)
+void Check(bool ok,string name,ref PageSelectionChecks result)
 {
-if(!ok)throw new Exception(name); a.checks.Add(name);
+if(!ok)throw new Exception(name); result.checks.Add(name);
 }
 /// <summary>
 /// Clears first, so the selection ends up exactly the given indices. An index outside the item
 /// range throws.
 /// </summary>
-void SelectPages(int[] indices,ref pd a)
+void SelectPages(int[] indices,ref PageSelectionChecks result)
 {
 PageList.UnselectAll();
 foreach(var i in indices)PageList.SelectedItems.Add(PageList.Items[i]);

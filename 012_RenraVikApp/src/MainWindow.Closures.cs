@@ -1,6 +1,6 @@
 /*
  * The state the main window's lowered helpers read: the check lists of the self-check closures
- * (kq … pd and the *Result ones), the sheet-edit candidate checked by
+ * (kq … no, PageSelectionChecks and the *Result ones), the sheet-edit candidate checked by
  * EnsurePreparedStateUnchanged, the other half of GuidedTaskDetail, and the small steps the
  * self-checks share (Bool, Near, Fail, Throws, Descendants, the close and wait steps).
  */
@@ -18,8 +18,8 @@ public partial class MainWindow
     struct nc { public List<string> checks; }
     struct nf { public List<string> checks; }
     struct no { public List<string> checks; }
-    struct pd { public List<string> checks; }
-    struct nq { public SheetEditingPrepared prepared; }
+    struct PageSelectionChecks { public List<string> checks; }
+    struct SheetEditCandidate { public SheetEditingPrepared prepared; }
     struct AllEditingToolsResult { public List<string> checks; }
     struct AccessibilityResult { public List<string> checks; }
     struct ButtonInventoryResult { public List<string> checks; }
@@ -81,7 +81,7 @@ public partial class MainWindow
 
     SheetEditingState CaptureSheetEditingState() => new(RequireJob(), ReadSettings(), commands.ToArray());
     /// <summary>A sheet-edit candidate applies only to the source, layout and steps it was prepared from.</summary>
-    void EnsurePreparedJob(SheetEditingPrepared prepared) { var state = new nq { prepared = prepared }; EnsurePreparedStateUnchanged(ref state); }
+    void EnsurePreparedJob(SheetEditingPrepared prepared) { var candidate = new SheetEditCandidate { prepared = prepared }; EnsurePreparedStateUnchanged(ref candidate); }
 
     private sealed partial class GuidedTaskDetail
     {
