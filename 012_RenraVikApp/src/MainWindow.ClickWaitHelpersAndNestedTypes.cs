@@ -2,7 +2,7 @@
  * Gathers MainWindow members for the page-guide preview, page shortcuts and print-check runs, plus
  * static helpers that press buttons and wait on other windows. Guide rectangles are drawn at twice
  * page units, with the stroke scaled against zoom. Shortcut keys become action strings handed to
- * PageCommandAsync. The Check, Require, Ensure, Expect and Verify helpers throw when their
+ * PageCommandAsync. The Check and Verify helpers throw when their
  * condition is false, and the Check overloads record each passed name in the argument's checks
  * list. Click helpers raise Button.ClickEvent directly, then poll or await the window's own task
  * with a deadline.
@@ -61,11 +61,11 @@ yield return child;
 foreach(var grandchild in LogicalDescendants(child))yield return grandchild;
 }
 }
+#if false // repeat of Require (MainWindow.SharedTablesAndCheckHelpers.cs)
 /// <summary>
 /// Throws a plain Exception carrying the reason when false and does nothing otherwise; Ensure,
 /// Expect and Verify behave the same way.
 /// </summary>
-#if false // repeat of Require (MainWindow.SharedTablesAndCheckHelpers.cs)
 internal static void Require(bool ok,string why){if(!ok)throw new Exception(why);}
 #endif
 static void Check(bool value,string name,ref lk result)
@@ -213,8 +213,8 @@ if(capturedNow.Source.Sha256!=candidate.prepared.Original.Source.Sha256
 ||!capturedNow.Commands.SequenceEqual(candidate.prepared.Original.Commands))
 throw new LayoutException("The source, recorded steps or sheet layout changed. Refresh the sheet editor and review a new candidate.");
 }
-// Tolerance for geometry assertions: values within 0.0002 count as equal.
 #if false // repeat of NearlyEqual (MainWindow.SharedTablesAndCheckHelpers.cs)
+// Tolerance for geometry assertions: values within 0.0002 count as equal.
 internal static bool NearlyEqual(double value,double expected)=>Math.Abs(value-expected)<0.0002;
 #endif
 // Clicks the numeric up-arrow repeat button beside the TextBox passed.
