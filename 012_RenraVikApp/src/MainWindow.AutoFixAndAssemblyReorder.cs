@@ -452,18 +452,18 @@ public partial class MainWindow : Window, IComponentConnector
         }
         if (route.Tool == "thinlines")
         {
-            ThinLineRepairWindow dialogForCheck = CreateThinLineRepairWindow(owner, issue.Finding.Page + 1);
+            ThinLineRepairWindow thinLineWindow = CreateThinLineRepairWindow(owner, issue.Finding.Page + 1);
             // The minimum line width is clamped to 0.05..5.0 and written with a "." decimal point;
             // for example 0.01 becomes "0.05" and 8 becomes "5".
-            dialogForCheck.MinimumInput.Text = Math.Clamp(ReadCheckOptions().MinimumLinePt, 0.05, 5.0).ToString(CultureInfo.InvariantCulture);
-            dialogForCheck.ShowDialog();
+            thinLineWindow.MinimumInput.Text = Math.Clamp(ReadCheckOptions().MinimumLinePt, 0.05, 5.0).ToString(CultureInfo.InvariantCulture);
+            thinLineWindow.ShowDialog();
             return;
         }
         if (route.Tool == "iccartwork")
         {
-            IccArtworkWindow dialogForCheck2 = CreateIccArtworkWindow();
-            dialogForCheck2.Owner = owner;
-            dialogForCheck2.ShowDialog();
+            IccArtworkWindow artworkWindow = CreateIccArtworkWindow();
+            artworkWindow.Owner = owner;
+            artworkWindow.ShowDialog();
             return;
         }
         // Any route tool other than the three above must exist in ToolCatalog, or First throws.
