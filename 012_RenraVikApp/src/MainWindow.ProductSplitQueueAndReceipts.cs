@@ -140,21 +140,21 @@ public partial class MainWindow : Window
             await RefreshPreviewAsync();
             Ok(ExportButton.IsEnabled && PreviewImage.Source is not null, "Impossible retained imposition does not block Office preview/export");
             CommitHistory();
-            var job14 = Path.Combine(output, "document-without-print-layout.renravikjob");
-            SavedJob.Save(job14, RequireJob(), CurrentLayout(), commands, jobTimeline);
-            var reopenedNoImposition = SavedJob.Open(job14, false);
+            var officeJob = Path.Combine(output, "document-without-print-layout.renravikjob");
+            SavedJob.Save(officeJob, RequireJob(), CurrentLayout(), commands, jobTimeline);
+            var reopenedNoImposition = SavedJob.Open(officeJob, false);
             // Opening with false skips layout validation, so the zero-area layout is read back
             // unchanged; the strict open below with true must instead raise LayoutException.
             Ok(reopenedNoImposition.Job.Sha256 == original && reopenedNoImposition.State.Layout.SheetWidth == 20, "Office job saves exact bytes and retains an invalid press layout");
             Ok(reopenedNoImposition.State.Timeline!.Recalculate(reopenedNoImposition.State.Timeline.Steps, false).Document.Sha256 == original, "Office history recalculates without requiring imposition");
-            var package14 = Path.Combine(output, "document-without-print-layout.renravikpack");
-            SaveProductionPackage(package14);
-            Ok(ProductionPackage.Open(package14, false).Working.Sha256 == original, "Office handoff packages do not require press output");
+            var officePackage = Path.Combine(output, "document-without-print-layout.renravikpack");
+            SaveProductionPackage(officePackage);
+            Ok(ProductionPackage.Open(officePackage, false).Working.Sha256 == original, "Office handoff packages do not require press output");
             var workspace = Path.Combine(output, "office.renravikworkspace");
             SaveWorkspace(workspace);
             Ok(WorkspacePackage.Open(workspace, false).Documents[0].Package.Working.Sha256 == original, "Office workspace preserves document bytes without validating print output");
             var strictRejected = false;
-            try { SavedJob.Open(job14, true); } catch (LayoutException) { strictRejected = true; }
+            try { SavedJob.Open(officeJob, true); } catch (LayoutException) { strictRejected = true; }
             Ok(strictRejected, "Existing press-layout API validation remains enabled by default");
             var task = new Recipe("Document rotate", new[] { new ToolRequest("rotate", "1", 90, 0, 0, 0, "", "", 0) }, CurrentLayout());
             var sequencePath = Path.Combine(output, "rotate.renravikseq");
