@@ -132,7 +132,7 @@ public partial class MainWindow : Window
         await RestoreAsync(history.Undo(committed));Check(ReadSettings().SheetNames==null,"Undo removes the sheet-name assignment",ref checks);
         await RestoreAsync(history.Redo(committed!));Check(ReadSettings().SheetNames!.Names.SequenceEqual(names.Names),"Redo restores the complete sheet-name assignment",ref checks);
         // Both windows are shown only long enough to capture their content as images, then closed.
-        var names2=new SheetNamesWindow(this,original.Sha256,plan!);names2.Show();await CaptureWorkshopAsync((FrameworkElement)names2.Content,Path.Combine(output,"sheet-names.png"));names2.Close();
+        var namesWindow=new SheetNamesWindow(this,original.Sha256,plan!);namesWindow.Show();await CaptureWorkshopAsync((FrameworkElement)namesWindow.Content,Path.Combine(output,"sheet-names.png"));namesWindow.Close();
         var printSetup=new DirectPrintWindow(this,RequireJob(),plan!,AutoFixState());printSetup.Show();await CaptureWorkshopAsync((FrameworkElement)printSetup.Content,Path.Combine(output,"direct-print-setup.png"));printSetup.Close();
         Check(File.ReadAllBytes(source).SequenceEqual(original.SourceBytes()),"Print and naming operations preserve the original disk PDF",ref checks);
         // `physicalPrintingTested` is always false, because nothing in this test sends a job to a
