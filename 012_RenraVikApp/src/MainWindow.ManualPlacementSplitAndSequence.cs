@@ -668,8 +668,8 @@ public partial class MainWindow
                     var files = new Dictionary<string, byte[]>();
                     foreach (var (result, bytes) in processed)
                     {
-                        string name2 = Path.GetFileNameWithoutExtension(result.SourceName) + "-processed.pdf";
-                        files[name2] = bytes;
+                        string processedName = Path.GetFileNameWithoutExtension(result.SourceName) + "-processed.pdf";
+                        files[processedName] = bytes;
                     }
                     // Every output is validated before ProtectSource and before the batch package
                     // is built.
