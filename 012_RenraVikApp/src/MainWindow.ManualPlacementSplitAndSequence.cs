@@ -3,9 +3,8 @@
  * Each manual placement change reads the current settings, builds a changed copy, runs
  * Imposer.Create on it with the open job's pages, then hands it to ApplySettings, sets changeName
  * and calls Schedule. SplitAsync extracts fixed-size page ranges and can impose each one.
- * BuildSequenceWindow builds a dialog around a local draft list of ToolRequest steps and a local
- * layout. Its buttons change draft, the window's commands field and layout, then call Refresh to
- * redraw the step list, step detail and layout summary. StepValue, SetStepValue and
+ * The sequence dialog comes from BuildSequenceWindow in DialogClosures.cs; an older copy of it
+ * stays here under #if false. StepValue, SetStepValue and
  * SequenceStepDescription convert between ToolRequest fields and text.
  */
 using System.Globalization;
