@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             await window.PrepareAsync();var result=window.Prepared!;window.Acknowledge();
             // A test proof and approval are recorded first so the next checks can prove that
             // applying an edit clears them.
-            var pdfProve=DeliveryPdf.Information("TEST ONLY","No customer approval is requested or sent.");CaptureProductionProof(original,ReadSettings(),pdfProve,"TEST ONLY");RecordProductionApproval("TEST","TEST ONLY");
+            var proof=DeliveryPdf.Information("TEST ONLY","No customer approval is requested or sent.");CaptureProductionProof(original,ReadSettings(),proof,"TEST ONLY");RecordProductionApproval("TEST","TEST ONLY");
             // The undo count is read just before Apply so the check can confirm the edit adds
             // exactly one step.
             var undo=history.UndoCount;await window.ApplyAsync();
