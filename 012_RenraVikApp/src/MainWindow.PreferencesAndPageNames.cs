@@ -163,8 +163,8 @@ public partial class MainWindow : Window
         var valid=ValidatePreferences(preferences,true);
         // Any argument starting with "--verify-" skips the disk write, but the preferences are
         // still applied in memory.
-        var isolatedStressDocument=Environment.GetCommandLineArgs().Any(a=>a.StartsWith("--verify-"));
-        if(!isolatedStressDocument)WritePreferences(preferencesPath,valid);
+        var verifying=Environment.GetCommandLineArgs().Any(a=>a.StartsWith("--verify-"));
+        if(!verifying)WritePreferences(preferencesPath,valid);
         programPreferences=valid;favourites.Clear();favourites.AddRange(valid.Favourites??[]);NumericInput.Step=valid.NumberStep;
         // workshopReady is cleared while the hints checkbox is set and then restored, so code that
         // tests it sees false during that change.
