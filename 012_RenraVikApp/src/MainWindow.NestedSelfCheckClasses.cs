@@ -82,30 +82,30 @@ public partial class MainWindow
     sealed class BookletReviewChecks
     {
         public int count;
-        public BookletMaker.Review r;
+        public BookletMaker.Review review;
         public string pdf;
         public string job;
         public CancellationToken cancelled;
         public BookletChecks booklet;
 
         /// <summary>
-        /// Passes a fixed hash string in place of r.Source.Sha256 and writes to stale.pdf in the
+        /// Passes a fixed hash string in place of review.Source.Sha256 and writes to stale.pdf in the
         /// output folder.
         /// </summary>
-        internal void SaveStale() => BookletMaker.SavePdf(r, new string('0', 64), Path.Combine(booklet.output, "stale.pdf"), default);
+        internal void SaveStale() => BookletMaker.SavePdf(review, new string('0', 64), Path.Combine(booklet.output, "stale.pdf"), default);
 
-        internal void SavePdf() => BookletMaker.SavePdf(r, r.Source.Sha256, pdf, default);
+        internal void SavePdf() => BookletMaker.SavePdf(review, review.Source.Sha256, pdf, default);
 
-        internal void SaveJob() => BookletMaker.SaveJob(job, r.Source, r.Options, default);
+        internal void SaveJob() => BookletMaker.SaveJob(job, review.Source, review.Options, default);
 
         /// <summary>
         /// These three pass the cancelled token where the other actions pass default.
         /// </summary>
-        internal void PrepareCancelled() => BookletMaker.Prepare(r.Source, r.Options, cancelled);
+        internal void PrepareCancelled() => BookletMaker.Prepare(review.Source, review.Options, cancelled);
 
-        internal void SaveCancelledPdf() => BookletMaker.SavePdf(r, r.Source.Sha256, Path.Combine(booklet.output, "cancelled.pdf"), cancelled);
+        internal void SaveCancelledPdf() => BookletMaker.SavePdf(review, review.Source.Sha256, Path.Combine(booklet.output, "cancelled.pdf"), cancelled);
 
-        internal void SaveCancelledJob() => BookletMaker.SaveJob(Path.Combine(booklet.output, "cancelled.renravikjob"), r.Source, r.Options, cancelled);
+        internal void SaveCancelledJob() => BookletMaker.SaveJob(Path.Combine(booklet.output, "cancelled.renravikjob"), review.Source, review.Options, cancelled);
     }
 
     sealed class PageOffset
