@@ -140,7 +140,7 @@ public partial class MainWindow : Window
             await RestoreAsync(history.Undo(committed));Check(RequireJob().Sha256==original.Sha256 && ApprovalCurrent,"Undo restores original artwork and its earlier approval state");
             await RestoreAsync(history.Redo(committed));Check(RequireJob().Sha256==result.Document.Sha256 && !ApprovalCurrent,"Redo restores edited revision with a fresh proof hold");
             var saved=Path.Combine(output,"object-edited.renravikjob");SavedJob.Save(saved,RequireJob(),ReadSettings(),commands,jobTimeline);
-            var reopened=SavedJob.Open(saved);Check(reopened.Item1.Sha256==result.Document.Sha256 && reopened.Item2.Timeline!=null,"Saved object-edited job retains exact revision and history");
+            var reopened=SavedJob.Open(saved);Check(reopened.Job.Sha256==result.Document.Sha256 && reopened.State.Timeline!=null,"Saved object-edited job retains exact revision and history");
             await CaptureWorkshopAsync((FrameworkElement)window.Content,Path.Combine(output,"object-edit-review.png"));window.Close();Check(!window.IsVisible,"Object editor closes cleanly");
             File.WriteAllText(Path.Combine(output,"object-edit-ui-results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=checks.Count(c=>c.StartsWith("PASS ")),failed=checks.Count(c=>c.StartsWith("FAIL ")),checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
         }finally{window.Close();}
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
         Check(jobTimeline.ReadCapturedAsset(rawAsset).SequenceEqual(raw),"Captured raw original is retained by checksum without reopening its file");
         Check(history.UndoCount==undo+1,"Flattened import is one Undoable workspace operation");
         var saved=Path.Combine(output,"flattened.renravikjob");SavedJob.Save(saved,RequireJob(),ReadSettings(),commands,jobTimeline);
-        var reopened=SavedJob.Open(saved);Check(reopened.Item2.Timeline!.ReadCapturedAsset(rawAsset).SequenceEqual(raw) && reopened.Item1.Sha256==candidate.Document.Sha256,"Saved job reopens exact raw asset and converted working revision");
+        var reopened=SavedJob.Open(saved);Check(reopened.State.Timeline!.ReadCapturedAsset(rawAsset).SequenceEqual(raw) && reopened.Job.Sha256==candidate.Document.Sha256,"Saved job reopens exact raw asset and converted working revision");
         var package=Path.Combine(output,"flattened.renravikpack");SaveProductionPackage(package);var workflow=ProductionPackage.Open(package);
         Check(workflow.Manifest.Job.Timeline!.ReadCapturedAsset(rawAsset).SequenceEqual(raw),"Complete repeat package retains the private raw original");
         Expect(()=>RecordProductionApproval("TEST CUSTOMER","0+CMYK+BLEED"),"New flattened revision cannot inherit an old proof approval");

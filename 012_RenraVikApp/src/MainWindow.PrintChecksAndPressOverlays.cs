@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         Check(PageNames.Read(PdfJob.FromBytes(RequireJob().Export(namedPlan,1),"one-side.pdf"))[0]==names.Names[1],"Single-side export uses its corresponding sheet name",ref checks);
         File.WriteAllBytes(Path.Combine(output,"named-output.pdf"),namedOutput.SourceBytes());
         string savedJob=Path.Combine(output,"named-sheets.renravikjob");SavedJob.Save(savedJob,RequireJob(),namedPlan.Settings,commands,jobTimeline,true);
-        var reopenedJob=SavedJob.Open(savedJob,true);Check(reopenedJob.Item2.Layout.SheetNames.Matches(reopenedJob.Item1.Sha256,Imposer.Create(reopenedJob.Item1.Pages,reopenedJob.Item2.Layout)),"Saved job preserves names and their exact source/arrangement binding",ref checks);
+        var reopenedJob=SavedJob.Open(savedJob,true);Check(reopenedJob.State.Layout.SheetNames.Matches(reopenedJob.Job.Sha256,Imposer.Create(reopenedJob.Job.Pages,reopenedJob.State.Layout)),"Saved job preserves names and their exact source/arrangement binding",ref checks);
         // Only the sheet width changes and the rows and columns stay the same, so the arrangement,
         // and with it the names, should still match.
         var resized=Imposer.Create(original.Pages,namedPlan.Settings with{SheetWidth=430});

@@ -146,7 +146,7 @@ public partial class MainWindow:Window
             // working pages rather than baked into them.
             SavedJob.Save(reusable,RequireJob(),ReadSettings(),commands,null,true);
             var reopened=SavedJob.Open(reusable,true);
-            checks.Add(Bool(reopened.Item1.Sha256==job.Sha256&&reopened.Item2.Layout.SheetEdits!.SequenceEqual(candidate.Layout.SheetEdits!),"Saved jobs preserve original working pages and every renravik setting independently"));
+            checks.Add(Bool(reopened.Job.Sha256==job.Sha256&&reopened.State.Layout.SheetEdits!.SequenceEqual(candidate.Layout.SheetEdits!),"Saved jobs preserve original working pages and every renravik setting independently"));
             // Undo followed by Redo must move the whole three-step edit as a single unit.
             await RestoreAsync(history.Undo(committed!));
             checks.Add(Bool(ReadSettings().SheetEdits==null&&RequireJob().Sha256==job.Sha256,"One Undo restores the previous layout and exact source"));

@@ -454,7 +454,7 @@ public partial class MainWindow : Window, IComponentConnector
 		await EditWholePagesAsync("paste-after");
 		string jobPath = IOPath.Combine(output, "clipboard.renravikjob");
 		SavedJob.Save(jobPath, RequireJob(), ReadSettings(), commands, jobTimeline, true);
-		Check(SavedJob.Open(jobPath, true).Item1.Sha256 == RequireJob().Sha256, "Saved job retains pasted page bytes");
+		Check(SavedJob.Open(jobPath, true).Job.Sha256 == RequireJob().Sha256, "Saved job retains pasted page bytes");
 		Recipe recipe = jobTimeline.ToRecipe("Clipboard replay");
 		Check(recipe.Steps.Any(s => s.Kind == "insert" && File.Exists(s.File)), "Sequence retains captured clipboard PDF asset");
 		await RestoreAsync(history.Undo(committed));
