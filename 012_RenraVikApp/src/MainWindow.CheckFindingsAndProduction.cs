@@ -276,7 +276,7 @@ public partial class MainWindow:Window
         var bitmap=await ToolBitmapAsync(document,page,750u);
         var source=document.Pages[page];
         var size=source.Size(BoxKind.Media,0);
-        double scale=bitmap.PixelWidth/size.Item1;
+        double scale=bitmap.PixelWidth/size.Width;
 
         var visual=new DrawingVisual();
 
@@ -296,7 +296,7 @@ public partial class MainWindow:Window
                 var projected=PageGeometry.Project(
                     box.Bounds,
                     PageGeometry.Upright(source),
-                    size.Item2);
+                    size.Height);
 
                 var pen=new Pen(
                     (Brush)new BrushConverter().ConvertFromString(colours.Item2)!,

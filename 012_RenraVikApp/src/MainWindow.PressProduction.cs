@@ -193,7 +193,7 @@ public partial class MainWindow
         sampleWindow.CreateButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         // Polls up to 100 times at 100 ms for the sample window to close. It then requires 12
         // pages whose trim size is within 0.01 of 210 × 148.
-        for(int i=0;i<100&&sampleWindow.IsVisible;i++) await Task.Delay(100);if(sampleWindow.IsVisible||job?.Pages.Count!=12||Math.Abs(job.Pages[0].Size(BoxKind.Trim).Item1-210)>=.01||Math.Abs(job.Pages[0].Size(BoxKind.Trim).Item2-148)>=.01)throw new Exception("Sample Create did not open the configured PDF.");
+        for(int i=0;i<100&&sampleWindow.IsVisible;i++) await Task.Delay(100);if(sampleWindow.IsVisible||job?.Pages.Count!=12||Math.Abs(job.Pages[0].Size(BoxKind.Trim).Width-210)>=.01||Math.Abs(job.Pages[0].Size(BoxKind.Trim).Height-148)>=.01)throw new Exception("Sample Create did not open the configured PDF.");
         // Finds the first repeat button under the width field's parent and clicks it. The width
         // must then increase.
         var up=FindVisual<System.Windows.Controls.Primitives.RepeatButton>(WidthInput.Parent);if(up is null)throw new Exception("Sheet width has no spinner.");double before=Read(WidthInput,"width");up.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));if(Read(WidthInput,"width")<=before)throw new Exception("Spinner did not change the field.");
