@@ -299,7 +299,7 @@ public partial class MainWindow:Window
                     size.Height);
 
                 var pen=new Pen(
-                    (Brush)new BrushConverter().ConvertFromString(colours.Item2)!,
+                    (Brush)new BrushConverter().ConvertFromString(colours.Colour)!,
                     2);
 
                 // A dashed pen marks boxes that are not explicit in the PDF, so they can be told
