@@ -104,11 +104,11 @@ internal async Task VerifyGangPlannerAsync(string output)
     });
     planner.Refresh();
     planner.UpdateLayout();
-    await CaptureWorkshopAsync((FrameworkElement)((ContentControl)planner).Content, IoPath.Combine(output, "01-order-pool.png"));
+    await CaptureWorkshopAsync((FrameworkElement)planner.Content, IoPath.Combine(output, "01-order-pool.png"));
     var editor = new GangOrderEditor(planner, store, GangProduct.Ncr, source);
     editor.Show();
     await Task.Delay(100);
-    await CaptureWorkshopAsync((FrameworkElement)((ContentControl)editor).Content, IoPath.Combine(output, "02-ncr-order-editor.png"));
+    await CaptureWorkshopAsync((FrameworkElement)editor.Content, IoPath.Combine(output, "02-ncr-order-editor.png"));
     editor.Close();
     // Plans are computed from the persisted orders and handed to the planner before Preview, which
     // renders the proof from those plans.
@@ -119,9 +119,9 @@ internal async Task VerifyGangPlannerAsync(string output)
     // Single() throws unless Preview opened exactly one preview window.
     var viewer = Application.Current.Windows.OfType<SharedPdfPreview>().Single();
     await viewer.Ready;
-    await CaptureWorkshopAsync((FrameworkElement)((ContentControl)viewer).Content, IoPath.Combine(output, "03-imposed-proof.png"));
+    await CaptureWorkshopAsync((FrameworkElement)viewer.Content, IoPath.Combine(output, "03-imposed-proof.png"));
     viewer.Close();
-    await CaptureWorkshopAsync((FrameworkElement)((ContentControl)planner).Content, IoPath.Combine(output, "04-compare.png"));
+    await CaptureWorkshopAsync((FrameworkElement)planner.Content, IoPath.Combine(output, "04-compare.png"));
     planner.ReleaseReviewed("Native test operator", "Exact fixture proof checked");
     Check(planner.SelectedRun is not null, "Reviewed proposal releases through the planner UI");
     // The null check above guards this dereference, and the run's plan drives the outcome records
@@ -136,7 +136,7 @@ internal async Task VerifyGangPlannerAsync(string output)
         store.RecordOutcome(run.Plan.Id, a.OrderId, 0, a.Quantity, true, "Native test operator", "All fixture units accepted", false);
     store.Stage(run.Plan.Id, GangStage.Packed, "Native test operator", "Identified piles packed");
     planner.Refresh();
-    await CaptureWorkshopAsync((FrameworkElement)((ContentControl)planner).Content, IoPath.Combine(output, "05-released-actuals.png"));
+    await CaptureWorkshopAsync((FrameworkElement)planner.Content, IoPath.Combine(output, "05-released-actuals.png"));
     Check(store.Read().Runs[0].Stage == GangStage.Packed && store.Read() is var pool && pool.Orders.All(o => GangPlanning.Accepted(pool, o.Id) == o.Quantity), "Accepted actuals and packing history persist without advancing unresolved serials");
     planner.Close();
     // The planner is reopened with no source PDF over the same queue folder, so the run can only
