@@ -220,7 +220,7 @@ public partial class MainWindow:Window
         // The limit is the largest single page plus 101 bytes, divided by 1,048,576. For example,
         // a largest page of 1,048,475 bytes gives exactly 1.0. Any single page then fits within
         // the limit, while the whole document still needs several parts.
-        await window.PrepareForCheck(((decimal)(largestPage+100)+1)/1048576m);
+        await window.PrepareForCheck((largestPage+101)/1048576m);
         checks.Add(Bool(window.Prepared?.Parts?.Count > 1,"Actual size-split window prepares measured parts"));
         await CaptureWorkshopAsync((FrameworkElement)window.Content,Path.Combine(output,"size-split.png"));
         window.InvalidateForCheck();checks.Add(Bool(window.Prepared==null,"Changing limit invalidates plan"));
