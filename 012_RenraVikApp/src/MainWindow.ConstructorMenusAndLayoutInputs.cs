@@ -236,7 +236,7 @@ public partial class MainWindow : Window
         copiesHint = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11 };
         routingSessions = new List<RoutingSession>();
         mainNavigator = new PageNavigator();
-        programPreferences = new Preferences(0, true, null, 1, 72, 30, null, null, null, true, 240, 306, 118, 0, "Layout", true, "", "-PRINTER", 35, null, false, "");
+        programPreferences = new Preferences();
         extras = new LayoutSettings();
         history = NewDocumentHistory();
         commands = Array.Empty<ToolRequest>();

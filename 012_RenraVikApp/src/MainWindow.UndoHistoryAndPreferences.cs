@@ -192,7 +192,7 @@ public partial class MainWindow : Window
         InitializeStudio();
         // Built-in defaults, used when no preferences file exists or reading it fails; several
         // fields differ when ProductContext.IsOffice is set.
-        var p = new Preferences(0, true, null, 1, 72, 30, null, null, null, true, 240, 306, 118, ProductContext.IsOffice ? 1 : 0, ProductContext.IsOffice ? "Toolbox" : "Layout", true, "", ProductContext.IsOffice ? "-DOCUMENT" : "-PRINTER", 35, null, false, "");
+        var p = SuppliedPreferences();
         // Any read, parse or validation exception is swallowed and p keeps the defaults above, so
         // a damaged file never stops startup.
         try
@@ -200,7 +200,7 @@ public partial class MainWindow : Window
             // A file that deserialises to null falls back to the non-Office defaults whatever the
             // product context is.
             if (File.Exists(preferencesPath))
-                p = ValidatePreferences(JsonSerializer.Deserialize<Preferences>(File.ReadAllText(preferencesPath)) ?? new Preferences(0, true, null, 1, 72, 30, null, null, null, true, 240, 306, 118, 0, "Layout", true, "", "-PRINTER", 35, null, false, ""), false);
+                p = ValidatePreferences(JsonSerializer.Deserialize<Preferences>(File.ReadAllText(preferencesPath)) ?? new Preferences(), false);
         }
         catch { }
         // Duplicate favourites are dropped, and a null list counts as empty.
