@@ -1,6 +1,6 @@
 /*
- * Declares the saved-preferences record, whose first six values must be given while every later
- * one has a default, so a shorter argument list still builds a full set.
+ * Keeps, under #if false, a repeat of the saved-preferences record, whose first six values must be
+ * given while every later one has a default, so a shorter argument list still builds a full set.
  */
 using System.Text.Json;
 using System.Windows;
@@ -15,11 +15,11 @@ namespace RenraVik.App;
 
 public partial class MainWindow : Window
 {
+#if false // repeat of record Preferences; MainWindow.ClickWaitHelpersAndNestedTypes.cs holds the one built, whose defaults serve the callers that name only some values
     /// <summary>
     /// Unless given, the page panel is shown at width 250, the inspector at 340, thumbnails at 440,
     /// recovery at 60 seconds, and nullable settings stay null.
     /// </summary>
-#if false // repeat of record Preferences; MainWindow.ClickWaitHelpersAndNestedTypes.cs holds the one built, whose defaults serve the callers that name only some values
     internal record Preferences(
         int Level, bool Hints, string[] Favourites, double NumberStep, int ProofDpi,
         double ProofDensity, PrintCheckOptions? Checks = null,
