@@ -146,7 +146,7 @@ public partial class MainWindow:Window
             // working pages rather than baked into them.
             SavedJob.Save(reusable,RequireJob(),ReadSettings(),commands,null,true);
             var reopened=SavedJob.Open(reusable,true);
-            checks.Add(Bool(reopened.Item1.Sha256==job.Sha256&&reopened.Item2.Layout.SheetEdits!.SequenceEqual(candidate.Layout.SheetEdits!),"Saved jobs preserve original working pages and every renravik setting independently"));
+            checks.Add(Bool(reopened.Job.Sha256==job.Sha256&&reopened.State.Layout.SheetEdits!.SequenceEqual(candidate.Layout.SheetEdits!),"Saved jobs preserve original working pages and every renravik setting independently"));
             // Undo followed by Redo must move the whole three-step edit as a single unit.
             await RestoreAsync(history.Undo(committed!));
             checks.Add(Bool(ReadSettings().SheetEdits==null&&RequireJob().Sha256==job.Sha256,"One Undo restores the previous layout and exact source"));
@@ -220,7 +220,7 @@ public partial class MainWindow:Window
         // The limit is the largest single page plus 101 bytes, divided by 1,048,576. For example,
         // a largest page of 1,048,475 bytes gives exactly 1.0. Any single page then fits within
         // the limit, while the whole document still needs several parts.
-        await window.PrepareForCheck(((decimal)(largestPage+100)+1)/1048576m);
+        await window.PrepareForCheck((largestPage+101)/1048576m);
         checks.Add(Bool(window.Prepared?.Parts?.Count > 1,"Actual size-split window prepares measured parts"));
         await CaptureWorkshopAsync((FrameworkElement)window.Content,Path.Combine(output,"size-split.png"));
         window.InvalidateForCheck();checks.Add(Bool(window.Prepared==null,"Changing limit invalidates plan"));
