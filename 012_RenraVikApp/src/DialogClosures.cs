@@ -1,6 +1,6 @@
 /*
  * The missing halves of three MainWindow helper classes whose actions are written elsewhere:
- * SequenceEditor (the sequence dialog: the short names MainWindow.SequenceActionsAndCheckHelpers.cs uses, and its
+ * SequenceEditor (the sequence dialog: the recipe loader MainWindow.SequenceActionsAndCheckHelpers.cs uses, and its
  * builder), FeedbackSpeechCheckLease (the feedback window check, MainWindow.SelfCheckLeases.cs) and
  * EasyProductionCheck (MainWindow.SequenceActionsAndCheckHelpers.cs).
  */
@@ -13,14 +13,11 @@ namespace RenraVik.App;
 
 public partial class MainWindow
 {
-    // The sequence dialog's actions (MainWindow.SequenceActionsAndCheckHelpers.cs) were written against its state under
-    // short names; the state and view half is SequenceEditor (MainWindow.Workspace.cs).
+    // The sequence dialog's actions are in MainWindow.SequenceActionsAndCheckHelpers.cs; the state and view half is
+    // SequenceEditor (MainWindow.Workspace.cs).
     private sealed partial class SequenceEditor
     {
-        MainWindow fye => owner;
-        void fyf(int select) => Refresh(select);
-        Recipe fyh() => BuildRecipe();
-        void fyi(Recipe recipe)
+        void LoadAndReport(Recipe recipe)
         {
             LoadRecipe(recipe);
             status.Text = $"Loaded sequence '{recipe.Name}' with {draft.Count} steps.";

@@ -2,8 +2,8 @@
  * Builds and runs processing sequences. The draft step list and the final layout come from the
  * open document, a sequence file or an imposed PDF. The draft is then edited and reordered in
  * place, and saved or played through ProductRecipes.Play on the current job or on each PDF of a
- * batch. Editing methods change the shared draft and pass fyf the index to select, while save and
- * play first build a recipe through fyh. The other nested classes support automated interface
+ * batch. Editing methods change the shared draft and pass Refresh the index to select, while save and
+ * play first build a recipe through BuildRecipe. The other nested classes support automated interface
  * checks: Check records a label only on success and throws otherwise, and the drain helpers poll a
  * window or flag against a deadline.
  */
@@ -28,15 +28,15 @@ public partial class MainWindow : Window
     {
         /// <summary>
         /// Replaces the draft with the open document's commands, minus sheet-edits-v1 entries, and
-        /// snapshots the sheet settings as the final layout; fyf is given -1 instead of a list
+        /// snapshots the sheet settings as the final layout; Refresh is given -1 instead of a list
         /// position.
         /// </summary>
         internal Task CaptureCurrent()
         {
-            // ToList builds a new list, so later draft edits never change fye.commands itself.
-            draft = fye.commands.Where(c => c.Kind != "sheet-edits-v1").ToList();
-            layout = fye.ReadSettings();
-            fyf(-1);
+            // ToList builds a new list, so later draft edits never change owner.commands itself.
+            draft = owner.commands.Where(c => c.Kind != "sheet-edits-v1").ToList();
+            layout = owner.ReadSettings();
+            Refresh(-1);
             status.Text = "Captured the current command list and sheet settings.";
             return Task.CompletedTask;
         }
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
             var dialog = new OpenFileDialog { Filter = "RenraVik sequence (*.renravikseq)|*.renravikseq|JSON (*.json)|*.json" };
             // Anything but true from ShowDialog, which covers both cancel and null, leaves the
             // draft untouched.
-            if (dialog.ShowDialog(window) == true) { fyi(RecipeFiles.Read(dialog.FileName)); }
+            if (dialog.ShowDialog(window) == true) { LoadAndReport(RecipeFiles.Read(dialog.FileName)); }
             return Task.CompletedTask;
         }
 
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
             {
                 // The recipe name is the file name without extension, so job-42.pdf gives job-42;
                 // steps and layout come from the layout information read out of that PDF.
-                fyi(RecipeFiles.FromLayoutInformation(Path.GetFileNameWithoutExtension(dialog.FileName), PdfJob.Open(dialog.FileName).LayoutInformation()));
+                LoadAndReport(RecipeFiles.FromLayoutInformation(Path.GetFileNameWithoutExtension(dialog.FileName), PdfJob.Open(dialog.FileName).LayoutInformation()));
                 status.Text = "Loaded complete recorded commands and layout from the example PDF. Play on an original source PDF.";
             }
             return Task.CompletedTask;
@@ -67,35 +67,35 @@ public partial class MainWindow : Window
         {
             // The recipe is built before the dialog opens, so it reflects the draft as it stood
             // when saving began.
-            var recipe = fyh();
+            var recipe = BuildRecipe();
             var dialog = new SaveFileDialog { Filter = "RenraVik sequence (*.renravikseq)|*.renravikseq", FileName = "My-sequence.renravikseq" };
             // ProtectSource runs on the target path before the write, and the status changes only
             // after a confirmed dialog.
-            if (dialog.ShowDialog(window) == true) { fye.ProtectSource(dialog.FileName); RecipeFiles.Save(dialog.FileName, recipe); status.Text = "Complete sequence saved."; }
+            if (dialog.ShowDialog(window) == true) { owner.ProtectSource(dialog.FileName); RecipeFiles.Save(dialog.FileName, recipe); status.Text = "Complete sequence saved."; }
             return Task.CompletedTask;
         }
 
         /// <summary>
         /// Plays on a background task, then updates the shared document state: the played job
-        /// replaces fye.job, the non-sheet-edits steps are appended to the command list, and each
+        /// replaces owner.job, the non-sheet-edits steps are appended to the command list, and each
         /// step file is added to protectedSources.
         /// </summary>
         internal async Task PlayOnCurrentFileAsync()
         {
-            var recipe = fyh();
-            var input = fye.RequireJob();
+            var recipe = BuildRecipe();
+            var input = owner.RequireJob();
             status.Text = "Playing sequence…";
             var played = await Task.Run(() => ProductRecipes.Play(input, recipe));
-            fye.changeName = "Play sequence: " + recipe.Name;
-            fye.job = played;
-            fye.commands = fye.commands.Concat(recipe.Steps.Where(c => c.Kind != "sheet-edits-v1")).ToArray();
+            owner.changeName = "Play sequence: " + recipe.Name;
+            owner.job = played;
+            owner.commands = owner.commands.Concat(recipe.Steps.Where(c => c.Kind != "sheet-edits-v1")).ToArray();
             // GetFullPath resolves a relative step file against the current directory, so the
             // stored entry depends on that directory at playback time.
-            foreach (var step in recipe.Steps) { if (!string.IsNullOrWhiteSpace(step.File)) { fye.protectedSources.Add(Path.GetFullPath(step.File)); } }
+            foreach (var step in recipe.Steps) { if (!string.IsNullOrWhiteSpace(step.File)) { owner.protectedSources.Add(Path.GetFullPath(step.File)); } }
             // Layout settings are applied only outside office mode; in office mode the job is
             // displayed with the settings already in place.
-            if (!ProductContext.IsOffice) { fye.ApplySettings(recipe.Layout); }
-            await fye.DisplayJobAsync();
+            if (!ProductContext.IsOffice) { owner.ApplySettings(recipe.Layout); }
+            await owner.DisplayJobAsync();
             status.Text = "Sequence complete. Undo reverses the complete playback.";
         }
 
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal async Task ProcessBatchAsync()
         {
-            var recipe = fyh();
+            var recipe = BuildRecipe();
             var choose = new OpenFileDialog { Filter = "PDF (*.pdf)|*.pdf", Multiselect = true };
             if (choose.ShowDialog(window) != true) { return; }
             var destination = new OpenFolderDialog { Title = "Output folder for new batch PDFs" };
@@ -130,9 +130,9 @@ public partial class MainWindow : Window
                     // becomes something like flyer-batch-1a2b3c4d.pdf.
                     var target = Path.Combine(destination.FolderName,
                         Path.GetFileNameWithoutExtension(file) + "-batch-" + Guid.NewGuid().ToString("N")[..8] + ".pdf");
-                    fye.ProtectSource(target);
+                    owner.ProtectSource(target);
                     // The write goes through the open job's SaveNew, not through batchJob.
-                    fye.RequireJob().SaveNew(target, bytes);
+                    owner.RequireJob().SaveNew(target, bytes);
                     succeeded++;
                 }
                 catch (Exception ex) { failed.Add(Path.GetFileName(file) + ": " + ex.Message); }
@@ -154,8 +154,8 @@ public partial class MainWindow : Window
             // SetStepValue returns a request, so each result is reassigned and carried into the
             // next field.
             foreach (var field in spec.Fields) { request = SetStepValue(request, field.Key, field.Value); }
-            var edited = fye.EditSequenceStep(window, request);
-            if (edited is not null) { draft.Add(edited); fyf(draft.Count - 1); }
+            var edited = owner.EditSequenceStep(window, request);
+            if (edited is not null) { draft.Add(edited); Refresh(draft.Count - 1); }
             return Task.CompletedTask;
         }
 
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
             var i = list.SelectedIndex;
             // SelectedIndex is -1 when nothing is selected, so the guard skips; an accepted edit
             // replaces the step in the same position.
-            if (i >= 0) { var edited = fye.EditSequenceStep(window, draft[i]); if (edited is not null) { draft[i] = edited; fyf(i); } }
+            if (i >= 0) { var edited = owner.EditSequenceStep(window, draft[i]); if (edited is not null) { draft[i] = edited; Refresh(i); } }
             return Task.CompletedTask;
         }
 
@@ -172,8 +172,8 @@ public partial class MainWindow : Window
         {
             var i = list.SelectedIndex;
             // The guard skips the first row. Selecting row 2 swaps rows 1 and 2 and passes 1 to
-            // fyf, so the moved step stays selected.
-            if (i > 0) { (draft[i - 1], draft[i]) = (draft[i], draft[i - 1]); fyf(i - 1); }
+            // Refresh, so the moved step stays selected.
+            if (i > 0) { (draft[i - 1], draft[i]) = (draft[i], draft[i - 1]); Refresh(i - 1); }
             return Task.CompletedTask;
         }
 
@@ -182,27 +182,27 @@ public partial class MainWindow : Window
             var i = list.SelectedIndex;
             // The upper bound keeps the last row in place; with three steps only rows 0 and 1 can
             // move down.
-            if (i >= 0 && i < draft.Count - 1) { (draft[i + 1], draft[i]) = (draft[i], draft[i + 1]); fyf(i + 1); }
+            if (i >= 0 && i < draft.Count - 1) { (draft[i + 1], draft[i]) = (draft[i], draft[i + 1]); Refresh(i + 1); }
             return Task.CompletedTask;
         }
 
         internal Task Remove()
         {
             var i = list.SelectedIndex;
-            // The same index goes to fyf after removal, so removing the last row passes an index
+            // The same index goes to Refresh after removal, so removing the last row passes an index
             // equal to the new Count.
-            if (i >= 0) { draft.RemoveAt(i); fyf(i); }
+            if (i >= 0) { draft.RemoveAt(i); Refresh(i); }
             return Task.CompletedTask;
         }
 
         /// <summary>
         /// Only the final layout is replaced; the draft steps stay as they were and the current
-        /// selection is passed back to fyf.
+        /// selection is passed back to Refresh.
         /// </summary>
         internal Task EditFinalSettings()
         {
-            layout = fye.ReadSettings();
-            fyf(list.SelectedIndex);
+            layout = owner.ReadSettings();
+            Refresh(list.SelectedIndex);
             status.Text = "Final sheet settings updated from the main Layout panel.";
             return Task.CompletedTask;
         }
