@@ -4,7 +4,6 @@
  * builder), FeedbackSpeechCheckLease (the feedback window check, MainWindow.SelfCheckLeases.cs) and
  * EasyProductionCheck (MainWindow.SequenceActionsAndCheckHelpers.cs).
  */
-using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using RenraVik.Core;
 using RenraVik.Pdf;
@@ -89,13 +88,10 @@ public partial class MainWindow
     private sealed partial class EasyProductionCheck
     {
         /// <summary>The input placed after the label with this exact text (GangUi adds the label, then its control).</summary>
-        static T cxk<T>(DependencyObject root, string label) where T : UIElement
+        static T InputAfterLabel<T>(DependencyObject root, string label) where T : UIElement
         {
             var text = LogicalDescendants(root).OfType<TextBlock>().First(t => t.Text == label);
             return ((Panel)text.Parent).Children.OfType<UIElement>().SkipWhile(e => e != text).OfType<T>().First();
         }
-
-        static void cxm(DependencyObject root, string caption) =>
-            LabelledButton(root, caption).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
     }
 }

@@ -271,11 +271,11 @@ public partial class MainWindow : Window
         {
             try
             {
-                cxk<TextBox>(editor, "Finished quantity · NCR: complete sets").Text = "4";
-                cxk<TextBox>(editor, "Maximum positions for this series (4 splits 1,000 into four 250 piles)").Text = "2";
-                cxk<ComboBox>(editor, "Parts per complete set").SelectedIndex = 3;
-                cxk<ComboBox>(editor, "Finish as").SelectedIndex = 0;
-                cxk<ComboBox>(editor, "Pre-collated stock and output stack").SelectedIndex = 1;
+                InputAfterLabel<TextBox>(editor, "Finished quantity · NCR: complete sets").Text = "4";
+                InputAfterLabel<TextBox>(editor, "Maximum positions for this series (4 splits 1,000 into four 250 piles)").Text = "2";
+                InputAfterLabel<ComboBox>(editor, "Parts per complete set").SelectedIndex = 3;
+                InputAfterLabel<ComboBox>(editor, "Finish as").SelectedIndex = 0;
+                InputAfterLabel<ComboBox>(editor, "Pre-collated stock and output stack").SelectedIndex = 1;
                 // Single throws unless exactly one CheckBox shows this exact text.
                 LogicalDescendants(editor).OfType<CheckBox>().Single(x => x.Content?.ToString() == "Stock is suitable for this digital printer").IsChecked = true;
                 await owner.CaptureWorkshopAsync((FrameworkElement)editor.Content, Path.Combine(output, "01-simple-artwork.png"));
@@ -283,8 +283,8 @@ public partial class MainWindow : Window
                 // capture.
                 LogicalDescendants(editor).OfType<TabControl>().Single().SelectedIndex = 2;
                 await owner.CaptureWorkshopAsync((FrameworkElement)editor.Content, Path.Combine(output, "02-five-part-editor.png"));
-                cxm(editor, "Use this job");
-                // A null Result after cxm means the item was not accepted.
+                ClickLabelled(editor, "Use this job");
+                // A null Result after the click means the item was not accepted.
                 if (editor.Result is null) { throw new Exception("Simple item was not accepted."); }
             }
             catch (Exception error) { dialogError = error; editor.Close(); }
