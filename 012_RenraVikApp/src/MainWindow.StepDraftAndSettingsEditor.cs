@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             if (dialog.ShowDialog(window) == true)
             {
                 // ProtectSource runs on the chosen path before the recipe is written there.
-                ezm.ProtectSource(dialog.FileName); RecipeFiles.Save(dialog.FileName, recipe);
+                owner.ProtectSource(dialog.FileName); RecipeFiles.Save(dialog.FileName, recipe);
                 status.Text = "Sequence saved with source operations and final layout/sheet edits. Source-specific repairs retain their exact-input review holds on other artwork.";
             }
             // The work is synchronous; the completed task lets callers await this the same way as
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             root.IsEnabled = false;
             try
             {
-                await ezm.ApplyTimelineAsync(captured, retained, candidate);
+                await owner.ApplyTimelineAsync(captured, retained, candidate);
                 // Cleared before Close because Closing cancels while running is true; without this
                 // the window would refuse to close after a successful apply.
                 running = false;

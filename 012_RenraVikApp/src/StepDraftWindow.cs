@@ -11,7 +11,7 @@ public partial class MainWindow
 {
     sealed partial class StepDraftWindow
     {
-        internal MainWindow ezm = null!;
+        internal MainWindow owner = null!;
         internal Window window = null!;
         internal Snapshot captured = null!;
         internal JobTimeline retained = null!;
@@ -51,8 +51,8 @@ public partial class MainWindow
         {
             var index = page.SelectedIndex;
             var (before, after) = (Shown(true), Shown(false));
-            beforeImage.Source = before is not null && index >= 0 && index < before.Pages.Count ? await ezm.ToolBitmapAsync(before, index) : null;
-            afterImage.Source = after is not null && index >= 0 && index < after.Pages.Count ? await ezm.ToolBitmapAsync(after, index) : null;
+            beforeImage.Source = before is not null && index >= 0 && index < before.Pages.Count ? await owner.ToolBitmapAsync(before, index) : null;
+            afterImage.Source = after is not null && index >= 0 && index < after.Pages.Count ? await owner.ToolBitmapAsync(after, index) : null;
         }
     }
 }
