@@ -76,13 +76,13 @@ public partial class MainWindow
 
     private sealed partial class FeedbackSpeechCheckLease
     {
-        internal MainWindow fpx = null!;
+        internal MainWindow owner = null!;
         internal DispatcherTimer timer = null!;
         internal string output = "";
         internal Exception? feedbackError;
         internal List<string> checks = [];
 
-        void fpy(bool ok, string message) { if (!ok) throw new InvalidOperationException(message); checks.Add(message); }
+        void Expect(bool ok, string message) { if (!ok) throw new InvalidOperationException(message); checks.Add(message); }
     }
 
     private sealed partial class EasyProductionCheck

@@ -29,20 +29,20 @@ private sealed partial class FeedbackSpeechCheckLease{
 /// </summary>
 internal async void InspectFeedback(object sender,EventArgs e)
 {
-var window=fpx.OwnedWindows.OfType<Window>().FirstOrDefault(w=>w.Title.StartsWith("If it only did"));
+var window=owner.OwnedWindows.OfType<Window>().FirstOrDefault(w=>w.Title.StartsWith("If it only did"));
 if(window==null)return;timer.Stop();
 try{
 try{
-fpy(!LogicalDescendants(window).OfType<Button>().Any(b=>b.Content?.ToString()?.StartsWith("Speak")??false),"Feedback has no Speak controls");
-fpy(window.Icon!=null,"Feedback inherits the product icon");
+Expect(!LogicalDescendants(window).OfType<Button>().Any(b=>b.Content?.ToString()?.StartsWith("Speak")??false),"Feedback has no Speak controls");
+Expect(window.Icon!=null,"Feedback inherits the product icon");
 // Single throws unless exactly one multi-line text box exists, which makes that a failing
 // condition of the check too.
 var box=LogicalDescendants(window).OfType<TextBox>().Single(t=>t.AcceptsReturn);
 box.Text="Typed feedback remains editable";
-fpy(box.Text=="Typed feedback remains editable"&&!box.IsReadOnly,"Feedback retains ordinary typing");
+Expect(box.Text=="Typed feedback remains editable"&&!box.IsReadOnly,"Feedback retains ordinary typing");
 // Clears the probe text before the capture, so the screenshot shows an empty box.
 box.Clear();
-await fpx.CaptureWorkshopAsync((FrameworkElement)window.Content,Path.Combine(output,"feedback-no-speak.png"));
+await owner.CaptureWorkshopAsync((FrameworkElement)window.Content,Path.Combine(output,"feedback-no-speak.png"));
 }catch(Exception ex){feedbackError=ex;}
 }finally{window.Close();}
 }
