@@ -40,8 +40,8 @@ public partial class MainWindow
     // Helvetica font dictionary.
     var resources=new PdfDictionary(document);var font=new PdfDictionary(document);font.Elements.SetName("/Type","/Font");font.Elements.SetName("/Subtype","/Type1");font.Elements.SetName("/BaseFont","/Helvetica");var fonts=new PdfDictionary(document);fonts.Elements["/F"]=font;resources.Elements["/Font"]=fonts;page.Elements["/Resources"]=resources;
     // Page 1 strokes lines of width 0.1, 0 (the thinnest line the device can draw) and 2 points;
-    // the check at 38 expects the first two as candidates and the 2-point line as already wide
-    // enough.
+    // the first check below expects the first two as candidates and the 2-point line as already
+    // wide enough.
     var artwork=pageIndex==0?"BT /F 16 Tf 30 320 Td (SELECT INDIVIDUAL LINES) Tj ET .1 w 30 280 m 240 280 l S 0 w 30 230 m 240 230 l S 2 w 30 180 m 240 180 l S":"2 w 30 280 m 240 280 l S";
     page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(artwork));
    }
@@ -101,8 +101,8 @@ public partial class MainWindow
   await ExpectRefusedAsync(reviewer.ApplyAsync,"Changed source-page selection rejects previous proposed widths");
   reviewer.PageRangeInput.Text="1";await reviewer.RefreshAsync();
   reviewer.SelectStroke("p1-s1",true);await reviewer.PrepareSelectedAsync();
-  // A committed rotation changes the job's SHA-256, so the candidate prepared at 73 belongs to an
-  // older source.
+  // A committed rotation changes the job's SHA-256, so the candidate prepared just above belongs to
+  // an older source.
   var unrelated=DocumentTools.Apply(RequireJob(),new ToolRequest("rotate","1",90,0,0,0,"","",0));
   await AcceptReviewedDocumentAsync(RequireJob(),unrelated,"Generated rotation",new[]{new ToolRequest("rotate","1",90,0,0,0,"","",0)});
   reviewer.ReviewAcknowledgement.IsChecked=true;
