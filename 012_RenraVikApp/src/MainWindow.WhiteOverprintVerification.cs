@@ -1,6 +1,6 @@
 /*
  * Builds a two-page PDF on disk, loads it as the current job and opens the white-overprint repair
- * window to drive it step by step. Each step is asserted through the local helpers: ok records a
+ * window to drive it step by step. Each step is asserted through the local helpers: Check records a
  * passed check or throws, and AssertHeldAsync passes only when an apply attempt throws. The order
  * matters because later steps depend on earlier ones: the page range, the acknowledgement and the
  * job's SHA-256 set by one step decide what the next apply or refresh sees. Any exception is held
@@ -39,12 +39,12 @@ namespace RenraVik.App
             var checks = new List<string>();
             // Throws on the first failed check, using the area text as the message, so the run
             // stops there and checks holds only the areas that passed, in order.
-            void ok(bool pass, string area)
+            void Check(bool pass, string area)
             {
                 if (!pass) throw new InvalidOperationException(area);
                 checks.Add(area);
             }
-            // The inverse of ok: the area passes only if the action throws. Any exception type
+            // The inverse of Check: the area passes only if the action throws. Any exception type
             // counts as held, and an action that completes normally fails the check.
             async Task AssertHeldAsync(Func<Task> action, string area)
             {
@@ -108,25 +108,25 @@ namespace RenraVik.App
             ExperienceInput.SelectedIndex = 2;
             ApplySettings(new LayoutSettings());
             await LoadPdfAsync(source);
-            var evidenceJob = RequireJob();
+            var originalJob = RequireJob();
             // Baseline for proving that preparing previews pushes nothing onto the Undo history.
             var priorHistory = history.UndoCount;
             var repairWindow = CreateWhiteOverprintRepairWindow();
             // Selected limits preflight to the Overprint check; Page 0 is the zero-based first
             // page, where the white text sits.
-            var before = PrintInspection.Check(evidenceJob, new PrintCheckOptions(3) { Selected = new[] { "Overprint" } }).Items;
-            ok(before.Any(i => i.Tool == "whiteoverprint" && i.Page == 0), "Check before print links the exact white-overprint problem to the repair tool");
+            var before = PrintInspection.Check(originalJob, new PrintCheckOptions(3) { Selected = new[] { "Overprint" } }).Items;
+            Check(before.Any(i => i.Tool == "whiteoverprint" && i.Page == 0), "Check before print links the exact white-overprint problem to the repair tool");
             try
             {
                 // This call must throw LayoutException. If it returns, the
                 // InvalidOperationException is not caught by the LayoutException handler below and
                 // aborts the run.
-                DocumentTools.Apply(evidenceJob, new ToolRequest("whiteoverprint", "1"));
+                DocumentTools.Apply(originalJob, new ToolRequest("whiteoverprint", "1"));
                 throw new InvalidOperationException("Expected recipe hold");
             }
             catch (LayoutException ex)
             {
-                ok(ex.Message.Contains("review", StringComparison.OrdinalIgnoreCase), "Saved recipes explain that white-overprint needs a fresh review on every PDF");
+                Check(ex.Message.Contains("review", StringComparison.OrdinalIgnoreCase), "Saved recipes explain that white-overprint needs a fresh review on every PDF");
             }
 
             repairWindow.Show();
@@ -139,10 +139,10 @@ namespace RenraVik.App
             {
                 // Exactly one paint is eligible: the white title. The black overprinted line and
                 // page 2 do not count.
-                ok(repairWindow.Failure == null && repairWindow.HasPreviews && repairWindow.Review?.EligiblePaints == 1, "Window renders actual before/after pages and finds the one white text repair");
-                ok(repairWindow.BeforeSize.Contains("100 × 140") && repairWindow.AfterSize.Contains("100 × 140"), "Both previews show unchanged physical page dimensions");
-                ok(history.UndoCount == priorHistory && RequireJob().Sha256 == evidenceJob.Sha256, "Preparing candidate previews leaves the job and Undo history unchanged");
-                ok(!repairWindow.ApplyButton.IsEnabled && repairWindow.Details.Contains("SUPPORTED REPAIR") && repairWindow.Details.Contains("Nonwhite overprint"), "Repair reasons and preserved intentional overprint are explained before consent");
+                Check(repairWindow.Failure == null && repairWindow.HasPreviews && repairWindow.Review?.EligiblePaints == 1, "Window renders actual before/after pages and finds the one white text repair");
+                Check(repairWindow.BeforeSize.Contains("100 × 140") && repairWindow.AfterSize.Contains("100 × 140"), "Both previews show unchanged physical page dimensions");
+                Check(history.UndoCount == priorHistory && RequireJob().Sha256 == originalJob.Sha256, "Preparing candidate previews leaves the job and Undo history unchanged");
+                Check(!repairWindow.ApplyButton.IsEnabled && repairWindow.Details.Contains("SUPPORTED REPAIR") && repairWindow.Details.Contains("Nonwhite overprint"), "Repair reasons and preserved intentional overprint are explained before consent");
                 // Consent is not yet given and the button is disabled, so ApplyAsync must throw.
                 await AssertHeldAsync(() => repairWindow.ApplyAsync(), "Apply is held until the review acknowledgement is chosen");
 
@@ -152,7 +152,7 @@ namespace RenraVik.App
                 // Navigation renders asynchronously, so the page number is only read after that
                 // render finishes. 999 clamps to page 2, the last page.
                 await repairWindow.LastRender!;
-                ok(repairWindow.Navigator.Value == 2 && repairWindow.DisplayedPage == 2, "Mouse page spinner clamps to the selected review pages");
+                Check(repairWindow.Navigator.Value == 2 && repairWindow.DisplayedPage == 2, "Mouse page spinner clamps to the selected review pages");
 
                 // Both displayed previews share independent bounded zoom.
                 repairWindow.Navigator.Set(-3);
@@ -160,7 +160,7 @@ namespace RenraVik.App
                 await repairWindow.LastRender!;
                 repairWindow.BeforeZoom.Set(1.5);
                 repairWindow.AfterZoom.Set(1.5);
-                ok(repairWindow.DisplayedPage == 1 && Math.Abs(repairWindow.BeforeZoom.Factor - 1.5) < .001 && Math.Abs(repairWindow.AfterZoom.Factor - 1.5) < .001, "Both real previews support zoom and bounded reverse navigation");
+                Check(repairWindow.DisplayedPage == 1 && Math.Abs(repairWindow.BeforeZoom.Factor - 1.5) < .001 && Math.Abs(repairWindow.AfterZoom.Factor - 1.5) < .001, "Both real previews support zoom and bounded reverse navigation");
                 // Zoom is reset so later steps and the screenshot use the default scale.
                 repairWindow.BeforeZoom.Set(1);
                 repairWindow.AfterZoom.Set(1);
@@ -176,15 +176,15 @@ namespace RenraVik.App
                 // With range "2", only black text is reviewed: zero eligible paints, no prepared
                 // candidate, yet previews still render.
                 await repairWindow.RefreshAsync();
-                ok(repairWindow.Prepared == null && repairWindow.Review?.EligiblePaints == 0 && repairWindow.HasPreviews && !repairWindow.ApplyButton.IsEnabled, "A page without supported repairs is displayed unchanged and cannot apply");
+                Check(repairWindow.Prepared == null && repairWindow.Review?.EligiblePaints == 0 && repairWindow.HasPreviews && !repairWindow.ApplyButton.IsEnabled, "A page without supported repairs is displayed unchanged and cannot apply");
                 repairWindow.PageRangeInput.Text = "999";
                 await repairWindow.RefreshAsync();
                 // Page 999 does not exist: the failure is shown, no review is kept and the job SHA
                 // is unchanged.
-                ok(repairWindow.Failure != null && repairWindow.Review == null && !repairWindow.ApplyButton.IsEnabled && RequireJob().Sha256 == evidenceJob.Sha256, "Invalid page input gives a visible error and preserves artwork");
+                Check(repairWindow.Failure != null && repairWindow.Review == null && !repairWindow.ApplyButton.IsEnabled && RequireJob().Sha256 == originalJob.Sha256, "Invalid page input gives a visible error and preserves artwork");
                 repairWindow.PageRangeInput.Text = "1";
                 await repairWindow.RefreshAsync();
-                ok(repairWindow.Review?.EligiblePaints == 1 && repairWindow.HasPreviews, "Valid refresh recovers from an input error");
+                Check(repairWindow.Review?.EligiblePaints == 1 && repairWindow.HasPreviews, "Valid refresh recovers from an input error");
 
                 // A generated/source change must hold any earlier prepared
                 // preview. Apply may prepare once more and must itself be held.
@@ -196,7 +196,7 @@ namespace RenraVik.App
                 // matching candidate again.
                 await RestoreAsync(history.Undo(committed));
                 await repairWindow.RefreshAsync();
-                ok(RequireJob().Sha256 == evidenceJob.Sha256 && repairWindow.Prepared != null, "Fresh review can resume after source Undo");
+                Check(RequireJob().Sha256 == originalJob.Sha256 && repairWindow.Prepared != null, "Fresh review can resume after source Undo");
                 // Layout is brought up to date first so the screenshot shows the current state.
                 repairWindow.UpdateLayout();
                 await CaptureWorkshopAsync((FrameworkElement)repairWindow.Content, Path.Combine(evidence, "84-white-overprint-repair.png"));
@@ -210,18 +210,18 @@ namespace RenraVik.App
                 // exactly.
                 var expectedSha = repairWindow.Prepared!.Job.Sha256;
                 await repairWindow.ApplyAsync();
-                ok(RequireJob().Sha256 == expectedSha && history.UndoCount == priorCount + 1, "Applying exact reviewed repairs commits one Undo step");
-                ok(!repairWindow.ApplyButton.IsEnabled && repairWindow.Status.Contains("Unsupported findings remain unfixed"), "Applied status keeps unresolved limitations visible and prevents duplicate application");
+                Check(RequireJob().Sha256 == expectedSha && history.UndoCount == priorCount + 1, "Applying exact reviewed repairs commits one Undo step");
+                Check(!repairWindow.ApplyButton.IsEnabled && repairWindow.Status.Contains("Unsupported findings remain unfixed"), "Applied status keeps unresolved limitations visible and prevents duplicate application");
                 // The repair changes only the in-memory job; the saved source file still equals
                 // the original job's bytes.
-                ok(File.ReadAllBytes(source).SequenceEqual(evidenceJob.SourceBytes()), "Original source file is untouched by repair");
+                Check(File.ReadAllBytes(source).SequenceEqual(originalJob.SourceBytes()), "Original source file is untouched by repair");
 
                 // Full job state restores one Undo and reapplies one Redo. The
                 // open repair window remains usable after both history motions.
                 await RestoreAsync(history.Undo(committed));
-                ok(RequireJob().Sha256 == evidenceJob.Sha256, "One Undo restores exact original PDF bytes");
+                Check(RequireJob().Sha256 == originalJob.Sha256, "One Undo restores exact original PDF bytes");
                 await RestoreAsync(history.Redo(committed));
-                ok(RequireJob().Sha256 == expectedSha, "One Redo restores exact reviewed repaired PDF bytes");
+                Check(RequireJob().Sha256 == expectedSha, "One Redo restores exact reviewed repaired PDF bytes");
                 // Written after the Redo, so the file holds the repaired bytes.
                 File.WriteAllBytes(Path.Combine(evidence, "white-overprint-applied.pdf"), RequireJob().SourceBytes());
 
@@ -230,7 +230,7 @@ namespace RenraVik.App
                 await repairWindow.RefreshAsync();
                 // The job now holds the repaired PDF, so reinspecting it finds nothing left to
                 // prepare.
-                ok(repairWindow.Prepared == null && repairWindow.Review?.EligiblePaints == 0, "Reinspection finds no supported white-overprint repair remaining");
+                Check(repairWindow.Prepared == null && repairWindow.Review?.EligiblePaints == 0, "Reinspection finds no supported white-overprint repair remaining");
                 repairWindow.Navigator.Set(1);
                 // The render task is taken before Close, so the window closes while a render may
                 // still be pending, and the await checks that it still completes.
@@ -250,7 +250,7 @@ namespace RenraVik.App
                 await Task.Delay(20);
             if (renderError != null)
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture((Exception)renderError).Throw();
-            ok(!repairWindow.IsVisible, "Repair window closes cleanly after native preview drains");
+            Check(!repairWindow.IsVisible, "Repair window closes cleanly after native preview drains");
 
             // Only reached when every check passed, so passed always equals the number of entries
             // in checks.
