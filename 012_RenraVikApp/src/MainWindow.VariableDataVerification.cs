@@ -158,10 +158,10 @@ public partial class MainWindow : Window
 
             // Captured data changes real native artwork and physical sequence;
             // the prior proof/approval then fails closed.
-            var degemerProof = DeliveryPdf.Information("TEST ONLY", "No customer communication");
+            var proof = DeliveryPdf.Information("TEST ONLY", "No customer communication");
             // A proof and an approval are recorded on the original job first. This lets the checks
             // show that Apply clears them and that Undo brings them back.
-            CaptureProductionProof(originalJob, ReadSettings(), degemerProof, "TEST ONLY");
+            CaptureProductionProof(originalJob, ReadSettings(), proof, "TEST ONLY");
             RecordProductionApproval("TEST", "TEST ONLY");
             var stackBefore = history.UndoCount;
             await window.ApplyAsync();
