@@ -111,9 +111,9 @@ public partial class MainWindow : Window
         var saved = Path.Combine(evidence, "folded.renravikjob");
         SavedJob.Save(saved, job, layout, [], null, true);
         var (reopened, reopenedState) = SavedJob.Open(saved, true); Check(reopenedState.Layout.Fold == layout.Fold && reopened.Sha256 == job.Sha256, "Saved job reopens the exact folding pattern and source");
-        var artwork = new StockProfile("SRA3", layout.SheetWidth, layout.SheetHeight, 120, 0.1, GrainDirection.AlongHeight);
+        var stock = new StockProfile("SRA3", layout.SheetWidth, layout.SheetHeight, 120, 0.1, GrainDirection.AlongHeight);
         var equipment = new EquipmentProfile("Unspecified", 20, 20, 2000, 2000, 0, 0, 0, 0, 40, 400, true, 5, 80, 1000, 1000);
-        Check(FoldingProduction.Check(printerPlan, artwork, equipment).Any(f => f.Problem.Contains("both grain directions")), "Crossfold production check explains unavoidable cross-grain folds");
+        Check(FoldingProduction.Check(printerPlan, stock, equipment).Any(f => f.Problem.Contains("both grain directions")), "Crossfold production check explains unavoidable cross-grain folds");
         // An unknown-grain stock is used here so that the instruction text is checked separately
         // from the grain warning above.
         var directions = FoldingProduction.Instructions(printerPlan, new StockProfile("Unspecified", 420, 297, 120, 0.1, GrainDirection.Unknown));
