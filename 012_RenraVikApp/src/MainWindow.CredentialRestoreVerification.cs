@@ -26,10 +26,10 @@ public partial class MainWindow
       // output is prepared to show the main job is unchanged.
       var source = ProductionPackage.Hash(RequireJob().SourceBytes());
       var checks = new List<string>();
-      var pictures = Path.GetFullPath(evidence);
+      var evidencePath = Path.GetFullPath(evidence);
       // A GUID in N format (32 hex digits, no hyphens) gives each run its own store root, so
       // credentials from earlier runs cannot appear in the listed IDs.
-      var storePath = Path.Combine(pictures, "generated-credentials-" + Guid.NewGuid().ToString("N"));
+      var storePath = Path.Combine(evidencePath, "generated-credentials-" + Guid.NewGuid().ToString("N"));
       var sourceStore = new AutomationCredentialStore(Path.Combine(storePath, "source"));
       var security = new OutputSecurity(true, "Generated-ui-reader", "Generated-ui-owner-password",
          true, true, false, false, true, true, false, true);
