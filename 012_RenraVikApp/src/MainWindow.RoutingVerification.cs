@@ -54,7 +54,7 @@ public partial class MainWindow:Window
   // session and resumed are declared before try so the checks after the first start and after the
   // restart can reach them.
   var captured=RoutingProfiles.Capture(draft);RoutingSession?session=null,resumed=null;
-  RoutingWindow?window=new RoutingWindow(this);bool prepared=false;
+  RoutingWindow?window=new RoutingWindow(this);bool passed=false;
   using var release=new ManualResetEventSlim(false);
   try
   {
@@ -172,13 +172,13 @@ public partial class MainWindow:Window
    File.WriteAllText(Path.Combine(evidence,"routing-ui-results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=true,count=checks.Count,checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
    // Once everything has passed, the restarted router is left running, and closing the main window
    // stops it by blocking on StopRoutingAsync.
-   prepared=true;Closed+=(_,_)=>{foreach(var active in RoutingSessions.Where(s=>s.Running).ToArray())StopRoutingAsync(active).GetAwaiter().GetResult();};
+   passed=true;Closed+=(_,_)=>{foreach(var active in RoutingSessions.Where(s=>s.Running).ToArray())StopRoutingAsync(active).GetAwaiter().GetResult();};
   }
   finally
   {
    release.Set();if(window?.IsVisible==true)window.Close();
    // Explicit failure cleanup is responsible for every watcher still alive.
-   if(!prepared)foreach(var active in RoutingSessions.Where(s=>s.Running).ToArray())await StopRoutingAsync(active);
+   if(!passed)foreach(var active in RoutingSessions.Where(s=>s.Running).ToArray())await StopRoutingAsync(active);
   }
  }
 }
