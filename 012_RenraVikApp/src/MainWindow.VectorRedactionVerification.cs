@@ -92,7 +92,7 @@ public partial class MainWindow : Window
                 Check(window.ApplyButton.IsEnabled, "Review acknowledgement enables Apply for the fully reviewed retained candidate");
                 // The prepared hash is kept so a later preparation can be shown to produce a
                 // different document; editing X should then clear the candidate.
-                string firstId = window.Prepared.Document.Sha256; window.XInput.Text = "1";
+                string firstSha = window.Prepared.Document.Sha256; window.XInput.Text = "1";
                 Check(window.Prepared is null && window.ReviewedPageCount == 0 && !window.ApplyButton.IsEnabled && window.ReviewAcknowledgement.IsChecked == false, "Editing field settings invalidates exact candidate, page review and acknowledgement");
                 // X is put back and the candidate is prepared again, so review and acknowledgement
                 // must be redone from zero.
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
                 // Undoing the rotate restores the original source, after which a fresh candidate
                 // is prepared and reviewed again.
                 await RestoreAsync(history.Undo(committed)!); await window.PrepareAsync(); window.Navigator.Set(1, true); await window.LastRender; window.ReviewAcknowledgement.IsChecked = true;
-                Check(window.Prepared is not null && window.Prepared.Document.Sha256 != firstId, "Fresh preparation creates independent recipient IDs and resets review state");
+                Check(window.Prepared is not null && window.Prepared.Document.Sha256 != firstSha, "Fresh preparation creates independent recipient IDs and resets review state");
                 window.UpdateLayout(); await CaptureWorkshopAsync((FrameworkElement)window.Content, Path.Combine(output, "104-vector-redaction-review.png"));
                 // The candidate and the Undo count are captured before Apply, so the checks that
                 // follow compare against the exact object that was applied.
