@@ -66,12 +66,12 @@ public partial class MainWindow : Window
                     // Even pairs are fronts and odd pairs are backs of folded sheet t. With padded
                     // 16, sheet 0 gives front [15,0] and back [1,14], and sheet 1 gives front
                     // [13,2] and back [3,12].
-                    var side2 = prepared.Plan.Sheets[sheetIndex++]; int t = pair / 2; var cols = pair % 2 == 0 ? new[] { padded - 1 - 2 * t, 2 * t } : new[] { 2 * t + 1, padded - 2 - 2 * t };
+                    var side = prepared.Plan.Sheets[sheetIndex++]; int t = pair / 2; var cols = pair % 2 == 0 ? new[] { padded - 1 - 2 * t, 2 * t } : new[] { 2 * t + 1, padded - 2 - 2 * t };
                     if (prepared.Options.RightBinding) Array.Reverse(cols);
                     // Indices at or past count must be blank (null). For 15 pages this puts the
                     // single blank in the first front's left slot.
-                    Assert(side2.Placements.Select(p => p.SourceIndex).SequenceEqual(cols.Select(c => start + c < count ? start + c : (int?)null)), "Independent pair/blank proof " + m + " / " + sheetIndex);
-                    foreach (var placement in side2.Placements.Where(p => p.SourceIndex.HasValue))
+                    Assert(side.Placements.Select(p => p.SourceIndex).SequenceEqual(cols.Select(c => start + c < count ? start + c : (int?)null)), "Independent pair/blank proof " + m + " / " + sheetIndex);
+                    foreach (var placement in side.Placements.Where(p => p.SourceIndex.HasValue))
                     {
                         // Creep grows linearly from 0 on the outer sheet to the full Creep on the
                         // innermost one. With padded 16 there are 4 sheets, so t=3 gets Creep*3/3.
@@ -126,12 +126,12 @@ public partial class MainWindow : Window
             TestInvalid("Cancelled PDF publish held " + m, () => BookletMaker.SavePdf(prepared, prepared.Source.Sha256, Path.Combine(output, "cancelled.pdf"), cancelled));
             Assert(!File.Exists(Path.Combine(output, "cancelled.pdf")), "Cancelled PDF leaves no finished output " + m);
             TestInvalid("Cancelled save held " + m, () => BookletMaker.SaveJob(Path.Combine(output, "cancelled.renravikjob"), prepared.Source, prepared.Options, cancelled));
-            var labeled = BookletMaker.Prepare(prepared.Source, prepared.Options with { Marks = false });
-            Assert(!labeled.Plan.Settings.CropMarks && !labeled.Plan.Settings.RegistrationMarks && !labeled.Plan.Settings.SheetLabel, "Marks off reaches renderer settings " + m);
+            var unmarked = BookletMaker.Prepare(prepared.Source, prepared.Options with { Marks = false });
+            Assert(!unmarked.Plan.Settings.CropMarks && !unmarked.Plan.Settings.RegistrationMarks && !unmarked.Plan.Settings.SheetLabel, "Marks off reaches renderer settings " + m);
             // Turning marks off must make the PDF smaller and change its hash, which proves the
             // flag reaches the rendered output.
-            Assert(labeled.Bytes < prepared.Bytes && labeled.Sha256 != prepared.Sha256, "Actual PDF changes when vector marks removed " + m);
-            File.WriteAllBytes(Path.Combine(output, "no-marks-" + m + ".pdf"), labeled.ReadPdf());
+            Assert(unmarked.Bytes < prepared.Bytes && unmarked.Sha256 != prepared.Sha256, "Actual PDF changes when vector marks removed " + m);
+            File.WriteAllBytes(Path.Combine(output, "no-marks-" + m + ".pdf"), unmarked.ReadPdf());
             File.WriteAllText(Path.Combine(output, "plan-" + m + ".json"), JsonSerializer.Serialize(prepared.Plan, new JsonSerializerOptions { WriteIndented = true }));
         }
         var sample = BookletMaker.Example(0);
