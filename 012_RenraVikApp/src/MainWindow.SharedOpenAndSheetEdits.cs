@@ -72,7 +72,7 @@ public partial class MainWindow : Window
         var assets = ProductionPackage.MaterializeRecipeAssets(package, tempRoot);
         // A null snapshot means there was no job, so the failure path closes the window's job
         // instead of restoring one.
-        var previousByte = job is null ? null : Current();
+        var previousSnapshot = job is null ? null : Current();
         var previousChecks = ReadCheckOptions();
         var previousCommitted = committed; var previousPrevious = previous;
         // previousCommitted is taken first, so a failure restores the record without the current
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             protectedSources.Clear(); foreach (var path in previousProtected) protectedSources.Add(path);
             // Check options are reloaded after the job is restored or closed, so the job change
             // cannot leave other values in place.
-            if (previousByte is not null) await RestoreAsync(previousByte);
+            if (previousSnapshot is not null) await RestoreAsync(previousSnapshot);
             else CloseCurrentJob();
             LoadCheckOptions(previousChecks);
             committed = previousCommitted; previous = previousPrevious; sideIndex = previousIndex;
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         // Only busy, draftSaving and the job hash are compared here; the revision counter is not.
         if (busy || draftSaving || job?.Sha256 != oldSha)
             throw new LayoutException("The current job changed during validation. Review the shared snapshot again.");
-        var previousByte = job is null ? null : Current();
+        var previousSnapshot = job is null ? null : Current();
         var previousCommitted = committed; var previousPrevious = previous;
         var previousProtected = protectedSources.ToArray();
         var previousIndex = sideIndex;
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         {
             ExperienceInput.SelectedIndex = previousSelectionIndex;
             protectedSources.Clear(); foreach (var path in previousProtected) protectedSources.Add(path);
-            if (previousByte is not null) await RestoreAsync(previousByte);
+            if (previousSnapshot is not null) await RestoreAsync(previousSnapshot);
             else CloseCurrentJob();
             committed = previousCommitted; previous = previousPrevious; sideIndex = previousIndex;
             lastOutput = previousOutput; OutputPathText.Text = previousOutputText;
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
         EnsurePreparedJob(prepared);
         // changed stays false until state is first modified, so a failure before that point needs
         // no restore.
-        var oldByte = Current(); bool changed = false;
+        var oldSnapshot = Current(); bool changed = false;
         Imposer.Create(prepared.Original.Source.Pages, prepared.Layout);
         var stream = new MemoryStream(prepared.After.SourceBytes());
         PdfDocument? document;
@@ -251,7 +251,7 @@ public partial class MainWindow : Window
             // The stream is disposed only if it was not adopted as the preview; otherwise it would
             // be disposed twice.
             if (!ReferenceEquals(previewStream, stream)) stream.Dispose();
-            if (changed) await RestoreAsync(oldByte);
+            if (changed) await RestoreAsync(oldSnapshot);
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception).Throw();
         }
         finally { busy = false; }
