@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             var renderDocument = await Windows.Data.Pdf.PdfDocument.LoadFromStreamAsync(imposeStream.AsRandomAccessStream());
             // The throw is caught below and shown through Error, so the page list is never filled
             // with counts the renderer cannot match.
-            if (renderDocument.PageCount != (uint)opened.Pages.Count)
+            if (renderDocument.PageCount != opened.Pages.Count)
                 throw new LayoutException("The preview reader and PDF parser disagree on the page count. Use a fresh PDF from the authoring application.");
             LayoutSettings settings;
             // If the current controls do not parse, the last committed layout is used, or the

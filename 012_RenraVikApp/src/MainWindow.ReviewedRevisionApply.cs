@@ -102,7 +102,7 @@ namespace RenraVik.App
             var doc = await Windows.Data.Pdf.PdfDocument.LoadFromStreamAsync(check.AsRandomAccessStream());
             // The WinRT reader must count the same pages as the assembled job, for example 12 and
             // 12, or nothing is applied.
-            if ((long)doc.PageCount != assembled.Pages.Count)
+            if (doc.PageCount != assembled.Pages.Count)
                 throw new LayoutException(
                     "The PDF preview reader disagrees with the assembled page count. The current job has not changed.");
             await RenderAsync(doc, 0, 180, 12_000_000);

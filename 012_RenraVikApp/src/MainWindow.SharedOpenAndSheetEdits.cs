@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             var document = await PdfDocument.LoadFromStreamAsync(stream.AsRandomAccessStream());
             // PageCount is unsigned, so it is widened to long before comparing with the package's
             // page list.
-            if ((long)document.PageCount != package.Working.Pages.Count) throw new LayoutException("Native reader and package page counts disagree. Current work was preserved.");
+            if (document.PageCount != package.Working.Pages.Count) throw new LayoutException("Native reader and package page counts disagree. Current work was preserved.");
             await RenderAsync(document, 0, 180, 12000000);
         }
         finally { stream.Dispose(); }
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
         try
         {
             var document = await PdfDocument.LoadFromStreamAsync(stream.AsRandomAccessStream());
-            if ((long)document.PageCount != source.Pages.Count)
+            if (document.PageCount != source.Pages.Count)
                 throw new LayoutException("The native PDF reader disagrees with the saved page count. The current job has not changed.");
             await RenderAsync(document, 0, 180, 12000000);
         }

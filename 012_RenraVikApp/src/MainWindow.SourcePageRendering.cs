@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         bool dpiOutOfRange = dpi < 72 || dpi > 600;
         // Rejects the scan before any rendering work. For example, A4 at 600 dpi is 4961 × 7016,
         // about 34.8 million pixels, so it is refused even though both edges are under 16,000.
-        if (dpiOutOfRange || width > 16000 || height > 16000 || (long)width * (long)height > 32000000L)
+        if (dpiOutOfRange || width > 16000 || height > 16000 || (long)width * height > 32000000L)
         {
             throw new LayoutException("This scan exceeds the 32-million-pixel / 16,000-pixel edge limit. Reduce DPI.");
         }
