@@ -150,11 +150,11 @@ public partial class MainWindow : Window
         {
             var kind = languages[i]; Assert(workshop.LanguageForCheck(kind), "Primary controls/audience/two scenarios translated " + kind);
             // One screenshot of the window content is taken per language after switching to it.
-            await CaptureWorkshopAsync((FrameworkElement)((ContentControl)workshop).Content!, Path.Combine(output, "booklet-" + kind + ".png"));
+            await CaptureWorkshopAsync((FrameworkElement)workshop.Content!, Path.Combine(output, "booklet-" + kind + ".png"));
         }
         // English is restored and the window is shrunk so the last capture shows the layout at a
         // small size before the window closes.
-        workshop.LanguageForCheck("en"); workshop.Width = 820; workshop.Height = 680; await CaptureWorkshopAsync((FrameworkElement)((ContentControl)workshop).Content!, Path.Combine(output, "booklet-small.png")); workshop.Close();
+        workshop.LanguageForCheck("en"); workshop.Width = 820; workshop.Height = 680; await CaptureWorkshopAsync((FrameworkElement)workshop.Content!, Path.Combine(output, "booklet-small.png")); workshop.Close();
         Assert(RequireJob().Sha256 == sha && PdfJob.Open(fixture).Sha256 == sha, "Native module preserves original host and disk artwork");
         // The report holds the number of checks and every PASS or FAIL line.
         File.WriteAllText(Path.Combine(output, "results.json"), JsonSerializer.Serialize(new { success = checks.TrueForAll(c => c.StartsWith("PASS ")), checks = checks.Count, details = checks }, new JsonSerializerOptions { WriteIndented = true }));

@@ -66,7 +66,7 @@ public partial class MainWindow
         // Apply must add exactly one entry on top of it.
         productionDetails=productionDetails with { Approval=new ApprovalRecord(RequireJob().Sha256,proofLayoutSha,ProductionPackage.Hash(productionProof),"Test",DateTime.UtcNow,"Generated test")}; CommitHistory(); expected=Current(); int undo=history.UndoCount;
         // Gathers the editor's visual tree so its controls can be found by name.
-        var editor=CreateJobStepsWindow(); editor.Show(); var visual=Descendants((DependencyObject)((ContentControl)editor).Content).ToArray();
+        var editor=CreateJobStepsWindow(); editor.Show(); var visual=Descendants((DependencyObject)editor.Content).ToArray();
         var recalculate=visual.OfType<Button>().Single(b=>b.Name=="RecalculateJobSteps"); var review=visual.OfType<CheckBox>().Single(b=>b.Name=="JobStepsReview");
         // Simulates a click on Recalculate through the routed Click event.
         recalculate.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
@@ -74,7 +74,7 @@ public partial class MainWindow
         // the next check throws.
         var displayDeadline=DateTime.UtcNow.AddSeconds(30);
         while(!review.IsEnabled && DateTime.UtcNow<displayDeadline) await Task.Delay(25);
-        checks.Add(review.IsEnabled && ((Panel)((DockPanel)editor.Content!)).Background==Brushes.White ? "Native recalculation displays reviewed result controls on an opaque background" : throw new InvalidOperationException("Editor results did not render"));
+        checks.Add(review.IsEnabled && ((DockPanel)editor.Content!).Background==Brushes.White ? "Native recalculation displays reviewed result controls on an opaque background" : throw new InvalidOperationException("Editor results did not render"));
         // Captures the rendered editor to a PNG before closing it.
         await CaptureWorkshopAsync((FrameworkElement)editor.Content!,System.IO.Path.Combine(output,"100-applied-job-steps.png")); editor.Close();
         checks.Add((editor.Content!) is FrameworkElement ? "Native job-step editor renders retained targets/results and recalculation controls" : throw new InvalidOperationException("Editor did not render"));

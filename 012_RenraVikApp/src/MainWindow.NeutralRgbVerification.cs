@@ -62,8 +62,8 @@ public partial class MainWindow
                 font.Elements.SetName("/BaseFont", "/Helvetica");
                 fonts.Elements["/F"] = font;
                 resources.Elements["/Font"] = fonts;
-                ((PdfSharp.Pdf.PdfDictionary)page).Elements["/Resources"] = resources;
-                ((PdfSharp.Pdf.PdfDictionary)page.Contents.AppendContent()).CreateStream(System.Text.Encoding.ASCII.GetBytes(i == 0
+                page.Elements["/Resources"] = resources;
+                page.Contents.AppendContent().CreateStream(System.Text.Encoding.ASCII.GetBytes(i == 0
                     ? ".5 .5 .5 rg 30 220 200 80 re f 0 0 0 rg BT /F 17 Tf 30 180 Td (NEUTRAL RGB TEXT) Tj ET 1 0 0 rg 30 100 200 30 re f"
                     : "0 g BT /F 15 Tf 25 260 Td (ALREADY DEVICEGRAY) Tj ET"));
             }

@@ -182,7 +182,7 @@ public partial class MainWindow
             System.Windows.Media.PixelFormats.Bgr24, null, 0);
         // Converting to Bgr24 makes every pixel three bytes, so the stride is width times 3; a
         // 1000-pixel-wide page gives 3000 bytes per row.
-        var pixels = new byte[(int)ticketPage.PixelWidth * ticketPage.PixelHeight * 3];
+        var pixels = new byte[ticketPage.PixelWidth * ticketPage.PixelHeight * 3];
         ticketPage.CopyPixels(pixels, ticketPage.PixelWidth * 3, 0);
         var reader = new ZXing.BarcodeReaderGeneric();
         reader.Options = new ZXing.Common.DecodingOptions
@@ -192,7 +192,7 @@ public partial class MainWindow
         };
         // The reader is limited to QR codes with TryHarder; the null-conditional keeps a failed
         // decode as a failed check rather than a null dereference.
-        var decoded = reader.Decode(pixels, (int)ticketPage.PixelWidth,
+        var decoded = reader.Decode(pixels, ticketPage.PixelWidth,
             ticketPage.PixelHeight,
             ZXing.RGBLuminanceSource.BitmapFormat.BGR24);
         Verify(decoded?.Text == "RenraVik|VERIFY-QR|" + job.Sha256,
@@ -208,9 +208,8 @@ public partial class MainWindow
                 "No correction", "", "", "", null,
                 new AlignmentSide(1, 2, 0, 100, 100),
                 new AlignmentSide(1, 2, 0, 100, 100), true) };
-        var device = readerSettings;
         var productionPages = await RenderProofPagesAsync(job,
-            Imposer.Create(job.Pages, device), new ProofOptions(72, 30, true, false),
+            Imposer.Create(job.Pages, readerSettings), new ProofOptions(72, 30, true, false),
             null, null);
         var pages = await RenderProofPagesAsync(job, Imposer.Create(
             job.Pages, settings), new ProofOptions(72, 30, true, false), null, null);

@@ -110,7 +110,7 @@ public partial class MainWindow
   // Undoing the rotation restores the loaded bytes before a fresh review and preparation.
   await RestoreAsync(history.Undo(committed));await reviewer.RefreshAsync();
   reviewer.SelectStroke("p1-s1",true);await reviewer.PrepareSelectedAsync();
-  reviewer.UpdateLayout();await CaptureWorkshopAsync((FrameworkElement)((ContentControl)reviewer).Content,Path.Combine(evidence,"86-thin-line-repair.png"));
+  reviewer.UpdateLayout();await CaptureWorkshopAsync((FrameworkElement)reviewer.Content,Path.Combine(evidence,"86-thin-line-repair.png"));
   // The prepared SHA and the undo count are recorded so that Apply can be shown to commit exactly
   // those bytes as one step.
   int beforeApplyUndo=history.UndoCount;string preparedSha=reviewer.Prepared!.Job.Sha256;

@@ -134,7 +134,7 @@ namespace RenraVik.App
             await repairWindow.Ready;
             // Holds any failure so the window is still closed and drained before the exception
             // surfaces.
-            object? renderError = null;
+            Exception? renderError = null;
             try
             {
                 // Exactly one paint is eligible: the white title. The black overprinted line and
@@ -249,7 +249,7 @@ namespace RenraVik.App
             while (repairWindow.IsVisible && DateTime.UtcNow < drainUntil)
                 await Task.Delay(20);
             if (renderError != null)
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture((Exception)renderError).Throw();
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(renderError).Throw();
             Check(!repairWindow.IsVisible, "Repair window closes cleanly after native preview drains");
 
             // Only reached when every check passed, so passed always equals the number of entries
