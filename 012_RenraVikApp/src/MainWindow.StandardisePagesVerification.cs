@@ -242,7 +242,7 @@ public partial class MainWindow : Window
             window.BeforeZoom.Set(1);
             window.AfterZoom.Set(1);
             window.ReviewAcknowledgement.IsChecked = true;
-            // Starting from a custom width of 210, the check expects 211 after one NumericDown on
+            // Starting from a custom width of 210, the check expects 211 after one ClickNumericUp on
             // the width field, with the candidate and acknowledgement cleared.
             ClickNumericUp(window.WidthInput);
             Check(NearlyEqual(window.OptionsForCheck().WidthMm.Value, 211) && window.Prepared == null && !window.ApplyButton.IsEnabled && window.ReviewAcknowledgement.IsChecked == false, "Mouse spin control increases custom width and invalidates the previous candidate");
