@@ -115,7 +115,7 @@ public RoutingSession resumed;
 public CapturedRoutingProfile captured;
 public string evidence;
 internal void Expect(bool condition,string message){if(!condition) throw new InvalidOperationException(message);checks.Add(message);}
-internal string Path1(string n){return Path.Combine(root,n);}
+internal string UnderRoot(string n){return Path.Combine(root,n);}
 internal void Capture(string phase)
 {
 // Interlocked.Exchange lets only the first "Preparing" phase through. That call completes the
