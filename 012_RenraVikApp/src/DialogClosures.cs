@@ -1,10 +1,9 @@
 /*
  * The missing halves of three MainWindow helper classes whose actions are written elsewhere:
- * SequenceEditor (the sequence dialog: the short names MainWindow.SequenceActionsAndCheckHelpers.cs uses, and its
+ * SequenceEditor (the sequence dialog: the recipe loader MainWindow.SequenceActionsAndCheckHelpers.cs uses, and its
  * builder), FeedbackSpeechCheckLease (the feedback window check, MainWindow.SelfCheckLeases.cs) and
  * EasyProductionCheck (MainWindow.SequenceActionsAndCheckHelpers.cs).
  */
-using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using RenraVik.Core;
 using RenraVik.Pdf;
@@ -13,14 +12,11 @@ namespace RenraVik.App;
 
 public partial class MainWindow
 {
-    // The sequence dialog's actions (MainWindow.SequenceActionsAndCheckHelpers.cs) were written against its state under
-    // short names; the state and view half is SequenceEditor (MainWindow.Workspace.cs).
+    // The sequence dialog's actions are in MainWindow.SequenceActionsAndCheckHelpers.cs; the state and view half is
+    // SequenceEditor (MainWindow.Workspace.cs).
     private sealed partial class SequenceEditor
     {
-        MainWindow fye => owner;
-        void fyf(int select) => Refresh(select);
-        Recipe fyh() => BuildRecipe();
-        void fyi(Recipe recipe)
+        void LoadAndReport(Recipe recipe)
         {
             LoadRecipe(recipe);
             status.Text = $"Loaded sequence '{recipe.Name}' with {draft.Count} steps.";
@@ -80,25 +76,22 @@ public partial class MainWindow
 
     private sealed partial class FeedbackSpeechCheckLease
     {
-        internal MainWindow fpx = null!;
+        internal MainWindow owner = null!;
         internal DispatcherTimer timer = null!;
         internal string output = "";
         internal Exception? feedbackError;
         internal List<string> checks = [];
 
-        void fpy(bool ok, string message) { if (!ok) throw new InvalidOperationException(message); checks.Add(message); }
+        void Expect(bool ok, string message) { if (!ok) throw new InvalidOperationException(message); checks.Add(message); }
     }
 
     private sealed partial class EasyProductionCheck
     {
         /// <summary>The input placed after the label with this exact text (GangUi adds the label, then its control).</summary>
-        static T cxk<T>(DependencyObject root, string label) where T : UIElement
+        static T InputAfterLabel<T>(DependencyObject root, string label) where T : UIElement
         {
             var text = LogicalDescendants(root).OfType<TextBlock>().First(t => t.Text == label);
             return ((Panel)text.Parent).Children.OfType<UIElement>().SkipWhile(e => e != text).OfType<T>().First();
         }
-
-        static void cxm(DependencyObject root, string caption) =>
-            LabelledButton(root, caption).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
     }
 }
