@@ -33,9 +33,9 @@ public sealed partial class ControlService : IControlService, IDisposable
     /// Carries one pdf.comparison.prepare call's service, arguments, token and committed job into
     /// the store's edit callback and the review lookup.
     /// </summary>
-    private sealed partial class fu
+    private sealed partial class ComparisonPrepareScope
     {
-        public ControlService ctp;
+        public ControlService service;
         public ComparisonPrepareArgs a;
         public CancellationToken token;
         public SuiteJob job;
@@ -48,10 +48,10 @@ public sealed partial class ControlService : IControlService, IDisposable
         /// </summary>
         internal void PrepareComparison(JobEdit edit)
         {
-            PdfJob left = ctp.Source(edit.Job);
-            SuiteJob rightJob = ctp.store.Get(a.RightJobId);
+            PdfJob left = service.Source(edit.Job);
+            SuiteJob rightJob = service.store.Get(a.RightJobId);
             ControlService.Expected(rightJob, a.RightExpectedRevision);
-            PdfJob right = ctp.Source(rightJob);
+            PdfJob right = service.Source(rightJob);
             DocumentComparison.Pair[] pairs = a.Pairs ?? DocumentComparison.IndexPairs(left, right);
             DocumentComparison.Review review = DocumentComparisonWorker.Prepare(left, right, a.Settings, pairs, token, null).GetAwaiter().GetResult();
             var files = new List<ComparisonArtifact>();

@@ -189,9 +189,9 @@ public sealed partial class ControlService : IControlService, IDisposable
     /// </summary>
     object PrepareDocumentComparison(ComparisonPrepareArgs a, CancellationToken token)
     {
-        var scope = new fu { ctp = this, a = a, token = token };
+        var scope = new ComparisonPrepareScope { service = this, a = a, token = token };
         var job = scope.job = store.Mutate(a.JobId, a.ExpectedRevision, a.IdempotencyKey, JobStore.Fingerprint("pdf.comparison.prepare", a), "pdf.comparison.prepare", scope.PrepareComparison, token);
-#if false // An earlier body for a path-based right PDF; ComparisonPrepareArgs names a right job instead (fu.PrepareComparison).
+#if false // An earlier body for a path-based right PDF; ComparisonPrepareArgs names a right job instead (ComparisonPrepareScope.PrepareComparison).
         var job = store.Mutate(a.JobId, a.ExpectedRevision, a.IdempotencyKey, JobStore.Fingerprint("pdf.comparison.prepare", a), "pdf.comparison.prepare", edit =>
         {
             var current = store.Revision(a.JobId, a.ExpectedRevision);
