@@ -395,7 +395,7 @@ public sealed partial class ControlService : IControlService, IDisposable
         var removals=edit.Operation==OfficeLinkOperation.Remove?selectedIssues:[];
         // Pages go back to one-based numbers, so zero-based [0,2] becomes "1,3". A missing
         // rectangle becomes zeros, and the last value is 1 for Remove and 0 for AddWeb.
-        var r2=edit.Rectangle;var request=new ToolRequest("links",string.Join(",",selectedZero.Select(p=>p+1)),r2?.XMm??0,r2?.YMm??0,r2?.WidthMm??0,r2?.HeightMm??0,edit.Uri??"","",edit.Operation==OfficeLinkOperation.Remove?1:0);
+        var rectangle=edit.Rectangle;var request=new ToolRequest("links",string.Join(",",selectedZero.Select(p=>p+1)),rectangle?.XMm??0,rectangle?.YMm??0,rectangle?.WidthMm??0,rectangle?.HeightMm??0,edit.Uri??"","",edit.Operation==OfficeLinkOperation.Remove?1:0);
         cancellation.ThrowIfCancellationRequested();
         var result=OfficePdf(()=>DocumentNavigation.Links(source,request,cancellation));
         // The size check runs before the result is inspected again, so an oversized output costs

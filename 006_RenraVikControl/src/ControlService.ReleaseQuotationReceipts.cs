@@ -191,11 +191,11 @@ public sealed partial class ControlService:IControlService,IDisposable{
   var project=OcrSearchWorker.Recognize(bytes,name,"pdf",a.Language,token).GetAwaiter().GetResult();
   // New proposals are appended to the prior book. A new job starts from an empty catalogue.
   var book=ReceiptCatalogue.Add(prior,bytes,name,"pdf",project,prior.Revision);token.ThrowIfCancellationRequested();
-  var project2=edit.Add("Catalogue.receipts","receipt-project","application/json",ReceiptCatalogue.Serialize(book));
+  var projectArtifact=edit.Add("Catalogue.receipts","receipt-project","application/json",ReceiptCatalogue.Serialize(book));
   var csv=edit.Add("Receipt-review.csv","receipt-csv","text/csv",ReceiptTableBytes(book,false,token));var xlsx=edit.Add("Receipt-review.xlsx","receipt-excel","application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",ReceiptTableBytes(book,true,token));
   // The review records the total record count and the reviewed count, and has no HTML id because
   // preparing does not produce a report.
-  var retained=new ReceiptRetained(1,current.Id,edit.Job.Revision,project2.Id,project2.Sha256,csv.Id,xlsx.Id,null,book.Records.Length,book.Records.Count(x=>x.Reviewed));
+  var retained=new ReceiptRetained(1,current.Id,edit.Job.Revision,projectArtifact.Id,projectArtifact.Sha256,csv.Id,xlsx.Id,null,book.Records.Length,book.Records.Count(x=>x.Reviewed));
   // The review JSON is added last because it refers to the ids of the artifacts added before it.
   edit.Add("Receipt-review.json","receipt-review","application/json",JsonSerializer.SerializeToUtf8Bytes(retained,ControlJson.Options));
   edit.Explain("Unreviewed OCR proposals retained; current PDF unchanged. Correct fields before production report.");
