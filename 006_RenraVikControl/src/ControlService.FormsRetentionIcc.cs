@@ -110,15 +110,14 @@ public sealed partial class ControlService : IControlService, IDisposable
                 "Open this saved queue explicitly with automation.stop before read-only retention review/status. Review does not construct a queue, recreate missing history or acquire its Input lease.", 409);
             worker = Worker(managed);
         }
-        var q = worker;
         // Review, apply and resume pass stopped = true. Backup and status pass false and may run
         // while the queue is active.
-        if (stopped && q.IsRunning) throw new ControlException("QUEUE_RUNNING", "Stop this managed queue and let active preparation drain before reviewed retention.", 409);
+        if (stopped && worker.IsRunning) throw new ControlException("QUEUE_RUNNING", "Stop this managed queue and let active preparation drain before reviewed retention.", 409);
         // Only the first record is used; any further records for the submission are ignored.
         var record = Records(managed, submissionId).FirstOrDefault() ?? throw new ControlException("OUTPUT_NOT_READY", "This submission has no prepared delivery record.", 409);
         VerifyReady(managed, captured);
         foreach (var artifact in captured.CapturedArtifacts) _ = CapturedBytes(captured, artifact);
-        return (managed, captured, q, record);
+        return (managed, captured, worker, record);
     }
     /// <summary>
     /// Stores the worker's backup ZIP as a new artifact in the submission's original job. The job
