@@ -205,7 +205,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     /// <summary>
     /// Serialises through IccJsonStream, which is given the limit. The default 4,194,304 is 4 MiB.
     /// </summary>
-    private static byte[] IccJson(object value, int limit = 4_194_304)
+    private static byte[] IccJson(object value, int limit = IccResponseLimit)
     {
         using var stream = new IccJsonStream(limit);
         Json.Serialize(stream, value, ControlJson.Options);
@@ -287,7 +287,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             jobId = job.Id, revision = job.Revision, job.SourceArtifactId, source = Summarize(source),
             readOnly = true, reviewFingerprint = IccInspectionFingerprint(job, review), canPrepare = review.Paints.Length != 0, review,
             helper = new { available = OperatingSystem.IsWindows() && Environment.Is64BitProcess && File.Exists(Path.Combine(AppContext.BaseDirectory, "RenraVikIccWorker.exe")), actualTransformRun = review.Paints.Length != 0, note = "Presence is not profile/transform qualification; actual mapped review records the engine. No helper paths are exposed." },
-            notice = IccApiNotice, limits = new { requestBytes = IccRequestLimit, responseBytes = 4_194_304, sourceBytes = OfficeSourceLimit, profileBytes = 4_194_304, candidateBytes = 83_886_080 }
+            notice = IccApiNotice, limits = new { requestBytes = IccRequestLimit, responseBytes = IccResponseLimit, sourceBytes = OfficeSourceLimit, profileBytes = 4_194_304, candidateBytes = IccCandidateLimit }
         });
     }
     /// <summary>
@@ -319,7 +319,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             var prepared = IccWork(() => IccVectorConversion.PrepareAsync(source, request, review.ReviewFingerprint, args.SelectedPaintIds, token).GetAwaiter().GetResult());
             // 83,886,080 is 80 × 1,048,576, or 80 MiB. The check runs before any artifact is
             // added.
-            if (prepared.Job.ByteLength > 83_886_080L) throw new ControlException("ICC_LIMIT", "The ICC candidate exceeds 80 MiB. Reduce the input; nothing was saved.", 413);
+            if (prepared.Job.ByteLength > IccCandidateLimit) throw new ControlException("ICC_LIMIT", "The ICC candidate exceeds 80 MiB. Reduce the input; nothing was saved.", 413);
             token.ThrowIfCancellationRequested();
             var candidate = edit.Add("icc-candidate.pdf", "icc-candidate", "application/pdf", prepared.Job.SourceBytes());
             var sourceProfile = edit.Add("source-rgb.icc", "icc-source-profile", "application/vnd.iccprofile", request.SourceRgb.Bytes);
@@ -408,7 +408,7 @@ public sealed partial class ControlService : IControlService, IDisposable
         // The Before part is read with no required role and a false final flag, unlike the three
         // parts added by preparation. Its size is bounded by OfficeSourceLimit.
         _ = IccRetainedBytes(prepareRevision, p.Before, null, OfficeSourceLimit, false);
-        _ = IccRetainedBytes(prepareRevision, p.Candidate, "icc-candidate", 83_886_080, true);
+        _ = IccRetainedBytes(prepareRevision, p.Candidate, "icc-candidate", IccCandidateLimit, true);
         var sourceProfile = IccRetainedBytes(prepareRevision, p.SourceProfile, "icc-source-profile", 4_194_304, true);
         var destinationProfile = IccRetainedBytes(prepareRevision, p.DestinationProfile, "icc-destination-profile", 4_194_304, true);
         // Hashes are compared ignoring case, so upper- and lower-case hex strings for the same

@@ -70,7 +70,7 @@ public sealed partial class ControlService : IControlService, IDisposable
                     throw new ControlException("ICC_REVIEW", "Review the actual retained before/candidate PDFs, then acknowledge the exact current Prepare revision and its top-level fingerprint.", 409);
                 // createdHere is true because Prepare made the current revision, so the candidate
                 // must have been added in that same revision.
-                var bytes = IccRetainedBytes(current, rp.Candidate, "icc-candidate", 80 * 1024 * 1024, true);
+                var bytes = IccRetainedBytes(current, rp.Candidate, "icc-candidate", IccCandidateLimit, true);
                 // The candidate is parsed from the retained bytes, not regenerated, so the file
                 // adopted is byte for byte the one reviewed.
                 var candidate = IccWork(() => PdfJob.FromBytes(bytes, "icc-candidate.pdf"));
