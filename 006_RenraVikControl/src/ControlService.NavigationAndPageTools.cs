@@ -41,9 +41,9 @@ public sealed partial class ControlService : IControlService, IDisposable
         var losses = before.Issues.Where(i => i.Group == "Bookmarks" && changes.Bookmarks is not null || i.Group == "PageLabels" && changes.PageLabels is not null).ToArray();
         cancellation.ThrowIfCancellationRequested();
         var result = OfficePdf(() => DocumentNavigation.Apply(source, changes));
-        // 64L * 1024 * 1024 = 67,108,864 bytes. The comparison is strict, so a result of exactly
+        // OfficeSourceLimit is 67,108,864 bytes. The comparison is strict, so a result of exactly
         // that size is accepted.
-        if (result.ByteLength > 64L * 1024 * 1024)
+        if (result.ByteLength > OfficeSourceLimit)
             throw new ControlException("OFFICE_SOURCE_LIMIT", "The navigation-edited PDF exceeds the 64 MiB office limit. Reduce the replacement sections; no change was saved.", 413);
 
         cancellation.ThrowIfCancellationRequested();

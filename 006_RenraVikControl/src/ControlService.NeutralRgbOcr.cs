@@ -124,7 +124,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             document=Summarize(OfficeSource(job)),
             notice="Deliberately changes only direct-page path/ordinary-font text paints with exactly equal DeviceRGB components to DeviceGray. May change tone; not ICC colour conversion or a monochrome printer-charge guarantee. Original RGB state is restored after each paint. Images, Forms, patterns, shadings and unsupported fonts remain unchanged. Pages with output intents, default colour substitutions, transparency groups, invoked overprint/colour-processing effects, unknown or malformed content are held unchanged. Review the actual result and remaining colour evidence before printing.",
             previewNote="Read-only operation-level review. No PDF artifact or revision is created. Apply retains originals/history, clears current layout/design association and adds exact before/after findings with a readable journal. Use jobs.restore to undo.",
-            limits=new{sourceBytes=OfficeSourceLimit,requestBytes=1048576,responseBytes=4194304,selectedPages=100}
+            limits=new{sourceBytes=OfficeSourceLimit,requestBytes=OfficeRequestLimit,responseBytes=OfficeResponseLimit,selectedPages=100}
         });
     }
 

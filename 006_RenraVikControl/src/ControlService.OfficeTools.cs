@@ -65,7 +65,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             selectedPages = prepared.Selected.Select(p => p + 1).ToArray(), before = LinkSummary(prepared.Source, prepared.Before, prepared.Selected), after = LinkSummary(prepared.Result, prepared.After, prepared.Selected), losses = prepared.Losses,
             removeUnsupported = args.RemoveUnsupported, problem = prepared.CanApply ? null : "Remove would discard unsupported link actions/details on selected pages. Review losses, then preview with removeUnsupported=true only if deleting those links is intended.", notice = OfficeLinkNotice,
             previewNote = "Actual resulting PDF annotations are inspected; rectangles are reported in raw PDF points and upright MediaBox millimetres. This structured preview creates no PDF download, retained artifact or revision. Save metadata may differ on Apply; review binds the exact source and requested edit.",
-            limits = new { requestBytes = 1048576, responseBytes = 4194304, sourceBytes = OfficeSourceLimit, selectedPages = 100, uriCharacters = PackageCommandTextLimit }
+            limits = new { requestBytes = OfficeRequestLimit, responseBytes = OfficeResponseLimit, sourceBytes = OfficeSourceLimit, selectedPages = 100, uriCharacters = PackageCommandTextLimit }
         });
     }
 
@@ -123,7 +123,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     private object InspectOfficeMetadata(MetadataInspectArgs args, CancellationToken cancellation)
     {
         OfficeRequest(args); var job = OfficeJob(args.JobId, args.ExpectedRevision); var pdf = OfficeSource(job); var inspection = MetadataOperation(() => DocumentMetadata.Inspect(pdf, cancellation)); cancellation.ThrowIfCancellationRequested();
-        return OfficeResponse(new { jobId = job.Id, revision = job.Revision, sourceArtifactId = job.SourceArtifactId, source = Summarize(pdf), readOnly = true, metadata = inspection, notice = OfficeMetadataNotice, limits = new { requestBytes = 1048576, responseBytes = 4194304, sourceBytes = OfficeSourceLimit, xmpBytes = 1048576, propertyCharacters = 4000, customChanges = 100, removals = 100, infoProperties = SubmissionLimit } });
+        return OfficeResponse(new { jobId = job.Id, revision = job.Revision, sourceArtifactId = job.SourceArtifactId, source = Summarize(pdf), readOnly = true, metadata = inspection, notice = OfficeMetadataNotice, limits = new { requestBytes = OfficeRequestLimit, responseBytes = OfficeResponseLimit, sourceBytes = OfficeSourceLimit, xmpBytes = 1048576, propertyCharacters = 4000, customChanges = 100, removals = 100, infoProperties = SubmissionLimit } });
     }
 
     /// <summary>
@@ -232,7 +232,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     /// </summary>
     private static void OfficeRequest(object args)
     {
-        if (JsonSerializer.SerializeToUtf8Bytes(args, ControlJson.Options).Length > 1048576) throw new ControlException("OFFICE_REQUEST_LIMIT", "Office-reading/navigation requests are limited to 1 MiB. Reduce titles or selected replacement sections; no change was saved.", 413);
+        if (JsonSerializer.SerializeToUtf8Bytes(args, ControlJson.Options).Length > OfficeRequestLimit) throw new ControlException("OFFICE_REQUEST_LIMIT", "Office-reading/navigation requests are limited to 1 MiB. Reduce titles or selected replacement sections; no change was saved.", 413);
     }
 
     /// <summary>
@@ -242,7 +242,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     private static JsonElement OfficeResponse(object value)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(value, ControlJson.Options);
-        if (bytes.Length > 4194304) throw new ControlException("OFFICE_RESPONSE_LIMIT", "The complete office response exceeds 4 MiB. Select fewer text pages or simplify oversized navigation in the authoring editor. No truncated success or job change was returned.", 413);
+        if (bytes.Length > OfficeResponseLimit) throw new ControlException("OFFICE_RESPONSE_LIMIT", "The complete office response exceeds 4 MiB. Select fewer text pages or simplify oversized navigation in the authoring editor. No truncated success or job change was returned.", 413);
         // Clone is needed because the root element belongs to the JsonDocument, which is disposed
         // when this method returns.
         using var document = JsonDocument.Parse(bytes); return document.RootElement.Clone();
@@ -301,7 +301,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             total += text.Length; pages.Add(new { page = index + 1, text, characters = text.Length, replacementCharacters = text.Count(c => c == '\uFFFD'), noTextExtracted = text.Length == 0 });
         }
         cancellation.ThrowIfCancellationRequested();
-        return OfficeResponse(new { jobId = job.Id, revision = job.Revision, sourceArtifactId = job.SourceArtifactId, source = Summarize(pdf), readOnly = true, pages, totalCharacters = total, notice = OfficeReadingNotice, limits = new { requestBytes = 1048576, responseBytes = 4194304, sourceBytes = OfficeSourceLimit, selectedPages = 100, pageCharacters = 250000, totalCharacters = 1000000 } });
+        return OfficeResponse(new { jobId = job.Id, revision = job.Revision, sourceArtifactId = job.SourceArtifactId, source = Summarize(pdf), readOnly = true, pages, totalCharacters = total, notice = OfficeReadingNotice, limits = new { requestBytes = OfficeRequestLimit, responseBytes = OfficeResponseLimit, sourceBytes = OfficeSourceLimit, selectedPages = 100, pageCharacters = 250000, totalCharacters = 1000000 } });
     }
 
     /// <summary>
@@ -312,6 +312,6 @@ public sealed partial class ControlService : IControlService, IDisposable
     {
         OfficeRequest(args); var job = OfficeJob(args.JobId, args.ExpectedRevision); var pdf = OfficeSource(job);
         var inspection = OfficePdf(() => DocumentNavigation.Inspect(pdf, cancellation, includeLinks: true)); cancellation.ThrowIfCancellationRequested();
-        return OfficeResponse(new { jobId = job.Id, revision = job.Revision, sourceArtifactId = job.SourceArtifactId, source = Summarize(pdf), readOnly = true, navigation = inspection, notice = OfficeNavigationNotice, coordinates = "Link rectangles are raw PDF points in the page coordinate system, not upright millimetres. Consult pages.inspect for rotation, UserUnit and page boxes.", limits = new { requestBytes = 1048576, responseBytes = 4194304, sourceBytes = OfficeSourceLimit, bookmarks = 5000, links = 5000 } });
+        return OfficeResponse(new { jobId = job.Id, revision = job.Revision, sourceArtifactId = job.SourceArtifactId, source = Summarize(pdf), readOnly = true, navigation = inspection, notice = OfficeNavigationNotice, coordinates = "Link rectangles are raw PDF points in the page coordinate system, not upright millimetres. Consult pages.inspect for rotation, UserUnit and page boxes.", limits = new { requestBytes = OfficeRequestLimit, responseBytes = OfficeResponseLimit, sourceBytes = OfficeSourceLimit, bookmarks = 5000, links = 5000 } });
     }
 }
