@@ -207,7 +207,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     /// Serialises through a StandardiseJsonStream built with the given limit. The default limit is
     /// 4 MiB, the same as the response limit advertised by inspect.
     /// </summary>
-    static byte[] StandardiseJson(object value, int limit = 4*1024*1024)
+    static byte[] StandardiseJson(object value, int limit = StandardiseResponseLimit)
     {
         using var stream = new StandardiseJsonStream(limit);
         JsonSerializer.Serialize(stream, value, ControlJson.Options);
@@ -259,7 +259,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     {
         // Serialises the arguments through the 1 MiB-limited stream before any job is read. The
         // bytes themselves are discarded.
-        StandardiseJson(args, 1*1024*1024);
+        StandardiseJson(args, StandardiseRequestLimit);
         var job = OfficeJob(args.JobId, args.ExpectedRevision);
         var source = OfficeSource(job);
         var review = StandardiseWork(() => RenraVik.Pdf.PageStandardisation.Inspect(source, args.Options, token));
@@ -274,7 +274,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             noOp = review.CanApply && review.ChangedPages == 0,
             review,
             notice = StandardiseNotice,
-            limits = new { requestBytes = 1*1024*1024, responseBytes = 4*1024*1024, sourceBytes = OfficeSourceLimit, candidateBytes = 80*1024*1024, readChunkBytes = 262144, pages = 2000 }
+            limits = new { requestBytes = StandardiseRequestLimit, responseBytes = StandardiseResponseLimit, sourceBytes = OfficeSourceLimit, candidateBytes = StandardiseCandidateLimit, readChunkBytes = 262144, pages = 2000 }
         });
     }
 
@@ -284,7 +284,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     /// </summary>
     object PrepareStandardise(StandardisePrepareArgs args, CancellationToken token)
     {
-        StandardiseJson(args, 1*1024*1024);
+        StandardiseJson(args, StandardiseRequestLimit);
         var saved = store.Mutate(args.JobId, args.ExpectedRevision, args.IdempotencyKey, JobStore.Fingerprint("standardise.prepare", args), "standardise.prepare", edit =>
         {
             // The inputs are read from the stored expected revision rather than edit.Job, because
@@ -310,7 +310,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             if (prepared.Review.Fingerprint != review.Fingerprint)
                 throw new ControlException("STANDARDISE_REVIEW", "The preparation no longer matches the inspected page transformation; nothing was committed.", 409);
             // Checked against the document's byte length before the bytes are added to the job.
-            if (prepared.Document.ByteLength > 80L*1024*1024)
+            if (prepared.Document.ByteLength > StandardiseCandidateLimit)
                 throw new ControlException("STANDARDISE_LIMIT", "The candidate exceeds 80 MiB. Reduce the document before preparing; nothing was committed.", 413);
             token.ThrowIfCancellationRequested();
             var candidate = edit.Add("standardise-candidate.pdf", "standardise-candidate", "application/pdf", prepared.Document.SourceBytes());
@@ -386,7 +386,7 @@ public sealed partial class ControlService : IControlService, IDisposable
         // candidate must carry the candidate role and must have been created in the prepare
         // revision itself.
         StandardiseRetainedBytes(before, payload.Before, null, OfficeSourceLimit, false);
-        StandardiseRetainedBytes(before, payload.Candidate, "standardise-candidate", 80*1024*1024, createdHere: true);
+        StandardiseRetainedBytes(before, payload.Candidate, "standardise-candidate", StandardiseCandidateLimit, createdHere: true);
         return manifest;
     }
 
@@ -410,7 +410,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     /// </summary>
     object ApplyStandardise(StandardiseApplyArgs args, CancellationToken token)
     {
-        StandardiseJson(args, 1*1024*1024);
+        StandardiseJson(args, StandardiseRequestLimit);
         var saved = store.Mutate(args.JobId, args.ExpectedRevision, args.IdempotencyKey, JobStore.Fingerprint("standardise.apply", args), "standardise.apply", edit =>
         {
             var current = store.Revision(args.JobId, args.ExpectedRevision);
@@ -421,7 +421,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             // manifest's own fingerprint.
             if (!args.ReviewAcknowledged || args.ReviewFingerprint != manifest.ReviewFingerprint || payload.PrepareRevision != current.Revision || payload.Before.Id != current.SourceArtifactId)
                 throw new ControlException("STANDARDISE_REVIEW", "Review the actual retained before/candidate PDFs, then acknowledge the exact current Prepare revision and its top-level fingerprint.", 409);
-            var candidateBytes = StandardiseRetainedBytes(current, payload.Candidate, "standardise-candidate", 80*1024*1024, true);
+            var candidateBytes = StandardiseRetainedBytes(current, payload.Candidate, "standardise-candidate", StandardiseCandidateLimit, true);
             // The candidate bytes are parsed again, and their summary fingerprint must equal the
             // saved candidate summary before adoption.
             var candidate = StandardiseWork(() => RenraVik.Pdf.PdfJob.FromBytes(candidateBytes, "standardise-candidate.pdf"));
