@@ -103,7 +103,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     static JsonElement PackageInspectionResponse(object value)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(value, ControlJson.Options);
-        if (bytes.Length > 4 * 1024 * 1024)
+        if (bytes.Length > PackageInspectionResponseLimit)
             throw new ControlException("PACKAGE_RESPONSE_LIMIT", "The package inspection response exceeds 4 MiB after large command text is omitted. Download the exact retained package to inspect its complete records locally. No job changed or truncated success was returned.", 413);
         using var document = JsonDocument.Parse(bytes);
         // Clone is required because the document is disposed when the method returns, and an
