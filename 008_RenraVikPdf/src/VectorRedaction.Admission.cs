@@ -14,8 +14,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using RenraVik.Core;
-using Object = System.Collections.Generic.Dictionary<string, object?>;
-using Stream = System.IO.MemoryStream;
+using PdfDict = System.Collections.Generic.Dictionary<string, object?>;
 namespace RenraVik.Pdf;
 /// <summary>Bounded Courier/gray vector redaction. Always inspect before preparing.</summary>
 public static partial class VectorRedaction
@@ -46,7 +45,7 @@ public static partial class VectorRedaction
     /// These casts turn a type mismatch in the parsed tree into a hold instead of an
     /// InvalidCastException.
     /// </summary>
-    static Object Dict(object? value)=>value as Object??throw Hold("An expected PDF dictionary is absent.");
+    static PdfDict Dict(object? value)=>value as PdfDict??throw Hold("An expected PDF dictionary is absent.");
     static object[] Array(object? value)=>value as object[]??throw Hold("An expected PDF array is absent.");
     static double Number(object? value)=>value is double d?d:throw Hold("An expected numeric value is absent.");
     /// <summary>
@@ -58,7 +57,7 @@ public static partial class VectorRedaction
     /// <summary>
     /// An absent key reads as null, exactly like an explicit PDF null value.
     /// </summary>
-    static object? Get(Object dictionary,string key)=>dictionary.TryGetValue(key,out var v)?v:null;
+    static object? Get(PdfDict dictionary,string key)=>dictionary.TryGetValue(key,out var v)?v:null;
     /// <summary>
     /// Structural comparison: byte strings by content, arrays by position, dictionaries by key set
     /// and values, numbers within 1e-8; Ref, Name and booleans fall to value equality.
@@ -66,14 +65,14 @@ public static partial class VectorRedaction
     static bool Equal(object? a,object? b)=>a switch{
         byte[] x when b is byte[] y=>x.SequenceEqual(y),
         object[] x when b is object[] y=>x.Length==y.Length&&x.Zip(y).All(p=>Equal(p.First,p.Second)),
-        Object x when b is Object y=>x.Count==y.Count&&x.All(p=>y.ContainsKey(p.Key)&&Equal(p.Value,y[p.Key])),
+        PdfDict x when b is PdfDict y=>x.Count==y.Count&&x.All(p=>y.ContainsKey(p.Key)&&Equal(p.Value,y[p.Key])),
         double x when b is double y=>Math.Abs(x-y)<=1e-8,
         _=>Equals(a,b)};
     /// <summary>
     /// Ref carries only an object number because the reader forms references solely from the "n 0
     /// R" pattern; DataStream keeps the raw, still-encoded stream bytes.
     /// </summary>
-    sealed record Ref(int Number);sealed record Name(string Value);sealed record DataStream(Object Dictionary,byte[] Data);
+    sealed record Ref(int Number);sealed record Name(string Value);sealed record DataStream(PdfDict Dictionary,byte[] Data);
     /// <summary>
     /// Tokenizer over one byte slice; Position is shared with callers, which save and restore it to
     /// backtrack.
@@ -120,7 +119,7 @@ public static partial class VectorRedaction
             Skip();
             // Depth stops deep nesting, and the count stops long flat token runs.
             if(depth>32||++count>100000||Position>=Data.Length) throw Hold("PDF nesting/token boundary exceeded.");
-            if(At("<<")){Position+=2;var d=new Object(StringComparer.Ordinal);
+            if(At("<<")){Position+=2;var d=new PdfDict(StringComparer.Ordinal);
                 // Keys must be names and unique, so a second /Type in one dictionary holds rather
                 // than letting a later value win.
                 while(true){Skip();if(At(">>")){Position+=2;return d;}if(Value(depth+1) is not Name key||d.ContainsKey(key.Value))throw Hold("Dictionary keys must be unique PDF names.");d[key.Value]=Value(depth+1);}}
@@ -166,7 +165,7 @@ public static partial class VectorRedaction
     /// <summary>
     /// Objects maps object numbers 1 to Size−1 onto their parsed values.
     /// </summary>
-    sealed record Envelope(Dictionary<int,object?> Objects,Object Trailer)
+    sealed record Envelope(Dictionary<int,object?> Objects,PdfDict Trailer)
     {
         /// <summary>
         /// Follows one level of reference; Walk has already confirmed every Ref names a present
@@ -231,7 +230,7 @@ public static partial class VectorRedaction
         if(depth>32)throw Hold("Object-tree nesting limit.");
         if(value is Ref r&& !objects.ContainsKey(r.Number))throw Hold("A PDF reference is dangling.");
         if(value is DataStream s){Walk(s.Dictionary,objects,depth+1);return;}
-        if(value is Object d)foreach(object? child in d.Values)Walk(child,objects,depth+1);
+        if(value is PdfDict d)foreach(object? child in d.Values)Walk(child,objects,depth+1);
         else if(value is object[] a)foreach(object? child in a)Walk(child,objects,depth+1);
     }
     /// <summary>
@@ -268,7 +267,7 @@ public static partial class VectorRedaction
     /// Hands the decompressor one byte per read, keeping the source position close to the bytes it
     /// has actually taken, which Decode compares with the input length.
     /// </summary>
-    sealed class BytewiseStream(byte[] bytes):Stream(bytes)
+    sealed class BytewiseStream(byte[] bytes):MemoryStream(bytes)
     {
         public override int Read(byte[] buffer,int offset,int count)=>base.Read(buffer,offset,Math.Min(1,count));
         public override int Read(Span<byte> buffer)=>base.Read(buffer[..Math.Min(1,buffer.Length)]);
@@ -336,7 +335,7 @@ public static partial class VectorRedaction
         // The first two bytes are the zlib header and the last four the Adler-32 checksum, so only
         // the middle is raw Deflate.
         int stored=ValidateDeflate(z[2..^4]);
-        using var s=new BytewiseStream(z);using var streamInflater=new ZLibStream(s,CompressionMode.Decompress);using var m=new Stream();byte[] buffer=new byte[8192];int n;
+        using var s=new BytewiseStream(z);using var streamInflater=new ZLibStream(s,CompressionMode.Decompress);using var m=new MemoryStream();byte[] buffer=new byte[8192];int n;
         while((n=streamInflater.Read(buffer))>0){if(m.Length+n>0x100000)throw Hold("Decoded page exceeds 1 MiB.");m.Write(buffer,0,n);}byte[] output=m.ToArray();
         // Recomputes Adler-32 over the inflated bytes and compares it with the big-endian trailer.
         uint a=1,b=0;foreach(byte c in output){a=(a+c)%65521;b=(b+a)%65521;}uint expected=(uint)((z[^4]<<24)|(z[^3]<<16)|(z[^2]<<8)|z[^1]);
@@ -490,7 +489,7 @@ public static partial class VectorRedaction
             // single LF after "stream" as the reader requires.
             objects.Add([..Encoding.ASCII.GetBytes($"<< /Length {content.Length} >>\nstream\n"),..content,.."endstream"u8.ToArray()]);
         }
-        using var result=new Stream();
+        using var result=new MemoryStream();
         void Put(string text)=>result.Write(Encoding.ASCII.GetBytes(text));
         // The leading 0 stands for the free head, so offsets.Count equals object count plus one,
         // the value written as Size.

@@ -1,7 +1,7 @@
 /*
  * The closed-schema key check the vector redaction grammar applies to every dictionary it admits.
  */
-using Object = System.Collections.Generic.Dictionary<string, object?>;
+using PdfDict = System.Collections.Generic.Dictionary<string, object?>;
 namespace RenraVik.Pdf;
 public static partial class VectorRedaction
 {
@@ -9,5 +9,5 @@ public static partial class VectorRedaction
     /// True when every key of the dictionary is one of the allowed names; allowed keys may be
     /// absent.
     /// </summary>
-    static bool Only(Object dictionary,params string[] allowed)=>dictionary.Keys.All(allowed.Contains);
+    static bool Only(PdfDict dictionary,params string[] allowed)=>dictionary.Keys.All(allowed.Contains);
 }
