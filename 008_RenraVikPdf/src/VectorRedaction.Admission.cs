@@ -208,7 +208,7 @@ public static partial class VectorRedaction
         var prefix=new Reader(data[header.Length..offsets[0]]);prefix.End();
         // Each object's slice runs from its offset to the next object's offset, or to the xref for
         // the last one, so every byte belongs to exactly one object.
-        var y=new Dictionary<int,object?>();for(int i=1;i<total;i++){int end=i<total-1?offsets[i]:xref;var r=new Reader(data[offsets[i-1]..end]);
+        var objects=new Dictionary<int,object?>();for(int i=1;i<total;i++){int end=i<total-1?offsets[i]:xref;var r=new Reader(data[offsets[i-1]..end]);
             // The slice must begin with a digit and with "i 0 obj", tying object number i to the
             // i-th xref row.
             if(r.Data.Length==0||r.Data[0] is <(byte)'0'or>(byte)'9'||r.Word()!=i.ToString(CultureInfo.InvariantCulture)||r.Word()!="0"||r.Word()!="obj")throw Hold("Object identity differs from its exact xref offset.");
@@ -216,10 +216,10 @@ public static partial class VectorRedaction
             // Length must be a direct integer, so an indirect length holds; one optional CR and a
             // required LF follow "stream", and exactly Length bytes must be followed by endstream.
             if(keyword=="stream"){var dictionary=Dict(value);if(Integer(Get(dictionary,"Length"),0,1<<24) is var length){if(r.Position<r.Data.Length&&r.Data[r.Position]==13)r.Position++;if(r.Position>=r.Data.Length||r.Data[r.Position++]!=10||length>r.Data.Length-r.Position)throw Hold("Invalid stream start or Length.");var raw=r.Data[r.Position..(r.Position+length)];r.Position+=length;if(r.Word()!="endstream")throw Hold("Declared stream Length does not reach endstream.");value=new DataStream(dictionary,raw);keyword=r.Word();}}
-            if(keyword!="endobj")throw Hold("Invalid object boundary.");r.End();y[i]=value;}
+            if(keyword!="endobj")throw Hold("Invalid object boundary.");r.End();objects[i]=value;}
         // Every object and the trailer are walked so that Resolve never meets a dangling
         // reference.
-        Walk(trailer,y);foreach(object? o in y.Values)Walk(o,y);return new(y,trailer);
+        Walk(trailer,objects);foreach(object? o in objects.Values)Walk(o,objects);return new(objects,trailer);
     }
     /// <summary>
     /// Checks reference targets and nesting depth across the whole parsed tree; stream data bytes
