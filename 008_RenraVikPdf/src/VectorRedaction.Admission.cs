@@ -514,7 +514,7 @@ public static partial class VectorRedaction
         var trailerIds=Array(Get(t,"ID"));if(trailerIds.Length!=2||trailerIds.Any(id=>id is not byte[] b||b.Length!=16))throw Hold("Recipient IDs are invalid.");
         // The output must pass the same admission as any source.
         if(Admit(bytes).Pages.Length!=expected.Pages.Length)throw Hold("Recipient page count changed.");
-        var pages=Dict(o[2]);if(pages.Count!=3||Integer(Get(pages,"Count"),1,50)!=expected.Pages.Length||!Array(Get(pages,"Kids")).SequenceEqual(Enumerable.Range(0,expected.Pages.Length).Select(i=>(object)new Ref(5+i*2))))throw Hold("Recipient page tree is unexpected.");
+        var pages=Dict(o[2]);if(pages.Count!=3||Integer(Get(pages,"Count"),1,50)!=expected.Pages.Length||!Array(Get(pages,"Kids")).SequenceEqual(Enumerable.Range(0,expected.Pages.Length).Select(i=>new Ref(5+i*2))))throw Hold("Recipient page tree is unexpected.");
         for(int i=0;i<expected.Pages.Length;i++){
             var page=Dict(o[5+2*i]);var resources=Dict(Get(page,"Resources"));var fonts=Dict(Get(resources,"Font"));
             // Each page must have exactly five keys, its font F1 pointing to object 3, its
