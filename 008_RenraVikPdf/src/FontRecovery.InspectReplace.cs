@@ -287,10 +287,10 @@ public static class FontRecovery
                 // to glyph 0x0123 writes 0x01 at byte 130 and 0x23 at byte 131. Codes missing from
                 // the map stay at glyph 0.
                 foreach(var p in map){int g=ttf.Glyph(p.Value);cidMap[p.Key*2]=(byte)(g>>8);cidMap[p.Key*2+1]=(byte)g;}
-                var map2=new PdfDictionary(pdf);map2.CreateStream(cidMap);pdf.Internals.AddObject(map2);
+                var cidToGid=new PdfDictionary(pdf);cidToGid.CreateStream(cidMap);pdf.Internals.AddObject(cidToGid);
                 descendant.Elements.SetName("/Subtype","/CIDFontType2");descendant.Elements.SetName("/BaseFont",postName);
                 descendant.Elements["/FontDescriptor"]=descriptor.Reference;
-                descendant.Elements["/CIDToGIDMap"]=map2.Reference;
+                descendant.Elements["/CIDToGIDMap"]=cidToGid.Reference;
                 font.Elements.SetName("/BaseFont",postName);
             }
             else
