@@ -136,12 +136,12 @@ public static class FontRecovery
         }
         // Every page is walked before any content is read, so byFont already holds fonts that are
         // first reached on later pages.
-        for(int i=0;i<pdf.PageCount;i++)Walk(((PdfDictionary)pdf.Pages[i]).Elements.GetDictionary("/Resources"),i,"p"+(i+1)+"/",new(),0);
+        for(int i=0;i<pdf.PageCount;i++)Walk(pdf.Pages[i].Elements.GetDictionary("/Resources"),i,"p"+(i+1)+"/",new(),0);
         for(int i=0;i<pdf.PageCount;i++)
         {
             // A read failure on one page does not stop the scan; each entry seen on that page
             // keeps the message as its Error, and Mapping later rethrows it.
-            try{Content(ContentReader.ReadContent(pdf.Pages[i]),((PdfDictionary)pdf.Pages[i]).Elements.GetDictionary("/Resources"),null,new(),0);}
+            try{Content(ContentReader.ReadContent(pdf.Pages[i]),pdf.Pages[i].Elements.GetDictionary("/Resources"),null,new(),0);}
             catch(Exception ex){foreach(var entry in entries.Where(e=>e.Pages.Contains(i)))entry.Error="Text usage could not be read reliably: "+ex.Message;}
         }
         return entries;
