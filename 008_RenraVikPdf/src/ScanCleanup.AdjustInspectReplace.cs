@@ -313,8 +313,8 @@ public static class ScanCleanup
         if (replacements.Values.Sum(p => p.Png.LongLength) > 240L * 1024 * 1024)
             throw new LayoutException(
                 "Cleanup image data exceeds 240 MB. Reduce DPI or choose fewer pages.");
-        using var source2 = new MemoryStream(source.SourceBytes());
-        using PdfDocument document = PdfReader.Open(source2, PdfDocumentOpenMode.Modify);
+        using var input = new MemoryStream(source.SourceBytes());
+        using PdfDocument document = PdfReader.Open(input, PdfDocumentOpenMode.Modify);
         // Tagged documents are refused before any page is touched.
         if (document.Internals.Catalog.Elements.ContainsKey("/StructTreeRoot"))
             throw new LayoutException(
