@@ -125,10 +125,10 @@ public static class GhostscriptInkProof
         // These bytes are hashed into the evidence and compared again after rendering to detect
         // replacement.
         var exe=Capture(engine,134_217_728,"Ghostscript executable"); var dll=Capture(library,134_217_728,"Ghostscript library");
-        var corporateIntents=Intents(source,options.Page-1);
+        var outputIntents=Intents(source,options.Page-1);
         // Embedded mode needs exactly one intent that carries an embedded profile; otherwise the
         // profile comes from the chosen file.
-        var cmyk=options.UseEmbeddedOutputIntent?corporateIntents.Selected??throw new LayoutException("Select a PDF with exactly one embedded CMYK output-intent profile; missing, multiple or registry-only intents are held."):Capture(options.CmykProfilePath,4_194_304,"CMYK ICC profile");
+        var cmyk=options.UseEmbeddedOutputIntent?outputIntents.Selected??throw new LayoutException("Select a PDF with exactly one embedded CMYK output-intent profile; missing, multiple or registry-only intents are held."):Capture(options.CmykProfilePath,4_194_304,"CMYK ICC profile");
         var profileName=options.UseEmbeddedOutputIntent?"Embedded output intent":Path.GetFileName(options.CmykProfilePath);
         IccProfiles.Inspect(new CapturedIccProfile(profileName,cmyk),false,options.RenderingIntent==1?IccRenderingIntent.Perceptual:IccRenderingIntent.RelativeColorimetric);
         var profiles=Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(engine))!,"iccprofiles");
@@ -208,10 +208,10 @@ public static class GhostscriptInkProof
             // 638×100/255 ≈ 250.2%. Only pixels strictly above the threshold count as over.
             double maximum=0; long over=0; for(int i=0;i<raster.Width*raster.Height;i++){ double t=(plates[0].At(i)+plates[1].At(i)+plates[2].At(i)+plates[3].At(i))*100.0/255.0; maximum=Math.Max(maximum,t);if(t>options.TacThreshold)over++; }
             var profileDescription=options.UseEmbeddedOutputIntent?"Selected embedded CMYK output intent":"Explicit CMYK source default and output condition";
-            var profilesHash=new[]{new InkProofProfile(profileName,Hash(cmyk),cmyk.Length,profileDescription),new InkProofProfile("Engine RGB default",Hash(rgb),rgb.Length,"Uncharacterized DeviceRGB input"),new InkProofProfile("Engine gray default",Hash(gray),gray.Length,"Uncharacterized DeviceGray input")};
+            var profileEvidence=new[]{new InkProofProfile(profileName,Hash(cmyk),cmyk.Length,profileDescription),new InkProofProfile("Engine RGB default",Hash(rgb),rgb.Length,"Uncharacterized DeviceRGB input"),new InkProofProfile("Engine gray default",Hash(gray),gray.Length,"Uncharacterized DeviceGray input")};
             var engineEvidence=new InkProofEngine("GPL Ghostscript tiffsep",version.StandardOutput.Trim(),Hash(exe),Hash(dll));
             // The over value becomes a percentage of all page pixels.
-            var review=new InkProofReview(source.Sha256,"",engineEvidence,options,profilesHash,corporateIntents.Intents,raster.Width,raster.Height,size.Width,size.Height,plateNames,maximum,over*100.0/(raster.Width*raster.Height),Scope);
+            var review=new InkProofReview(source.Sha256,"",engineEvidence,options,profileEvidence,outputIntents.Intents,raster.Width,raster.Height,size.Width,size.Height,plateNames,maximum,over*100.0/(raster.Width*raster.Height),Scope);
             // The hash material bundles the review, each plate's name and hash, and the composite
             // hash.
             var material=JsonSerializer.SerializeToUtf8Bytes(new{record=review,plates=plates.Select(p=>new{p.Name,p.Sha256}),composite=Hash(raster.Pixels)});
