@@ -198,10 +198,10 @@ public static partial class WhiteOverprintRepair
         // Only a resource entry that is itself a device name is followed; an array-based space
         // keeps its resource name and later falls to the null case.
         if (space is not ("/DeviceGray" or "/DeviceRGB" or "/DeviceCMYK") && Resolve(colourSpaces?.Elements[space]) is PdfName named) space = named.Value;
-        string? default_ = space switch { "/DeviceGray" => "/DefaultGray", "/DeviceRGB" => "/DefaultRGB", "/DeviceCMYK" => "/DefaultCMYK", _ => null };
+        string? defaultSpace = space switch { "/DeviceGray" => "/DefaultGray", "/DeviceRGB" => "/DefaultRGB", "/DeviceCMYK" => "/DefaultCMYK", _ => null };
         // A /DefaultGray, /DefaultRGB or /DefaultCMYK resource replaces the device space, so the
         // colour is reported as substituted and never treated as white.
-        if (default_ is not null && colourSpaces?.Elements.ContainsKey(default_) == true) return new("Substituted " + default_, null);
+        if (defaultSpace is not null && colourSpaces?.Elements.ContainsKey(defaultSpace) == true) return new("Substituted " + defaultSpace, null);
         // For example, an RGB component of 1.2 makes the colour unproven rather than nonwhite.
         if (values.Any(n => !double.IsFinite(n) || n < 0 || n > 1)) return new(space, null);
         string fingerprintSpace = space;
