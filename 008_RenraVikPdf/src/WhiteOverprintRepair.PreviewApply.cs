@@ -204,7 +204,6 @@ public static partial class WhiteOverprintRepair
         if (defaultSpace is not null && colourSpaces?.Elements.ContainsKey(defaultSpace) == true) return new("Substituted " + defaultSpace, null);
         // For example, an RGB component of 1.2 makes the colour unproven rather than nonwhite.
         if (values.Any(n => !double.IsFinite(n) || n < 0 || n > 1)) return new(space, null);
-        string fingerprintSpace = space;
         bool? white = space switch
         {
             "/DeviceGray" when values.Length == 1 => exact(0, 1),
@@ -214,7 +213,7 @@ public static partial class WhiteOverprintRepair
         };
         // Components keep the operand text exactly as written when raw is given, so later restores
         // write the original tokens.
-        return new(fingerprintSpace, white, raw ?? values.Select(v => v.ToString("R", CultureInfo.InvariantCulture)).ToArray());
+        return new(space, white, raw ?? values.Select(v => v.ToString("R", CultureInfo.InvariantCulture)).ToArray());
         // With raw text the test is textual, so rounding in parsing cannot make a near value
         // count. "1.000", "+1.0" and "01" count as 1; "0.99999" does not. For 0, "00" and "-0.0"
         // count.
