@@ -152,8 +152,8 @@ internal static class HotCompaction
     {
         // Counts only the bytes of payloads already in Removed, so a pending journal reports
         // partial reclaimed space, while the total payload count comes from all Remove lists.
-        var captured = j.Review.Jobs.SelectMany(x => x.Remove).Where(f => j.Removed.Contains(f.Path)).Sum(f => f.Bytes);
-        return new HotCompactionResult(j.Request, j.Complete ? "Complete" : "Pending", captured, j.Removed.Length, j.Review.Jobs.Sum(x => x.Remove.Length), j.Message, j.CreatedUtc) { Review = j.Review };
+        var removedBytes = j.Review.Jobs.SelectMany(x => x.Remove).Where(f => j.Removed.Contains(f.Path)).Sum(f => f.Bytes);
+        return new HotCompactionResult(j.Request, j.Complete ? "Complete" : "Pending", removedBytes, j.Removed.Length, j.Review.Jobs.Sum(x => x.Remove.Length), j.Message, j.CreatedUtc) { Review = j.Review };
     }
     private static void Save(Context c, Journal j)
     {
@@ -198,7 +198,7 @@ internal static class HotCompaction
                 var recordCapture = Capture(CompactionFiles.Child(archive, "record.json"), key + "\\record.json", false); captured.Add(recordCapture.Evidence);
                 // The stored record.json must deserialize to a value equal to the in-memory
                 // record, so a change to either one since loading holds the job.
-                var captured_record = JsonSerializer.Deserialize<HotJobRecord>(recordCapture.Bytes(1048576), Json); if (captured_record != record) throw new LayoutException("The durable job record changed. Reload/review the queue before cleanup.");
+                var capturedRecord = JsonSerializer.Deserialize<HotJobRecord>(recordCapture.Bytes(1048576), Json); if (capturedRecord != record) throw new LayoutException("The durable job record changed. Reload/review the queue before cleanup.");
                 if (!Equal(Path.GetDirectoryName(record.SourcePath)!, c.Profile.Input) || Path.GetFileName(record.SourcePath) != record.SourceName) throw new LayoutException("The recorded original is outside this Input or has an inconsistent name.");
                 // Recomputes the key from the uppercased full source path, the source checksum and
                 // the profile fingerprint joined with |. It keeps the first 32 characters of the
