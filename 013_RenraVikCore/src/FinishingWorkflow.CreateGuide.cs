@@ -358,18 +358,18 @@ public static class FinishingWorkflow
     {
         // A null settings object makes bad true before any member access, so the Hold below throws
         // before the insert and cut loops read s.
-        bool bad = s is null || s.Version != 1 || !Ro(s.EquipmentNote, 500) || !Enum.IsDefined(s.GrainRule) || !Enum.IsDefined(s.Creasing) ||
+        bool bad = s is null || s.Version != 1 || !RequiredText(s.EquipmentNote, 500) || !Enum.IsDefined(s.GrainRule) || !Enum.IsDefined(s.Creasing) ||
             s.SheetsPerLift is < 1 or > 10_000 || new[] { s.MaxFoldWidthMm, s.MaxFoldHeightMm }.Any(v => !double.IsFinite(v) || v < 0 || v > 2_500) ||
             new[] { s.MaxStitchThicknessMm, s.MaxCutStackHeightMm }.Any(v => !double.IsFinite(v) || v < 0 || v > 1_000) ||
             s.Inserts is null || s.Inserts.Length > 16 || s.Cuts is null || s.Cuts.Length > 64;
         if (bad) Hold("finishing-workflow-settings","Use workflow version 1, a bounded equipment note, valid finite limits (zero = unspecified), 1–10,000 sheets/lift, at most 16 inserts and 64 cuts.");
         foreach (var i in s.Inserts)
-            if (i is null || !Ro(i.Name, 120) || i.AfterSourcePage is < 1 or > 20_000 || i.CopiesPerBook is < 1 or > 100 ||
+            if (i is null || !RequiredText(i.Name, 120) || i.AfterSourcePage is < 1 or > 20_000 || i.CopiesPerBook is < 1 or > 100 ||
                 new[] { i.WidthMm, i.HeightMm }.Any(v => !double.IsFinite(v) || v < 1 || v > 2_500) ||
                 !double.IsFinite(i.CaliperMm) || i.CaliperMm <= 0 || i.CaliperMm > 10)
                 Hold("finishing-insert","Each loose insert needs a name, actual source page, 1–100 copies/book, finite dimensions 1–2,500 mm and caliper greater than zero up to 10 mm.");
         foreach (var c in s.Cuts)
-            if (c is null || c.FormNumber is < 1 or > 2000 || !Ro(c.Piece, 16) || !Enum.IsDefined(c.Axis) || !double.IsFinite(c.OffsetMm) || c.OffsetMm <= 0 || c.OffsetMm > 2_500)
+            if (c is null || c.FormNumber is < 1 or > 2000 || !RequiredText(c.Piece, 16) || !Enum.IsDefined(c.Axis) || !double.IsFinite(c.OffsetMm) || c.OffsetMm <= 0 || c.OffsetMm > 2_500)
                 Hold("finishing-cut","Each cut needs a real form, existing piece ID, vertical/horizontal axis and finite offset greater than zero up to 2,500 mm.");
     }
 
@@ -377,5 +377,5 @@ public static class FinishingWorkflow
     /// Requires a non-blank string within the length limit and free of control characters; null
     /// fails.
     /// </summary>
-    internal static bool Ro(string? v, int max) => !string.IsNullOrWhiteSpace(v) && v.Length <= max && !v.Any(char.IsControl);
+    internal static bool RequiredText(string? v, int max) => !string.IsNullOrWhiteSpace(v) && v.Length <= max && !v.Any(char.IsControl);
 }
