@@ -124,7 +124,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             document=Summarize(OfficeSource(job)),
             notice="Deliberately changes only direct-page path/ordinary-font text paints with exactly equal DeviceRGB components to DeviceGray. May change tone; not ICC colour conversion or a monochrome printer-charge guarantee. Original RGB state is restored after each paint. Images, Forms, patterns, shadings and unsupported fonts remain unchanged. Pages with output intents, default colour substitutions, transparency groups, invoked overprint/colour-processing effects, unknown or malformed content are held unchanged. Review the actual result and remaining colour evidence before printing.",
             previewNote="Read-only operation-level review. No PDF artifact or revision is created. Apply retains originals/history, clears current layout/design association and adds exact before/after findings with a readable journal. Use jobs.restore to undo.",
-            limits=new{sourceBytes=OfficeSourceLimit,requestBytes=1048576,responseBytes=4194304,selectedPages=100}
+            limits=new{sourceBytes=OfficeSourceLimit,requestBytes=OfficeRequestLimit,responseBytes=OfficeResponseLimit,selectedPages=100}
         });
     }
 
@@ -395,7 +395,7 @@ public sealed partial class ControlService : IControlService, IDisposable
         var removals=edit.Operation==OfficeLinkOperation.Remove?selectedIssues:[];
         // Pages go back to one-based numbers, so zero-based [0,2] becomes "1,3". A missing
         // rectangle becomes zeros, and the last value is 1 for Remove and 0 for AddWeb.
-        var r2=edit.Rectangle;var request=new ToolRequest("links",string.Join(",",selectedZero.Select(p=>p+1)),r2?.XMm??0,r2?.YMm??0,r2?.WidthMm??0,r2?.HeightMm??0,edit.Uri??"","",edit.Operation==OfficeLinkOperation.Remove?1:0);
+        var rectangle=edit.Rectangle;var request=new ToolRequest("links",string.Join(",",selectedZero.Select(p=>p+1)),rectangle?.XMm??0,rectangle?.YMm??0,rectangle?.WidthMm??0,rectangle?.HeightMm??0,edit.Uri??"","",edit.Operation==OfficeLinkOperation.Remove?1:0);
         cancellation.ThrowIfCancellationRequested();
         var result=OfficePdf(()=>DocumentNavigation.Links(source,request,cancellation));
         // The size check runs before the result is inspected again, so an oversized output costs

@@ -136,12 +136,12 @@ public static class FontRecovery
         }
         // Every page is walked before any content is read, so byFont already holds fonts that are
         // first reached on later pages.
-        for(int i=0;i<pdf.PageCount;i++)Walk(((PdfDictionary)pdf.Pages[i]).Elements.GetDictionary("/Resources"),i,"p"+(i+1)+"/",new(),0);
+        for(int i=0;i<pdf.PageCount;i++)Walk(pdf.Pages[i].Elements.GetDictionary("/Resources"),i,"p"+(i+1)+"/",new(),0);
         for(int i=0;i<pdf.PageCount;i++)
         {
             // A read failure on one page does not stop the scan; each entry seen on that page
             // keeps the message as its Error, and Mapping later rethrows it.
-            try{Content(ContentReader.ReadContent(pdf.Pages[i]),((PdfDictionary)pdf.Pages[i]).Elements.GetDictionary("/Resources"),null,new(),0);}
+            try{Content(ContentReader.ReadContent(pdf.Pages[i]),pdf.Pages[i].Elements.GetDictionary("/Resources"),null,new(),0);}
             catch(Exception ex){foreach(var entry in entries.Where(e=>e.Pages.Contains(i)))entry.Error="Text usage could not be read reliably: "+ex.Message;}
         }
         return entries;
@@ -287,10 +287,10 @@ public static class FontRecovery
                 // to glyph 0x0123 writes 0x01 at byte 130 and 0x23 at byte 131. Codes missing from
                 // the map stay at glyph 0.
                 foreach(var p in map){int g=ttf.Glyph(p.Value);cidMap[p.Key*2]=(byte)(g>>8);cidMap[p.Key*2+1]=(byte)g;}
-                var map2=new PdfDictionary(pdf);map2.CreateStream(cidMap);pdf.Internals.AddObject(map2);
+                var cidToGid=new PdfDictionary(pdf);cidToGid.CreateStream(cidMap);pdf.Internals.AddObject(cidToGid);
                 descendant.Elements.SetName("/Subtype","/CIDFontType2");descendant.Elements.SetName("/BaseFont",postName);
                 descendant.Elements["/FontDescriptor"]=descriptor.Reference;
-                descendant.Elements["/CIDToGIDMap"]=map2.Reference;
+                descendant.Elements["/CIDToGIDMap"]=cidToGid.Reference;
                 font.Elements.SetName("/BaseFont",postName);
             }
             else

@@ -198,13 +198,12 @@ public static partial class WhiteOverprintRepair
         // Only a resource entry that is itself a device name is followed; an array-based space
         // keeps its resource name and later falls to the null case.
         if (space is not ("/DeviceGray" or "/DeviceRGB" or "/DeviceCMYK") && Resolve(colourSpaces?.Elements[space]) is PdfName named) space = named.Value;
-        string? default_ = space switch { "/DeviceGray" => "/DefaultGray", "/DeviceRGB" => "/DefaultRGB", "/DeviceCMYK" => "/DefaultCMYK", _ => null };
+        string? defaultSpace = space switch { "/DeviceGray" => "/DefaultGray", "/DeviceRGB" => "/DefaultRGB", "/DeviceCMYK" => "/DefaultCMYK", _ => null };
         // A /DefaultGray, /DefaultRGB or /DefaultCMYK resource replaces the device space, so the
         // colour is reported as substituted and never treated as white.
-        if (default_ is not null && colourSpaces?.Elements.ContainsKey(default_) == true) return new("Substituted " + default_, null);
+        if (defaultSpace is not null && colourSpaces?.Elements.ContainsKey(defaultSpace) == true) return new("Substituted " + defaultSpace, null);
         // For example, an RGB component of 1.2 makes the colour unproven rather than nonwhite.
         if (values.Any(n => !double.IsFinite(n) || n < 0 || n > 1)) return new(space, null);
-        string fingerprintSpace = space;
         bool? white = space switch
         {
             "/DeviceGray" when values.Length == 1 => exact(0, 1),
@@ -214,7 +213,7 @@ public static partial class WhiteOverprintRepair
         };
         // Components keep the operand text exactly as written when raw is given, so later restores
         // write the original tokens.
-        return new(fingerprintSpace, white, raw ?? values.Select(v => v.ToString("R", CultureInfo.InvariantCulture)).ToArray());
+        return new(space, white, raw ?? values.Select(v => v.ToString("R", CultureInfo.InvariantCulture)).ToArray());
         // With raw text the test is textual, so rounding in parsing cannot make a near value
         // count. "1.000", "+1.0" and "01" count as 1; "0.99999" does not. For 0, "00" and "-0.0"
         // count.
