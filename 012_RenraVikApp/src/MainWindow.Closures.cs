@@ -85,7 +85,7 @@ public partial class MainWindow
 
     private sealed partial class GuidedTaskDetail
     {
-        internal MainWindow fuu = null!;
+        internal MainWindow owner = null!;
         internal ListBox list = null!;
         internal Panel detail = null!;
         internal Window window = null!;

@@ -278,7 +278,7 @@ public partial class MainWindow
     void ShowGuidedTaskDetail(StackPanel detail, GuidedTask task)
     {
         var window = Window.GetWindow(detail);
-        new GuidedTaskDetail { fuu = this, window = window, detail = detail, list = (ListBox)LogicalTreeHelper.FindLogicalNode(window, "TaskList") }.ShowSelected(this, null!);
+        new GuidedTaskDetail { owner = this, window = window, detail = detail, list = (ListBox)LogicalTreeHelper.FindLogicalNode(window, "TaskList") }.ShowSelected(this, null!);
     }
 
     void InitializeManuals()

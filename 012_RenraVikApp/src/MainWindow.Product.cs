@@ -30,7 +30,7 @@ public partial class MainWindow {
    // Steps are numbered from 1, so Steps[1] is shown as "2. …".
    for(int i=0;i<task.Steps.Length;i++)AddText($"{i+1}. {task.Steps[i]}",13);
    detail.Children.Add(new Border{Background=new SolidColorBrush(Color.FromRgb(255,247,218)),Padding=new Thickness(12),Margin=new Thickness(0,0,0,14),Child=new TextBlock{Text=task.Review,TextWrapping=TextWrapping.Wrap}});
-   AddText(fuu.job==null?"Open a PDF or a saved job to enable its document tools.":"Tools for the current job: "+fuu.DocumentName.Text,13);
+   AddText(owner.job==null?"Open a PDF or a saved job to enable its document tools.":"Tools for the current job: "+owner.DocumentName.Text,13);
    var tools=new WrapPanel();
    detail.Children.Add(tools);
    // "export" and "openjob" are always listed; any other id appears only when
@@ -40,14 +40,14 @@ public partial class MainWindow {
     // id.
     var title=id=="export"?(ProductContext.IsOffice?"Save document PDF…":"Export / Customer proof…"):id=="openjob"?"Open saved job…":ToolCatalog.All.First(t=>t.Id==id).Title;
     // Only "openjob", "hotfolders" and "vault" are enabled without a job; every other button needs
-    // fuu.job to be non-null.
-    var button=new Button{Content=title,Tag=id,IsEnabled=id is "openjob" or "hotfolders" or "vault"||fuu.job!=null,ToolTip=id=="export"?(ProductContext.IsOffice?"Save full-quality document pages in reading order.":"Choose press sheets or a reading-order proof."):"Open "+title+". Review its settings before applying."};
+    // owner.job to be non-null.
+    var button=new Button{Content=title,Tag=id,IsEnabled=id is "openjob" or "hotfolders" or "vault"||owner.job!=null,ToolTip=id=="export"?(ProductContext.IsOffice?"Save full-quality document pages in reading order.":"Choose press sheets or a reading-order proof."):"Open "+title+". Review its settings before applying."};
     button.Click+=(_,_)=>{
      // The window closes before the chosen action starts.
      window.Close();
-     if(id=="export"){fuu.ExportClick(fuu,new RoutedEventArgs());return;}
-     if(id=="openjob"){fuu.OpenJobClick(fuu,new RoutedEventArgs());return;}
-     fuu.LaunchTool(ToolCatalog.All.First(t=>t.Id==id));
+     if(id=="export"){owner.ExportClick(owner,new RoutedEventArgs());return;}
+     if(id=="openjob"){owner.OpenJobClick(owner,new RoutedEventArgs());return;}
+     owner.LaunchTool(ToolCatalog.All.First(t=>t.Id==id));
     };
     tools.Children.Add(button);
    }
