@@ -709,23 +709,23 @@ public static class DesignerService
     public static bool RotateObject(DesignerPage page, string objectId, int rotationDegrees)
     {
         // SingleOrDefault throws its own exception if the ID occurs more than once.
-        var object_ = page.Elements.SingleOrDefault(e => e.Id == objectId) ?? throw new ArgumentException("Select one existing object to rotate.");
-        if (!ValidRotation(rotationDegrees) || !ValidRotation(object_.RotationDegrees))
+        var element = page.Elements.SingleOrDefault(e => e.Id == objectId) ?? throw new ArgumentException("Select one existing object to rotate.");
+        if (!ValidRotation(rotationDegrees) || !ValidRotation(element.RotationDegrees))
             throw new ArgumentException("Use 0, 90, 180 or 270 degrees clockwise. Unsupported imported angles must be corrected in the editable source.");
-        if (rotationDegrees == object_.RotationDegrees) return false;
+        if (rotationDegrees == element.RotationDegrees) return false;
         if (!Finite(page.WidthMm, 20, 2000) || !Finite(page.HeightMm, 20, 2000) || !Finite(page.BleedMm, 0, 25) ||
-            !Finite(object_.XMm, -25, 2025) || !Finite(object_.YMm, -25, 2025) || !Finite(object_.WidthMm, .1, 2050) || !Finite(object_.HeightMm, .1, 2050))
+            !Finite(element.XMm, -25, 2025) || !Finite(element.YMm, -25, 2025) || !Finite(element.WidthMm, .1, 2050) || !Finite(element.HeightMm, .1, 2050))
             throw new ArgumentException("Repair the page and object dimensions before rotating. Nothing was rotated.");
 
         // Width and height trade places only when the turn moves between upright (0, 180) and
         // sideways (90, 270); 0 to 180 keeps the frame size.
-        bool swap = rotationDegrees % 180 != object_.RotationDegrees % 180;
-        double newWidth = swap ? object_.HeightMm : object_.WidthMm;
-        double newHeight = swap ? object_.WidthMm : object_.HeightMm;
+        bool swap = rotationDegrees % 180 != element.RotationDegrees % 180;
+        double newWidth = swap ? element.HeightMm : element.WidthMm;
+        double newHeight = swap ? element.WidthMm : element.HeightMm;
         // Keeps the centre in place: a 40 × 20 mm frame at 10, 10 turned from 0 to 90 becomes 20 ×
         // 40 at 20, 0, both centred on 30, 20.
-        double newX = object_.XMm + (object_.WidthMm - newWidth) / 2;
-        double newY = object_.YMm + (object_.HeightMm - newHeight) / 2;
+        double newX = element.XMm + (element.WidthMm - newWidth) / 2;
+        double newY = element.YMm + (element.HeightMm - newHeight) / 2;
         const double tolerance = 0.000001;
         // The same bleed-area bounds as validation, with a tolerance of 0.000001 mm.
         if (newX < -page.BleedMm - tolerance || newY < -page.BleedMm - tolerance ||
@@ -733,11 +733,11 @@ public static class DesignerService
             throw new ArgumentException($"The rotated {newWidth:0.###} × {newHeight:0.###} mm frame would cross the page/bleed boundary at its current centre. Move it inward, reduce its frame or increase the page/bleed, then rotate again. Nothing was rotated.");
 
         // Rotate the frame itself, preserving its visual centre.
-        object_.XMm = newX;
-        object_.YMm = newY;
-        object_.WidthMm = newWidth;
-        object_.HeightMm = newHeight;
-        object_.RotationDegrees = rotationDegrees;
+        element.XMm = newX;
+        element.YMm = newY;
+        element.WidthMm = newWidth;
+        element.HeightMm = newHeight;
+        element.RotationDegrees = rotationDegrees;
         return true;
     }
 

@@ -251,14 +251,14 @@ public static class BookletMaker
     public static (PdfJob Source, Options Options) OpenJob(string path)
     {
         var (source, saved) = SavedJob.Open(path, true);
-        var saved1 = saved.Layout;
+        var layout = saved.Layout;
         // Marks is rebuilt from CropMarks alone.
-        var options = new Options(saved1.SheetWidth, saved1.SheetHeight, saved1.SignaturePages,
-            saved1.Creep, saved1.RightBinding, saved1.CropMarks);
+        var options = new Options(layout.SheetWidth, layout.SheetHeight, layout.SignaturePages,
+            layout.Creep, layout.RightBinding, layout.CropMarks);
         // A layout hash that differs from the one Settings rebuilds from these Options means some
         // saved setting cannot be expressed through Options.
         if (saved.Commands.Length != 0 || saved.HasTimeline ||
-            ProductionPackage.LayoutHash(saved1) != ProductionPackage.LayoutHash(Settings(options)))
+            ProductionPackage.LayoutHash(layout) != ProductionPackage.LayoutHash(Settings(options)))
         {
             throw new LayoutException("This job has advanced settings or editing history. Open it in the full RenraVik workspace to preserve them.");
         }

@@ -93,7 +93,7 @@ public static class BusinessCards
    var exportLayout=Layout(s) with{Mode=LayoutMode.Manual,ManualItems=items.ToArray(),Duplex=DuplexMode.Simplex};
    // Size is checked cumulatively per side so that oversized runs stop before merging; the merged
    // file is checked again after saving.
-   var oneLayout=Imposer.Create(source.Pages,exportLayout);var bytes1=source.Export(oneLayout);bytes+=bytes1.Length;if(bytes>256L*1024*1024)throw new LayoutException("Prepared card PDF exceeds 256 MiB. Split the run.");using var single=PdfReader.Open(new MemoryStream(bytes1),PdfDocumentOpenMode.Import);
+   var oneLayout=Imposer.Create(source.Pages,exportLayout);var sidePdf=source.Export(oneLayout);bytes+=sidePdf.Length;if(bytes>256L*1024*1024)throw new LayoutException("Prepared card PDF exceeds 256 MiB. Split the run.");using var single=PdfReader.Open(new MemoryStream(sidePdf),PdfDocumentOpenMode.Import);
    DocumentTools.CopyPage(prepared,single.Pages[0]);
    // Progress spans 0–95 across the sides, leaving the rest for saving and reconciliation.
    progress?.Report((sheet+1)*95/plan.Sheets.Count);

@@ -877,17 +877,17 @@ public static class DocumentTools
         // Every source is taken whole and appended in input order.
         var ordering = DocumentAssembly.Map(normalized, normalized.Select(item => new AssemblyRange(item.Id, "all", false)).ToArray(), AssemblyOrder.Append, AssemblyRemainder.RequireEqual);
         using var assembled = new MemoryStream(DocumentAssembly.Prepare(normalized, ordering, "Assembled.pdf").Document.SourceBytes());
-        using var input2 = PdfReader.Open(assembled, PdfDocumentOpenMode.Import); using var output2 = new PdfDocument();
-        output2.Info.Title = settings.Title;
+        using var assembledDocument = PdfReader.Open(assembled, PdfDocumentOpenMode.Import); using var bundle = new PdfDocument();
+        bundle.Info.Title = settings.Title;
         // The first page is reserved for the contents. The contents are drawn only once all pages
         // exist, so link targets resolve.
-        var firstReferencePage = output2.AddPage(); firstReferencePage.Width = XUnit.FromMillimeter(210); firstReferencePage.Height = XUnit.FromMillimeter(297);
+        var firstReferencePage = bundle.AddPage(); firstReferencePage.Width = XUnit.FromMillimeter(210); firstReferencePage.Height = XUnit.FromMillimeter(297);
         var p = 0; foreach (var entry in entries)
         {
             token.ThrowIfCancellationRequested();
             if (settings.AttachmentCovers)
             {
-                var cover = output2.AddPage(); cover.Width = XUnit.FromMillimeter(210); cover.Height = XUnit.FromMillimeter(297);
+                var cover = bundle.AddPage(); cover.Width = XUnit.FromMillimeter(210); cover.Height = XUnit.FromMillimeter(297);
                 using var graphics = XGraphics.FromPdfPage(cover);
                 TextLine(graphics, "Attachment " + entry.Order, 40, 65, 510, 24);
                 TextLine(graphics, entry.Title, 40, 115, 510, 20);
@@ -898,11 +898,11 @@ public static class DocumentTools
             }
             // p walks the assembled document continuously across entries, so each entry consumes
             // exactly its SourcePages pages.
-            for (var local = 0; local < entry.SourcePages; local++) { token.ThrowIfCancellationRequested(); CopyPage(output2, input2.Pages[p++]); }
+            for (var local = 0; local < entry.SourcePages; local++) { token.ThrowIfCancellationRequested(); CopyPage(bundle, assembledDocument.Pages[p++]); }
             progress?.Report(50 + 30 * entry.Order / entries.Count);
         }
         // Draw contents after all output page identities are fixed. Targets are stored by PDF reference.
-        using (var graphics = XGraphics.FromPdfPage(output2.Pages[0]))
+        using (var graphics = XGraphics.FromPdfPage(bundle.Pages[0]))
         {
             TextLine(graphics, settings.Title, 40, 45, 510, 22);
             TextLine(graphics, "CONTENTS — printed references match PDF page labels", 40, 82, 510, 11);
@@ -917,22 +917,22 @@ public static class DocumentTools
                 // rectangle from 676.89 to 724.89 pt, which covers 117–165 pt from the top. The
                 // target is the entry's cover when it has one, otherwise its first content page,
                 // one-based.
-                AddBundleLink(output2, output2.Pages[0], 40, output2.Pages[0].Height.Point - y - 45, 510, 48, entry.CoverPage ?? entry.ContentStartPage);
+                AddBundleLink(bundle, bundle.Pages[0], 40, bundle.Pages[0].Height.Point - y - 45, 510, 48, entry.CoverPage ?? entry.ContentStartPage);
             }
         }
-        for (var page = 0; page < output2.PageCount; page++)
+        for (var page = 0; page < bundle.PageCount; page++)
         {
             token.ThrowIfCancellationRequested();
-            var target = output2.Pages[page];
+            var target = bundle.Pages[page];
             using var graphics = XGraphics.FromPdfPage(target);
             var reference = IndexedBundle.Reference(settings, page + 1);
             // The same Reference function produces the printed footer here and the page labels
             // below, which is why the two match.
             TextLine(graphics, reference, 15, target.Height.Point - 22, target.Width.Point - 30, 9);
-            progress?.Report(80 + 15 * (page + 1) / output2.PageCount);
+            progress?.Report(80 + 15 * (page + 1) / bundle.PageCount);
         }
-        var totalOutputPages = output2.PageCount;
-        using var bundleStream = new MemoryStream(); output2.Save(bundleStream, false);
+        var totalOutputPages = bundle.PageCount;
+        using var bundleStream = new MemoryStream(); bundle.Save(bundleStream, false);
         // Bookmarks point at the same pages as the contents links. The labels cover every output
         // page, numbered from 1.
         var document = DocumentNavigation.Apply(PdfJob.FromBytes(bundleStream.ToArray(), "indexed-bundle.pdf"), new NavigationChanges(entries.Select(e => new BookmarkEntry(e.CoverPage ?? e.ContentStartPage, e.Title, 0)).ToArray(), Enumerable.Range(1, totalOutputPages).Select(number => IndexedBundle.Reference(settings, number)).ToArray()));

@@ -309,8 +309,8 @@ public static class ImageWorkshop
     /// </summary>
     private static void Chunk(Stream output,string name,byte[]data)
     {
-        var name8=Encoding.ASCII.GetBytes(name); var length=new byte[4]; Big(length,0,(uint)data.Length); output.Write(length);output.Write(name8);output.Write(data);uint crc=uint.MaxValue;
-        foreach(byte b in name8.Concat(data)){crc^=b;for(int i=0;i<8;i++)crc=(crc&1)!=0?0xedb88320^(crc>>1):crc>>1;} Big(length,0,crc^uint.MaxValue);output.Write(length);
+        var nameBytes=Encoding.ASCII.GetBytes(name); var length=new byte[4]; Big(length,0,(uint)data.Length); output.Write(length);output.Write(nameBytes);output.Write(data);uint crc=uint.MaxValue;
+        foreach(byte b in nameBytes.Concat(data)){crc^=b;for(int i=0;i<8;i++)crc=(crc&1)!=0?0xedb88320^(crc>>1):crc>>1;} Big(length,0,crc^uint.MaxValue);output.Write(length);
     }
 
     /// <summary>

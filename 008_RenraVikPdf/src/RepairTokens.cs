@@ -57,8 +57,8 @@ internal static class RepairTokens
             // A backslash consumes the byte after it, taking CR LF as one, so an escaped
             // parenthesis never changes the balance: (a\)b) closes only at its last parenthesis.
             if(c==(byte)'(')
-            { k='s'; int depth2=1; while(i<bytes.Length && depth2>0){byte q=bytes[i++]; if(q==(byte)'\\'){if(i<bytes.Length)if(bytes[i++]==(byte)'\r' && i<bytes.Length && bytes[i]==(byte)'\n')i++;} else if(q==(byte)'(' ){if(++depth2>64)throw new LayoutException("String nesting exceeds 64.");} else if(q==(byte)')')depth2--;}
-              if(depth2!=0)throw new LayoutException("A literal string is unterminated.");}
+            { k='s'; int nesting=1; while(i<bytes.Length && nesting>0){byte q=bytes[i++]; if(q==(byte)'\\'){if(i<bytes.Length)if(bytes[i++]==(byte)'\r' && i<bytes.Length && bytes[i]==(byte)'\n')i++;} else if(q==(byte)'(' ){if(++nesting>64)throw new LayoutException("String nesting exceeds 64.");} else if(q==(byte)')')nesting--;}
+              if(nesting!=0)throw new LayoutException("A literal string is unterminated.");}
             else if(c==(byte)'<' && (i>=bytes.Length || bytes[i]!=(byte)'<')) { k='s'; while(i<bytes.Length && bytes[i]!=(byte)'>'){byte h=bytes[i++]; if(!White(h)&&!(h is >=(byte)'0' and <=(byte)'9'or >=(byte)'a' and <=(byte)'f'or >=(byte)'A' and <=(byte)'F'))throw new LayoutException("A hexadecimal string is malformed.");} if(i>=bytes.Length)throw new LayoutException("A hexadecimal string is unterminated."); i++; }
             else if(c==(byte)'[' || c==(byte)'<')
             { k=c==(byte)'[' ? 'a' : 'd'; var r=new List<Token>(); if(c==(byte)'<')i++; while(true){Skip(); if(i>=bytes.Length) throw new LayoutException("Array/dictionary operand is unterminated."); if(c==(byte)'[' && bytes[i]==(byte)']'){i++;break;} if(c==(byte)'<'&&bytes[i]==(byte)'>'&&i+1<bytes.Length&&bytes[i+1]==(byte)'>'){i+=2;break;} r.Add(Read(depth+1));} kids=r.ToArray(); }

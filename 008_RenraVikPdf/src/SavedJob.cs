@@ -54,8 +54,8 @@ public static class SavedJob
             using (var output = File.Create(temporary))
             using (var archive = new ZipArchive(output, ZipArchiveMode.Create))
             {
-                using (Stream document_job = archive.CreateEntry("document.pdf").Open())
-                    document_job.Write(document.SourceBytes());
+                using (Stream pdf = archive.CreateEntry("document.pdf").Open())
+                    pdf.Write(document.SourceBytes());
                 using (Stream job = archive.CreateEntry("job.json").Open())
                     job.Write(settings);
                 foreach (var (entry, bytes) in records)

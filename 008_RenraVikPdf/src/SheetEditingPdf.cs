@@ -100,9 +100,9 @@ public static class SheetEditingPdf
         using var layoutDoc = PdfReader.Open(layoutStream, PdfDocumentOpenMode.Modify);
         if (!string.IsNullOrEmpty(layoutInformation))
             ((PdfDictionary)layoutDoc.Internals.Catalog).Elements.SetString("/RenraVikLayout", layoutInformation);
-        using var output2 = new MemoryStream();
-        layoutDoc.Save(output2, closeStream: false);
-        return output2.ToArray();
+        using var layoutOutput = new MemoryStream();
+        layoutDoc.Save(layoutOutput, closeStream: false);
+        return layoutOutput.ToArray();
     }
 
     static PdfJob TransformWhole(PdfJob source, IReadOnlyList<int> selected, SheetEdit edit)
@@ -110,12 +110,12 @@ public static class SheetEditingPdf
         using var stream = new MemoryStream(source.SourceBytes()); using var document = PdfReader.Open(stream, PdfDocumentOpenMode.Modify);
         foreach (int index in selected)
         {
-            PdfPage page = document.Pages[index]; SourcePage source_page = source.Pages[index];
+            PdfPage page = document.Pages[index]; SourcePage sourcePage = source.Pages[index];
             // The centre used below comes from the media box size alone, so the page must be
             // unrotated, use unit scale and start at the origin.
-            if (source_page.Rotation != 0 || source_page.UserUnit != 1 || source_page.MediaBox.X != 0 || source_page.MediaBox.Y != 0)
+            if (sourcePage.Rotation != 0 || sourcePage.UserUnit != 1 || sourcePage.MediaBox.X != 0 || sourcePage.MediaBox.Y != 0)
                 throw new LayoutException("Whole-sheet transforms require the upright physical sheet produced by imposition.");
-            double w = source_page.MediaBox.Width / 2, h = source_page.MediaBox.Height / 2;
+            double w = sourcePage.MediaBox.Width / 2, h = sourcePage.MediaBox.Height / 2;
             // A is a percentage, so 50 gives 0.5.
             double factor = edit.A / 100;
             // PDF y points upward, so B is negated to make positive shifts move down. The scale

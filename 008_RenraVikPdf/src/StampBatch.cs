@@ -172,14 +172,14 @@ public static class StampBatch
         // Progress is scaled against all source pages. It combines the pages already finished with
         // the value n reported for the current document, so two 50-page sources with n at 10 in
         // the second give 60.
-        int total2 = inputs.Sum(x => x.Source.Pages.Count);
+        int totalPages = inputs.Sum(x => x.Source.Pages.Count);
         for (int i = 0; i < inputs.Count; i++)
         {
             token.ThrowIfCancellationRequested();
             // Copying done captures this iteration's offset, because the lambda would otherwise
             // see done after later increments.
             var prior = done;
-            var direct = new DirectProgress(n => progress?.Report((prior + n) * 100 / total2));
+            var direct = new DirectProgress(n => progress?.Report((prior + n) * 100 / totalPages));
             var stamped = DocumentTools.ApplyStampBatch(
                 inputs[i].Source, actual[i], settings, token, direct);
             var bytes = stamped.SourceBytes();

@@ -53,10 +53,10 @@ public sealed class TrueTypeFont
   // Platform 0 and 3 strings are decoded as UTF-16BE and all others as Latin-1. A Windows record
   // replaces any earlier match, and the search stops at Windows US English (1033). Name ID 6 gives
   // the PostScript name and ID 1 gives the family.
-  string Name_(int id){string best="";for(int i=0;i<count;i++){int q=name+6+i*12;if(U16(q+6)!=id)continue;int p=U16(q),l=U16(q+8);int o=strings+U16(q+10);string s=p is 0 or 3?Encoding.BigEndianUnicode.GetString(Data,o,l):Encoding.Latin1.GetString(Data,o,l);if(best.Length==0||p==3)best=s;if(p==3&&U16(q+4)==1033)break;}return best;}
-  Name=Name_(6);
+  string ReadName(int id){string best="";for(int i=0;i<count;i++){int q=name+6+i*12;if(U16(q+6)!=id)continue;int p=U16(q),l=U16(q+8);int o=strings+U16(q+10);string s=p is 0 or 3?Encoding.BigEndianUnicode.GetString(Data,o,l):Encoding.Latin1.GetString(Data,o,l);if(best.Length==0||p==3)best=s;if(p==3&&U16(q+4)==1033)break;}return best;}
+  Name=ReadName(6);
   if(Name.Length==0)Name=System.IO.Path.GetFileNameWithoutExtension(capturedName);
-  Family=Name_(1);
+  Family=ReadName(1);
   int c=tables["cmap"];int sub=0,rank=-1;
   // Format 12 (rank 3) is preferred over format 4 (rank 2). The subtable must be on the Unicode
   // platform or on Windows with encoding 10 or 1.

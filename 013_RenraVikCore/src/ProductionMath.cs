@@ -361,8 +361,8 @@ public static class ProductionMath
                     // The y coordinate is measured from the bottom edge before Units.Pt and
                     // flipped back after Units.Mm, so the matrix works bottom-up while the margin
                     // comparison uses top-down layout coordinates.
-                    var out_ = calibration.Apply(Units.Pt(point.Item1), Units.Pt(s.SheetHeight - point.Item2));
-                    double xm = Units.Mm(out_.Item1), ym = s.SheetHeight - Units.Mm(out_.Item2);
+                    var calibrated = calibration.Apply(Units.Pt(point.Item1), Units.Pt(s.SheetHeight - point.Item2));
+                    double xm = Units.Mm(calibrated.Item1), ym = s.SheetHeight - Units.Mm(calibrated.Item2);
                     // A 0.001 mm slack keeps a corner that lies exactly on a margin from being
                     // reported.
                     return xm < machine.Left - .001 || xm > s.SheetWidth - machine.Right + .001 || ym < machine.Top - .001 || ym > s.SheetHeight - machine.Bottom + .001;
