@@ -123,14 +123,14 @@ sealed class FontRecoveryWindow : Window
             TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0)
         });
 
-        DockPanel preview_panel = new();
-        Grid.SetColumn(preview_panel, 1); body.Children.Add(preview_panel);
-        DockPanel.SetDock(navigator, Dock.Top); preview_panel.Children.Add(navigator);
-        DockPanel.SetDock(dimensions, Dock.Bottom); preview_panel.Children.Add(dimensions);
+        DockPanel previewPanel = new();
+        Grid.SetColumn(previewPanel, 1); body.Children.Add(previewPanel);
+        DockPanel.SetDock(navigator, Dock.Top); previewPanel.Children.Add(navigator);
+        DockPanel.SetDock(dimensions, Dock.Bottom); previewPanel.Children.Add(dimensions);
         Grid images = new();
         images.ColumnDefinitions.Add(new ColumnDefinition());
         images.ColumnDefinitions.Add(new ColumnDefinition());
-        preview_panel.Children.Add(images);
+        previewPanel.Children.Add(images);
         for (int i = 0; i < 2; i++)
         {
             DockPanel panel = new() { Margin = new Thickness(8) };

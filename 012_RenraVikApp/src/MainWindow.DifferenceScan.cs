@@ -50,7 +50,7 @@ internal sealed partial class RevisionComparisonWindow
         results=new ListBox{Width=300,Background=(Brush)Resources[SystemColors.WindowBrushKey],Foreground=Brushes.White};results.SelectionChanged+=(_,_)=>{if(results.SelectedItem is PageDifference d)navigation.Set(d.Page,false);};
         var preview=new PreviewProgressGrid();preview.Handle(left);preview.Handle(right);
         Grid.SetRow(preview,2);Grid.SetColumnSpan(preview,3);grid.Children.Add(preview);
-        var resultsPanel=new DockPanel();var resultsLabel = PrefightControls.Label("DifferenceResults", 0, System.Windows.Media.Brushes.Transparent) is Label label2 ? label2 : throw new Exception(ErrorText.InternalInvalid); resultsPanel.Children.Add(resultsLabel);resultsPanel.Children.Add(results);
+        var resultsPanel=new DockPanel();var resultsLabel = PrefightControls.Label("DifferenceResults", 0, System.Windows.Media.Brushes.Transparent) is Label differenceLabel ? differenceLabel : throw new Exception(ErrorText.InternalInvalid); resultsPanel.Children.Add(resultsLabel);resultsPanel.Children.Add(results);
         DockPanel.SetDock(resultsPanel, Dock.Bottom);
         var function=new DockPanel();function.Children.Add(status);function.Children.Add(resultsPanel);
         var workbench=new PreviewDockHost{TopLeft=sizes,TopRight=toolRow,BottomCenter=function,Center=grid};

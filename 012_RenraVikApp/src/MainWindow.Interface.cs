@@ -93,20 +93,20 @@ public partial class MainWindow
         await ApplyPageNameAsync("Notes");
         Log(PageNames.Read(RequireJob()).SequenceEqual(["Front cover", "Notes", "", "Notes"]), "A common name applies only to multiple selected pages");
 
-        // base4 is the shared input for each tool check below; every Apply starts from it, not
+        // namedJob is the shared input for each tool check below; every Apply starts from it, not
         // from the previous result.
-        var base4 = RequireJob();
-        var reversed = DocumentTools.Apply(base4, new ToolRequest("reverse", "all", 0, 0, 0, 0, "", "", 0));
+        var namedJob = RequireJob();
+        var reversed = DocumentTools.Apply(namedJob, new ToolRequest("reverse", "all", 0, 0, 0, 0, "", "", 0));
         Log(PageNames.Read(reversed).SequenceEqual(["Notes", "", "Notes", "Front cover"]), "Names follow reversed pages");
         // Trace of "4,1,blank,2,3": page 4 "Notes", page 1 "Front cover", a blank "", page 2
         // "Notes", page 3 "", which gives five pages.
-        var shuffled = DocumentTools.Apply(base4, new ToolRequest("shuffle", "all", 0, 0, 0, 0, "4,1,blank,2,3", "", 0));
+        var shuffled = DocumentTools.Apply(namedJob, new ToolRequest("shuffle", "all", 0, 0, 0, 0, "4,1,blank,2,3", "", 0));
         Log(PageNames.Read(shuffled).SequenceEqual(["Notes", "Front cover", "", "Notes", ""]), "Reordering and blank insertion keep labels with their pages");
         // Page numbers in the range are 1-based: deleting "1" drops "Front cover" and leaves
         // ["Notes","","Notes"].
-        var deleted = DocumentTools.Apply(base4, new ToolRequest("delete", "1", 0, 0, 0, 0, "", "", 0));
+        var deleted = DocumentTools.Apply(namedJob, new ToolRequest("delete", "1", 0, 0, 0, 0, "", "", 0));
         Log(PageNames.Read(deleted).SequenceEqual(["Notes", "", "Notes"]), "Deleting a page removes its corresponding name");
-        var copied = DocumentTools.Apply(base4, new ToolRequest("extract", "1,4", 0, 0, 0, 0, "", "", 0));
+        var copied = DocumentTools.Apply(namedJob, new ToolRequest("extract", "1,4", 0, 0, 0, 0, "", "", 0));
         Log(PageNames.Read(copied).SequenceEqual(["Front cover", "Notes"]), "Copied page subset retains names");
         var clipboardPath = Path.Combine(output, "named-clipboard.pdf");
         File.WriteAllBytes(clipboardPath, copied.SourceBytes());
@@ -115,10 +115,10 @@ public partial class MainWindow
         var pastedUnnamed = DocumentTools.Apply(original, new ToolRequest("insert", "all", 2, 0, 0, 0, "", clipboardPath, 0));
         Log(PageNames.Read(pastedUnnamed).SequenceEqual(["", "", "Front cover", "Notes", "", ""]), "Pasting named pages into an unnamed PDF preserves their names");
         // This check only counts two "Front cover" pages; it does not check where the copy lands.
-        var duplicated = DocumentTools.Apply(base4, new ToolRequest("duplicate", "1", 2, 0, 0, 0, "", "", 0));
+        var duplicated = DocumentTools.Apply(namedJob, new ToolRequest("duplicate", "1", 2, 0, 0, 0, "", "", 0));
         Log(PageNames.Read(duplicated).Count(n => n == "Front cover") == 2, "Duplicated page retains its name");
-        var rotated = DocumentTools.Apply(base4, new ToolRequest("rotate", "1", 90, 0, 0, 0, "", "", 0));
-        Log(PageNames.Read(rotated).SequenceEqual(PageNames.Read(base4)), "Rotation retains all page names");
+        var rotated = DocumentTools.Apply(namedJob, new ToolRequest("rotate", "1", 90, 0, 0, 0, "", "", 0));
+        Log(PageNames.Read(rotated).SequenceEqual(PageNames.Read(namedJob)), "Rotation retains all page names");
         // In a PDF page-label number tree, the /Nums array alternates start index and label
         // dictionary, so element 1 is the first range's label dictionary. Giving it the /D
         // numbering style makes a label tree that PageNames.Read must refuse instead of silently
@@ -135,14 +135,14 @@ public partial class MainWindow
             var styled = PdfJob.FromBytes(saved.ToArray(), "styled.pdf");
             Rejects(() => PageNames.Read(styled), "Quick naming holds styled label trees instead of discarding numbering");
         }
-        File.WriteAllBytes(Path.Combine(output, "named.pdf"), base4.SourceBytes());
+        File.WriteAllBytes(Path.Combine(output, "named.pdf"), namedJob.SourceBytes());
         File.WriteAllBytes(Path.Combine(output, "reversed.pdf"), reversed.SourceBytes());
         File.WriteAllBytes(Path.Combine(output, "pasted.pdf"), pastedUnnamed.SourceBytes());
         var savedPath = Path.Combine(output, "named.renravikjob");
         // The job reopened through SavedJob.Open exposes the PDF as Item1, and its names must
-        // equal base4's.
-        SavedJob.Save(savedPath, base4, ReadSettings(), commands!, jobTimeline, true);
-        Log(PageNames.Read(SavedJob.Open(savedPath, true).Item1).SequenceEqual(PageNames.Read(base4)), "Saved job reopens with all names");
+        // equal namedJob's.
+        SavedJob.Save(savedPath, namedJob, ReadSettings(), commands!, jobTimeline, true);
+        Log(PageNames.Read(SavedJob.Open(savedPath, true).Item1).SequenceEqual(PageNames.Read(namedJob)), "Saved job reopens with all names");
 
         PageList.SelectedIndex = 0;
         // An empty name clears the label on the selected first page.

@@ -33,48 +33,48 @@ namespace RenraVik.App
     public partial class MainWindow
     {
         /// <summary>
-        /// Import self-check. The local cx throws on the first false condition and otherwise
+        /// Import self-check. The local Check throws on the first false condition and otherwise
         /// records its name, so checks.txt is only written when every check has passed.
         /// </summary>
         internal async Task VerifyFocusedImportAsync(string output){Directory.CreateDirectory(output);var checks=new List<string>();
         // Collects the text of every visible button in the logical tree once, so the launcher and
         // registration checks below all test the same snapshot.
         var buttons=LogicalDescendants(this).OfType<Button>().Where(x=>x.IsVisible).Select(x=>x.Content?.ToString()??"").ToArray();
-        foreach(var label in new[]{"Start a task","Shared jobs","Grouped workflows","Production centre","Register / capture","Straighten & clean scans","Cover + body"})cx(!buttons.Any(x=>x.StartsWith(label,StringComparison.OrdinalIgnoreCase)),"No launcher: "+label);
-        foreach(var id in new[]{"production","registration-capture","scancleanup","easy-production","gang-planner"})cx(!ToolCatalog.Available.Any(x=>x.Id==id),"No toolbox entry: "+id);
-        cx(buttons.Contains("Licence & trials…"),"Normal registration route remains");
-        cx(LogicalDescendants(this).OfType<TextBlock>().Any(x=>x.Text.StartsWith("Registration needs attention")&&x.Foreground==Brushes.Firebrick),"Red unregistered warning remains");
-        cx(!LogicalDescendants(this).OfType<MenuItem>().Any(x=>x.Header?.ToString()=="Registration & trials"),"Duplicate red registration button removed");
+        foreach(var label in new[]{"Start a task","Shared jobs","Grouped workflows","Production centre","Register / capture","Straighten & clean scans","Cover + body"})Check(!buttons.Any(x=>x.StartsWith(label,StringComparison.OrdinalIgnoreCase)),"No launcher: "+label);
+        foreach(var id in new[]{"production","registration-capture","scancleanup","easy-production","gang-planner"})Check(!ToolCatalog.Available.Any(x=>x.Id==id),"No toolbox entry: "+id);
+        Check(buttons.Contains("Licence & trials…"),"Normal registration route remains");
+        Check(LogicalDescendants(this).OfType<TextBlock>().Any(x=>x.Text.StartsWith("Registration needs attention")&&x.Foreground==Brushes.Firebrick),"Red unregistered warning remains");
+        Check(!LogicalDescendants(this).OfType<MenuItem>().Any(x=>x.Header?.ToString()=="Registration & trials"),"Duplicate red registration button removed");
         await CaptureWorkshopAsync((FrameworkElement)Content,Path.Combine(output,"interface.png"));
         // Builds a two-page 105 by 148 sample and keeps its exact bytes in raw, so the import can
         // later be compared byte for byte against what was written.
         var plain=Path.Combine(output,"plain.pdf");var raw=DocumentTools.Sample(2,105,148,plain).SourceBytes();File.WriteAllBytes(plain,raw);
         var w=new ImportWindow(this,this,plain);w.Show();await w.Ready;
-        cx(w.Candidate!=null&&w.CanAccept,"Plain PDF automatically prepared without approval");
-        cx(w.Candidate.Document.SourceBytes().SequenceEqual(raw),"Original PDF bytes unchanged");
-        cx(!LogicalDescendants(w).OfType<TabItem>().Any(x=>x.Header?.ToString()=="Review / approval"),"No approval tab");
+        Check(w.Candidate!=null&&w.CanAccept,"Plain PDF automatically prepared without approval");
+        Check(w.Candidate.Document.SourceBytes().SequenceEqual(raw),"Original PDF bytes unchanged");
+        Check(!LogicalDescendants(w).OfType<TabItem>().Any(x=>x.Header?.ToString()=="Review / approval"),"No approval tab");
         // An accepted plain import must carry empty operator, customer and proof hash fields in
         // its receipt.
-        var accepted=w.Accept();cx(accepted.Receipt.Operator==""&&accepted.Receipt.Customer==""&&accepted.Receipt.ProofSha256=="","No invented reviewer or customer approval");
+        var accepted=w.Accept();Check(accepted.Receipt.Operator==""&&accepted.Receipt.Customer==""&&accepted.Receipt.ProofSha256=="","No invented reviewer or customer approval");
         // After the window is invalidated, the candidate it already prepared must no longer be
         // acceptable.
-        w.InvalidateForCheck();cx(!w.CanAccept,"Changing conversion settings invalidates stale candidate");
+        w.InvalidateForCheck();Check(!w.CanAccept,"Changing conversion settings invalidates stale candidate");
         w.Close();
         var marked=Path.Combine(output,"warnings.pdf");
         using(var d=new PdfSharp.Pdf.PdfDocument()){var p=d.AddPage();p.Width=PdfSharp.Drawing.XUnit.FromPoint(300);p.Height=PdfSharp.Drawing.XUnit.FromPoint(400);var oc=new PdfSharp.Pdf.PdfDictionary(d);d.Internals.Catalog.Elements["/OCProperties"]=oc;var form=new PdfSharp.Pdf.PdfDictionary(d);form.Elements.SetString("/XFA","example");d.Internals.Catalog.Elements["/AcroForm"]=form;var annots=new PdfSharp.Pdf.PdfArray(d);var a=new PdfSharp.Pdf.PdfDictionary(d);a.Elements.SetName("/Subtype","/Text");a.Elements["/Rect"]=new PdfSharp.Pdf.PdfRectangle(new PdfSharp.Drawing.XRect(10,10,30,30));a.Elements.SetString("/Contents","Review note");annots.Elements.Add(a);p.Elements["/Annots"]=annots;d.Save(marked);}
         w=new ImportWindow(this,this,marked);w.Show();await w.Ready;
-        cx(w.Candidate!=null&&w.CanAccept,"Layers/forms/annotations permit uncomplicated import");
-        cx(w.Candidate.Document.ImportWarnings.Length==3,"Three appearance risks listed");
-        cx(w.Candidate.Findings.Any(x=>x.Contains("Optional-content")),"Warnings carried into report");
-        cx(!w.Candidate.Report.Contains("HOLD:"),"Warning report contains no approval hold");
-        cx(w.Accept().Candidate.Document.SourceBytes().SequenceEqual(File.ReadAllBytes(marked)),"Warned import preserves source bytes");
+        Check(w.Candidate!=null&&w.CanAccept,"Layers/forms/annotations permit uncomplicated import");
+        Check(w.Candidate.Document.ImportWarnings.Length==3,"Three appearance risks listed");
+        Check(w.Candidate.Findings.Any(x=>x.Contains("Optional-content")),"Warnings carried into report");
+        Check(!w.Candidate.Report.Contains("HOLD:"),"Warning report contains no approval hold");
+        Check(w.Accept().Candidate.Document.SourceBytes().SequenceEqual(File.ReadAllBytes(marked)),"Warned import preserves source bytes");
         await CaptureWorkshopAsync((FrameworkElement)((ContentControl)w).Content,Path.Combine(output,"import-warnings.png"));w.Close();
         // A text file saved with a .pdf name must produce no candidate at all, rather than a
         // partial one.
         var bad=Path.Combine(output,"bad.pdf");File.WriteAllText(bad,"not a PDF");w=new ImportWindow(this,this,bad);w.Show();await w.Ready;
-        cx(w.Candidate==null&&!w.CanAccept,"Unreadable file fails clearly without a partial candidate");w.Close();
+        Check(w.Candidate==null&&!w.CanAccept,"Unreadable file fails clearly without a partial candidate");w.Close();
         File.WriteAllLines(Path.Combine(output,"checks.txt"),checks);
-        void cx(bool ok,string name){if(!ok)throw new Exception("Workshop check failed: "+name);checks.Add(name);}
+        void Check(bool ok,string name){if(!ok)throw new Exception("Workshop check failed: "+name);checks.Add(name);}
         }
         /// <summary>
         /// Creates the editor and loads the saved fold settings, or a default crossfold of 297 by
@@ -124,45 +124,45 @@ namespace RenraVik.App
         /// Fold self-check. The host's job hash is recorded first so the final check can prove that
         /// neither the loaded job nor the fixture on disk was altered.
         /// </summary>
-        public async Task VerifyFoldLayoutProofAsync(string fixture,string output){Directory.CreateDirectory(output);await LoadPdfAsync(fixture);var hash=RequireJob().Sha256;var checks=new List<string>();eq(!Licensing.Commercial,"Positive fold checks use explicit development build");
+        public async Task VerifyFoldLayoutProofAsync(string fixture,string output){Directory.CreateDirectory(output);await LoadPdfAsync(fixture);var hash=RequireJob().Sha256;var checks=new List<string>();Check(!Licensing.Commercial,"Positive fold checks use explicit development build");
             var log=new FoldLayoutProofWindow(this);log.Show();
             // Expected source page order on the outside and inside sheet for schemes 0, 1 and 2,
             // indexed by the scheme loop below.
             int[][] outside={new[]{4,3,0},new[]{4,5,0},new[]{4,3,7,0}},inside={new[]{1,2,5},new[]{1,2,3},new[]{2,5,1,6}};
-            for(var scheme=0;scheme<3;scheme++){await log.PrepareAsync(scheme);var p=log.Plan;var source=log.Source;eq(log.Rendered&&log.ReviewedForCheck,"Actual native fold preview "+scheme);eq(p.Sheets.Count==2&&p.Folding.Units.Count==2,"One complete outside/inside pair "+scheme);eq(p.Sheets[0].Placements.Select(x=>x.SourceIndex!.Value).SequenceEqual(outside[scheme]),"Independent outside page map "+scheme);eq(p.Sheets[1].Placements.Select(x=>x.SourceIndex!.Value).SequenceEqual(inside[scheme]),"Independent inside page map "+scheme);eq(p.Sheets.SelectMany(s=>s.Placements).All(x=>x.Scale==1),"Actual-size fold artwork "+scheme);
-                if(scheme==2)eq(p.Sheets.All(s=>s.Placements.Take(2).All(x=>x.Rotation==180)&&s.Placements.Skip(2).All(x=>x.Rotation==0)),"Crossfold upper row rotates 180 degrees on both faces");
+            for(var scheme=0;scheme<3;scheme++){await log.PrepareAsync(scheme);var p=log.Plan;var source=log.Source;Check(log.Rendered&&log.ReviewedForCheck,"Actual native fold preview "+scheme);Check(p.Sheets.Count==2&&p.Folding.Units.Count==2,"One complete outside/inside pair "+scheme);Check(p.Sheets[0].Placements.Select(x=>x.SourceIndex!.Value).SequenceEqual(outside[scheme]),"Independent outside page map "+scheme);Check(p.Sheets[1].Placements.Select(x=>x.SourceIndex!.Value).SequenceEqual(inside[scheme]),"Independent inside page map "+scheme);Check(p.Sheets.SelectMany(s=>s.Placements).All(x=>x.Scale==1),"Actual-size fold artwork "+scheme);
+                if(scheme==2)Check(p.Sheets.All(s=>s.Placements.Take(2).All(x=>x.Rotation==180)&&s.Placements.Skip(2).All(x=>x.Rotation==0)),"Crossfold upper row rotates 180 degrees on both faces");
                 // For scheme 1 the roll tuck must give inside panels of 101, 101 and 98 mm, with
                 // the outside the same widths in reverse order.
-                if(scheme==1){var t=Folding.Template(p.Settings.Fold);eq(t.Inside.Select(x=>x.Width).SequenceEqual(new double[]{101,101,98})&&t.Outside.Select(x=>x.Width).SequenceEqual(new double[]{98,101,101}),"Roll tuck derives exact mirrored unequal panel widths");}
-                var folder=Path.Combine(output,"example-"+scheme);log.SavePackage(folder);var opened=SavedJob.Open(Path.Combine(folder,"editable.renravikjob"));eq(opened.Job.Sha256==source.Sha256&&opened.State.Layout.Fold==p.Settings.Fold,"Embedded fold settings and source reopen "+scheme);
-                eq(JsonSerializer.Serialize(opened.State.Layout)==JsonSerializer.Serialize(p.Settings),"All layout settings roundtrip "+scheme);
+                if(scheme==1){var t=Folding.Template(p.Settings.Fold);Check(t.Inside.Select(x=>x.Width).SequenceEqual(new double[]{101,101,98})&&t.Outside.Select(x=>x.Width).SequenceEqual(new double[]{98,101,101}),"Roll tuck derives exact mirrored unequal panel widths");}
+                var folder=Path.Combine(output,"example-"+scheme);log.SavePackage(folder);var opened=SavedJob.Open(Path.Combine(folder,"editable.renravikjob"));Check(opened.Job.Sha256==source.Sha256&&opened.State.Layout.Fold==p.Settings.Fold,"Embedded fold settings and source reopen "+scheme);
+                Check(JsonSerializer.Serialize(opened.State.Layout)==JsonSerializer.Serialize(p.Settings),"All layout settings roundtrip "+scheme);
                 // A second save into the same folder must throw. The saved proof.pdf must match
                 // the prepared bytes exactly. An extra export with fold marks turned off is also
                 // written for comparison.
-                ex(()=>log.SavePackage(folder),"Existing folder protected "+scheme);eq(File.ReadAllBytes(Path.Combine(folder,"proof.pdf")).SequenceEqual(log.Bytes),"Prepared PDF bytes published exactly "+scheme);File.WriteAllBytes(Path.Combine(output,"source-"+scheme+".pdf"),source.SourceBytes());File.WriteAllText(Path.Combine(output,"plan-"+scheme+".json"),JsonSerializer.Serialize(p,new JsonSerializerOptions{WriteIndented=true}));File.WriteAllText(Path.Combine(output,"template-"+scheme+".json"),JsonSerializer.Serialize(Folding.Template(p.Settings.Fold),new JsonSerializerOptions{WriteIndented=true}));var noTicks=p.Settings with{Fold=p.Settings.Fold with{Marks=false}};File.WriteAllBytes(Path.Combine(output,"no-fold-ticks-"+scheme+".pdf"),source.Export(Imposer.Create(source.Pages,noTicks),null,null));await CaptureWorkshopAsync((FrameworkElement)((ContentControl)log).Content,Path.Combine(output,"example-"+scheme+".png"));}
+                Throws(()=>log.SavePackage(folder),"Existing folder protected "+scheme);Check(File.ReadAllBytes(Path.Combine(folder,"proof.pdf")).SequenceEqual(log.Bytes),"Prepared PDF bytes published exactly "+scheme);File.WriteAllBytes(Path.Combine(output,"source-"+scheme+".pdf"),source.SourceBytes());File.WriteAllText(Path.Combine(output,"plan-"+scheme+".json"),JsonSerializer.Serialize(p,new JsonSerializerOptions{WriteIndented=true}));File.WriteAllText(Path.Combine(output,"template-"+scheme+".json"),JsonSerializer.Serialize(Folding.Template(p.Settings.Fold),new JsonSerializerOptions{WriteIndented=true}));var noTicks=p.Settings with{Fold=p.Settings.Fold with{Marks=false}};File.WriteAllBytes(Path.Combine(output,"no-fold-ticks-"+scheme+".pdf"),source.Export(Imposer.Create(source.Pages,noTicks),null,null));await CaptureWorkshopAsync((FrameworkElement)((ContentControl)log).Content,Path.Combine(output,"example-"+scheme+".png"));}
             // Typing into the flat-width box must clear the reviewed state. After preparing again,
             // 300 mm must give three equal panels of 100 mm.
-            await log.PrepareAsync(0);log.foldEditor.FlatWidth.Text="300";eq(!log.ReviewedForCheck,"Edited panel dimensions invalidate proof");await log.PrepareAsync(0);eq(log.Plan.Settings.Fold.FlatWidth==300&&Folding.Template(log.Plan.Settings.Fold).Inside.All(x=>x.Width==100),"Actual controls edit Z-fold to three 100 mm panels");
-            log.foldEditor.Tuck.Text="1";var invalid=false;try{await log.PrepareAsync(0);}catch(LayoutException){invalid=true;}eq(invalid&&!log.ReviewedForCheck,"Unsupported unequal Z-fold held without output");
-            log.foldEditor.Tuck.Text="0";await log.PrepareAsync(0);eq(log.ReviewedForCheck,"Corrected draft can be prepared again");
+            await log.PrepareAsync(0);log.foldEditor.FlatWidth.Text="300";Check(!log.ReviewedForCheck,"Edited panel dimensions invalidate proof");await log.PrepareAsync(0);Check(log.Plan.Settings.Fold.FlatWidth==300&&Folding.Template(log.Plan.Settings.Fold).Inside.All(x=>x.Width==100),"Actual controls edit Z-fold to three 100 mm panels");
+            log.foldEditor.Tuck.Text="1";var invalid=false;try{await log.PrepareAsync(0);}catch(LayoutException){invalid=true;}Check(invalid&&!log.ReviewedForCheck,"Unsupported unequal Z-fold held without output");
+            log.foldEditor.Tuck.Text="0";await log.PrepareAsync(0);Check(log.ReviewedForCheck,"Corrected draft can be prepared again");
             // For every FoldScheme, the sorted source indices must equal 0 to InputPageCount minus
             // one, which proves each input panel is placed exactly once. The separate-faces input
             // must give two source pages with one placement per sheet.
-            foreach(var s in Enum.GetValues<FoldScheme>()){var f=new FoldSettings(s,FoldInput.CompleteLeafletPairs,320,220);var r=FoldLayoutProof.Prepare(f);eq(r.Plan.Sheets.Count==2,"Existing template has paired faces "+s);eq(r.Plan.Sheets.SelectMany(s=>s.Placements).Select(p=>p.SourceIndex!.Value).Order().SequenceEqual(Enumerable.Range(0,Folding.Template(f).Definition.InputPageCount)),"Every input panel appears exactly once "+s);var c=FoldLayoutProof.Prepare(f with{Input=FoldInput.SeparateInsideOutsideFaces});eq(c.Job.Pages.Count==2&&c.Plan.Sheets.All(x=>x.Placements.Count==1),"Existing composed-face route "+s);}
-            ex(()=>FoldLayoutProof.Prepare(new FoldSettings(FoldScheme.Roll,FoldInput.CompleteLeafletPairs,300,210,11)),"Out-of-range tuck rejected");ex(()=>FoldLayoutProof.Prepare(new FoldSettings(FoldScheme.Half,FoldInput.CompleteLeafletPairs,double.NaN,210)),"Nonfinite dimension rejected");
-            for(var i=0;i<6;i++){log.LanguageForCheck(i);eq(log.IsVisible&&log.Rendered,"Six-language fold workspace "+i);await CaptureWorkshopAsync((FrameworkElement)((ContentControl)log).Content,Path.Combine(output,"language-"+i+".png"));}
-            log.ShowHelp();eq(log.IsEnabled,"Modeless fold help");log.Close();eq(RequireJob().Sha256==hash&&RenraVik.Pdf.PdfJob.Open(fixture).Sha256==hash,"Host and disk artwork preserved");
+            foreach(var s in Enum.GetValues<FoldScheme>()){var f=new FoldSettings(s,FoldInput.CompleteLeafletPairs,320,220);var r=FoldLayoutProof.Prepare(f);Check(r.Plan.Sheets.Count==2,"Existing template has paired faces "+s);Check(r.Plan.Sheets.SelectMany(s=>s.Placements).Select(p=>p.SourceIndex!.Value).Order().SequenceEqual(Enumerable.Range(0,Folding.Template(f).Definition.InputPageCount)),"Every input panel appears exactly once "+s);var c=FoldLayoutProof.Prepare(f with{Input=FoldInput.SeparateInsideOutsideFaces});Check(c.Job.Pages.Count==2&&c.Plan.Sheets.All(x=>x.Placements.Count==1),"Existing composed-face route "+s);}
+            Throws(()=>FoldLayoutProof.Prepare(new FoldSettings(FoldScheme.Roll,FoldInput.CompleteLeafletPairs,300,210,11)),"Out-of-range tuck rejected");Throws(()=>FoldLayoutProof.Prepare(new FoldSettings(FoldScheme.Half,FoldInput.CompleteLeafletPairs,double.NaN,210)),"Nonfinite dimension rejected");
+            for(var i=0;i<6;i++){log.LanguageForCheck(i);Check(log.IsVisible&&log.Rendered,"Six-language fold workspace "+i);await CaptureWorkshopAsync((FrameworkElement)((ContentControl)log).Content,Path.Combine(output,"language-"+i+".png"));}
+            log.ShowHelp();Check(log.IsEnabled,"Modeless fold help");log.Close();Check(RequireJob().Sha256==hash&&RenraVik.Pdf.PdfJob.Open(fixture).Sha256==hash,"Host and disk artwork preserved");
             checks.AddRange(ReviewInteraction.Verify(this,Path.Combine(output,"review-interaction")));
-            eq(MouseMenus.Walk<Button>(this).Any(b=>b.Content?.ToString()=="If it only did…"),"Visible feedback button in native host");
+            Check(MouseMenus.Walk<Button>(this).Any(b=>b.Content?.ToString()=="If it only did…"),"Visible feedback button in native host");
             // Runs the feedback prompt twice. The second time a file is written where the target
             // folder would go. The timer is started before Show so it can close the owned dialog
             // while Show is running. Any error inside the tick is stored and rethrown after Show
             // returns, because an exception in a timer tick does not reach this method.
-            foreach(var fail in new[]{false,true}){var folder=Path.Combine(output,fail?"blocked-feedback":"captured-feedback");if(fail)File.WriteAllText(folder,"blocked");Exception? failure=null;var closer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(150)};closer.Tick+=(_,_)=>{closer.Stop();try{var window=Application.Current.Windows.OfType<Window>().FirstOrDefault(x=>x.IsVisible&&x.Owner==this);if(window==null)throw new Exception("Review dialog did not appear");window.Close();}catch(Exception error){failure=error;}};closer.Start();DesktopFeedback.Show(this,ProductContext.Name,ProductContext.Version,folder,null);if(failure!=null)throw failure;}eq(LogicalTreeHelper.GetChildren(this)!=null,"Native owner remains usable after covered/cancelled review prompt");File.WriteAllText(Path.Combine(output,"results.json"),JsonSerializer.Serialize(new{success=true,checks=checks.Count,details=checks},new JsonSerializerOptions{WriteIndented=true}));
-            void eq(bool ok,string name){if(!ok)throw new Exception("Fold check failed: "+name);checks.Add(name);}
+            foreach(var fail in new[]{false,true}){var folder=Path.Combine(output,fail?"blocked-feedback":"captured-feedback");if(fail)File.WriteAllText(folder,"blocked");Exception? failure=null;var closer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(150)};closer.Tick+=(_,_)=>{closer.Stop();try{var window=Application.Current.Windows.OfType<Window>().FirstOrDefault(x=>x.IsVisible&&x.Owner==this);if(window==null)throw new Exception("Review dialog did not appear");window.Close();}catch(Exception error){failure=error;}};closer.Start();DesktopFeedback.Show(this,ProductContext.Name,ProductContext.Version,folder,null);if(failure!=null)throw failure;}Check(LogicalTreeHelper.GetChildren(this)!=null,"Native owner remains usable after covered/cancelled review prompt");File.WriteAllText(Path.Combine(output,"results.json"),JsonSerializer.Serialize(new{success=true,checks=checks.Count,details=checks},new JsonSerializerOptions{WriteIndented=true}));
+            void Check(bool ok,string name){if(!ok)throw new Exception("Fold check failed: "+name);checks.Add(name);}
             // Passes only when the action throws, whatever the exception type. If it returns
             // normally, the check fails.
-            void ex(Action action,string name){try{action();}catch{checks.Add(name);return;}throw new Exception("Fold check failed: "+name);}
+            void Throws(Action action,string name){try{action();}catch{checks.Add(name);return;}throw new Exception("Fold check failed: "+name);}
         }
         /// <summary>
         /// The form window receives callbacks rather than values: the current job, a licence check
