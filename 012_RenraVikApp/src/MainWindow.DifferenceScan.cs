@@ -36,13 +36,13 @@ internal sealed partial class RevisionComparisonWindow
         // newest result on screen.
         navigation.Changed+=async _=>await ShowPage();
         var number=nav.Number;
-        var scan=new Button{Style=PrefightControls.Button("ScanChanges")};var sync=new CheckBox{Style=PrefightControls.CheckBox("PreviewFitTogether"),Content=ResourceCache.String("PreviewFitTogether"),IsChecked=true};
-        var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal }; row.Children.Add(PrefightControls.Label("CompanyPageMustBe", 0, System.Windows.Media.Brushes.Transparent) is Label label ? label : throw new Exception(ErrorText.InternalInvalid)); nav.Install(row, 0); number.Foreground=System.Windows.Media.Brushes.White;row.Children.Add(scan);row.Children.Add(sync); Grid.SetColumnSpan(row,3);grid.Children.Add(row);
+        var scan=new Button{Style=ComparisonControls.Button("ScanChanges")};var sync=new CheckBox{Style=ComparisonControls.CheckBox("PreviewFitTogether"),Content=ResourceCache.String("PreviewFitTogether"),IsChecked=true};
+        var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal }; row.Children.Add(ComparisonControls.Label("CompanyPageMustBe", 0, System.Windows.Media.Brushes.Transparent) is Label label ? label : throw new Exception(ErrorText.InternalInvalid)); nav.Install(row, 0); number.Foreground=System.Windows.Media.Brushes.White;row.Children.Add(scan);row.Children.Add(sync); Grid.SetColumnSpan(row,3);grid.Children.Add(row);
         // Whichever zoom changes, the other matches it while the fit-together box, ticked by
         // default, stays ticked.
         leftZoom.ViewChanged+=()=>{if(sync.IsChecked==true)rightZoom.Match(leftZoom);};
         rightZoom.ViewChanged+=()=>{if(sync.IsChecked==true)leftZoom.Match(rightZoom);};
-        highlight=new CheckBox{Style=PrefightControls.CheckBox("HighlightChanges"),Content=ResourceCache.String("HighlightChanges"),IsChecked=true};sizes=new TextBlock{Foreground=Brushes.White,FontFamily=new System.Windows.Media.FontFamily("SF Mono, Menlo, Consolas"),Margin=new Thickness(10,0,0,0),MaxWidth=700};
+        highlight=new CheckBox{Style=ComparisonControls.CheckBox("HighlightChanges"),Content=ResourceCache.String("HighlightChanges"),IsChecked=true};sizes=new TextBlock{Foreground=Brushes.White,FontFamily=new System.Windows.Media.FontFamily("SF Mono, Menlo, Consolas"),Margin=new Thickness(10,0,0,0),MaxWidth=700};
         status=new TextBlock{Text=ResourceCache.String("CompareCompletePages"),Foreground=Brushes.White,TextWrapping=System.Windows.TextWrapping.Wrap,MaxWidth=620,Margin=new Thickness(0,0,14,0)};
         var toolRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal }; toolRow.Children.Add(highlight);
         PreviewDockHost.SetDock(toolRow, DockEdge.Left); PreviewDockHost.SetPriority(toolRow, 0);
@@ -50,7 +50,7 @@ internal sealed partial class RevisionComparisonWindow
         results=new ListBox{Width=300,Background=(Brush)Resources[SystemColors.WindowBrushKey],Foreground=Brushes.White};results.SelectionChanged+=(_,_)=>{if(results.SelectedItem is PageDifference d)navigation.Set(d.Page,false);};
         var preview=new PreviewProgressGrid();preview.Handle(left);preview.Handle(right);
         Grid.SetRow(preview,2);Grid.SetColumnSpan(preview,3);grid.Children.Add(preview);
-        var resultsPanel=new DockPanel();var resultsLabel = PrefightControls.Label("DifferenceResults", 0, System.Windows.Media.Brushes.Transparent) is Label differenceLabel ? differenceLabel : throw new Exception(ErrorText.InternalInvalid); resultsPanel.Children.Add(resultsLabel);resultsPanel.Children.Add(results);
+        var resultsPanel=new DockPanel();var resultsLabel = ComparisonControls.Label("DifferenceResults", 0, System.Windows.Media.Brushes.Transparent) is Label differenceLabel ? differenceLabel : throw new Exception(ErrorText.InternalInvalid); resultsPanel.Children.Add(resultsLabel);resultsPanel.Children.Add(results);
         DockPanel.SetDock(resultsPanel, Dock.Bottom);
         var function=new DockPanel();function.Children.Add(status);function.Children.Add(resultsPanel);
         var workbench=new PreviewDockHost{TopLeft=sizes,TopRight=toolRow,BottomCenter=function,Center=grid};

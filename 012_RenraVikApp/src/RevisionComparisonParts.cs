@@ -89,7 +89,7 @@ internal static class ResourceCache
 }
 
 /// <summary>Styles and labels for the comparison controls, captioned from ResourceCache.</summary>
-internal static class PrefightControls
+internal static class ComparisonControls
 {
     static readonly Dictionary<string, Style> styles = new();
     static Style Make<T>(string key, bool caption) where T : FrameworkElement
