@@ -216,7 +216,7 @@ public sealed partial class ControlService
             var required = job.Artifacts.Where(x => x.Id == job.SourceArtifactId || x.Role is "original" or "design" or "provenance" or "page-operation-journal" or "checkin-journal").ToArray();
             // Sizes are summed as long so that many large artifacts cannot overflow an int before
             // the limit check.
-            if (required.Length > CaptureFileLimit || required.Sum(x => (long)x.Bytes) > AutomationByteLimit) throw new ControlException("CAPTURE_LIMIT", "The current artwork plus retained originals/editable history exceeds 1,024 files or 256 MiB. Start a new shared job from the required sources before queue submission.", 413);
+            if (required.Length > CaptureFileLimit || required.Sum(x => x.Bytes) > AutomationByteLimit) throw new ControlException("CAPTURE_LIMIT", "The current artwork plus retained originals/editable history exceeds 1,024 files or 256 MiB. Start a new shared job from the required sources before queue submission.", 413);
             // Single throws when the source artifact is absent from the job or present more than
             // once.
             captured = new(1, id, a.QueueId, hash, q.Definition.ProfileSha256, job, required, job.Artifacts.Single(x => x.Id == job.SourceArtifactId).Sha256, DateTimeOffset.UtcNow);

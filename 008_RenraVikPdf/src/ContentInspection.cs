@@ -143,7 +143,7 @@ public static class ContentInspection
             }
             // Every page starts from the upright page matrix with no form nesting. Any failure
             // except running out of memory becomes a note, and findings already added remain.
-            try{Run(ContentReader.ReadContent(pdf.Pages[page.Index]),((PdfDictionary)pdf.Pages[page.Index]).Elements.GetDictionary("/Resources"),new(PageGeometry.Upright(page)),0,"");}catch(Exception ex)when(ex is not OutOfMemoryException){incomplete.Add("Parsing stopped: "+ex.Message);}
+            try{Run(ContentReader.ReadContent(pdf.Pages[page.Index]),pdf.Pages[page.Index].Elements.GetDictionary("/Resources"),new(PageGeometry.Upright(page)),0,"");}catch(Exception ex)when(ex is not OutOfMemoryException){incomplete.Add("Parsing stopped: "+ex.Message);}
             if(findings.Count>=16000)incomplete.Add("Finding limit reached; additional objects are not listed.");
             // Disabled groups are still filtered by add, so only enabled groups receive the
             // NotChecked entry or the summary passes.

@@ -574,7 +574,7 @@ public static class DocumentTools
         // A GUID-based name cannot collide with a real resource name on the page.
         var groupResource = "/PSGroup" + Guid.NewGuid().ToString("N");
         var group = source.Elements["/Group"];
-        if (group != null) { resources = (PdfDictionary)resources.Clone(); source.Elements["/Resources"] = resources; resources.Elements[groupResource] = group; }
+        if (group != null) { resources = resources.Clone(); source.Elements["/Resources"] = resources; resources.Elements[groupResource] = group; }
         var copy = output.AddPage(source);
         var copyResources = copy.Elements.GetDictionary("/Resources")!;
         // If the import carried the parked group over, it becomes the copy's page group.
@@ -595,7 +595,7 @@ public static class DocumentTools
     /// </summary>
     static PdfDictionary Form(PdfDocument output, PdfSharp.Pdf.PdfPage source, SourcePage info)
     {
-        var page = (object)source.Owner == output ? source : CopyPage(output, source);
+        var page = source.Owner == output ? source : CopyPage(output, source);
         var form = new PdfDictionary(output);
         form.Elements.SetName("/Type", "/XObject"); form.Elements.SetName("/Subtype", "/Form");
         form.Elements["/BBox"] = Rect(info.MediaBox.X, info.MediaBox.Y, info.MediaBox.Width, info.MediaBox.Height);
@@ -1014,7 +1014,7 @@ public static class DocumentTools
         output.Internals.AddObject(descriptor);
         // Each reviewed character gets a CID counting up from 1 in review order, keyed by its code
         // point. A character listed twice makes ToDictionary throw.
-        var codes = review.Characters.Select((c, i) => (c, i + 1)).ToDictionary(p => (int)p.c.Unicode);
+        var codes = review.Characters.Select((c, i) => (c, i + 1)).ToDictionary(p => p.c.Unicode);
         // The CIDToGIDMap holds two bytes per CID, the big-endian glyph id, indexed from CID 0.
         // CID 0 stays zero because no character uses it.
         var cidMap = new byte[(codes.Count + 1) * 2];

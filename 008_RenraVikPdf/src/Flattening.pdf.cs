@@ -371,7 +371,7 @@ public static class PdfFlattening
         long totalDecoded = 0;
         foreach (var page in document.Pages)
         {
-            Inspect(page, 0); foreach (var itemValue in ((PdfArray)page.Contents).Elements) if (Dict(itemValue) is { } content) Inspect(content, 0);
+            Inspect(page, 0); foreach (var itemValue in page.Contents.Elements) if (Dict(itemValue) is { } content) Inspect(content, 0);
         }
         document.Internals.Catalog.Elements.Remove("/OCProperties");
         using var stream = new MemoryStream(); document.Save(stream, false); File.WriteAllBytes(output, stream.ToArray());

@@ -58,7 +58,7 @@ public sealed class PdfJob
     {
         using var stream = new MemoryStream(bytes);
         using var document = PdfReader.Open(stream, PdfDocumentOpenMode.Import);
-        return ((PdfDictionary)document.Internals.Catalog).Elements.GetString("/RenraVikLayout");
+        return document.Internals.Catalog.Elements.GetString("/RenraVikLayout");
     }
 
     /// <summary>
@@ -100,10 +100,10 @@ public sealed class PdfJob
         // The first open, in Modify mode, uses the owner password and only inspects the catalog;
         // the pages themselves are read by the separate Import open below.
         using var protectedCheck = PdfReader.Open(path, ownerPassword, PdfDocumentOpenMode.Modify);
-        var acrobatForm = ((PdfDictionary)protectedCheck.Internals.Catalog).Elements.GetDictionary("/AcroForm");
+        var acrobatForm = protectedCheck.Internals.Catalog.Elements.GetDictionary("/AcroForm");
         if (acrobatForm is not null && (acrobatForm.Elements.ContainsKey("/XFA") || acrobatForm.Elements.GetArray("/Fields")?.Elements.Count > 0))
             throw new LayoutException("This protected PDF has interactive form data. Flatten an authorised copy before importing it.");
-        if (((PdfDictionary)protectedCheck.Internals.Catalog).Elements.ContainsKey("/OCProperties"))
+        if (protectedCheck.Internals.Catalog.Elements.ContainsKey("/OCProperties"))
             throw new LayoutException("This protected PDF contains optional-content layers. Export a flattened authorised copy so hidden layers are not changed during imposition.");
         using var owner = PdfReader.Open(path, ownerPassword, PdfDocumentOpenMode.Import);
         using var cleaned = new PdfDocument();
@@ -138,12 +138,12 @@ public sealed class PdfJob
             // Zero pages or more than 2,000 pages stops the import before any per-page work.
             if (document.PageCount <= 0 || document.PageCount > 2000) throw new LayoutException("This preview accepts 1–2,000 source pages per job.");
             var warnings = new List<string>();
-            var acroForm = ((PdfDictionary)document.Internals.Catalog).Elements.GetDictionary("/AcroForm");
+            var acroForm = document.Internals.Catalog.Elements.GetDictionary("/AcroForm");
             // XFA data or a non-empty /Fields array counts as form data; an empty AcroForm shell
             // adds no warning.
             if (acroForm is not null && (acroForm.Elements.ContainsKey("/XFA") || acroForm.Elements.GetArray("/Fields")?.Elements.Count > 0))
                 warnings.Add("Interactive form data: values or widgets may not appear in imposed output. Check appearance before printing; flatten a copy if necessary.");
-            if (((PdfDictionary)document.Internals.Catalog).Elements.ContainsKey("/OCProperties"))
+            if (document.Internals.Catalog.Elements.ContainsKey("/OCProperties"))
                 warnings.Add("Optional-content layers: imposed output may show a different layer state. Check appearance before printing; flatten a copy if necessary.");
             var pages = new List<SourcePage>();
             int annotations = 0;
@@ -257,7 +257,7 @@ public sealed class PdfJob
             {
                 // A direct per-page copy keeps a shared resource dictionary from being imported
                 // once and reused without this page's key.
-                originalResources = (PdfDictionary)originalResources.Clone();
+                originalResources = originalResources.Clone();
                 original.Elements["/Resources"] = originalResources;
                 originalResources.Elements[resourceKey] = originalGroup;
             }
@@ -447,7 +447,7 @@ public sealed class PdfJob
             }
         }
         // This is the value that LayoutInformation reads back from a reloaded output.
-        if (s.IncludeLayoutInfo) ((PdfDictionary)doc.Internals.Catalog).Elements.SetString("/RenraVikLayout", CommandRecordViews.LayoutInformation(s, Pages, plan.Sheets, editingCommands ?? Array.Empty<ToolRequest>()));
+        if (s.IncludeLayoutInfo) doc.Internals.Catalog.Elements.SetString("/RenraVikLayout", CommandRecordViews.LayoutInformation(s, Pages, plan.Sheets, editingCommands ?? Array.Empty<ToolRequest>()));
         using var output = new MemoryStream();
         doc.Save(output, false);
         // Sheet edits are applied to the saved bytes, so they see the finished sheets.

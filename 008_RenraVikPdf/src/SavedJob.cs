@@ -92,7 +92,7 @@ public static class SavedJob
         // limits that Save enforces; older ones get 1,200 entries and 520 MiB.
         if (zip.Entries.GroupBy(e => e.FullName, StringComparer.OrdinalIgnoreCase).Any(g => g.Count() > 1)
             || zip.Entries.Count > (state.Version == 4 ? 2200 : 1200)
-            || zip.Entries.Sum(e => (long)e.Length) > (state.Version == 4 ? 780L : 520L) * 1024 * 1024)
+            || zip.Entries.Sum(e => e.Length) > (state.Version == 4 ? 780L : 520L) * 1024 * 1024)
             throw new LayoutException("The saved job contains duplicate or oversized entries.");
         // The number of OCR-record entries must equal the number of command references, so an
         // extra record fails here.

@@ -120,7 +120,7 @@ public static class SemanticTagging
     {
         if (page.Elements.ContainsKey("/StructParents")) throw new LayoutException("A page already declares structural parents.");
         using var joined = new MemoryStream();
-        foreach (var item in ((PdfArray)page.Contents).Elements)
+        foreach (var item in page.Contents.Elements)
         {
             var decoded = Decode(Dict(item) ?? throw new LayoutException("Malformed page content."));
             if (joined.Length + decoded.Length > 16L << 20) throw new LayoutException("Decoded page exceeds 16 MiB.");

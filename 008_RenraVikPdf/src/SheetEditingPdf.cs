@@ -88,7 +88,7 @@ public static class SheetEditingPdf
             // The copied page does not bring the source catalog entry with it, so the layout
             // information is written onto the new catalog.
             if (!string.IsNullOrEmpty(layoutInformation))
-                ((PdfDictionary)single.Internals.Catalog).Elements.SetString("/RenraVikLayout", layoutInformation);
+                single.Internals.Catalog.Elements.SetString("/RenraVikLayout", layoutInformation);
             using var output = new MemoryStream();
             single.Save(output, closeStream: false);
             return output.ToArray();
@@ -99,7 +99,7 @@ public static class SheetEditingPdf
         using var layoutStream = new MemoryStream(bytes);
         using var layoutDoc = PdfReader.Open(layoutStream, PdfDocumentOpenMode.Modify);
         if (!string.IsNullOrEmpty(layoutInformation))
-            ((PdfDictionary)layoutDoc.Internals.Catalog).Elements.SetString("/RenraVikLayout", layoutInformation);
+            layoutDoc.Internals.Catalog.Elements.SetString("/RenraVikLayout", layoutInformation);
         using var layoutOutput = new MemoryStream();
         layoutDoc.Save(layoutOutput, closeStream: false);
         return layoutOutput.ToArray();
