@@ -387,7 +387,7 @@ internal sealed partial class IccConversionWindow : Window
     void FinishClose()
     {
         if (closing && !busy && !rendering && !allowClose)
-        { allowClose = true; Dispatcher.BeginInvoke((Action)Close); }
+        { allowClose = true; Dispatcher.BeginInvoke(Close); }
     }
     void AddProfileChooser(string title, TextBlock label, bool rgb, int column, Grid profileGrid)
     {

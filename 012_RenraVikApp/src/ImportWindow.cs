@@ -108,7 +108,7 @@ void OnClosing(Object? sender,System.ComponentModel.CancelEventArgs e){if(allowC
 /// Close is queued through the dispatcher rather than called inside the finally block of the work
 /// that is ending. allowClose is set first, so that queued Close gets through OnClosing.
 /// </summary>
-void FinishClose(){if(closing&&!busy&&!rendering&&!allowClose){allowClose=true;Dispatcher.BeginInvoke((Action)Close);}}
+void FinishClose(){if(closing&&!busy&&!rendering&&!allowClose){allowClose=true;Dispatcher.BeginInvoke(Close);}}
 void OnReviewTextChanged(Object? sender,TextChangedEventArgs e)=>Update();void OnReviewChecked(Object? sender,RoutedEventArgs e)=>Update();void OnReviewUnchecked(Object? sender,RoutedEventArgs e)=>Update();
 /// <summary>
 /// Changing any conversion option throws away the candidate. Changing a review field, by contrast,

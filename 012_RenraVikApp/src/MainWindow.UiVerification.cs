@@ -36,7 +36,7 @@ public partial class MainWindow {
     /// </summary>
     async Task VerifyUiAsync(string output, string fixture) {
         string dir = System.IO.Path.GetDirectoryName(fixture)!;
-        ((System.Windows.Controls.Primitives.Selector)ExperienceInput).SelectedIndex = 2;
+        ExperienceInput.SelectedIndex = 2;
         ApplySettings(new LayoutSettings());
         await LoadPdfAsync(System.IO.Path.Combine(dir, "missing-fonts.pdf"));
         // A load counts as committed only when the committed document's Sha256 equals the working

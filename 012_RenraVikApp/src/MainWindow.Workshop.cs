@@ -103,7 +103,7 @@ public partial class MainWindow
             var editor=viewer.CreateWorkflowEditor();windows.Add(editor);editor.Show();editor.SetSettings(settings);
             // Single() throws if there is not exactly one TabControl, which the catch records as a
             // failure just like a false check.
-            Ok(((WpfControls.ItemsControl)MouseMenus.Walk<WpfControls.TabControl>(editor).Single()).Items.Count==4,
+            Ok(MouseMenus.Walk<WpfControls.TabControl>(editor).Single().Items.Count==4,
                 "Workflow editor separates grain/equipment, cover, inserts and cut rehearsal into four usable tabs");
             Ok(editor.ReadSettings().OuterCoverStock?.Caliper==.25&&editor.ReadSettings().Inserts.Single().AfterSourcePage==3
                 &&editor.ReadSettings().Cuts.Length==2,
@@ -117,7 +117,7 @@ public partial class MainWindow
             // Switching to the fourth tab and forcing layout makes the following capture show the
             // cut page, not the first tab.
             MouseMenus.Walk<WpfControls.TabControl>(editor).Single().SelectedIndex=3;editor.UpdateLayout();
-            await CaptureWorkshopAsync((System.Windows.FrameworkElement)((WpfControls.ContentControl)editor).Content,
+            await CaptureWorkshopAsync((System.Windows.FrameworkElement)editor.Content,
                 Path.Combine(evidence,"finishing-workflow-cut-editor.png"));
             var cut=editor.ReadSettings();
             await CaptureAsync(editor);
@@ -141,13 +141,13 @@ public partial class MainWindow
             viewer.StepNavigator.Set(fold,true);await viewer.LastRender!;
             Ok(viewer.DisplayedForm==1&&viewer.Sizes.Contains("Dashed orange"),
                 "Mapped fold step overlays its geometry on the actual imposed form");
-            await CaptureWorkshopAsync((System.Windows.FrameworkElement)((WpfControls.ContentControl)viewer).Content,
+            await CaptureWorkshopAsync((System.Windows.FrameworkElement)viewer.Content,
                 Path.Combine(evidence,"finishing-workflow-fold-preview.png"));
             var cutStep=Array.FindIndex(viewer.Guide.Steps,s=>s.Id=="workflow-cut-2")+1;
             viewer.StepNavigator.Set(cutStep,true);await viewer.LastRender!;
             Ok(viewer.Guide.Workflow!.Cuts[1].Accepted&&viewer.DisplayedForm==1&&viewer.HasPreview,
                 "Dependent cut rehearsal retains both pieces and renders the referenced form");
-            await CaptureWorkshopAsync((System.Windows.FrameworkElement)((WpfControls.ContentControl)viewer).Content,
+            await CaptureWorkshopAsync((System.Windows.FrameworkElement)viewer.Content,
                 Path.Combine(evidence,"finishing-workflow-cut-preview.png"));
             viewer.KeepCurrentPlan();
             Ok(productionDetails.Finishing?.Guide.Workflow?.Settings.Inserts.Length==1&&

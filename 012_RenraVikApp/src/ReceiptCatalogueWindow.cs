@@ -734,7 +734,7 @@ internal sealed class ReceiptCatalogueWindow : Window
             })
             {
                 var item = new MenuItem
-                    { Header = T(key), Command = command, CommandTarget = (IInputElement)element };
+                    { Header = T(key), Command = command, CommandTarget = element };
                 words[item] = key;
                 menu.Items.Add(item);
             }

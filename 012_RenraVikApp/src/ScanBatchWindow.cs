@@ -91,7 +91,7 @@ SharedDesktop.DesktopFeedback.VerifyDelivery(Path.Combine(folder,"feedback-deliv
 // Ok throws on the first failed check, so results.json is only written after every check passed,
 // and failed is always 0. Step clicks a button, awaits whatever operation the click started, then
 // waits for the dispatcher to go idle so bindings and renders settle.
-File.WriteAllText(Path.Combine(folder,"results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=checks.Count,failed=0,checks,scope="Actual native controls with isolated callback host; main RenraVik integration tested separately."},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));void Ok(bool ok,string label){if(!ok)throw new Exception(label);checks.Add("PASS "+label);File.AppendAllText(Path.Combine(folder,"steps.txt"),label+"\n");}async Task Step(string key){((Button)buttons[key]).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));await operation;await Dispatcher.InvokeAsync(delegate{},System.Windows.Threading.DispatcherPriority.ApplicationIdle);}}
+File.WriteAllText(Path.Combine(folder,"results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=checks.Count,failed=0,checks,scope="Actual native controls with isolated callback host; main RenraVik integration tested separately."},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));void Ok(bool ok,string label){if(!ok)throw new Exception(label);checks.Add("PASS "+label);File.AppendAllText(Path.Combine(folder,"steps.txt"),label+"\n");}async Task Step(string key){buttons[key].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));await operation;await Dispatcher.InvokeAsync(delegate{},System.Windows.Threading.DispatcherPriority.ApplicationIdle);}}
 /// <summary>
 /// Depth-first, parent-first enumeration of the whole visual tree below node. It is used to find a
 /// button inside another window.
@@ -100,7 +100,7 @@ static IEnumerable<DependencyObject>Nodes(DependencyObject node){yield return no
 /// <summary>
 /// Read-only hooks that expose internal state and the export click to outside checking code.
 /// </summary>
-internal Task OperationForCheck=>operation;internal ScanBatchProject ProjectForCheck=>project;internal ScanBatchPrepared PreparedForCheck=>prepared;internal string StatusForCheck=>status.Text;internal void ExportForCheck()=>((Button)buttons["Export cleaned PDF…"]).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+internal Task OperationForCheck=>operation;internal ScanBatchProject ProjectForCheck=>project;internal ScanBatchPrepared PreparedForCheck=>prepared;internal string StatusForCheck=>status.Text;internal void ExportForCheck()=>buttons["Export cleaned PDF…"].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 /// <summary>
 /// Recovery file path inside the profile folder. The temporary files from SaveRecovery append a
 /// GUID and ".pending" to it.
