@@ -26,7 +26,7 @@ public sealed partial class ControlService : IControlService, IDisposable
     {
         // Runs the shared request check with a 1,048,576 bound before any range validation, so
         // oversized input fails first.
-        StandardiseJson(args, 1048576);
+        StandardiseJson(args, StandardiseRequestLimit);
         // Enum.IsDefined rejects numeric values cast into Part that name no member. MaxBytes must
         // be 1 to 262,144, matching the maxBytes bound that ApplyIccSchemaLimits advertises.
         if (!Enum.IsDefined(args.Part) || args.Offset < 0 || args.MaxBytes is < 1 or > 262144)
@@ -184,7 +184,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             document = Summarize(OfficeSource(job)),
             notice = "Review individual direct-page path strokes below a chosen minimum physical source-page width. Only explicitly selected supported strokes are widened; original line width is restored after each paint. Hairlines are device-dependent, not a measured zero-width mark. Unequal/sheared/singular transforms, changing path transforms and uncertain graphics effects are held. Text strokes, Forms, images, patterns and filled narrow shapes are unchanged. This is before imposition scaling, not a guarantee of device output. Widening can alter corners, joins, dashes, fine detail or clipping; inspect the exact result and a physical proof.",
             previewNote = "Read-only operation-level review. No PDF artifact or revision is created. Apply retains originals/history, clears current layout/design association and adds exact before/after findings with a readable journal. Use jobs.restore to undo.",
-            limits = new { sourceBytes = OfficeSourceLimit, requestBytes = 1048576, responseBytes = 4194304, selectedPages = 100 }
+            limits = new { sourceBytes = OfficeSourceLimit, requestBytes = OfficeRequestLimit, responseBytes = OfficeResponseLimit, selectedPages = 100 }
         });
     }
     /// <summary>
@@ -317,7 +317,7 @@ public sealed partial class ControlService : IControlService, IDisposable
             document = Summarize(OfficeSource(job)),
             notice = "Repairs only exact DeviceGray/RGB/CMYK white path or supported-font text paints with overprint enabled on selected pages. Other colours retain overprint. Images, patterns, shadings, Type3 glyphs, substituted device spaces and transparency/colour-processing effects are not repaired. Malformed, inline-image or unknown-operator content holds its whole selected page unchanged. This is not separation preview, PDF/X certification or complete preflight; review remaining findings and a press proof.",
             previewNote = "Read-only operation-level review. No PDF artifact or revision is created. Apply retains originals/history, clears current layout/design association and adds exact before/after findings with a readable journal. Use jobs.restore to undo.",
-            limits = new { sourceBytes = OfficeSourceLimit, requestBytes = 1048576, responseBytes = 4194304, selectedPages = 100 }
+            limits = new { sourceBytes = OfficeSourceLimit, requestBytes = OfficeRequestLimit, responseBytes = OfficeResponseLimit, selectedPages = 100 }
         });
     }
     /// <summary>
