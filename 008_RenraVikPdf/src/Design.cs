@@ -103,16 +103,16 @@ public static class CropBleed
     /// Values are written in the preset's own unit, not converted, with flags as lowercase
     /// literals.
     /// </summary>
-    public static DesktopInterchange.Table Table(IEnumerable<CropBleedPreset> presets)=>new(Columns,presets.Select(p=>new[]{p.Name,p.Unit,Apt(p.Left),Apt(p.Top),Apt(p.Right),Apt(p.Bottom),Apt(p.Bleed),p.Mirror?"true":"false",p.Marks?"true":"false",Apt(p.MarkGap),Apt(p.MarkLength)}).ToList());
+    public static DesktopInterchange.Table Table(IEnumerable<CropBleedPreset> presets)=>new(Columns,presets.Select(p=>new[]{p.Name,p.Unit,FormatNumber(p.Left),FormatNumber(p.Top),FormatNumber(p.Right),FormatNumber(p.Bottom),FormatNumber(p.Bleed),p.Mirror?"true":"false",p.Marks?"true":"false",FormatNumber(p.MarkGap),FormatNumber(p.MarkLength)}).ToList());
     /// <summary>
     /// Any bad row, invalid preset or case-insensitive duplicate name rejects the whole import.
     /// </summary>
-    public static CropBleedPreset[] FromTable(DesktopInterchange.Table table){if(!table.Headers.SequenceEqual(Columns)||table.Rows.Count is<1 or>100)throw new LayoutException("Import 1 to 100 presets with the exact exported column headings.");var result=table.Rows.Select(r=>{if(r.Length!=Columns.Length)throw new LayoutException("Each preset needs all 11 columns.");var p=new CropBleedPreset(r[0],r[1],Apu(r[2]),Apu(r[3]),Apu(r[4]),Apu(r[5]),Apu(r[6]),Apv(r[7]),Apv(r[8]),Apu(r[9]),Apu(r[10]));Validate(p);return p;}).ToArray();if(result.Select(p=>p.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=result.Length)throw new LayoutException("Preset names must be unique.");return result;}
+    public static CropBleedPreset[] FromTable(DesktopInterchange.Table table){if(!table.Headers.SequenceEqual(Columns)||table.Rows.Count is<1 or>100)throw new LayoutException("Import 1 to 100 presets with the exact exported column headings.");var result=table.Rows.Select(r=>{if(r.Length!=Columns.Length)throw new LayoutException("Each preset needs all 11 columns.");var p=new CropBleedPreset(r[0],r[1],ParseNumber(r[2]),ParseNumber(r[3]),ParseNumber(r[4]),ParseNumber(r[5]),ParseNumber(r[6]),ParseFlag(r[7]),ParseFlag(r[8]),ParseNumber(r[9]),ParseNumber(r[10]));Validate(p);return p;}).ToArray();if(result.Select(p=>p.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=result.Length)throw new LayoutException("Preset names must be unique.");return result;}
     /// <summary>
-    /// Apt writes round-trip invariant text so Apu reads back the same double; Apv accepts only
-    /// exact lowercase true or false.
+    /// FormatNumber writes round-trip invariant text so ParseNumber reads back the same double;
+    /// ParseFlag accepts only exact lowercase true or false.
     /// </summary>
-    internal static string Apt(double n)=>n.ToString("R",System.Globalization.CultureInfo.InvariantCulture);internal static double Apu(string s){if(!double.TryParse(s,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out var v))throw new LayoutException("Preset dimensions must use decimal-point numbers.");return v;}internal static bool Apv(string s)=>s switch{"true"=>true,"false"=>false,_=>throw new LayoutException("Preset flags must be true or false.")};
+    internal static string FormatNumber(double n)=>n.ToString("R",System.Globalization.CultureInfo.InvariantCulture);internal static double ParseNumber(string s){if(!double.TryParse(s,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out var v))throw new LayoutException("Preset dimensions must use decimal-point numbers.");return v;}internal static bool ParseFlag(string s)=>s switch{"true"=>true,"false"=>false,_=>throw new LayoutException("Preset flags must be true or false.")};
     /// <summary>
     /// A plan is restorable only for version 1 and a source whose SHA-256 matches the stored hash.
     /// </summary>
