@@ -17,7 +17,7 @@ using RenraVik.Pdf;
 namespace RenraVik.App;
 
 /// <summary>
-/// D141: a task-oriented repair dialog over the shared, checkpointed analysis.
+/// A task-oriented repair dialog over the shared, checkpointed analysis.
 /// It prepares a disjoint, read-only candidate and commits one undoable step after
 /// an explicit before/after review and fresh inspection; no hidden press state.
 /// </summary>

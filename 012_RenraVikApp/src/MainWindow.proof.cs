@@ -26,7 +26,7 @@ using System.Collections.Generic;
 
 namespace RenraVik.App;
 
-// User audience (DG004): visual proof of each supported impostation and explicit blanks.
+// User audience: visual proof of each supported impostation and explicit blanks.
 public partial class MainWindow
 {
     /// <summary>

@@ -10,7 +10,7 @@ namespace RenraVik.App;
 using System.Windows;
 using RenraVik.Pdf;
 
-/// <summary>Separate worker/change/display owner for ordinary neutral flat white (DG-006).</summary>
+/// <summary>Separate worker/change/display owner for ordinary neutral flat white.</summary>
 internal sealed class NeutralRgbCleanupWindow : WhiteOverprintRepairWindow
 {
     internal NeutralRgbCleanupWindow(MainWindow host, Window owner, Func<PdfJob> capture,
