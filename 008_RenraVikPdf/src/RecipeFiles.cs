@@ -38,8 +38,7 @@ public static class RecipeFiles
             throw new LayoutException("A sequence with renravik edits can contain at most 99 source steps; one compatibility record protects older readers from silently omitting the sheet edits.");
         // The copy keeps the caller's recipe unchanged. Only the Steps reference is replaced, and
         // all other members are shared with the original.
-        var copy = recipe with { Steps = recipe.Steps.Prepend(SheetEditsGuard).ToArray() };
-        return copy;
+        return recipe with { Steps = recipe.Steps.Prepend(SheetEditsGuard).ToArray() };
     }
 
     /// <summary>Reject an invalid sequence before an in-memory edit can replace a good one.</summary>

@@ -42,10 +42,9 @@ public static class RoutingRules
         catch (Exception error)
             when (error is LayoutException or ArgumentException)
         {
-            RoutingDecision result = Evidence(
+            return Evidence(
                 null, "HeldUnknown", "Cannot inspect source: " + error.Message,
                 captured, sourceName, sha, null, null);
-            return result;
         }
         List<RoutingRuleResult> evaluations = [];
         foreach (RoutingRule rule in definition.Rules.Where(x => x.Enabled))

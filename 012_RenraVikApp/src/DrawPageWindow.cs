@@ -155,7 +155,7 @@ internal sealed partial class DrawPageWindow : Window
     /// MaxLength caps typed or pasted text at 8192 characters before parsing.
     /// </summary>
     private static TextBox Input(string value) => new() { Text = value, Width = 82, MaxLength = 8192 };
-    private static ComboBox Choice(string[] values) { var result = new ComboBox { ItemsSource = values, SelectedIndex = 0, MinWidth = 160 }; return result; }
+    private static ComboBox Choice(string[] values) { return new ComboBox { ItemsSource = values, SelectedIndex = 0, MinWidth = 160 }; }
 
     /// <summary>
     /// Builds a captioned preview column: the title is docked at the top and the caption at the

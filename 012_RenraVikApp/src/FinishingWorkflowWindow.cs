@@ -67,8 +67,7 @@ internal sealed class FinishingWorkflowWindow : Window
 
     private static ComboBox Choice<T>()
     {
-        ComboBox box = new() { ItemsSource = Enum.GetValues(typeof(T)), MinHeight = 30 };
-        return box;
+        return new ComboBox { ItemsSource = Enum.GetValues(typeof(T)), MinHeight = 30 };
     }
 
     /// <summary>
