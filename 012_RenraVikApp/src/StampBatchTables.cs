@@ -28,8 +28,8 @@ internal static class StampBatchTables
         StampBatch.Options o = s.Settings;
         return new DesktopInterchange.Table(Headers, s.Rows.Select(r =>
             new[] { r.Name, r.Pages, r.Exhibit, r.CaseReference, r.SourceSha256,
-                o.Template, toe(o.Start), toe(o.Increment), toe(o.Digits),
-                toe(o.LeftMm), toe(o.TopMm), toe(o.PointSize) }).ToList());
+                o.Template, Invariant(o.Start), Invariant(o.Increment), Invariant(o.Digits),
+                Invariant(o.LeftMm), Invariant(o.TopMm), Invariant(o.PointSize) }).ToList());
     }
 
     internal static StampBatch.Specification Import(DesktopInterchange.Table t)
@@ -42,12 +42,12 @@ internal static class StampBatchTables
             t.Rows.Any(r => r.Length != Headers.Length || !r.Skip(5).SequenceEqual(t.Rows[0].Skip(5))))
             throw new LayoutException("Use the exported twelve-column stamp plan, one shared settings set and 1–20 source rows.");
         string[] first = t.Rows[0];
-        long tok(int i) { if (!long.TryParse(first[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out long n)) throw new LayoutException(Headers[i] + " must be a whole number."); return n; }
-        // Parses through long so overflow gives a range error: Digits "3000000000" passes tok but
-        // fails here.
-        int toi(int i) { long n = tok(i); if (n is < int.MinValue or > int.MaxValue) throw new LayoutException(Headers[i] + " is outside the supported range."); return (int)n; }
-        double tod(int i) { if (!double.TryParse(first[i], NumberStyles.Float, CultureInfo.InvariantCulture, out double n) || !double.IsFinite(n)) throw new LayoutException(Headers[i] + " must be finite, using a dot decimal."); return n; }
-        StampBatch.Options o = new(first[5], tok(6), tok(7), toi(8), tod(9), tod(10), toi(11));
+        long ReadLong(int i) { if (!long.TryParse(first[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out long n)) throw new LayoutException(Headers[i] + " must be a whole number."); return n; }
+        // Parses through long so overflow gives a range error: Digits "3000000000" passes ReadLong
+        // but fails here.
+        int ReadInt(int i) { long n = ReadLong(i); if (n is < int.MinValue or > int.MaxValue) throw new LayoutException(Headers[i] + " is outside the supported range."); return (int)n; }
+        double ReadDouble(int i) { if (!double.TryParse(first[i], NumberStyles.Float, CultureInfo.InvariantCulture, out double n) || !double.IsFinite(n)) throw new LayoutException(Headers[i] + " must be finite, using a dot decimal."); return n; }
+        StampBatch.Options o = new(first[5], ReadLong(6), ReadLong(7), ReadInt(8), ReadDouble(9), ReadDouble(10), ReadInt(11));
         StampBatch.Specification s = new(1, o, [.. t.Rows.Select(r => new StampBatch.Row(r[0], r[1], r[2], r[3], r[4]))]);
         // Repeats Export's validation, so an imported plan obeys the same rules.
         StampBatch.Validate(s);
@@ -58,5 +58,5 @@ internal static class StampBatchTables
     /// Default format and invariant culture, so numbers read back through the invariant parsers in
     /// Import.
     /// </summary>
-    internal static string toe(System.IFormattable n) => n.ToString(null, CultureInfo.InvariantCulture);
+    internal static string Invariant(System.IFormattable n) => n.ToString(null, CultureInfo.InvariantCulture);
 }
