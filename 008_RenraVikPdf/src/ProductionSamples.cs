@@ -84,10 +84,10 @@ public static class ProductionSamples
             var line = new XPen(XColor.FromCmyk(0, 0, 0, 0.3), 0.4);
             // The helpers take millimetres and convert them with Units.Pt; TopLeft alignment makes
             // y the top of the text box, measured down from the top edge.
-            void t(string text, double x, double y, double size = 9, XBrush? brush = null)
+            void Text(string text, double x, double y, double size = 9, XBrush? brush = null)
                 => g.DrawString(text, new XFont("RenraVik Sans", size), brush ?? black,
                     new XPoint(RenraVik.Core.Units.Pt(x), RenraVik.Core.Units.Pt(y)), XStringFormats.TopLeft);
-            void l(double x, double y, double x2, double y2)
+            void Line(double x, double y, double x2, double y2)
                 => g.DrawLine(line, RenraVik.Core.Units.Pt(x), RenraVik.Core.Units.Pt(y),
                     RenraVik.Core.Units.Pt(x2), RenraVik.Core.Units.Pt(y2));
             // Each product branch ends with continue, so only one layout is drawn per page;
@@ -97,19 +97,19 @@ public static class ProductionSamples
             {
                 // Title size is capped at 15 pt: A7 gives 74 / 6 ≈ 12.3 pt, while A5 and larger
                 // hit the cap.
-                t(sample.Id == "ncr-a7" ? "TABLE / ORDER" : "ORDER / INVOICE", 8, 5, Math.Min(15, sample.Width / 6), accent);
-                t("Date: __________", 8, 34, 8);
-                t("Name / table: __________________", 8, 40, 7);
+                Text(sample.Id == "ncr-a7" ? "TABLE / ORDER" : "ORDER / INVOICE", 8, 5, Math.Min(15, sample.Width / 6), accent);
+                Text("Date: __________", 8, 34, 8);
+                Text("Name / table: __________________", 8, 40, 7);
                 // Rules start at 56 mm and repeat every 9 mm while above the bottom; on A7, 105 −
                 // 17 = 88 mm gives rules at 56, 65, 74 and 83 mm, with the total line at 90 mm.
                 double tableBottom = sample.Height - 17;
-                l(8, 48, sample.Width - 8, 48);
-                t("QTY", 9, 49, 7);
-                t("DESCRIPTION", 23, 49, 7);
-                for (double y = 56; y < tableBottom; y += 9) l(8, y, sample.Width - 8, y);
-                l(21, 48, 21, tableBottom);
-                t("TOTAL: __________________", 8, tableBottom + 2, 8);
-                t("RenraVik sample • no live order", 8, sample.Height - 7, 5.5);
+                Line(8, 48, sample.Width - 8, 48);
+                Text("QTY", 9, 49, 7);
+                Text("DESCRIPTION", 23, 49, 7);
+                for (double y = 56; y < tableBottom; y += 9) Line(8, y, sample.Width - 8, y);
+                Line(21, 48, 21, tableBottom);
+                Text("TOTAL: __________________", 8, tableBottom + 2, 8);
+                Text("RenraVik sample • no live order", 8, sample.Height - 7, 5.5);
                 continue;
             }
             if (sample.Product == RenraVik.Core.GangProduct.TentCard)
@@ -119,24 +119,24 @@ public static class ProductionSamples
                 // upside down in the upper half and reads upright once folded; Restore ends the
                 // rotation before the lower face is drawn.
                 g.Save(); g.TranslateTransform(w, h / 2); g.RotateTransform(180);
-                t("RESERVED", 18, 28, 32, accent);
-                t("Northline Dining · table display", 18, 49, 12);
+                Text("RESERVED", 18, 28, 32, accent);
+                Text("Northline Dining · table display", 18, 49, 12);
                 g.Restore();
-                t("RESERVED", 18, sample.Height / 2 + 28, 32, accent);
-                t("Northline Dining · table display", 18, sample.Height / 2 + 49, 12);
-                l(8, sample.Height / 2, sample.Width - 8, sample.Height / 2);
-                t("Printed fold guide · training sample", 8, sample.Height - 8, 6);
+                Text("RESERVED", 18, sample.Height / 2 + 28, 32, accent);
+                Text("Northline Dining · table display", 18, sample.Height / 2 + 49, 12);
+                Line(8, sample.Height / 2, sample.Width - 8, sample.Height / 2);
+                Text("Printed fold guide · training sample", 8, sample.Height - 8, 6);
                 continue;
             }
             if (sample.Product == RenraVik.Core.GangProduct.Bookmark)
             {
-                t(copy == 0 ? "ONE MORE" : "YOUR NEXT", 5, 12, 11, accent);
-                t(copy == 0 ? "CHAPTER" : "ADVENTURE", 5, 20, 11, accent);
+                Text(copy == 0 ? "ONE MORE" : "YOUR NEXT", 5, 12, 11, accent);
+                Text(copy == 0 ? "CHAPTER" : "ADVENTURE", 5, 20, 11, accent);
                 // Six bars each step 2 mm right, 13 mm down and 4 mm narrower, with rising cyan;
                 // the last sits 15 mm across and 113 mm down and is 20 mm wide.
                 for (int i = 0; i < 6; i++)
                     g.DrawRectangle(new XSolidBrush(XColor.FromCmyk(0.15 + i * 0.08, .1, .05, .05)), RenraVik.Core.Units.Pt(5 + i * 2), RenraVik.Core.Units.Pt(48 + i * 13), RenraVik.Core.Units.Pt(40 - i * 4), RenraVik.Core.Units.Pt(5));
-                t("Northline Books", 5, 148, 8); t("Sample bookmark", 5, 156, 7); t("www.example.com", 5, 164, 6);
+                Text("Northline Books", 5, 148, 8); Text("Sample bookmark", 5, 156, 7); Text("www.example.com", 5, 164, 6);
                 continue;
             }
             if (sample.Product == RenraVik.Core.GangProduct.Ticket)
@@ -146,19 +146,19 @@ public static class ProductionSamples
                 double x = sample.Id == "ticket" ? 41 : 8;
                 if (sample.Id == "ticket")
                 {
-                    l(35, 4, 35, sample.Height - 4);
-                    t("STUB", 5, 5, 9); t("Keep this", 5, 34, 7);
+                    Line(35, 4, 35, sample.Height - 4);
+                    Text("STUB", 5, 5, 9); Text("Keep this", 5, 34, 7);
                 }
-                t(sample.Id == "ticket" ? "ADMIT ONE" : "GIFT VOUCHER", x, 5, 14, accent);
-                t("NORTHLINE · SAMPLE EVENT", x, 28, 8); t("Sample only · no monetary value", x, 37, 6);
+                Text(sample.Id == "ticket" ? "ADMIT ONE" : "GIFT VOUCHER", x, 5, 14, accent);
+                Text("NORTHLINE · SAMPLE EVENT", x, 28, 8); Text("Sample only · no monetary value", x, 37, 6);
                 continue;
             }
             if (sample.Product == RenraVik.Core.GangProduct.Card)
             {
-                t(copy == 0 ? "NORTHLINE" : "LET'S TALK", 7, 7, 13, accent);
-                t(copy == 0 ? "Alex Morgan" : "Design • Print • Ideas", 7, 21, 10);
-                t(copy == 0 ? "Studio manager" : "www.example.com", 7, 29, 8);
-                t(copy == 0 ? "alex@example.com" : "Fictional training artwork", 7, sample.Height - 12, 7);
+                Text(copy == 0 ? "NORTHLINE" : "LET'S TALK", 7, 7, 13, accent);
+                Text(copy == 0 ? "Alex Morgan" : "Design • Print • Ideas", 7, 21, 10);
+                Text(copy == 0 ? "Studio manager" : "www.example.com", 7, 29, 8);
+                Text(copy == 0 ? "alex@example.com" : "Fictional training artwork", 7, sample.Height - 12, 7);
                 continue;
             }
             // Only the postcard back has its own layout; the front falls through to the generic
@@ -167,20 +167,20 @@ public static class ProductionSamples
             {
                 // On an A6 postcard the divider sits at 0.53 × 148 ≈ 78.4 mm, and the four address
                 // rules run from 88.8 mm to 138 mm at 45, 54, 63 and 72 mm down.
-                l(sample.Width * .53, 10, sample.Width * .53, sample.Height - 10);
-                for (int i = 0; i < 4; i++) l(sample.Width * .6, 45 + i * 9, sample.Width - 10, 45 + i * 9);
-                t("A note from Northline", 8, 12, 10, accent);
+                Line(sample.Width * .53, 10, sample.Width * .53, sample.Height - 10);
+                for (int i = 0; i < 4; i++) Line(sample.Width * .6, 45 + i * 9, sample.Width - 10, 45 + i * 9);
+                Text("A note from Northline", 8, 12, 10, accent);
                 g.DrawRectangle(line, RenraVik.Core.Units.Pt(sample.Width - 27), RenraVik.Core.Units.Pt(8), RenraVik.Core.Units.Pt(17), RenraVik.Core.Units.Pt(22));
-                t("STAMP", sample.Width - 25, 16, 6);
+                Text("STAMP", sample.Width - 25, 16, 6);
                 continue;
             }
             // Title size is width / 4 capped at 20 pt: the 60 mm label gets 15 pt, and the 105 mm
             // A6 leaflet gets the full 20 pt.
-            t("NORTHLINE", 6, 5, Math.Min(20, sample.Width / 4), accent);
-            t(sample.Product == RenraVik.Core.GangProduct.Label ? "Made with care" : (copy == 0 ? "Ideas worth sharing" : "Discover something new"), 6,
+            Text("NORTHLINE", 6, 5, Math.Min(20, sample.Width / 4), accent);
+            Text(sample.Product == RenraVik.Core.GangProduct.Label ? "Made with care" : (copy == 0 ? "Ideas worth sharing" : "Discover something new"), 6,
                 sample.Product == RenraVik.Core.GangProduct.Label ? 17 : 25, Math.Min(12, sample.Width / 6));
-            t("www.example.com", 6, sample.Height - 14, 7);
-            t("Fictional RenraVik sample", 6, sample.Height - 7, 5.5);
+            Text("www.example.com", 6, sample.Height - 14, 7);
+            Text("Fictional RenraVik sample", 6, sample.Height - 7, 5.5);
             // Bars are added only on pages taller than 110 mm, so the A6 and A5 leaflets get them
             // while the label and the 99 mm compliments slip do not; each of the five bars is 4 mm
             // narrower than the last.
