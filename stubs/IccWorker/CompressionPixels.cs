@@ -1,5 +1,5 @@
 /*
- * STAND-IN for 004_WindowsDelivery/src/CompressionPixels.cs (Windows.Graphics.Imaging decode, Fant
+ * STAND-IN for RenraVikIccWorker/src/CompressionPixels.cs (Windows.Graphics.Imaging decode, Fant
  * resize and JPEG encode), used by the helper's Linux build. SkiaSharp decodes the JPEG or PNG,
  * checks for one frame of the stated size, resizes with high-quality sampling, rejects any pixel
  * that is not opaque and encodes a JPEG at the requested quality; no colour management or EXIF

@@ -1,5 +1,5 @@
 /*
- * STAND-IN for 004_WindowsDelivery/src/DocumentComparisonPixels.cs (Windows.Data.Pdf rendering and
+ * STAND-IN for RenraVikIccWorker/src/DocumentComparisonPixels.cs (Windows.Data.Pdf rendering and
  * Windows.Graphics.Imaging decoding), used by the helper's Linux build. The page is rendered with
  * PDFium through the PDFtoImage package at the width the media box and scale give, under the same
  * pixel limits, and returned as straight RGBA composited over white, so every pixel is opaque.

@@ -1,5 +1,5 @@
 /*
- * STAND-IN for 004_WindowsDelivery/src/JpegPixels.cs (the Windows built-in JPEG codec through
+ * STAND-IN for RenraVikIccWorker/src/JpegPixels.cs (the Windows built-in JPEG codec through
  * Windows.Graphics.Imaging), used by the helper's Linux build. SkiaSharp's JPEG codec decodes one
  * frame of exactly the stated size, without colour management or EXIF rotation, rejects pixels
  * that are not opaque and returns packed RGB. Identity names this decoder, not the Windows one.

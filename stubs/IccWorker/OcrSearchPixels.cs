@@ -1,5 +1,5 @@
 /*
- * STAND-IN for 004_WindowsDelivery/src/RenraVik/WindowsDelivery/OcrSearchPixels.cs (Windows.Media.Ocr,
+ * STAND-IN for RenraVikIccWorker/src/RenraVik/WindowsDelivery/OcrSearchPixels.cs (Windows.Media.Ocr,
  * Windows.Data.Pdf and Windows.Graphics.Imaging), used by the helper's Linux build. The request
  * checks and limits are the Windows backend's. PDF pages are rendered with PDFium through the
  * PDFtoImage package, images are decoded, turned upright from their EXIF orientation and shrunk

@@ -1,5 +1,5 @@
 /*
- * STAND-IN for 004_WindowsDelivery/src/RenraVik/WindowsDelivery/ScanBatchPixels.cs (Windows.Data.Pdf
+ * STAND-IN for RenraVikIccWorker/src/RenraVik/WindowsDelivery/ScanBatchPixels.cs (Windows.Data.Pdf
  * page rendering and Windows.Graphics.Imaging PNG encoding), used by the helper's Linux build. Pages
  * are rendered with PDFium through the PDFtoImage package and encoded as PNG with SkiaSharp; the
  * sizes, limits and pixel layout (premultiplied BGRA) are those of the Windows backend.
