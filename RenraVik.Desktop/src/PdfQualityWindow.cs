@@ -323,7 +323,7 @@ internal sealed class PdfQualityWindow:Window{
         }
         // Index 0 is the placeholder, so selected index 1 loads example 0. Ignored while Translate
         // rebuilds the list, during work, or when the user keeps the current review.
-        examples.SelectionChanged+=async(_,_)=>{if(setting||examples.SelectedIndex<1||busy)return;var index=examples.SelectedIndex-1;try{if(!MayReplace())return;}catch(Exception ex){Failure=ex.Message;status.Text=T("Needs attention: ")+T(ex.Message);return;}await LoadExampleAsync(index);};
+        examples.SelectionChanged+=async(_,_)=>{if(setting||examples.SelectedIndex<1||busy)return;var index=examples.SelectedIndex-1;try{if(!MayReplace())return;}catch(Exception ex){Attention(ex);return;}await LoadExampleAsync(index);};
         // Checked and Unchecked are both handled because a CheckBox raises a separate event for
         // each direction.
         scale.TextChanged+=(_,_)=>OptionChanged();quality.TextChanged+=(_,_)=>OptionChanged();keepLarger.Checked+=(_,_)=>OptionChanged();keepLarger.Unchecked+=(_,_)=>OptionChanged();
@@ -333,7 +333,7 @@ internal sealed class PdfQualityWindow:Window{
         PreviewKeyDown+=(_,e)=>{if(e.Key==Key.F1){ShowHelp();e.Handled=true;}};
         // Gives the close guard the unsaved-review question in closing mode, a busy test, and a
         // callback that requests cancellation and asks the user to close again.
-        SharedDesktop.ReviewInteraction.InstallClose(this,()=>{try{return MayReplace(true);}catch(Exception ex){Failure=ex.Message;status.Text=T("Needs attention: ")+T(ex.Message);return false;}},()=>busy,()=>{cancel?.Cancel();status.Text=T("Cancellation requested. Close again when the operation finishes.");});
+        SharedDesktop.ReviewInteraction.InstallClose(this,()=>{try{return MayReplace(true);}catch(Exception ex){Attention(ex);return false;}},()=>busy,()=>{cancel?.Cancel();status.Text=T("Cancellation requested. Close again when the operation finishes.");});
         // Bumping both generations makes any pending preview or draft write drop its result.
         // Removing the language handler stops it being called for a closed window.
         Closed+=(_,_)=>{closed=true;previewGeneration++;draftGeneration++;draftTimer.Stop();cancel?.Cancel();help?.Close();SharedDesktop.DesktopLanguage.Changed-=Translate;};
@@ -350,7 +350,9 @@ internal sealed class PdfQualityWindow:Window{
     /// Any exception from the action becomes Failure and a status message, so a rejected input
     /// never escapes the click.
     /// </summary>
-    private void Button(Panel parent,string key,Action action){var button=new Button{Content=key,Margin=new Thickness(3),Padding=new Thickness(9,5,9,5)};Hint(button,PdfQualityText.Hint(key));button.Click+=(_,_)=>{try{action();}catch(Exception ex){Failure=ex.Message;status.Text=T("Needs attention: ")+T(ex.Message);}};buttons.Add((button,key));parent.Children.Add(button);}
+    private void Button(Panel parent,string key,Action action){var button=new Button{Content=key,Margin=new Thickness(3),Padding=new Thickness(9,5,9,5)};Hint(button,PdfQualityText.Hint(key));button.Click+=(_,_)=>{try{action();}catch(Exception ex){Attention(ex);}};buttons.Add((button,key));parent.Children.Add(button);}
+    /// <summary>A rejected input or failed step becomes Failure and a status message.</summary>
+    private void Attention(Exception ex){Failure=ex.Message;status.Text=T("Needs attention: ")+T(ex.Message);}
     private string T(string key)=>PdfQualityText.Get(key,SharedDesktop.DesktopLanguage.Language);
     private void Translate(){
         Title=T(integrity?"PDF integrity checker":"PDF compression adviser");purpose.Text=T(integrity?"Integrity purpose":"Compression purpose");
@@ -395,7 +397,7 @@ internal sealed class PdfQualityWindow:Window{
         // The finally re-enables the controls and disposes the token source on every path.
         try{await action(cancel.Token);cancel.Token.ThrowIfCancellationRequested();}
         catch(OperationCanceledException){prepared=null;report=null;table.ItemsSource=null;before.Source=null;after.Source=null;status.Text=T("Cancelled. Original data and previously saved files are unchanged.");}
-        catch(Exception ex){Failure=ex.Message;status.Text=T("Needs attention: ")+T(ex.Message);return;}
+        catch(Exception ex){Attention(ex);return;}
         finally{progress.IsIndeterminate=false;busy=false;cancel.Dispose();cancel=null;foreach(var button in buttons)button.Item1.IsEnabled=true;foreach(var editor in editors)editor.IsEnabled=true;}
     }
     private void Invalidate(){
