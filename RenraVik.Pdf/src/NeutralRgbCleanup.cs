@@ -20,8 +20,7 @@ namespace RenraVik.Pdf
     public static class NeutralRgbCleanup
     {
         /// <summary>
-        /// Reviews carry the engine's own Scope string through Wrap, not this constant, so the two
-        /// texts can differ.
+        /// Wrap puts this constant in every review in place of the engine's white-overprint Scope.
         /// </summary>
         public const string Scope =
             "Deliberately changes only direct-page path/ordinary-font text paints with exactly equal DeviceRGB " +
@@ -32,12 +31,13 @@ namespace RenraVik.Pdf
             "Review the actual result and remaining colour evidence before printing.";
 
         /// <summary>
-        /// Only Pages is kept from the engine request; every other field is copied unchanged, so
-        /// held pages and findings come straight from the engine.
+        /// Only Pages is kept from the engine request, and Scope is replaced by this file's constant;
+        /// every other field is copied unchanged, so held pages and findings come straight from the
+        /// engine.
         /// </summary>
         static NeutralRgbCleanupReview Wrap(WhiteOverprintRepairReview r)
             => new(r.SourceSha256, new NeutralRgbCleanupRequest(r.Request.Pages), r.ReviewFingerprint,
-                r.EligiblePaints, r.HeldPages, r.Findings, r.Scope);
+                r.EligiblePaints, r.HeldPages, r.Findings, Scope);
 
         public static NeutralRgbCleanupReview Preview(PdfJob job, NeutralRgbCleanupRequest request,
             CancellationToken cancellation = default)

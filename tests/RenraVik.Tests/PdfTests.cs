@@ -181,6 +181,7 @@ public class PdfTests
         var job = Pdf("0.5 0.5 0.5 rg 10 10 50 50 re f 1 0 0 rg 80 10 50 50 re f");
         var review = NeutralRgbCleanup.Preview(job, new([1]));
         Assert.Equal(1, review.EligiblePaints);
+        Assert.Contains("May change tone", review.Scope);
         var result = NeutralRgbCleanup.Apply(job, new([1]), review.ReviewFingerprint);
         var page = PdfColourInspection.Inspect(result.Job).Pages[0];
         Assert.Equal((1, 1, 0), (page.MonoPaints, page.ColourPaints, page.NeutralRgbPaints));
