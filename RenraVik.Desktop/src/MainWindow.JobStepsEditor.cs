@@ -95,8 +95,8 @@ public partial class MainWindow : Window {
         sheetControls.Children.Add(page);
         IReadOnlyList<ImageSource>? beforeSheets = null;
         IReadOnlyList<ImageSource>? afterSheets = null;
-        // Each Render increments this token. Only the render whose token is still current resets
-        // running and rebuilds the page picker.
+        // Each Render increments this token. Only the render whose token is still current sets the
+        // candidate, resets running and rebuilds the page picker.
         var renderToken = 0;
         // Holds the replay from the last successful render. It is null while a render runs or
         // after one fails, and the review and apply controls depend on that.
@@ -144,8 +144,11 @@ public partial class MainWindow : Window {
             SetPreview(beforeImage, "Rendering current result…"); SetPreview(afterImage, "Rendering recalculated result…");
             try {
                 beforeSheets = await Task.Run(() => RenderJobSheets(captured.Document, captured.Layout));
-                candidate = await Task.Run(() => JobTimeline.Reapply(retained, draft, captured.Document, captured.Layout));
-                afterSheets = await Task.Run(() => RenderJobSheets(candidate.Document, candidate.Layout));
+                var replay = await Task.Run(() => JobTimeline.Reapply(retained, draft, captured.Document, captured.Layout));
+                var sheets = await Task.Run(() => RenderJobSheets(replay.Document, replay.Layout));
+                // A newer render has started meanwhile, so this result belongs to an older draft.
+                if (token != renderToken) return;
+                candidate = replay; afterSheets = sheets;
             } catch (Exception e) {
                 candidate = null;
                 if (beforeSheets == null) SetPreview(beforeImage, e.Message);
