@@ -96,7 +96,7 @@ public partial class MainWindow : Window {
         IReadOnlyList<ImageSource>? beforeSheets = null;
         IReadOnlyList<ImageSource>? afterSheets = null;
         // Each Render increments this token. Only the render whose token is still current sets the
-        // candidate, resets running and rebuilds the page picker.
+        // candidate, handles its error, resets running and rebuilds the page picker.
         var renderToken = 0;
         // Holds the replay from the last successful render. It is null while a render runs or
         // after one fails, and the review and apply controls depend on that.
@@ -150,6 +150,9 @@ public partial class MainWindow : Window {
                 if (token != renderToken) return;
                 candidate = replay; afterSheets = sheets;
             } catch (Exception e) {
+                // A newer render owns the draft and previews now, so an older render's error
+                // changes nothing.
+                if (token != renderToken) return;
                 candidate = null;
                 if (beforeSheets == null) SetPreview(beforeImage, e.Message);
                 SetPreview(afterImage, $"Recalculation error\n{e.Message}");
