@@ -313,8 +313,8 @@ internal sealed class EasyProductionItemWindow : Window
                 LabelX = N("lx"), LabelY = N("ly")
             }
         };
-        // Only NcrPad keeps the NCR settings built above; every other product is saved with a
-        // default GangNcr.
+        // Only an Ncr product keeps the NCR settings built above; every other product is saved
+        // with a default GangNcr.
         order = order with { Ncr = order.Product == GangProduct.Ncr ? order.Ncr : new GangNcr() };
         GangPlanning.Validate(order);
         // Positions are checked after order validation, so an order error is reported before a
