@@ -219,7 +219,8 @@ public partial class MainWindow : Window {
         }
         // Swaps the selected step with its neighbour in the draft and in the list, and keeps the
         // moved step selected. A move past either end, such as ↑ on the first step, does nothing.
-        // The previews change once Recalculate and preview runs.
+        // The earlier candidate is dropped and review and apply are reset; the previews change
+        // once Recalculate and preview runs.
         Task Move(int offset) {
             var index = list.SelectedIndex;
             var target = index + offset;
@@ -228,6 +229,7 @@ public partial class MainWindow : Window {
             list.Items[index] = draft[index];
             list.Items[target] = draft[target];
             list.SelectedIndex = target;
+            candidate = null; review.IsChecked = false; review.IsEnabled = false;
             return Task.CompletedTask;
         }
         // Awaits the action inside the click handler and shows any exception in a message box, so
@@ -246,8 +248,8 @@ public partial class MainWindow : Window {
         AddAction("Edit settings…", EditSelected);
         AddAction("↑", () => Move(-1)); AddAction("↓", () => Move(1));
         // After removal the selection moves to the step that took its place, or to the new last
-        // step; an emptied draft gives -1.
-        AddAction("Remove", () => { var index = list.SelectedIndex; if (index >= 0) { draft.RemoveAt(index); list.Items.RemoveAt(index); list.SelectedIndex = Math.Min(index, draft.Count - 1); } return Task.CompletedTask; });
+        // step; an emptied draft gives -1. As with a move, the earlier candidate is dropped.
+        AddAction("Remove", () => { var index = list.SelectedIndex; if (index >= 0) { draft.RemoveAt(index); list.Items.RemoveAt(index); list.SelectedIndex = Math.Min(index, draft.Count - 1); candidate = null; review.IsChecked = false; review.IsEnabled = false; } return Task.CompletedTask; });
         AddAction("Save captured original…", () => CaptureOriginal(window, retained));
         AddAction("Recalculate and preview", Render);
         // The template is built from the captured layout's production options and the current
