@@ -95,8 +95,8 @@ public partial class MainWindow : Window {
         sheetControls.Children.Add(page);
         IReadOnlyList<ImageSource>? beforeSheets = null;
         IReadOnlyList<ImageSource>? afterSheets = null;
-        // Each Render increments this token. Only the render whose token is still current resets
-        // running and rebuilds the page picker.
+        // Each Render increments this token. Only the render whose token is still current sets the
+        // candidate, handles its error, resets running and rebuilds the page picker.
         var renderToken = 0;
         // Holds the replay from the last successful render. It is null while a render runs or
         // after one fails, and the review and apply controls depend on that.
@@ -144,9 +144,15 @@ public partial class MainWindow : Window {
             SetPreview(beforeImage, "Rendering current result…"); SetPreview(afterImage, "Rendering recalculated result…");
             try {
                 beforeSheets = await Task.Run(() => RenderJobSheets(captured.Document, captured.Layout));
-                candidate = await Task.Run(() => JobTimeline.Reapply(retained, draft, captured.Document, captured.Layout));
-                afterSheets = await Task.Run(() => RenderJobSheets(candidate.Document, candidate.Layout));
+                var replay = await Task.Run(() => JobTimeline.Reapply(retained, draft, captured.Document, captured.Layout));
+                var sheets = await Task.Run(() => RenderJobSheets(replay.Document, replay.Layout));
+                // A newer render has started meanwhile, so this result belongs to an older draft.
+                if (token != renderToken) return;
+                candidate = replay; afterSheets = sheets;
             } catch (Exception e) {
+                // A newer render owns the draft and previews now, so an older render's error
+                // changes nothing.
+                if (token != renderToken) return;
                 candidate = null;
                 if (beforeSheets == null) SetPreview(beforeImage, e.Message);
                 SetPreview(afterImage, $"Recalculation error\n{e.Message}");
@@ -213,7 +219,8 @@ public partial class MainWindow : Window {
         }
         // Swaps the selected step with its neighbour in the draft and in the list, and keeps the
         // moved step selected. A move past either end, such as ↑ on the first step, does nothing.
-        // The previews change once Recalculate and preview runs.
+        // The earlier candidate is dropped and review and apply are reset; the previews change
+        // once Recalculate and preview runs.
         Task Move(int offset) {
             var index = list.SelectedIndex;
             var target = index + offset;
@@ -222,6 +229,7 @@ public partial class MainWindow : Window {
             list.Items[index] = draft[index];
             list.Items[target] = draft[target];
             list.SelectedIndex = target;
+            candidate = null; review.IsChecked = false; review.IsEnabled = false;
             return Task.CompletedTask;
         }
         // Awaits the action inside the click handler and shows any exception in a message box, so
@@ -240,8 +248,8 @@ public partial class MainWindow : Window {
         AddAction("Edit settings…", EditSelected);
         AddAction("↑", () => Move(-1)); AddAction("↓", () => Move(1));
         // After removal the selection moves to the step that took its place, or to the new last
-        // step; an emptied draft gives -1.
-        AddAction("Remove", () => { var index = list.SelectedIndex; if (index >= 0) { draft.RemoveAt(index); list.Items.RemoveAt(index); list.SelectedIndex = Math.Min(index, draft.Count - 1); } return Task.CompletedTask; });
+        // step; an emptied draft gives -1. As with a move, the earlier candidate is dropped.
+        AddAction("Remove", () => { var index = list.SelectedIndex; if (index >= 0) { draft.RemoveAt(index); list.Items.RemoveAt(index); list.SelectedIndex = Math.Min(index, draft.Count - 1); candidate = null; review.IsChecked = false; review.IsEnabled = false; } return Task.CompletedTask; });
         AddAction("Save captured original…", () => CaptureOriginal(window, retained));
         AddAction("Recalculate and preview", Render);
         // The template is built from the captured layout's production options and the current
