@@ -32,6 +32,8 @@ public sealed partial class MainWindow : Window
         Directory.CreateDirectory(output);
         // Serialised at the end, together with its Count, into the results file.
         List<string> checks = new();
+        void Ensure(bool ok, string name) => checks.Check(ok, name);
+        void Expect(Action action, string name) { MainWindow.Expect(action, name); checks.Add(name); }
         ExperienceInput.SelectedIndex = 2;
         string sourceFile = Path.Combine(output, "four-A4-panels.pdf");
         // The page size is off nominal A4 by fractions of a millimetre, which lets the later
