@@ -110,6 +110,8 @@ public partial class MainWindow
         // preset, the applied PDF and the JSON report.
         Directory.CreateDirectory(evidence);
         var checks = new List<string>();
+        void Check(bool ok, string name) => checks.Check(ok, name);
+        async Task ExpectReject(Func<Task> action, string name) { await MainWindow.ExpectReject(action, name); checks.Add(name); }
         var windows = new List<DrawPageWindow>();
         var report = Path.Combine(evidence, "draw-page-ui-results.json");
         // The fixture is generated fresh on every run, so later checks can compare the file on
