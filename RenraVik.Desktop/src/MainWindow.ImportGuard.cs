@@ -33,6 +33,8 @@ namespace RenraVik.App
 	        {
 	            Directory.CreateDirectory(output);
 	            var checks = new List<string>();
+	            void Expect(bool ok, string name) => checks.Check(ok, name);
+	            void Throws(Action action, string name) { MainWindow.Throws(action, name); checks.Add(name); }
 	            try
 	            {
 	                var plain = Path.Combine(output, "generated-plain.pdf");
