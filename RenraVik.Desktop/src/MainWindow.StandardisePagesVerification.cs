@@ -42,6 +42,8 @@ public partial class MainWindow : Window
         // Collects the descriptions of passed checks, and the summary reports its count as the
         // number passed.
         var checks = new List<string>();
+        void Check(bool ok, string name) => checks.Check(ok, name);
+        Task Expect(Func<Task> action, string name) => checks.CheckForExceptionAsync(action, name);
         // Every dialog created is tracked here so the finally block can close any that are still
         // visible after a failure.
         var opened = new List<StandardisePagesWindow>();

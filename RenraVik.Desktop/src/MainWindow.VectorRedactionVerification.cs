@@ -41,6 +41,8 @@ public partial class MainWindow : Window
         // still be written if an early step throws.
         Directory.CreateDirectory(output);
         var checks = new List<string>();
+        void Check(bool ok, string name) => checks.Check(ok, name);
+        Task Expect(Func<Task> action, string name) => checks.CheckForExceptionAsync(action, name);
         // Every opened window is tracked so the final capture loop can screenshot those still
         // visible, even after a failure.
         var windows = new List<VectorRedactionWindow>();
