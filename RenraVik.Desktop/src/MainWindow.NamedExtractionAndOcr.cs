@@ -92,7 +92,7 @@ public partial class MainWindow
             .Select(i => new NamedPageExtraction.Request("file-" + i, "1")).ToArray(), "{name}.pdf")),
             "oversized batch rejected");
 
-        Expect(Try(() => NamedPageExtraction.Save(plan, source.Sha256, output, "stale")),
+        Expect(Try(() => NamedPageExtraction.Save(plan, new string('0', 64), output, "stale")),
             "stale source rejects publication");
         Expect(!Directory.Exists(Path.Combine(output, "stale")), "stale save creates no destination");
 
