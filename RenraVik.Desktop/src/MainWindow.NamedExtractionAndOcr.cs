@@ -161,8 +161,8 @@ public partial class MainWindow
         extraction.Show();
         extraction.LoadForCheck(spec);
         var before = JsonSerializer.Serialize(extraction.SpecForCheck());
-        Expect(Try(() => extraction.LoadForCheck(spec with
-            { SourceSha256 = original })), "malformed plan rejected before replacing draft");
+        Expect(Try(LoadIncompleteSpecification(extraction, spec)),
+            "malformed plan rejected before replacing draft");
         Expect(JsonSerializer.Serialize(extraction.SpecForCheck()) == before,
             "malformed plan leaves all draft rows unchanged");
         extraction.LoadForCheck(spec with
