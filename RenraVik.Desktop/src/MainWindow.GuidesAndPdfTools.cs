@@ -156,6 +156,7 @@ public partial class MainWindow : Window
         bool Check(bool ok,string name){checks.Add((ok?"PASS ":"FAIL ")+name);return ok;}
         // The action is run directly, and only an exception it throws counts as PASS.
         void Expect(Action action,string name){try{action();Check(false,name);}catch(Exception){Check(true,name);}}
+        async Task ExpectAsync(Func<Task> action,string name){try{await action();Check(false,name);}catch(Exception){Check(true,name);}}
         // A one-page generated sample is loaded first. It becomes the earlier job used by the last
         // check, where an unrelated source must not replay the review.
         ExperienceInput.SelectedIndex=2;var simpleSource=Path.Combine(output,"earlier.pdf");var earlier=DocumentTools.Sample(1,70,100,simpleSource);File.WriteAllBytes(simpleSource,earlier.SourceBytes());await LoadPdfAsync(simpleSource);RequireJob();var undo=history.UndoCount;
@@ -192,7 +193,7 @@ public partial class MainWindow : Window
         await RestoreAsync(history.Redo(committed));Check(!ApprovalCurrent && RequireJob().Sha256==grayCandidate.Document.Sha256,"Redo restores raster revision with approval hold");
         // Passing the earlier sample as the base makes the sources differ, so accepting must
         // throw.
-        Expect(()=>AcceptFlatteningAsync(grayCandidate,earlier),"Changed-source sequence cannot blindly replay appearance review");
+        await ExpectAsync(()=>AcceptFlatteningAsync(grayCandidate,earlier),"Changed-source sequence cannot blindly replay appearance review");
         await CaptureWorkshopAsync((FrameworkElement)Content,Path.Combine(output,"revised-proof-workspace.png"));
         File.WriteAllText(Path.Combine(output,"revised-proof-ui-results.json"),System.Text.Json.JsonSerializer.Serialize(new{passed=checks.Count(c=>c.StartsWith("PASS ")),failed=checks.Count(c=>c.StartsWith("FAIL ")),checks},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
     }
