@@ -92,7 +92,7 @@ public partial class MainWindow
             .Select(i => new NamedPageExtraction.Request("file-" + i, "1")).ToArray(), "{name}.pdf")),
             "oversized batch rejected");
 
-        Expect(Try(() => NamedPageExtraction.Save(plan, source.Sha256, output, "stale")),
+        Expect(Try(() => NamedPageExtraction.Save(plan, new string('0', 64), output, "stale")),
             "stale source rejects publication");
         Expect(!Directory.Exists(Path.Combine(output, "stale")), "stale save creates no destination");
 
@@ -161,8 +161,8 @@ public partial class MainWindow
         extraction.Show();
         extraction.LoadForCheck(spec);
         var before = JsonSerializer.Serialize(extraction.SpecForCheck());
-        Expect(Try(() => extraction.LoadForCheck(spec with
-            { SourceSha256 = original })), "malformed plan rejected before replacing draft");
+        Expect(Try(LoadIncompleteSpecification(extraction, spec)),
+            "malformed plan rejected before replacing draft");
         Expect(JsonSerializer.Serialize(extraction.SpecForCheck()) == before,
             "malformed plan leaves all draft rows unchanged");
         extraction.LoadForCheck(spec with
